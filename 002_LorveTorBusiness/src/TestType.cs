@@ -1,0 +1,12 @@
+namespace LorveTor.Business
+{
+    /// <summary>
+    /// Kind of manoeuvre; Unknown (0) is the default.
+    /// </summary>
+    public enum TestType
+    {
+        Unknown,
+        ForcedSpirometry,
+        RelaxedSpirometry,
+    }
+}

@@ -1,0 +1,12 @@
+namespace SpiroConnect.LiveController
+{
+    public interface ILiveController
+    {
+        void Start(int stage);
+        void AcceptAndNext();
+        void AcceptAndDone();
+        void Reject();
+        void BlowRecieved();
+
+    }
+}

@@ -1,0 +1,13 @@
+namespace SpiroConnect
+{
+    /// <summary>
+    /// Blow quality categories.
+    /// </summary>
+    public enum Quality
+    {
+        OK,
+        SlowStart,
+        AbruptEnd,
+        Cough
+    }
+}

@@ -1,0 +1,11 @@
+namespace LorveTor.Business.Spirometry.Incentive
+{
+    /// <summary>
+    /// Selects which animation is shown to encourage the patient during a blow.
+    /// </summary>
+    public enum IncentiveOptionEnum
+    {
+        BuildingElectricity,
+        BlowDandelion
+    }
+}

@@ -1,0 +1,173 @@
+using System;
+using LorveTor.Business;
+using LorveTor.Business.Spirometry.Best;
+using CaldeMex.PFT.Inputs;
+using LorveTor.Business.Spirometry;
+
+namespace CaldeMex.PFT
+{
+    public static class PFTExtensions
+    {
+        /// <summary>
+        /// Builds the report request from the examination and patient. It throws when gender is not
+        /// set.
+        /// </summary>
+        public static PftReport ToPftReport(this SpirometryExamination examination)
+        {
+            PftReport report = new PftReport();
+
+            report.PID = examination.Id.ToString();
+            // The report date is the day of sending, not the examination date, in
+            // day/month/two-digit-year form.
+            report.Date = DateTime.Now.ToString("dd/MM/yy");
+            // Age is also taken as of now, so resending later gives a different age.
+            report.Age = examination.Patient.getAgeAsDouble(DateTime.Now);
+
+            // Maps the ethnic origins onto the four named race groups the service accepts. Any
+            // origin not listed falls back to "Other".
+            switch (examination.Patient.EthnicOrigin)
+            {
+                case EthnicOrigin.Caucasian:
+                case EthnicOrigin.Caw:
+                case EthnicOrigin.NativeAmerican:
+                case EthnicOrigin.BDE:
+                    report.Race = "Caucasian";
+                    break;
+                case EthnicOrigin.Japanese:
+                case EthnicOrigin.SouthKorean:
+                case EthnicOrigin.EastAsianOther:
+                    report.Race = "NE Asian";
+                    break;
+                case EthnicOrigin.SoutheastAsian:
+                    report.Race = "SE Asian";
+                    break;
+                case EthnicOrigin.Black:
+                case EthnicOrigin.PolynesianIslander:
+                case EthnicOrigin.Dinka:
+                    report.Race = "African-American";
+                    break;
+                case EthnicOrigin.Cobo:
+                case EthnicOrigin.NorthAfrican:
+                case EthnicOrigin.MiddleEasterner:
+                case EthnicOrigin.BSG:
+                case EthnicOrigin.SubSaharanAfrican:
+                case EthnicOrigin.FBM:
+                case EthnicOrigin.SouthAsian:
+                case EthnicOrigin.Hispanic:
+                case EthnicOrigin.Chinese:
+                case EthnicOrigin.MRI:
+                case EthnicOrigin.Other:
+                    report.Race = "Other";
+                    break;
+                default:
+                    report.Race = "Other";
+                    break;
+            }
+
+            report.Height = examination.Patient.Height;
+            report.Weight = examination.Patient.Weight;
+
+            // Pack-years are sent only for former and current smokers and stay 0 otherwise.
+            // Unknown status is sent as non-smoker.
+            switch (examination.Patient.Smoker)
+            {
+                case Smoker.No:
+                    report.Smoker = "N";
+                    break;
+                case Smoker.Former:
+                    report.Smoker = "F";
+                    report.PackYears = examination.Patient.PackYears;
+                    break;
+                case Smoker.Yes:
+                case Smoker.Current:
+                    report.Smoker = "Y";
+                    report.PackYears = examination.Patient.PackYears;
+                    break;
+                case Smoker.NotSet:
+                case Smoker.NotInvestigated:
+                default:
+                    report.Smoker = "N";
+                    break;
+            }
+
+            // Gender is required, and a missing value stops report creation.
+            switch (examination.Patient.Gender)
+            {
+                case Gender.Male:
+                    report.Gender = "M";
+                    break;
+                case Gender.Female:
+                    report.Gender = "F";
+                    break;
+                case Gender.NotSet:
+                default:
+                    throw new Exception("Must specify gender for PFT report.");    
+            }
+
+            // BestSum is used when no stage-0 forced test is marked best.
+            LorveTor.Business.Spirometry.Best.ForcedBestCriteria bc = LorveTor.Business.Spirometry.Best.ForcedBestCriteria.BestSum;
+            //Look through tests to see what best criteria is being used.
+            foreach (ITest test in examination.Tests)
+            {
+                // This is a direct cast, so any test that is not a SpirometryForcedTest throws
+                // InvalidCastException.
+                LorveTor.Business.Spirometry.SpirometryForcedTest sbft = (LorveTor.Business.Spirometry.SpirometryForcedTest)test;
+                if (sbft.Type == TestType.ForcedExpiratory && sbft.Stage == 0 && sbft.IsBest != BestCriteria.None)
+                {
+                    // The criterion is read from the first matching test, which assumes IsBest
+                    // values line up with ForcedBestCriteria.
+                    bc = (LorveTor.Business.Spirometry.Best.ForcedBestCriteria)sbft.IsBest;
+                    break;
+                }
+            }
+            ForcedBestTestCalculator bestCalc = new ForcedBestTestCalculator(examination, bc);
+            // Stage 0 is pre and stage 1 is post. When a stage has no best test the call gives
+            // null, and those fields serialise as null.
+            LorveTor.Business.Spirometry.SpirometryForcedTest pre = bestCalc.GetIndBestValues(0, TestType.ForcedExpiratory) as LorveTor.Business.Spirometry.SpirometryForcedTest;
+            LorveTor.Business.Spirometry.SpirometryForcedTest post = bestCalc.GetIndBestValues(1, TestType.ForcedExpiratory) as LorveTor.Business.Spirometry.SpirometryForcedTest;
+            if (pre != null)
+            {
+                report.PRE_FVC = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FVC).ToPrePostValue();
+                report.PRE_FEV1 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1).ToPrePostValue();
+                // FEV1P is sent as the FEV1/FVC field.
+                report.PRE_FEV1_FVC = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1P).ToPrePostValue();
+                report.PRE_PEF = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.PEF).ToPrePostValue();
+                report.PRE_FEF25 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF25).ToPrePostValue();
+                report.PRE_FEF50 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF50).ToPrePostValue();
+                report.PRE_FEF75 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF75).ToPrePostValue();
+                report.PRE_FEF2575 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF2575).ToPrePostValue();
+                report.PRE_FIF50 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FIF50).ToPrePostValue();
+            }
+            
+
+            if (post != null)
+            {
+                report.POST_FVC = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FVC).ToPrePostValue();
+                report.POST_FEV1 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1).ToPrePostValue();
+                report.POST_FEV1_FVC = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1P).ToPrePostValue();
+                report.POST_PEF = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.PEF).ToPrePostValue();
+                report.POST_FEF25 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF25).ToPrePostValue();
+                report.POST_FEF50 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF50).ToPrePostValue();
+                report.POST_FEF75 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF75).ToPrePostValue();
+                report.POST_FEF2575 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF2575).ToPrePostValue();
+                report.POST_FIF50 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FIF50).ToPrePostValue();
+            }
+
+            // These two constant fields are sent with every report.
+            report.caldemex_spiro = "1";
+            report.practice_environment = "primary_care";
+
+            return report;
+        }
+
+        /// <summary>
+        /// Zero is treated as not measured and sent as null rather than 0.
+        /// </summary>
+        public static double? ToPrePostValue(this IMeasurement measurement)
+        {
+            if (measurement.Value == 0)
+                return null;
+            return measurement.Value;
+        }
+    }
+}
