@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 
 namespace LorveTor.Common.DateFormatting {
   /// <summary>
   /// Builds short date patterns from a chosen field order and separator, such as "dd.MM.yyyy".
+  /// Dates are formatted with the invariant culture, so "/" stays a slash in every language.
   /// </summary>
   public class DateTimeFormatter {
     private readonly DateDisplayFormat displayFormat;
@@ -46,14 +48,14 @@ namespace LorveTor.Common.DateFormatting {
     }
 
     public string GetShortDateString(DateTime dt) {
-      return dt.ToString(GetShortDateFormat());
+      return dt.ToString(GetShortDateFormat(), CultureInfo.InvariantCulture);
     }
 
     /// <summary>
     /// Appends a 24-hour time. For example, Universal with Dot gives "yyyy.MM.dd HH:mm".
     /// </summary>
     public string GetShortDateTimeString(DateTime dt) {
-      return dt.ToString(GetShortDateFormat() + " HH:mm");
+      return dt.ToString(GetShortDateFormat() + " HH:mm", CultureInfo.InvariantCulture);
     }
   }
 }
