@@ -83,7 +83,7 @@ namespace SpiroConnect.Common
 
             // Pack years are shown only for current, ex and vaping smokers; other statuses show
             // the label alone.
-            if (patient.Smoker == Smoker.Current || patient.Smoker == Smoker.Ex || patient.Smoker == Smoker.Vape)
+            if (patient.Smoker == Smoker.LightSmoker || patient.Smoker == Smoker.ExSmoker || patient.Smoker == Smoker.HeavySmoker)
                 return s + packYears;
 
             return s;

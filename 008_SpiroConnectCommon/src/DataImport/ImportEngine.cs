@@ -227,7 +227,7 @@ namespace SpiroConnect.Common.DataImport
 
 			foreach (ITest test in exam.Tests)
 			{
-				if (test.Type == TestType.ForcedVital)
+				if (test.Type == TestType.ForcedSpirometry)
 				{
 					// A forced test is skipped when a stored test on that exam has exactly the
 					// same DateTime.
@@ -243,7 +243,7 @@ namespace SpiroConnect.Common.DataImport
 						}
 					}
 				}
-				else if (test.Type == TestType.Relaxed && !relaxedTests.Any(o => o.DateTime == test.DateTime))
+				else if (test.Type == TestType.RelaxedSpirometry && !relaxedTests.Any(o => o.DateTime == test.DateTime))
 				{
 					test.ExaminationId = importedExam.Id;
 					test.PatientId = importedExam.PatientId;

@@ -80,7 +80,7 @@ namespace SpiroConnect.Common.DataServices
             examination.isAts2019 = checker.Check(forcedTest);
 
             // Quality check all forced tests
-            var qualityCalculator = new AtsQualityCalculator(examination.Patient, AtsQualityFlags.ExamImport, QualityBitfield);
+            var qualityCalculator = new AtsQualityCalculator(examination.Patient, AtsQualityFlags.GoodBlow, QualityBitfield);
             foreach (var o in forcedTest)
             {
                 // In theory, we could do this in the repository but I think it is better to keep the code in one place

@@ -26,38 +26,38 @@ namespace SpiroConnect.Common.Settings
         public DisplaySettings(string ui)
         {
             // Defaults...
-            DateFormat = DateDisplayFormat.YMD;
-            DateSeparator = DateDisplaySeparator.Hyphen;
-            HeightUnits = HeightUnit.cm;
-            WeightUnits = WeightUnit.kg;
-            FlowUnits = FlowUnit.Volume;
+            DateFormat = DateDisplayFormat.Universal;
+            DateSeparator = DateDisplaySeparator.Dash;
+            HeightUnits = HeightUnit.Cm;
+            WeightUnits = WeightUnit.Kg;
+            FlowUnits = FlowUnit.Lpm;
 
             switch (ui)
             {
                 // Only English uses flow units and forward slashes.
                 case "en":
-                    DateFormat = DateDisplayFormat.DMY;
-                    DateSeparator = DateDisplaySeparator.ForwardSlash;
-                    FlowUnits = FlowUnit.Flow;
+                    DateFormat = DateDisplayFormat.European;
+                    DateSeparator = DateDisplaySeparator.Slash;
+                    FlowUnits = FlowUnit.Lps;
                     break;
                 case "fr":
                 case "fr-MC":
                 case "nl":
-                    DateFormat = DateDisplayFormat.DMY;
-                    DateSeparator = DateDisplaySeparator.Hyphen;
-                    FlowUnits = FlowUnit.Volume;
+                    DateFormat = DateDisplayFormat.European;
+                    DateSeparator = DateDisplaySeparator.Dash;
+                    FlowUnits = FlowUnit.Lpm;
                     break;
                 // Same values as the French and Dutch group, but kept as a separate case.
                 case "pl":
-                    DateFormat = DateDisplayFormat.DMY;
-                    DateSeparator = DateDisplaySeparator.Hyphen;
-                    FlowUnits = FlowUnit.Volume;
+                    DateFormat = DateDisplayFormat.European;
+                    DateSeparator = DateDisplaySeparator.Dash;
+                    FlowUnits = FlowUnit.Lpm;
                     break;
                 default:
                     // ru...
-                    DateFormat = DateDisplayFormat.YMD;
-                    DateSeparator = DateDisplaySeparator.Hyphen;
-                    FlowUnits = FlowUnit.Volume;
+                    DateFormat = DateDisplayFormat.Universal;
+                    DateSeparator = DateDisplaySeparator.Dash;
+                    FlowUnits = FlowUnit.Lpm;
                     break;
             }
         }

@@ -79,6 +79,8 @@ namespace SpiroConnect.Common.Settings
 		{
 			settings.SpirometryCaldemexSettings.CaldeMexApiKeyId = settingsFile.ReadSetting("Settings/Spirometry/Caldemex", "CaldeMexApiKeyId", "");
 			settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret = settingsFile.ReadSetting("Settings/Spirometry/Caldemex", "CaldeMexApiKeySecret", "");
+			settings.SpirometryCaldemexSettings.CaldeMexQcBaseAddress = settingsFile.ReadSetting("Settings/Spirometry/Caldemex", "CaldeMexQcBaseAddress", SpirometryCaldemexSettings.DefaultCaldeMexQcBaseAddress);
+			settings.SpirometryCaldemexSettings.CaldeMexPftBaseAddress = settingsFile.ReadSetting("Settings/Spirometry/Caldemex", "CaldeMexPftBaseAddress", SpirometryCaldemexSettings.DefaultCaldeMexPftBaseAddress);
 		}
 
 		/// <summary>
@@ -101,11 +103,11 @@ namespace SpiroConnect.Common.Settings
 		/// </summary>
 		private static void ReadSpirometrySettings(XmlFileSettings settingsFile, SpiroConnectSettings settings)
 		{
-			NormalValueSetType defaultNormalValueSet = NormalValueSetType.AtsLookUpTable;
+			NormalValueSetType defaultNormalValueSet = NormalValueSetType.Eccs;
 			bool showBdrColumn = false;
 			bool expiratoryOnlyDefault = false;
 			bool unitDetailsDefault = true;
-			IncentiveOptionEnum incentiveOption = IncentiveOptionEnum.OnlyShowIfBelowTarget;
+			IncentiveOptionEnum incentiveOption = IncentiveOptionEnum.BlowDandelion;
 			bool defaultSlowFinalInsp = true;
 			bool defaultFillingFlow = true;
 			bool packYearsDefault = true;
@@ -116,14 +118,14 @@ namespace SpiroConnect.Common.Settings
 			{
 				showBdrColumn = true;
 				expiratoryOnlyDefault = true;
-				incentiveOption = IncentiveOptionEnum.NeverShow;
+				incentiveOption = IncentiveOptionEnum.None;
 				packYearsDefault = false;
 			}
 			else if (settings.GeneralSettings.UiCulture == "fr" ||
 					settings.GeneralSettings.UiCulture == "fr-MC" ||
 					settings.GeneralSettings.UiCulture == "nl")
 			{
-				defaultNormalValueSet = NormalValueSetType.Gold2014;
+				defaultNormalValueSet = NormalValueSetType.Gli;
 				unitDetailsDefault = false;
 				defaultSlowFinalInsp = false;
 				defaultFillingFlow = false;
@@ -132,7 +134,7 @@ namespace SpiroConnect.Common.Settings
 			}
 			else if (settings.GeneralSettings.UiCulture == "pl")
 			{
-				defaultNormalValueSet = NormalValueSetType.Gold2014;
+				defaultNormalValueSet = NormalValueSetType.Gli;
 				unitDetailsDefault = true;
 				defaultSlowFinalInsp = true;
 				defaultFillingFlow = true;
@@ -215,25 +217,25 @@ namespace SpiroConnect.Common.Settings
 
 		private static void ReadDisplaySettings(XmlFileSettings settingsFile, SpiroConnectSettings settings)
 		{
-            DateDisplayFormat defaultDateFormat = DateDisplayFormat.YearMonthDay;
+            DateDisplayFormat defaultDateFormat = DateDisplayFormat.Universal;
             DateDisplaySeparator defaultDateSeparator = DateDisplaySeparator.Slash;
-            FlowUnit defaultSpirometryFlowUnits = FlowUnit.LMinutes;
+            FlowUnit defaultSpirometryFlowUnits = FlowUnit.Lpm;
             if (settings.GeneralSettings.UiCulture == "en")
             {
-                defaultDateFormat = DateDisplayFormat.MonthDayYear;
+                defaultDateFormat = DateDisplayFormat.American;
                 defaultDateSeparator = DateDisplaySeparator.Dash;
-                defaultSpirometryFlowUnits = FlowUnit.LSeconds;
+                defaultSpirometryFlowUnits = FlowUnit.Lps;
             }
             else if (settings.GeneralSettings.UiCulture == "fr" ||
                      settings.GeneralSettings.UiCulture == "fr-MC" ||
                      settings.GeneralSettings.UiCulture == "nl")
             {
-                defaultDateFormat = DateDisplayFormat.MonthDayYear;
+                defaultDateFormat = DateDisplayFormat.American;
                 defaultDateSeparator = DateDisplaySeparator.Slash;
             }
             else if (settings.GeneralSettings.UiCulture == "pl")
             {
-                defaultDateFormat = DateDisplayFormat.MonthDayYear;
+                defaultDateFormat = DateDisplayFormat.American;
                 defaultDateSeparator = DateDisplaySeparator.Slash;
             }
 
@@ -301,6 +303,8 @@ namespace SpiroConnect.Common.Settings
 		{
 			settingsFile.WriteSetting("Settings/Spirometry/Caldemex", "CaldeMexApiKeyId", settings.SpirometryCaldemexSettings.CaldeMexApiKeyId);
 			settingsFile.WriteSetting("Settings/Spirometry/Caldemex", "CaldeMexApiKeySecret", settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
+			settingsFile.WriteSetting("Settings/Spirometry/Caldemex", "CaldeMexQcBaseAddress", settings.SpirometryCaldemexSettings.CaldeMexQcBaseAddress);
+			settingsFile.WriteSetting("Settings/Spirometry/Caldemex", "CaldeMexPftBaseAddress", settings.SpirometryCaldemexSettings.CaldeMexPftBaseAddress);
 
 		}
 

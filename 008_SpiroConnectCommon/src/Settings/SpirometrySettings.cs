@@ -90,12 +90,12 @@ namespace SpiroConnect.Common.Settings
         /// </summary>
         public SpirometrySettings(string ui)
         {
-            ForcedBestCriteria = ForcedBestCriteria.GlobalBestSum;
-            NormalValueSet = NormalValueSetType.Default;
+            ForcedBestCriteria = ForcedBestCriteria.Fev1AndFvc;
+            NormalValueSet = NormalValueSetType.Eccs;
             NormalValueGraphDisplay = NormalValueGraphDisplayType.Area;
-            InterpretationSchemeType = InterpretationSchemeType.Default;
+            InterpretationSchemeType = InterpretationSchemeType.Ats2021;
             CustomAcceptanceCriteriaSettings = new CustomCriteriaSettings();
-            AcceptanceCriteria = AcceptanceCriteriaTypes.Default;
+            AcceptanceCriteria = AcceptanceCriteriaTypes.ATSERS2019;
             DisplayParameters = new Dictionary<SpirometryParameter, bool>();
             // Every enum member gets an entry first so that later indexer writes and reads never
             // hit a missing key, even for parameters no branch mentions.
@@ -103,40 +103,40 @@ namespace SpiroConnect.Common.Settings
             {
                 DisplayParameters.Add((SpirometryParameter)o, false);
             }
-            DisplayParameters[SpirometryParameter.FevPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FevtPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FevttPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FevtMaxPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.MevtMaxPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FivtMaxPercentOfBest] = true;
+            DisplayParameters[SpirometryParameter.Fev1] = true;
+            DisplayParameters[SpirometryParameter.Fev1Fvc] = true;
+            DisplayParameters[SpirometryParameter.Fev075Fvc] = true;
+            DisplayParameters[SpirometryParameter.Fev1Fev6] = true;
+            DisplayParameters[SpirometryParameter.Fev075Fev6] = true;
+            DisplayParameters[SpirometryParameter.Fev1Vc] = true;
 
-            DisplayParameters[SpirometryParameter.FvcPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FvctPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FvcttPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FvctMaxPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.MvctMaxPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FvitMaxPercentOfBest] = true;
+            DisplayParameters[SpirometryParameter.Fvc] = true;
+            DisplayParameters[SpirometryParameter.Vc] = true;
+            DisplayParameters[SpirometryParameter.Evc] = true;
+            DisplayParameters[SpirometryParameter.FvcMinusVc] = true;
+            DisplayParameters[SpirometryParameter.Fef2575Fvc] = true;
+            DisplayParameters[SpirometryParameter.Fef50Fvc] = true;
 
-            DisplayParameters[SpirometryParameter.PefPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.MmefPercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.Fef25PercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.Fef25To75PercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.Fef75PercentOfBest] = true;
-            DisplayParameters[SpirometryParameter.FetPercentOfBest] = true;
+            DisplayParameters[SpirometryParameter.Pef] = true;
+            DisplayParameters[SpirometryParameter.Met2575] = true;
+            DisplayParameters[SpirometryParameter.Fef25] = true;
+            DisplayParameters[SpirometryParameter.Fef2575] = true;
+            DisplayParameters[SpirometryParameter.Fef75] = true;
+            DisplayParameters[SpirometryParameter.Fet] = true;
 
             // These are already false from the loop above; setting them again keeps the full
             // column list visible in one place.
-            DisplayParameters[SpirometryParameter.InspPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.IfvcPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.IvcPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.MivPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.MifPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.VitPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.ForcedMifPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.PifPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.FiftPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.FivtPercentOfBest] = false;
-            DisplayParameters[SpirometryParameter.FivttPercentOfBest] = false;
+            DisplayParameters[SpirometryParameter.Ic] = false;
+            DisplayParameters[SpirometryParameter.Fivc] = false;
+            DisplayParameters[SpirometryParameter.Ivc] = false;
+            DisplayParameters[SpirometryParameter.Irv] = false;
+            DisplayParameters[SpirometryParameter.Fif50] = false;
+            DisplayParameters[SpirometryParameter.Fiv1] = false;
+            DisplayParameters[SpirometryParameter.R50] = false;
+            DisplayParameters[SpirometryParameter.Pif] = false;
+            DisplayParameters[SpirometryParameter.Fif25] = false;
+            DisplayParameters[SpirometryParameter.Fir] = false;
+            DisplayParameters[SpirometryParameter.Fif75] = false;
 
             IncentiveTargetFirstTest = DefaultIncentiveTargetFirstTest;
             IncentiveTargetSubsequentTests = DefaultIncentiveTargetSubsequentTests;
@@ -168,7 +168,7 @@ namespace SpiroConnect.Common.Settings
             switch (ui)
             {
                 case "en":
-                    NormalValueSet = NormalValueSetType.Default;
+                    NormalValueSet = NormalValueSetType.Eccs;
                     ShowBdrColumn = true;
                     // Expiratory-only mode also removes the four inspiratory quality checks from
                     // GetQualityBitfield, whatever their own flags say.
@@ -179,27 +179,27 @@ namespace SpiroConnect.Common.Settings
                     ShowPackYearsPrompt = true;
                     ShowSixSecondGreenBorder = true;
 
-                    DisplayParameters[SpirometryParameter.BevPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.TexPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.ForcedMvvPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FefPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.Fev6PercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Ev] = false;
+                    DisplayParameters[SpirometryParameter.Te] = false;
+                    DisplayParameters[SpirometryParameter.Mvv] = false;
+                    DisplayParameters[SpirometryParameter.Fef50] = false;
+                    DisplayParameters[SpirometryParameter.Fev6] = true;
 
-                    DisplayParameters[SpirometryParameter.MvctMaxPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvcttPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvctMaxPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.Fev3PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvctPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.Fef75PercentOfBest] = false;
+                    DisplayParameters[SpirometryParameter.Fef2575Fvc] = false;
+                    DisplayParameters[SpirometryParameter.Evc] = false;
+                    DisplayParameters[SpirometryParameter.FvcMinusVc] = false;
+                    DisplayParameters[SpirometryParameter.Fev3] = false;
+                    DisplayParameters[SpirometryParameter.Vc] = false;
+                    DisplayParameters[SpirometryParameter.Fef75] = false;
 
-                    DisplayParameters[SpirometryParameter.PefPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.MmefPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.Fef25PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.Fev05PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvitMaxPercentOfBest] = false;
+                    DisplayParameters[SpirometryParameter.Pef] = false;
+                    DisplayParameters[SpirometryParameter.Met2575] = false;
+                    DisplayParameters[SpirometryParameter.Fef25] = false;
+                    DisplayParameters[SpirometryParameter.Fev075] = false;
+                    DisplayParameters[SpirometryParameter.Fef50Fvc] = false;
 
-                    DisplayParameters[SpirometryParameter.IvcPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FetPercentOfBest] = false;
+                    DisplayParameters[SpirometryParameter.Ivc] = true;
+                    DisplayParameters[SpirometryParameter.Fet] = false;
 
                     IncentiveSettings.DisplayOption = IncentiveOptionEnum.None;
 
@@ -208,7 +208,7 @@ namespace SpiroConnect.Common.Settings
                 case "fr":
                 case "fr-MC":
                 case "nl":
-                    NormalValueSet = NormalValueSetType.GLI2012_EUR;
+                    NormalValueSet = NormalValueSetType.Gli;
                     ShowBdrColumn = false;
                     ExpiratoryOnlyMode = false;
                     RecordUnitDetailsInExamNotes = false;
@@ -217,32 +217,32 @@ namespace SpiroConnect.Common.Settings
                     ShowPackYearsPrompt = false;
                     ShowSixSecondGreenBorder = false;
 
-                    DisplayParameters[SpirometryParameter.BevPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.TexPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.ForcedMvvPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev6PercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Ev] = true;
+                    DisplayParameters[SpirometryParameter.Te] = true;
+                    DisplayParameters[SpirometryParameter.Mvv] = true;
+                    DisplayParameters[SpirometryParameter.Fef50] = true;
+                    DisplayParameters[SpirometryParameter.Fev6] = true;
 
-                    DisplayParameters[SpirometryParameter.MvctMaxPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvcttPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvctMaxPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev3PercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvctPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fef75PercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Fef2575Fvc] = true;
+                    DisplayParameters[SpirometryParameter.Evc] = true;
+                    DisplayParameters[SpirometryParameter.FvcMinusVc] = true;
+                    DisplayParameters[SpirometryParameter.Fev3] = true;
+                    DisplayParameters[SpirometryParameter.Vc] = true;
+                    DisplayParameters[SpirometryParameter.Fef75] = true;
 
-                    DisplayParameters[SpirometryParameter.PefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.MmefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fef25PercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev05PercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvitMaxPercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Pef] = true;
+                    DisplayParameters[SpirometryParameter.Met2575] = true;
+                    DisplayParameters[SpirometryParameter.Fef25] = true;
+                    DisplayParameters[SpirometryParameter.Fev075] = true;
+                    DisplayParameters[SpirometryParameter.Fef50Fvc] = true;
 
-                    DisplayParameters[SpirometryParameter.IvcPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FetPercentOfBest] = false;
+                    DisplayParameters[SpirometryParameter.Ivc] = false;
+                    DisplayParameters[SpirometryParameter.Fet] = false;
 
-                    IncentiveSettings.DisplayOption = IncentiveOptionEnum.Baseline;
+                    IncentiveSettings.DisplayOption = IncentiveOptionEnum.BlowDandelion;
                     break;
                 case "pl":
-                    NormalValueSet = NormalValueSetType.GLI2012_EUR;
+                    NormalValueSet = NormalValueSetType.Gli;
                     ShowBdrColumn = true;
                     // Only this branch turns the percentile column on; every other region keeps
                     // the false set above.
@@ -254,41 +254,41 @@ namespace SpiroConnect.Common.Settings
                     ShowPackYearsPrompt = false;
                     ShowSixSecondGreenBorder = true;
 
-                    DisplayParameters[SpirometryParameter.BevPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.TexPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.ForcedMvvPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev6PercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Ev] = true;
+                    DisplayParameters[SpirometryParameter.Te] = true;
+                    DisplayParameters[SpirometryParameter.Mvv] = false;
+                    DisplayParameters[SpirometryParameter.Fef50] = true;
+                    DisplayParameters[SpirometryParameter.Fev6] = true;
 
-                    DisplayParameters[SpirometryParameter.MvctMaxPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvcttPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvctMaxPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev3PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvctPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fef75PercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Fef2575Fvc] = true;
+                    DisplayParameters[SpirometryParameter.Evc] = true;
+                    DisplayParameters[SpirometryParameter.FvcMinusVc] = true;
+                    DisplayParameters[SpirometryParameter.Fev3] = false;
+                    DisplayParameters[SpirometryParameter.Vc] = true;
+                    DisplayParameters[SpirometryParameter.Fef75] = true;
 
-                    DisplayParameters[SpirometryParameter.PefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.MmefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fef25PercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev05PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvitMaxPercentOfBest] = false;
+                    DisplayParameters[SpirometryParameter.Pef] = true;
+                    DisplayParameters[SpirometryParameter.Met2575] = true;
+                    DisplayParameters[SpirometryParameter.Fef25] = true;
+                    DisplayParameters[SpirometryParameter.Fev075] = false;
+                    DisplayParameters[SpirometryParameter.Fef50Fvc] = false;
 
                     // Only this branch hides MevtMax and shows Insp, overriding the common
                     // defaults.
-                    DisplayParameters[SpirometryParameter.MevtMaxPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.InspPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.IvcPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FetPercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Fev075Fev6] = false;
+                    DisplayParameters[SpirometryParameter.Ic] = true;
+                    DisplayParameters[SpirometryParameter.Ivc] = false;
+                    DisplayParameters[SpirometryParameter.Fet] = true;
                     
                     // Only this branch changes the trend settings away from their constructor
                     // defaults.
                     TrendSettings.ShowCriteriaMetOnly = true;
-                    IncentiveSettings.DisplayOption = IncentiveOptionEnum.Baseline;
+                    IncentiveSettings.DisplayOption = IncentiveOptionEnum.BlowDandelion;
                     break;
                 case "ru":
                 // Also serves any code not listed above, including null.
                 default:
-                    NormalValueSet = NormalValueSetType.Default;
+                    NormalValueSet = NormalValueSetType.Eccs;
                     ShowBdrColumn = false;
                     ExpiratoryOnlyMode = false;
                     RecordUnitDetailsInExamNotes = true;
@@ -297,29 +297,29 @@ namespace SpiroConnect.Common.Settings
                     ShowPackYearsPrompt = true;
                     ShowSixSecondGreenBorder = true;
 
-                    DisplayParameters[SpirometryParameter.BevPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.TexPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.ForcedMvvPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FefPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.Fev6PercentOfBest] = false;
+                    DisplayParameters[SpirometryParameter.Ev] = false;
+                    DisplayParameters[SpirometryParameter.Te] = false;
+                    DisplayParameters[SpirometryParameter.Mvv] = false;
+                    DisplayParameters[SpirometryParameter.Fef50] = false;
+                    DisplayParameters[SpirometryParameter.Fev6] = false;
 
-                    DisplayParameters[SpirometryParameter.MvctMaxPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvcttPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.FvctMaxPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev3PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvctPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fef75PercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Fef2575Fvc] = true;
+                    DisplayParameters[SpirometryParameter.Evc] = true;
+                    DisplayParameters[SpirometryParameter.FvcMinusVc] = true;
+                    DisplayParameters[SpirometryParameter.Fev3] = false;
+                    DisplayParameters[SpirometryParameter.Vc] = true;
+                    DisplayParameters[SpirometryParameter.Fef75] = true;
 
-                    DisplayParameters[SpirometryParameter.PefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.MmefPercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fef25PercentOfBest] = true;
-                    DisplayParameters[SpirometryParameter.Fev05PercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FvitMaxPercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Pef] = true;
+                    DisplayParameters[SpirometryParameter.Met2575] = true;
+                    DisplayParameters[SpirometryParameter.Fef25] = true;
+                    DisplayParameters[SpirometryParameter.Fev075] = false;
+                    DisplayParameters[SpirometryParameter.Fef50Fvc] = true;
 
-                    DisplayParameters[SpirometryParameter.IvcPercentOfBest] = false;
-                    DisplayParameters[SpirometryParameter.FetPercentOfBest] = true;
+                    DisplayParameters[SpirometryParameter.Ivc] = false;
+                    DisplayParameters[SpirometryParameter.Fet] = true;
                     
-                    IncentiveSettings.DisplayOption = IncentiveOptionEnum.Baseline;
+                    IncentiveSettings.DisplayOption = IncentiveOptionEnum.BlowDandelion;
                     break;
             }
         }

@@ -29,7 +29,7 @@ namespace SpiroConnect.Common.Validation
         /// Height and weight limits are checked in these units, so notifier messages show ranges in
         /// the user's units.
         /// </summary>
-        public PatientValidator(DateTimeFormatter dateTimeFormatter, IPatientValidationNotifier notifier, HeightUnit heightUnits = HeightUnit.cm, WeightUnit weightUnits = WeightUnit.kg)
+        public PatientValidator(DateTimeFormatter dateTimeFormatter, IPatientValidationNotifier notifier, HeightUnit heightUnits = HeightUnit.Cm, WeightUnit weightUnits = WeightUnit.Kg)
         {
             Notifier = notifier;
             _dateTimeFormatter = dateTimeFormatter;
@@ -105,7 +105,7 @@ namespace SpiroConnect.Common.Validation
 
         public bool ValidateSmoker(Smoker smoker)
         {
-            if (IsSmokerRequired && smoker == Smoker.Unknown)
+            if (IsSmokerRequired && smoker == Smoker.Unspecified)
             {
                 if (Notifier != null && _raiseNotifications)
                     Notifier.FieldValueIsInvalid("Smoker");
@@ -125,7 +125,7 @@ namespace SpiroConnect.Common.Validation
 
         public bool ValidateGender(Gender gender)
         {
-            if (gender == Gender.None)
+            if (gender == Gender.Unspecified)
             {
                 if (Notifier != null && _raiseNotifications)
                     Notifier.FieldValueIsInvalid("Gender");

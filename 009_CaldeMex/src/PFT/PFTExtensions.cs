@@ -28,34 +28,34 @@ namespace CaldeMex.PFT
             switch (examination.Patient.EthnicOrigin)
             {
                 case EthnicOrigin.Caucasian:
-                case EthnicOrigin.Caw:
-                case EthnicOrigin.NativeAmerican:
-                case EthnicOrigin.BDE:
+                case EthnicOrigin.GLI_Caucasian:
+                case EthnicOrigin.Austrian_Caucasian:
+                case EthnicOrigin.Zapletal_Caucasian:
                     report.Race = "Caucasian";
                     break;
-                case EthnicOrigin.Japanese:
-                case EthnicOrigin.SouthKorean:
-                case EthnicOrigin.EastAsianOther:
+                case EthnicOrigin.GLI_North_East_Asian:
+                case EthnicOrigin.Asian:
+                case EthnicOrigin.Zapletal_Asian:
                     report.Race = "NE Asian";
                     break;
-                case EthnicOrigin.SoutheastAsian:
+                case EthnicOrigin.GLI_South_East_Asian:
                     report.Race = "SE Asian";
                     break;
-                case EthnicOrigin.Black:
-                case EthnicOrigin.PolynesianIslander:
-                case EthnicOrigin.Dinka:
+                case EthnicOrigin.GLI_African_American:
+                case EthnicOrigin.AfroCaribbean:
+                case EthnicOrigin.Zapletal_AfroCaribbean:
                     report.Race = "African-American";
                     break;
-                case EthnicOrigin.Cobo:
-                case EthnicOrigin.NorthAfrican:
-                case EthnicOrigin.MiddleEasterner:
-                case EthnicOrigin.BSG:
-                case EthnicOrigin.SubSaharanAfrican:
-                case EthnicOrigin.FBM:
-                case EthnicOrigin.SouthAsian:
+                case EthnicOrigin.Unknown:
+                case EthnicOrigin.NonCaucasian:
+                case EthnicOrigin.Polynesian:
+                case EthnicOrigin.GLI_Other_Mixed:
+                case EthnicOrigin.Zapletal_NonCaucasian:
+                case EthnicOrigin.Zapletal_Hispanic:
+                case EthnicOrigin.Zapletal_Polynesian:
                 case EthnicOrigin.Hispanic:
-                case EthnicOrigin.Chinese:
-                case EthnicOrigin.MRI:
+                case EthnicOrigin.Zapletal_Other:
+                case EthnicOrigin.GLIGlobal_Unknown:
                 case EthnicOrigin.Other:
                     report.Race = "Other";
                     break;
@@ -71,20 +71,20 @@ namespace CaldeMex.PFT
             // Unknown status is sent as non-smoker.
             switch (examination.Patient.Smoker)
             {
-                case Smoker.No:
+                case Smoker.NonSmoker:
                     report.Smoker = "N";
                     break;
-                case Smoker.Former:
+                case Smoker.ExSmoker:
                     report.Smoker = "F";
                     report.PackYears = examination.Patient.PackYears;
                     break;
-                case Smoker.Yes:
-                case Smoker.Current:
+                case Smoker.LightSmoker:
+                case Smoker.HeavySmoker:
                     report.Smoker = "Y";
                     report.PackYears = examination.Patient.PackYears;
                     break;
-                case Smoker.NotSet:
-                case Smoker.NotInvestigated:
+                case Smoker.Unspecified:
+                case Smoker.NotProvided:
                 default:
                     report.Smoker = "N";
                     break;
@@ -99,20 +99,20 @@ namespace CaldeMex.PFT
                 case Gender.Female:
                     report.Gender = "F";
                     break;
-                case Gender.NotSet:
+                case Gender.Unspecified:
                 default:
                     throw new Exception("Must specify gender for PFT report.");    
             }
 
             // BestSum is used when no stage-0 forced test is marked best.
-            LorveTor.Business.Spirometry.Best.ForcedBestCriteria bc = LorveTor.Business.Spirometry.Best.ForcedBestCriteria.BestSum;
+            LorveTor.Business.Spirometry.Best.ForcedBestCriteria bc = LorveTor.Business.Spirometry.Best.ForcedBestCriteria.Fev1AndFvc;
             //Look through tests to see what best criteria is being used.
             foreach (ITest test in examination.Tests)
             {
                 // This is a direct cast, so any test that is not a SpirometryForcedTest throws
                 // InvalidCastException.
                 LorveTor.Business.Spirometry.SpirometryForcedTest sbft = (LorveTor.Business.Spirometry.SpirometryForcedTest)test;
-                if (sbft.Type == TestType.ForcedExpiratory && sbft.Stage == 0 && sbft.IsBest != BestCriteria.None)
+                if (sbft.Type == TestType.ForcedSpirometry && sbft.Stage == 0 && sbft.IsBest != BestCriteria.None)
                 {
                     // The criterion is read from the first matching test, which assumes IsBest
                     // values line up with ForcedBestCriteria.
@@ -123,34 +123,34 @@ namespace CaldeMex.PFT
             ForcedBestTestCalculator bestCalc = new ForcedBestTestCalculator(examination, bc);
             // Stage 0 is pre and stage 1 is post. When a stage has no best test the call gives
             // null, and those fields serialise as null.
-            LorveTor.Business.Spirometry.SpirometryForcedTest pre = bestCalc.GetIndBestValues(0, TestType.ForcedExpiratory) as LorveTor.Business.Spirometry.SpirometryForcedTest;
-            LorveTor.Business.Spirometry.SpirometryForcedTest post = bestCalc.GetIndBestValues(1, TestType.ForcedExpiratory) as LorveTor.Business.Spirometry.SpirometryForcedTest;
+            LorveTor.Business.Spirometry.SpirometryForcedTest pre = bestCalc.GetIndBestValues(0, TestType.ForcedSpirometry) as LorveTor.Business.Spirometry.SpirometryForcedTest;
+            LorveTor.Business.Spirometry.SpirometryForcedTest post = bestCalc.GetIndBestValues(1, TestType.ForcedSpirometry) as LorveTor.Business.Spirometry.SpirometryForcedTest;
             if (pre != null)
             {
-                report.PRE_FVC = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FVC).ToPrePostValue();
-                report.PRE_FEV1 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1).ToPrePostValue();
+                report.PRE_FVC = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fvc).ToPrePostValue();
+                report.PRE_FEV1 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fev1).ToPrePostValue();
                 // FEV1P is sent as the FEV1/FVC field.
-                report.PRE_FEV1_FVC = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1P).ToPrePostValue();
-                report.PRE_PEF = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.PEF).ToPrePostValue();
-                report.PRE_FEF25 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF25).ToPrePostValue();
-                report.PRE_FEF50 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF50).ToPrePostValue();
-                report.PRE_FEF75 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF75).ToPrePostValue();
-                report.PRE_FEF2575 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF2575).ToPrePostValue();
-                report.PRE_FIF50 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FIF50).ToPrePostValue();
+                report.PRE_FEV1_FVC = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fev1Fvc).ToPrePostValue();
+                report.PRE_PEF = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Pef).ToPrePostValue();
+                report.PRE_FEF25 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef25).ToPrePostValue();
+                report.PRE_FEF50 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef50).ToPrePostValue();
+                report.PRE_FEF75 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef75).ToPrePostValue();
+                report.PRE_FEF2575 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef2575).ToPrePostValue();
+                report.PRE_FIF50 = pre.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fif50).ToPrePostValue();
             }
             
 
             if (post != null)
             {
-                report.POST_FVC = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FVC).ToPrePostValue();
-                report.POST_FEV1 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1).ToPrePostValue();
-                report.POST_FEV1_FVC = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEV1P).ToPrePostValue();
-                report.POST_PEF = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.PEF).ToPrePostValue();
-                report.POST_FEF25 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF25).ToPrePostValue();
-                report.POST_FEF50 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF50).ToPrePostValue();
-                report.POST_FEF75 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF75).ToPrePostValue();
-                report.POST_FEF2575 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FEF2575).ToPrePostValue();
-                report.POST_FIF50 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.FIF50).ToPrePostValue();
+                report.POST_FVC = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fvc).ToPrePostValue();
+                report.POST_FEV1 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fev1).ToPrePostValue();
+                report.POST_FEV1_FVC = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fev1Fvc).ToPrePostValue();
+                report.POST_PEF = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Pef).ToPrePostValue();
+                report.POST_FEF25 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef25).ToPrePostValue();
+                report.POST_FEF50 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef50).ToPrePostValue();
+                report.POST_FEF75 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef75).ToPrePostValue();
+                report.POST_FEF2575 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fef2575).ToPrePostValue();
+                report.POST_FIF50 = post.GetMeasurement(LorveTor.Business.Spirometry.SpirometryParameter.Fif50).ToPrePostValue();
             }
 
             // These two constant fields are sent with every report.

@@ -22,7 +22,7 @@ namespace CaldeMex.PFT
         /// "en".
         /// </summary>
         private readonly string language = "en";
-        public PftReportClient(string apiKeyId, string apiKeySecret, string lang)
+        public PftReportClient(string apiKeyId, string apiKeySecret, string lang, string baseAddress = "https://api.lungfunction.example/")
         {
             this._apiKeyId = apiKeyId;
             this._apiKeySecret = apiKeySecret;
@@ -41,7 +41,7 @@ namespace CaldeMex.PFT
             {
                 language = "pl";
             }
-            BaseAddress = new Uri("https://api.lungfunction.example/");
+            BaseAddress = new Uri(baseAddress);
         }
 
         private string CreateRequest(Uri url, string jsonData, string Method = "GET")

@@ -33,7 +33,7 @@ namespace CaldeMex.QC
                 // A trial is sent only if it is a forced expiratory test, marked best in some way,
                 // from this stage and not excluded. If nothing matches, the session goes out with
                 // an empty trials list.
-                if (sp.Type == LorveTor.Business.TestType.ForcedExpiratory && sp.IsBest != LorveTor.Business.BestCriteria.None && sp.Stage == stage && !sp.Excluded)
+                if (sp.Type == LorveTor.Business.TestType.ForcedSpirometry && sp.IsBest != LorveTor.Business.BestCriteria.None && sp.Stage == stage && !sp.Excluded)
                 {
                     Trial newTrial = new Trial();
                     // Convert.ToInt32 throws OverflowException when the id is outside the int
@@ -47,10 +47,10 @@ namespace CaldeMex.QC
 
                     // Only FVC, FEV1, PEF and TFE are sent. Each name is the upper-cased enum
                     // name.
-                    foreach (SpirometryMeasurement m in sp.Measurements.Cast<SpirometryMeasurement>().Where(m => m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.FVC ||
-                                                                                                                m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.FEV1 ||
-                                                                                                                m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.PEF||
-                                                                                                                m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.TFE))
+                    foreach (SpirometryMeasurement m in sp.Measurements.Cast<SpirometryMeasurement>().Where(m => m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Fvc ||
+                                                                                                                m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Fev1 ||
+                                                                                                                m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Pef||
+                                                                                                                m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Fet))
                     {
                         newTrial.parameters.Add(new Parameter()
                         {

@@ -18,11 +18,11 @@ namespace CaldeMex.QC
 
         private readonly string _apiKeyId = "";
         private readonly string _apiKeySecret = "";
-        public QualityControlClient(string apiKeyId, string apiKeySecret)
+        public QualityControlClient(string apiKeyId, string apiKeySecret, string baseAddress = "https://qc.lungfunction.example/")
         {
             this._apiKeyId = apiKeyId;
             this._apiKeySecret = apiKeySecret;
-            BaseAddress = new Uri("https://qc.lungfunction.example/");
+            BaseAddress = new Uri(baseAddress);
         }
         /// <summary>
         /// Returns the raw response body. Any HTTP error that carries a response is rethrown as a
