@@ -143,10 +143,10 @@ namespace SpiroConnect
         {
             if (PredictedValues != null && PredictedValues.Count > 0)
             {
-                NormalValue pef = PredictedValues.GetNormalValue(SpirometryParameter.PEF);
+                NormalValue pef = PredictedValues.GetNormalValue(SpirometryParameter.Pef);
                 // The VC value is used for the predicted volume axis even though the variable is
                 // named FEV1.
-                NormalValue FEV1 = PredictedValues.GetNormalValue(SpirometryParameter.VC);
+                NormalValue FEV1 = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
                 if (pef != null && pef.Value > 0 && FEV1 != null && FEV1.Value > 0)
                 {
                     SmoothingMode oldSmoothMode = graphics.SmoothingMode;     
@@ -190,11 +190,11 @@ namespace SpiroConnect
                 PointF[] borderpoints = new PointF[13];
                 PointF[] intersect = new PointF[4];
 
-                NormalValue FEV1 = PredictedValues.GetNormalValue(SpirometryParameter.VC);
-                NormalValue PEF = PredictedValues.GetNormalValue(SpirometryParameter.PEF);
-                NormalValue MEF25 = PredictedValues.GetNormalValue(SpirometryParameter.MEF25);
-                NormalValue MEF50 = PredictedValues.GetNormalValue(SpirometryParameter.MEF50);
-                NormalValue MEF75 = PredictedValues.GetNormalValue(SpirometryParameter.MEF75);
+                NormalValue FEV1 = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
+                NormalValue PEF = PredictedValues.GetNormalValue(SpirometryParameter.Pef);
+                NormalValue MEF25 = PredictedValues.GetNormalValue(SpirometryParameter.Fef25);
+                NormalValue MEF50 = PredictedValues.GetNormalValue(SpirometryParameter.Fef50);
+                NormalValue MEF75 = PredictedValues.GetNormalValue(SpirometryParameter.Fef75);
 
                 // Both VC and PEF are needed for any shaded area. Without them nothing is drawn,
                 // not even the predicted line.

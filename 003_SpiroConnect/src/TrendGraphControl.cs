@@ -13,7 +13,6 @@ using System.Drawing.Text;
 using LorveTor.Common;
 using LorveTor.Common.DateFormatting;
 using LorveTor.Business.Spirometry;
-using LorveTor.Business.Translations;
 using LorveTor.WindowsForms;
 using LorveTor.Business;
 
@@ -350,7 +349,7 @@ namespace SpiroConnect
             try
             {
                 if(currentZoom.FirstMinute == currentZoom.LastMinute)
-                    warningMessage = rp.GetString("TrendInsufficentData");
+                    warningMessage = rp.GetString("InsufficientExamsForTrend");
                 else
                     SetXRange(currentZoom.FirstMinute, currentZoom.LastMinute);
             }
@@ -711,6 +710,28 @@ namespace SpiroConnect
                             graphics.FillPolygon(brush, pointsTriangle);
                             break;
 
+                        case TrendWaveform.NodeStyleEnum.Cross:
+                            graphics.DrawLine(pen, rectSymbol.Left, rectSymbol.Top, rectSymbol.Right, rectSymbol.Bottom);
+                            graphics.DrawLine(pen, rectSymbol.Left, rectSymbol.Bottom, rectSymbol.Right, rectSymbol.Top);
+                            break;
+
+                        case TrendWaveform.NodeStyleEnum.Diamond:
+                            graphics.DrawPolygon(pen, new[]
+                            {
+                                new PointF(rectSymbol.X + rectSymbol.Width / 2, rectSymbol.Top),
+                                new PointF(rectSymbol.Right, rectSymbol.Y + rectSymbol.Height / 2),
+                                new PointF(rectSymbol.X + rectSymbol.Width / 2, rectSymbol.Bottom),
+                                new PointF(rectSymbol.Left, rectSymbol.Y + rectSymbol.Height / 2)
+                            });
+                            break;
+
+                        case TrendWaveform.NodeStyleEnum.Dash:
+                            graphics.DrawLine(pen, rectSymbol.Left, rectSymbol.Y + rectSymbol.Height / 2, rectSymbol.Right, rectSymbol.Y + rectSymbol.Height / 2);
+                            break;
+
+                        case TrendWaveform.NodeStyleEnum.None:
+                            break;
+
                         default:
                             graphics.FillRectangle(brush, rectSymbol);
                             break;
@@ -789,7 +810,7 @@ namespace SpiroConnect
                 // because logical Y grows upwards.
                 int pointX = (int)((double)e.Location.X / ClientRectangle.Width * 10000);
                 int pointY = (int)(10000 - ((double)e.Location.Y / ClientRectangle.Height * 10000));
-                int scaleX = AxisX.LogicalValueToScaledValue(pointX);
+                double scaleX = AxisX.LogicalValueToScaledValue(pointX);
 
                 foreach (TrendWaveform waveform in Waveforms)
                 {
@@ -809,10 +830,10 @@ namespace SpiroConnect
                         {
                             // Every hovered node is assumed to be a SpirometryForcedTest.
                             SpirometryForcedTest data = (point.Node as SpirometryForcedTest);
-                            double fev1 = data.GetMeasurement(SpirometryParameter.EV1).Value;
-                            double fvc = data.GetMeasurement(SpirometryParameter.VC).Value;
-                            double pef = data.GetMeasurement(SpirometryParameter.PEF).Value;
-                            double fev1fvc = data.GetMeasurement(SpirometryParameter.RATIO_EV1_PRCNT_VC).Value;
+                            double fev1 = data.GetMeasurement(SpirometryParameter.Fev1).Value;
+                            double fvc = data.GetMeasurement(SpirometryParameter.Fvc).Value;
+                            double pef = data.GetMeasurement(SpirometryParameter.Pef).Value;
+                            double fev1fvc = data.GetMeasurement(SpirometryParameter.Fev1Fvc).Value;
 
                             string sTestType;
                             string s;
@@ -829,7 +850,7 @@ namespace SpiroConnect
                                 sTestType = rp.GetString("PostBd") + "2";
                             }
 
-                            if (settings.DisplaySettings.FlowUnits == LorveTor.Business.Spirometry.Settings.FlowUnit.L_S)
+                            if (settings.DisplaySettings.FlowUnits == LorveTor.Business.Spirometry.Settings.FlowUnit.Lps)
                             {
                                 s = String.Format("{0,-15} {1,6:0.00}\n\r{2,-15} {3,6:0.00}\n\r{4,-10} {5,4:0}%\n\r{6,-15} {7,6:0.00}\n\r{8,-10}",
                                             rp.GetString("ParamFvc"), fvc,
@@ -904,7 +925,7 @@ namespace SpiroConnect
 
             int pointX = (int)((double)e.Location.X / ClientRectangle.Width * 10000);
             int pointY = (int)(10000 - ((double)e.Location.Y / ClientRectangle.Height * 10000));
-            int scaleX = AxisX.LogicalValueToScaledValue(pointX);
+            double scaleX = AxisX.LogicalValueToScaledValue(pointX);
 
             foreach (TrendWaveform waveform in Waveforms)
             {
@@ -1031,6 +1052,10 @@ namespace SpiroConnect
                 CircleFilled,
                 Triangle,
                 TriangleFilled,
+                Cross,
+                Diamond,
+                Dash,
+                None,
             }
             #endregion
         }

@@ -20,8 +20,8 @@ namespace SpiroConnect
 
         public void AddTest(SpirometryTest spiroTest, Color color, string seriesName = "")
         {
-        	// A rejected test is not plotted, but it keeps its legend entry.
-        	if(spiroTest.IsBest == BestCriteria.Rejected)
+        	// The individual-best result (built from several blows) is not plotted, but it keeps its legend entry.
+        	if(spiroTest.IsBest == BestCriteria.IndividualBest)
         	{
                 if (seriesName != "")
                 {
@@ -72,7 +72,7 @@ namespace SpiroConnect
                 int FEV1Time = 0;
                 // FEV1 is multiplied by 100 to match the raw volume units, which are divided by
                 // 100 for plotting.
-                double FEV1Vol = preMax.Volume + (spiroTest.GetMeasurement(SpirometryParameter.FEV1).Value * 100);
+                double FEV1Vol = preMax.Volume + (spiroTest.GetMeasurement(SpirometryParameter.Fev1).Value * 100);
 
                 for (int i = beforeMaxPoint; i < endOfMaxPoint; i++)
                 {
@@ -144,8 +144,8 @@ namespace SpiroConnect
         {
             if (PredictedValues != null && PredictedValues.Count > 0)
             {
-                NormalValue pefRate = PredictedValues.GetNormalValue(SpirometryParameter.FEV1FVC);
-                NormalValue VC = PredictedValues.GetNormalValue(SpirometryParameter.VC);
+                NormalValue pefRate = PredictedValues.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                NormalValue VC = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
                 if (pefRate != null && pefRate.Value > 0 && VC != null && VC.Value > 0)
                 {
                     // t is chosen so that VC * (1 - e^(-1/t)) equals ratio * VC at x = 1. For
@@ -186,8 +186,8 @@ namespace SpiroConnect
         {
             if (PredictedValues != null && PredictedValues.Count > 0)
             {
-                NormalValue pefRate = PredictedValues.GetNormalValue(SpirometryParameter.FEV1FVC);
-                NormalValue VC = PredictedValues.GetNormalValue(SpirometryParameter.VC);
+                NormalValue pefRate = PredictedValues.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                NormalValue VC = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
                 if ((pefRate != null) && (pefRate.Value > 0) && (pefRate.LowerLimit > 0) &&
                     (pefRate.UpperLimit > 0) && (VC != null) && (VC.LowerLimit > 0) && (VC.UpperLimit > 0))
                 {

@@ -127,12 +127,12 @@ namespace SpiroConnect.DataAccess
 
                 // Examinations and tests are fetched per patient and per examination, so a large
                 // file makes many queries.
-                ICollection<IExamination> exams = sourceExaminationRepository.GetByPatientId(sourcePatientId);
+                IEnumerable<IExamination> exams = sourceExaminationRepository.GetByPatientId(sourcePatientId);
                 foreach(IExamination exam in exams)
                 {
                     uint sourceExamId = exam.Id;
 
-                    ICollection<ITest> relaxedTests = sourceRelaxedTestRepository.GetByExamId(sourceExamId);
+                    IEnumerable<ITest> relaxedTests = sourceRelaxedTestRepository.GetByExamId(sourceExamId);
                     foreach(ITest relaxedTest  in relaxedTests)
                     {
                         relaxedTest.ExaminationId = 0;
@@ -144,7 +144,7 @@ namespace SpiroConnect.DataAccess
                         exam.Tests.Add(relaxedTest);
                     }
 
-                    ICollection<ITest> forcedTests = sourceForcedTestRepository.GetByExamId(sourceExamId);
+                    IEnumerable<ITest> forcedTests = sourceForcedTestRepository.GetByExamId(sourceExamId);
                     foreach(ITest forcedTest  in forcedTests)
                     {
                         forcedTest.ExaminationId = 0;
@@ -178,7 +178,7 @@ namespace SpiroConnect.DataAccess
             IExaminationRepository sourceExaminationRepository = sourceDatabaseFactory.CreateExaminationRepository();
             IExaminationRepository targetExaminationRepository = targetDatabaseFactory.CreateExaminationRepository();
 
-            ICollection<IExamination> exams = sourceExaminationRepository.GetByPatientId(sourcePatientId);
+            IEnumerable<IExamination> exams = sourceExaminationRepository.GetByPatientId(sourcePatientId);
             foreach (IExamination exam in exams)
             {
                 uint sourceExamId = exam.Id;
@@ -200,7 +200,7 @@ namespace SpiroConnect.DataAccess
             IRelaxedTestRepository sourceRelaxedTestRepository = sourceDatabaseFactory.CreateRelaxedTestRepository();
             IRelaxedTestRepository targetRelaxedTestRepository = targetDatabaseFactory.CreateRelaxedTestRepository();
 
-            ICollection<ITest> relaxedTests = sourceRelaxedTestRepository.GetByExamId(sourceExamId);
+            IEnumerable<ITest> relaxedTests = sourceRelaxedTestRepository.GetByExamId(sourceExamId);
             foreach(ITest relaxedTest in relaxedTests)
             {
                 relaxedTest.Id = 0; //set this to 0 so that it is auto-generated when added to the target
@@ -216,7 +216,7 @@ namespace SpiroConnect.DataAccess
             IForcedTestRepository sourceForcedTestRepository = sourceDatabaseFactory.CreateForcedTestRepository();
             IForcedTestRepository targetForcedTestRepository = targetDatabaseFactory.CreateForcedTestRepository();
 
-            ICollection<ITest> forcedTests = sourceForcedTestRepository.GetByExamId(sourceExamId);
+            IEnumerable<ITest> forcedTests = sourceForcedTestRepository.GetByExamId(sourceExamId);
             foreach (ITest forcedTest in forcedTests)
             {
                 forcedTest.Id = 0; //set this to 0 so that it is auto-generated when added to the target

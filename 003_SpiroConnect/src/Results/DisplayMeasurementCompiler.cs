@@ -87,69 +87,69 @@ namespace SpiroConnect.Results
             // stage. Without one, none of these rows are produced.
             if (bestCurrentStageRelaxedTest != null)
             {
-                var vc = bestCurrentStageRelaxedTest.GetMeasurement(SpirometryParameter.VC);
+                var vc = bestCurrentStageRelaxedTest.GetMeasurement(SpirometryParameter.Vc);
 
                 if (vc != null)
                 {
                     // The VC comes from the relaxed test, but its base-stage reference is the
                     // relaxed base test's VC, not a forced measurement.
                     var localVC = CreateLocalMeasurement(vc as SpirometryMeasurement, test);
-                    var vcDisplayMeasurement = CreateDisplayMeasurement(SpirometryParameter.VC, localVC, normalValueSet.GetNormal(SpirometryParameter.VC, patient), test.Stage, test,
+                    var vcDisplayMeasurement = CreateDisplayMeasurement(SpirometryParameter.Vc, localVC, normalValueSet.GetNormal(SpirometryParameter.Vc, patient), test.Stage, test,
                         bestCurrentStageForcedTest,
-                        bestBaseStageRelaxedTest == null ? null : bestBaseStageRelaxedTest.GetMeasurement(SpirometryParameter.VC),
-                        vc, previousBestCurrentStageForcedTest == null ? null : previousBestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.VC), formatProvider);
+                        bestBaseStageRelaxedTest == null ? null : bestBaseStageRelaxedTest.GetMeasurement(SpirometryParameter.Vc),
+                        vc, previousBestCurrentStageForcedTest == null ? null : previousBestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.Vc), formatProvider);
 
                     AddMeasurement(displayMeasurements, vcDisplayMeasurement);
 
                     // Each ratio row needs both the forced value and the relaxed VC. A missing
                     // forced parameter skips only its own row.
-                    var fev6 = test.GetMeasurement(SpirometryParameter.FEV6) as SpirometryMeasurement;
+                    var fev6 = test.GetMeasurement(SpirometryParameter.Fev6) as SpirometryMeasurement;
 
                     if (fev6 != null)
                     {
                         var localFev6 = CreateLocalMeasurement(fev6, test);
-                        var fev6DerivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.FEV6vsVC, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.FEV6vsVC, patient),
-                            localFev6, SpirometryParameter.FEV6,
+                        var fev6DerivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.Fev6Vc, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.Fev6Vc, patient),
+                            localFev6, SpirometryParameter.Fev6,
                             bestBaseStageForcedTest, bestCurrentStageForcedTest,
-                            SpirometryParameter.VC, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
+                            SpirometryParameter.Vc, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
                         AddMeasurement(displayMeasurements, fev6DerivedDisplayMeasurement);
                     }
 
-                    var fev1 = test.GetMeasurement(SpirometryParameter.FEV1) as SpirometryMeasurement;
+                    var fev1 = test.GetMeasurement(SpirometryParameter.Fev1) as SpirometryMeasurement;
 
                     if (fev1 != null)
                     {
                         var localFev1 = CreateLocalMeasurement(fev1, test);
-                        var fev1DerivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.FEV1vsVC, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.FEV1vsVC, patient),
-                            localFev1, SpirometryParameter.FEV1,
+                        var fev1DerivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.Fev1Vc, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.Fev1Vc, patient),
+                            localFev1, SpirometryParameter.Fev1,
                             bestBaseStageForcedTest, bestCurrentStageForcedTest,
-                            SpirometryParameter.VC, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
+                            SpirometryParameter.Vc, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
                         AddMeasurement(displayMeasurements, fev1DerivedDisplayMeasurement);
                     }
 
-                    var fev3 = test.GetMeasurement(SpirometryParameter.FEV3) as SpirometryMeasurement;
+                    var fev3 = test.GetMeasurement(SpirometryParameter.Fev3) as SpirometryMeasurement;
 
                     if (fev3 != null)
                     {
                         var localFev3 = CreateLocalMeasurement(fev3, test);
-                        var fev3DerivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.FEV3vsVC, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.FEV3vsVC, patient),
-                            localFev3, SpirometryParameter.FEV3,
+                        var fev3DerivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.Fev3Vc, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.Fev3Vc, patient),
+                            localFev3, SpirometryParameter.Fev3,
                             bestBaseStageForcedTest, bestCurrentStageForcedTest,
-                            SpirometryParameter.VC, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
+                            SpirometryParameter.Vc, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
                         AddMeasurement(displayMeasurements, fev3DerivedDisplayMeasurement);
                     }
 
-                    var fef2575 = test.GetMeasurement(SpirometryParameter.FEF2575) as SpirometryMeasurement;
+                    var fef2575 = test.GetMeasurement(SpirometryParameter.Fef2575) as SpirometryMeasurement;
 
                     if (fef2575 != null)
                     {
                         // FEF2575 is used as measured; it is not passed through
                         // CreateLocalMeasurement, so the FEVx-equals-FVC rule does not apply to
                         // it.
-                        var derivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.FEF2575vsVC, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.FEF2575vsVC, patient),
-                            fef2575, SpirometryParameter.FEF2575,
+                        var derivedDisplayMeasurement = CreateDerivedDisplayMeasurement(SpirometryParameter.Fef2575Vc, test.Stage, test, normalValueSet.GetNormal(SpirometryParameter.Fef2575Vc, patient),
+                            fef2575, SpirometryParameter.Fef2575,
                             bestBaseStageForcedTest, bestCurrentStageForcedTest,
-                            SpirometryParameter.VC, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
+                            SpirometryParameter.Vc, bestBaseStageRelaxedTest, bestCurrentStageRelaxedTest, formatProvider);
                         AddMeasurement(displayMeasurements, derivedDisplayMeasurement);
                     }
                 }
@@ -179,10 +179,10 @@ namespace SpiroConnect.Results
             // The extrapolated volume percent row is FIVC minus FVC for this test, with the same
             // difference taken from this stage's best and the base-stage best as references.
             // Example: FIVC 4.20 and FVC 4.00 give 0.20.
-            if (enabledParameters == null || (enabledParameters.ContainsKey(SpirometryParameter.ExtrapolatedVolumePercentVolume) && enabledParameters[SpirometryParameter.ExtrapolatedVolumePercentVolume]))
+            if (enabledParameters == null || (enabledParameters.ContainsKey(SpirometryParameter.FivcMinusFvc) && enabledParameters[SpirometryParameter.FivcMinusFvc]))
             {
-                var fvc = test.GetMeasurement(SpirometryParameter.FVC).Value;
-                var fivc = test.GetMeasurement(SpirometryParameter.FIVC).Value;
+                var fvc = test.GetMeasurement(SpirometryParameter.Fvc).Value;
+                var fivc = test.GetMeasurement(SpirometryParameter.Fivc).Value;
 
                 // 999.9 marks "no reference test". The comparisons below use it to choose which
                 // reference columns to fill, so any real difference must never equal it.
@@ -190,16 +190,16 @@ namespace SpiroConnect.Results
 
                 if (bestCurrentStageForcedTest != null)
                 {
-                    var fvcBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.FVC).Value;
-                    vexBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.FIVC).Value - fvcBase;
+                    var fvcBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
+                    vexBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.Fivc).Value - fvcBase;
                 }
 
                 var vexBaseCurrent = 999.9;
 
                 if (bestBaseStageForcedTest != null)
                 {
-                    var fvcBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.FVC).Value;
-                    vexBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.FIVC).Value - fvcBaseCurrent;
+                    var fvcBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
+                    vexBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.Fivc).Value - fvcBaseCurrent;
                 }
 
                 // No row is produced unless both FVC and FIVC are positive.
@@ -209,7 +209,7 @@ namespace SpiroConnect.Results
                     // this stage's best is used, and with neither the row carries just the value.
                     if (vexBaseCurrent != 999.9)
                     {
-                        var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, (fivc - fvc)), null, test.Stage, null, null, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, vexBaseCurrent), new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, vexBase), null, formatProvider);
+                        var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.FivcMinusFvc, new SpirometryMeasurement(SpirometryParameter.FivcMinusFvc, (fivc - fvc)), null, test.Stage, null, null, new SpirometryMeasurement(SpirometryParameter.FivcMinusFvc, vexBaseCurrent), new SpirometryMeasurement(SpirometryParameter.FivcMinusFvc, vexBase), null, formatProvider);
 
                         AddMeasurement(displayMeasurements, displayMeasurement);
                     }
@@ -217,13 +217,13 @@ namespace SpiroConnect.Results
                     {
                         if (vexBase != 999.9)
                         {
-                            var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, (fivc - fvc)), null, test.Stage, null, null, null, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, vexBase), null, formatProvider);
+                            var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.FivcMinusFvc, new SpirometryMeasurement(SpirometryParameter.FivcMinusFvc, (fivc - fvc)), null, test.Stage, null, null, null, new SpirometryMeasurement(SpirometryParameter.FivcMinusFvc, vexBase), null, formatProvider);
 
                             AddMeasurement(displayMeasurements, displayMeasurement);
                         }
                         else
                         {
-                            var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolumePercentVolume, (fivc - fvc)), null, test.Stage, null, null, null, null, null, formatProvider);
+                            var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.FivcMinusFvc, new SpirometryMeasurement(SpirometryParameter.FivcMinusFvc, (fivc - fvc)), null, test.Stage, null, null, null, null, null, formatProvider);
 
                             AddMeasurement(displayMeasurements, displayMeasurement);
                         }
@@ -236,20 +236,20 @@ namespace SpiroConnect.Results
             // relaxed VC when one exists, otherwise this stage's VC.
             if (bestCurrentStageRelaxedTest != null)
             {
-                var exhaledVolumeCurrent = bestCurrentStageRelaxedTest.GetMeasurement(SpirometryParameter.VC).Value;
+                var exhaledVolumeCurrent = bestCurrentStageRelaxedTest.GetMeasurement(SpirometryParameter.Vc).Value;
 
-                var fvc = test.GetMeasurement(SpirometryParameter.FVC).Value;
+                var fvc = test.GetMeasurement(SpirometryParameter.Fvc).Value;
 
-                var fvcBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.FVC).Value;
-                var fvcBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.FVC).Value;
+                var fvcBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
+                var fvcBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
 
                 if (bestBaseStageRelaxedTest != null)
                 {
-                    var exhaledVolumeBase = bestBaseStageRelaxedTest.GetMeasurement(SpirometryParameter.VC).Value;
+                    var exhaledVolumeBase = bestBaseStageRelaxedTest.GetMeasurement(SpirometryParameter.Vc).Value;
                     // A row is added only when FVC and this stage's VC are both positive.
                     if (fvc > 0 && exhaledVolumeCurrent > 0)
                     {
-                        var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.ExtrapolatedVolume, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolume, Math.Abs(fvc - exhaledVolumeCurrent)), null, test.Stage, null, null, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolume, Math.Abs(fvcBaseCurrent - exhaledVolumeBase)), new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolume, Math.Abs(fvcBase - exhaledVolumeCurrent)), null, formatProvider);
+                        var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.FvcMinusVc, new SpirometryMeasurement(SpirometryParameter.FvcMinusVc, Math.Abs(fvc - exhaledVolumeCurrent)), null, test.Stage, null, null, new SpirometryMeasurement(SpirometryParameter.FvcMinusVc, Math.Abs(fvcBaseCurrent - exhaledVolumeBase)), new SpirometryMeasurement(SpirometryParameter.FvcMinusVc, Math.Abs(fvcBase - exhaledVolumeCurrent)), null, formatProvider);
 
                         AddMeasurement(displayMeasurements, displayMeasurement);
                     }
@@ -258,7 +258,7 @@ namespace SpiroConnect.Results
                 {
                     if (fvc > 0 && exhaledVolumeCurrent > 0)
                     {
-                        var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.ExtrapolatedVolume, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolume, Math.Abs(fvc - exhaledVolumeCurrent)), null, test.Stage, null, null, new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolume, Math.Abs(fvcBaseCurrent - exhaledVolumeCurrent)), new SpirometryMeasurement(SpirometryParameter.ExtrapolatedVolume, Math.Abs(fvcBase - exhaledVolumeCurrent)), null, formatProvider);
+                        var displayMeasurement = CreateDisplayMeasurement(SpirometryParameter.FvcMinusVc, new SpirometryMeasurement(SpirometryParameter.FvcMinusVc, Math.Abs(fvc - exhaledVolumeCurrent)), null, test.Stage, null, null, new SpirometryMeasurement(SpirometryParameter.FvcMinusVc, Math.Abs(fvcBaseCurrent - exhaledVolumeCurrent)), new SpirometryMeasurement(SpirometryParameter.FvcMinusVc, Math.Abs(fvcBase - exhaledVolumeCurrent)), null, formatProvider);
 
                         AddMeasurement(displayMeasurements, displayMeasurement);
                     }
@@ -274,7 +274,7 @@ namespace SpiroConnect.Results
 
         /// <summary>
         /// Returns a new measurement with the same parameter and value. When alwaysDisplayFevx is
-        /// false, an FEV0.5, FEV1, FEV3 or FEV6 that equals this test's FVC is set to 0. A zero
+        /// false, an FEV0.75, FEV1, FEV3 or FEV6 that equals this test's FVC is set to 0. A zero
         /// value is later shown as "-". With no FVC in the test, the value is kept.
         /// </summary>
         private ISpirometryMeasurement CreateLocalMeasurement(ISpirometryMeasurement measurement, SpirometryForcedTest test)
@@ -285,11 +285,11 @@ namespace SpiroConnect.Results
             {
                 switch (measurement.Parameter)
                 {
-                    case SpirometryParameter.FEV1:
-                    case SpirometryParameter.FEV6:
-                    case SpirometryParameter.FEV3:
-                    case SpirometryParameter.FEV05:
-                        var fvc = test.GetMeasurement(SpirometryParameter.FVC);
+                    case SpirometryParameter.Fev1:
+                    case SpirometryParameter.Fev6:
+                    case SpirometryParameter.Fev3:
+                    case SpirometryParameter.Fev075:
+                        var fvc = test.GetMeasurement(SpirometryParameter.Fvc);
 
                         if (fvc != null)
                         {
@@ -330,7 +330,7 @@ namespace SpiroConnect.Results
             {
                 if (enabledParameters == null || (enabledParameters.ContainsKey(displayMeasurement.Parameter) && enabledParameters[displayMeasurement.Parameter]))
                 {
-                    if (_settings.ExpiratoryOnlyMode && parameterInfo.Direction == ParameterDirection.In)
+                    if (_settings.ExpiratoryOnlyMode && parameterInfo.Direction == ParameterDirection.Inspiratory)
                     {
                         return;
                     }
@@ -801,7 +801,7 @@ namespace SpiroConnect.Results
                         var currentStage = bestCurrentStageTest.GetMeasurement(spiroMeasurement.Parameter);
                         if (spiroMeasurement.Id == 31 || spiroMeasurement.Id == 30)
                         {
-                            currentStage = bestCurrentStageTest.GetMeasurement(SpirometryParameter.VC); //inspiratory capacity is always based on vc
+                            currentStage = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                         }
 
                         predAbs = ConcatUnits(this.formatter.GetFormattedValue(spiroMeasurement.Parameter, normal.Value, formatProvider), unit);
@@ -828,7 +828,7 @@ namespace SpiroConnect.Results
                             var currentStage = bestCurrentStageTest.GetMeasurement(spiroMeasurement.Parameter);
                             if (spiroMeasurement.Id == 31 || spiroMeasurement.Id == 30)
                             {
-                                currentStage = bestCurrentStageTest.GetMeasurement(SpirometryParameter.VC); //inspiratory capacity is always based on vc
+                                currentStage = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                             }
 
                             var value = currentStage.Value / normal.Value * 100;
@@ -850,7 +850,7 @@ namespace SpiroConnect.Results
 
                         if (spiroMeasurement.Id == 31 || spiroMeasurement.Id == 30)
                         {
-                            testStageMeasurementValue = bestCurrentStageTest.GetMeasurement(SpirometryParameter.VC); //inspiratory capacity is always based on vc
+                            testStageMeasurementValue = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                         }
 
                         if (testStageBaseResultValue != null && val > 0)
@@ -896,11 +896,11 @@ namespace SpiroConnect.Results
                     {
                         if (bestCurrentStageTest != null)
                         {
-                            var capacity = bestCurrentStageTest.GetMeasurement(SpirometryParameter.IC);
+                            var capacity = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Ic);
 
                             if (capacity.Value == 0)
                             {
-                                capacity = bestCurrentStageTest.GetMeasurement(SpirometryParameter.IVC);
+                                capacity = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Ivc);
                             }
 
                             if (capacity != null && val > 0 && spiroMeasurement.Value > 0)
@@ -933,8 +933,8 @@ namespace SpiroConnect.Results
                         {
                             if (spiroMeasurement.Id == 30 || spiroMeasurement.Id == 31)
                             {
-                                bestCurrentMeasurement = bestCurrentStageTest.GetMeasurement(SpirometryParameter.VC); //inspiratory capacity is always based on vc
-                                forcedValueCurrentAbs = this.formatter.GetFormattedValue(SpirometryParameter.VC, bestCurrentMeasurement.Value, formatProvider);
+                                bestCurrentMeasurement = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
+                                forcedValueCurrentAbs = this.formatter.GetFormattedValue(SpirometryParameter.Vc, bestCurrentMeasurement.Value, formatProvider);
                             }
                             else
                             {
@@ -952,7 +952,7 @@ namespace SpiroConnect.Results
                     {
                         if (spiroMeasurement.Id == 30 || spiroMeasurement.Id == 31)
                         {
-                            var previous = previousBestCurrentStageTest.GetMeasurement(SpirometryParameter.VC); //inspiratory capacity is always based on vc
+                            var previous = previousBestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
 
                             var bestCurrentStageVal = Convert.ToDouble(previous.Value);
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 
@@ -57,13 +58,13 @@ namespace SpiroConnect.Common.Settings
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // The settings file sits in a SpiroConnect folder under the user's roaming application
             // data.
-            return appData + @"\SpiroConnect\Settings.xml";
+            return Path.Combine(appData, "SpiroConnect", "Settings.xml");
         }
 
         public static string GetFolderPath()
         {
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            return appData + @"\SpiroConnect\";
+            return Path.Combine(appData, "SpiroConnect") + Path.DirectorySeparatorChar;
         }
 
         public static string ReadUiCultureFromRegistry()

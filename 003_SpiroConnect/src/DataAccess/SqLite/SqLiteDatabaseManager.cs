@@ -28,7 +28,7 @@ namespace SpiroConnect.DataAccess.SqLite
             // The folder is shared by all users under Common Documents and is created on demand
             // before either dialog opens.
             _defaultInitialFolder =
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\SpiroConnect\Database\";
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "SpiroConnect", "Database") + Path.DirectorySeparatorChar;
             Singleton<ILogger>.Instance.Log("_defaultInitialFolder: " + _defaultInitialFolder);
         }
 

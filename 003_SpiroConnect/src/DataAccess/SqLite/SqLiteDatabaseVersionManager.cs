@@ -9,7 +9,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Text;
 using LorveTor.Common;
-using LorveTor.Common.Collections;
 using SpiroConnect.Common;
 using SpiroConnect.Common.DataAccess;
 

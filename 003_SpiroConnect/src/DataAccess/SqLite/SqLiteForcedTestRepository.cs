@@ -420,9 +420,9 @@ namespace SpiroConnect.DataAccess.SqLite
             // percentage of Fvc, e.g. Ev 0.15 and Fvc 3.0 give 5.0. This line runs without a
             // DBNull check, unlike the stored measurements handled by AddDataRowValue.
             var mec = (Convert.ToDouble(dataReader["Ev"]) / Convert.ToDouble(dataReader["Fvc"])) * 100.0;
-            AddDataRowValue(spirometryTest1, SpirometryParameter.MeC, mec);
+            AddDataRowValue(spirometryTest1, SpirometryParameter.EvPerc, mec);
             AddDataRowValue(spirometryTest1, SpirometryParameter.PeakTime, dataReader["PeakTime"]);
-            AddDataRowValue(spirometryTest1, SpirometryParameter.Last500V, dataReader["Last500v"]);
+            AddDataRowValue(spirometryTest1, SpirometryParameter.Last500v, dataReader["Last500v"]);
             AddDataRowValue(spirometryTest1, SpirometryParameter.Fev075Fvc, dataReader["Fev075Fvc"]);
             AddDataRowValue(spirometryTest1, SpirometryParameter.Fev1Fvc, dataReader["Fev1Fvc"]);
             AddDataRowValue(spirometryTest1, SpirometryParameter.Fev3Fvc, dataReader["Fev3Fvc"]);
@@ -434,7 +434,7 @@ namespace SpiroConnect.DataAccess.SqLite
             AddDataRowValue(spirometryTest1, SpirometryParameter.R50, dataReader["R50"]);
             AddDataRowValue(spirometryTest1, SpirometryParameter.Mvv, dataReader["Mvv"]);
 
-            AddDataRowValue(spirometryTest1, SpirometryParameter.Cough, dataReader["Cough"]);
+            AddDataRowValue(spirometryTest1, SpirometryParameter.PossibleCough, dataReader["Cough"]);
 
             var forcedTest = spirometryTest1;
 
@@ -473,7 +473,7 @@ namespace SpiroConnect.DataAccess.SqLite
             {
                 if (dataReader["TimeToPEF"].GetType()!=typeof(DBNull))
                 {
-                    AddDataRowValue(spirometryTest1, SpirometryParameter.TimeToPeak, dataReader["TimeToPEF"]);
+                    AddDataRowValue(spirometryTest1, SpirometryParameter.TimeToPef, dataReader["TimeToPEF"]);
                 }
 
                 if (dataReader["PrevMIF"].GetType() != typeof(DBNull))
@@ -544,7 +544,7 @@ namespace SpiroConnect.DataAccess.SqLite
             SetDataRowValue(dataRow, entity, SpirometryParameter.Fet, "Fet");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Ev, "Ev");
             SetDataRowValue(dataRow, entity, SpirometryParameter.PeakTime, "PeakTime");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.Last500V, "Last500v");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.Last500v, "Last500v");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Fev075Fvc, "Fev075Fvc");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Fev1Fvc, "Fev1Fvc");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Fev3Fvc, "Fev3Fvc");
@@ -555,7 +555,7 @@ namespace SpiroConnect.DataAccess.SqLite
             SetDataRowValue(dataRow, entity, SpirometryParameter.Fir, "Fir");
             SetDataRowValue(dataRow, entity, SpirometryParameter.R50, "R50");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Mvv, "Mvv");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.Cough, "Cough");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.PossibleCough, "Cough");
             // Loop, pulse and best-try data are written only for SpirometryTest entities. Other
             // ITest types leave those columns at their row values.
             var spirometryCurveTest = entity as SpirometryTest;
@@ -565,7 +565,7 @@ namespace SpiroConnect.DataAccess.SqLite
                 dataRow["PulseData"] = PulseDataToBytes(spirometryCurveTest.PulseData);
                 dataRow["UserBest"] = spirometryCurveTest.IsUserBest;
             }
-            SetDataRowValue(dataRow, entity, SpirometryParameter.TimeToPeak, "TimeToPEF");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.TimeToPef, "TimeToPEF");
             SetDataRowValue(dataRow, entity, SpirometryParameter.PreviousMIF, "PrevMIF");
             SetDataRowValue(dataRow, entity, SpirometryParameter.PlateauDetected, "PlateauDetected");
             SetDataRowValue(dataRow, entity, SpirometryParameter.LoopStartTime, "LoopStartTime");
@@ -664,7 +664,7 @@ namespace SpiroConnect.DataAccess.SqLite
             {
                 // Cough is stored as a boolean column. Any value above zero becomes true, and a
                 // missing measurement becomes false instead of DBNull.
-                if (parameter == SpirometryParameter.Cough)
+                if (parameter == SpirometryParameter.PossibleCough)
                 {
                     if (Convert.ToDecimal(measurement.Value) > 0)
                     {
@@ -683,7 +683,7 @@ namespace SpiroConnect.DataAccess.SqLite
             }
             else
             {
-                if (parameter == SpirometryParameter.Cough)
+                if (parameter == SpirometryParameter.PossibleCough)
                 {
                     dataRow[columnName] = false;
                 }

@@ -298,14 +298,14 @@ namespace SpiroConnect.DataAccess.SqLite
             AddDataRowValue(test, SpirometryParameter.Evc, dataReader["Evc"]);
             AddDataRowValue(test, SpirometryParameter.Ivc, dataReader["Ivc"]);
             AddDataRowValue(test, SpirometryParameter.Ic, dataReader["Ic"]);
-            AddDataRowValue(test, SpirometryParameter.VTidal, dataReader["Tv"]);
+            AddDataRowValue(test, SpirometryParameter.Tv, dataReader["Tv"]);
             AddDataRowValue(test, SpirometryParameter.Ti, dataReader["Ti"]);
             AddDataRowValue(test, SpirometryParameter.Te, dataReader["Te"]);
             AddDataRowValue(test, SpirometryParameter.Irv, dataReader["Irv"]);
             AddDataRowValue(test, SpirometryParameter.Erv, dataReader["Erv"]);
-            AddDataRowValue(test, SpirometryParameter.TiTot, dataReader["Ti_TTot"]);
-            AddDataRowValue(test, SpirometryParameter.VtiVte, dataReader["Tv_Ti"]);
-            AddDataRowValue(test, SpirometryParameter.BreathFreq, dataReader["Fr"]);
+            AddDataRowValue(test, SpirometryParameter.Ti_TTot, dataReader["Ti_TTot"]);
+            AddDataRowValue(test, SpirometryParameter.Tv_Ti, dataReader["Tv_Ti"]);
+            AddDataRowValue(test, SpirometryParameter.Fr, dataReader["Fr"]);
             
             test.IsUserBest = Convert.ToBoolean(dataReader["UserBest"]);
             test.Id = Convert.ToUInt32(dataReader[PrimaryKeyField]);
@@ -373,15 +373,15 @@ namespace SpiroConnect.DataAccess.SqLite
             SetDataRowValue(dataRow, entity, SpirometryParameter.Evc, "Evc");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Ivc, "Ivc");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Ic, "Ic");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.VTidal, "Tv");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.Tv, "Tv");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Ti, "Ti");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Te, "Te");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Irv, "Irv");
             SetDataRowValue(dataRow, entity, SpirometryParameter.Erv, "Erv");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.TiTot, "Ti_TTot");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.VtiVte, "Tv_Ti");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.BreathFreq, "Fr");
-            SetDataRowValue(dataRow, entity, SpirometryParameter.Cough, "Cough");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.Ti_TTot, "Ti_TTot");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.Tv_Ti, "Tv_Ti");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.Fr, "Fr");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.PossibleCough, "Cough");
 
             var test = entity as SpirometryTest;
             if (test != null)
@@ -449,7 +449,7 @@ namespace SpiroConnect.DataAccess.SqLite
             var measurement = entity.Measurements.FirstOrDefault(m => m.Id == (uint)parameter);
             if (measurement != null)
             {
-                if (parameter == SpirometryParameter.Cough)
+                if (parameter == SpirometryParameter.PossibleCough)
                 {
                     // Any value above 0 is stored as true.
                     dataRow[columnName] = Convert.ToDecimal(measurement.Value) > 0;
@@ -461,7 +461,7 @@ namespace SpiroConnect.DataAccess.SqLite
             }
             else
             {
-                if (parameter == SpirometryParameter.Cough)
+                if (parameter == SpirometryParameter.PossibleCough)
                 {
                     dataRow[columnName] = false;
                 }

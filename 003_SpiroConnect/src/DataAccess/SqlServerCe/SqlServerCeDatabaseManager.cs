@@ -20,7 +20,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
             this.resourceProvider = resourceProvider;
             // A shared documents folder for all users, with a trailing backslash already in place
             // for the dialogs.
-            _defaultInitialFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\SpiroConnect\Database\";
+            _defaultInitialFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "SpiroConnect", "Database") + Path.DirectorySeparatorChar;
         }
 
         public void CreateDatabase(string databaseFilePath)

@@ -5,7 +5,6 @@ using LorveTor.Business;
 using System.Collections.Generic;
 using SpiroConnect.Common.DataAccess;
 using LorveTor.Business.Spirometry;
-using LorveTor.Business.Xml;
 using LorveTor.Common.Xml;
 using SpiroConnect.Common.Settings;
 
@@ -178,6 +177,48 @@ namespace SpiroConnect.DataAccess.SqlServerCe
             return entity;
         }
 
+        /// <summary>
+        /// The same query as GetExamSummariesByPatientId without the patient filter, over every
+        /// examination that is not archived.
+        /// </summary>
+        public IEnumerable<IExaminationSummary> GetExamSummaries()
+        {
+            IList<IExaminationSummary> entity = new List<IExaminationSummary>();
+
+            using (DbConnection connection = CreateConnection())
+            {
+                connection.Open();
+
+                using (DbCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = @"select COALESCE(ForcedBaseQuery.TestCount,0) as ForcedBaseCount, COALESCE(ForcedPostQuery.TestCount,0) as ForcedPostCount, COALESCE(RelaxedBaseQuery.TestCount,0) as RelaxedBaseCount, COALESCE(RelaxedPostQuery.TestCount,0) as RelaxedPostCount, " +
+                                          "Examination.ExaminationId, Examination.PatientId, Examination.DateTime " +
+                                          "FROM Examination " +
+                                          "left join (select ExaminationId, COUNT(ExaminationId) TestCount from ForcedTest where ForcedTest.Stage=0 AND ForcedTest.Archive = 0 group by ExaminationId) ForcedBaseQuery " +
+                                          "on ForcedBaseQuery.ExaminationId = Examination.ExaminationId " +
+                                          "left join (select ExaminationId, COUNT(ExaminationId) TestCount from ForcedTest where ForcedTest.Stage>0 AND ForcedTest.Archive = 0 group by ExaminationId) ForcedPostQuery " +
+                                          "on ForcedPostQuery.ExaminationId = Examination.ExaminationId " +
+                                          "Left join (select ExaminationId, COUNT(ExaminationId) TestCount from RelaxedTest where RelaxedTest.Stage=0 AND RelaxedTest.Archive = 0 group by ExaminationId) RelaxedBaseQuery " +
+                                          "on RelaxedBaseQuery.ExaminationId = Examination.ExaminationId " +
+                                          "left join (select ExaminationId, COUNT(ExaminationId) TestCount from RelaxedTest where RelaxedTest.Stage>0 AND RelaxedTest.Archive = 0 group by ExaminationId) RelaxedPostQuery " +
+                                          "on RelaxedPostQuery.ExaminationId = Examination.ExaminationId " +
+                                          "WHERE (Examination.Archive = 0)";
+
+                    using (DbDataReader dataReader = command.ExecuteReader())
+                    {
+                        while (dataReader.Read())
+                        {
+                            entity.Add(ReadSummaryAsEntity(dataReader));
+                        }
+                    }
+                }
+
+                connection.Close();
+            }
+
+            return entity;
+        }
+
         public IExamination GetByDate(DateTime dateTime)
         {
             IExamination entity = null;
@@ -312,6 +353,14 @@ namespace SpiroConnect.DataAccess.SqlServerCe
         }
 
         public void Delete(IExamination entity)
+        {
+        }
+
+        #endregion
+
+        #region IDisposable Members
+
+        public void Dispose()
         {
         }
 

@@ -376,7 +376,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
 			//MVV maximum voluntary ventilation
 			SqlServerCeForcedTestRepository.AddDataRowValue(spirometryTest, SpirometryParameter.Mvv, dataReader["Mvv"]);
 			//Cough
-			SqlServerCeForcedTestRepository.AddDataRowValue(spirometryTest, SpirometryParameter.Cough, dataReader["Cough"]);
+			SqlServerCeForcedTestRepository.AddDataRowValue(spirometryTest, SpirometryParameter.PossibleCough, dataReader["Cough"]);
 
 			// The UserBest and Cough columns must be non-null, because Convert.ToBoolean throws on
 			// DBNull.
@@ -476,7 +476,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
 			//MVV maximum voluntary ventilation
 			SetDataRowValue(dataRow, entity, SpirometryParameter.Mvv, "Mvv");
 			//Cough
-			SetDataRowValue(dataRow, entity, SpirometryParameter.Cough, "Cough");
+			SetDataRowValue(dataRow, entity, SpirometryParameter.PossibleCough, "Cough");
 
 			// LoopData and UserBest are written only for SpirometryTest instances. For any other
 			// ITest, these columns keep their previous values, or stay at their defaults on
@@ -557,7 +557,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
 			{
 				// Cough is stored as a bit column. Any measurement value above zero becomes true,
 				// and zero or a negative value becomes false.
-				if (parameter == SpirometryParameter.Cough)
+				if (parameter == SpirometryParameter.PossibleCough)
 				{
 					if (Convert.ToDecimal(measurement.Value) > decimal.Zero)
 					{
@@ -578,7 +578,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
 				// A missing Cough measurement is written as false, never NULL, so the
 				// Convert.ToBoolean read in ReadAsEntity does not see DBNull for rows written
 				// here.
-				if (parameter == SpirometryParameter.Cough)
+				if (parameter == SpirometryParameter.PossibleCough)
 				{
 					dataRow[columnName] = false;
 				}

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using LorveTor.Business;
-using LorveTor.Business.Spirometry.Test;
 using SpiroConnect.Common.DataAccess;
 using SpiroConnect.Common.Settings;
 

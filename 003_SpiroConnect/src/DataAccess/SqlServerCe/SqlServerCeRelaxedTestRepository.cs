@@ -235,6 +235,10 @@ namespace SpiroConnect.DataAccess.SqlServerCe
         public void Delete(ITest entity)
         { }
 
+        public void Dispose()
+        {
+        }
+
         #endregion
 
         /// <summary>
@@ -298,7 +302,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
             SetDataRowValue(dataRow, entity, SpirometryParameter.Fr, "Fr");
             // Cough is stored as a bit, so SetDataRowValue maps it to true or false instead of a
             // decimal.
-            SetDataRowValue(dataRow, entity, SpirometryParameter.Cough, "Cough");
+            SetDataRowValue(dataRow, entity, SpirometryParameter.PossibleCough, "Cough");
 
             // LoopData and UserBest are only written for SpirometryTest instances, so other ITest
             // types keep the column defaults on insert.
@@ -369,7 +373,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
             var measurement = entity.Measurements.FirstOrDefault(m => m.Id == (uint)parameter);
             if (measurement != null)
             {
-                if (parameter == SpirometryParameter.Cough)
+                if (parameter == SpirometryParameter.PossibleCough)
                 {
                     // Any positive value counts as a cough. Zero and negative values are stored as
                     // false.
@@ -390,7 +394,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
             }
             else
             {
-                if (parameter == SpirometryParameter.Cough)
+                if (parameter == SpirometryParameter.PossibleCough)
                 {
                     dataRow[columnName] = false;
                 }
