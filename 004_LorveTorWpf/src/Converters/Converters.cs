@@ -66,13 +66,13 @@ namespace LorveTor.Wpf.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             ReproducibilityCriteriaResultType type = (ReproducibilityCriteriaResultType)value;
-            // Only the three Relaxed values count as relaxed; every other value, BestEffort
+            // Only the three Relaxed values count as relaxed; every other value, CriteriaMet
             // included, is labelled forced.
             switch (type)
             {
-                case ReproducibilityCriteriaResultType.RelaxedBestEffort:
-                case ReproducibilityCriteriaResultType.RelaxedRejectionCriteria:
-                case ReproducibilityCriteriaResultType.RelaxedReproducibilityCriteria:
+                case ReproducibilityCriteriaResultType.CriteriaMetRelaxed:
+                case ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed:
+                case ReproducibilityCriteriaResultType.IndeterminableRelaxed:
                     return resourceProvider.GetString("TestTypeRelaxed") + " ";
                 default:
                     return resourceProvider.GetString("TestTypeForced") + " ";
@@ -125,18 +125,18 @@ namespace LorveTor.Wpf.Converters
 
             ReproducibilityCriteriaResultType result = (ReproducibilityCriteriaResultType)value;
 
-            if (result == ReproducibilityCriteriaResultType.ForcedRejectionCriteria || result == ReproducibilityCriteriaResultType.RelaxedRejectionCriteria)
+            if (result == ReproducibilityCriteriaResultType.CriteriaNotMet || result == ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed)
             {
                 // rejection
                 color = new SolidColorBrush(Colors.Red);
             }
-            else if (result == ReproducibilityCriteriaResultType.ForcedReproducibilityCriteria || result == ReproducibilityCriteriaResultType.RelaxedReproducibilityCriteria)
+            else if (result == ReproducibilityCriteriaResultType.Indeterminable || result == ReproducibilityCriteriaResultType.IndeterminableRelaxed)
             {
                 // reproducibility
                 color = new SolidColorBrush(Colors.Orange);
  
             }
-            else if (result == ReproducibilityCriteriaResultType.RelaxedBestEffort  || result == ReproducibilityCriteriaResultType.BestEffort)
+            else if (result == ReproducibilityCriteriaResultType.CriteriaMetRelaxed  || result == ReproducibilityCriteriaResultType.CriteriaMet)
             {
                 // best effort
                 color = new SolidColorBrush(Colors.Green);
