@@ -13,7 +13,7 @@ namespace LorveTor.Business.Spirometry
 
         public SpirometryForcedTest()
         {
-            Type = TestType.Forced;
+            Type = TestType.ForcedSpirometry;
         }
 
         /// <summary>

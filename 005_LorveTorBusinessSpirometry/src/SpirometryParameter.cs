@@ -102,6 +102,12 @@ namespace LorveTor.Business.Spirometry
         /// </summary>
         FivcMinusFvc,
         FvcMinusVc,
-        EvPerc
+        EvPerc,
+        /// <summary>
+        /// FEV6 and FEF25-75 as a percentage of the relaxed VC (DisplayMeasurementCompiler's ratio
+        /// rows).
+        /// </summary>
+        Fev6Vc,
+        Fef2575Vc
     }
 }

@@ -11,6 +11,7 @@ namespace LorveTor.Business.Spirometry
         Expiratory
     };
 
+#if PARAMETER_UNITS_SECOND_COPY // second copy, kept out of the build: ParameterUnits.cs is the fuller one (FreqPerSec)
     public enum ParameterUnits
     {
         Volume,
@@ -21,6 +22,7 @@ namespace LorveTor.Business.Spirometry
         AgeInYears,
         FreqPerMin
     };
+#endif
 
     public enum ParameterType
     {
@@ -118,6 +120,8 @@ namespace LorveTor.Business.Spirometry
                                                     new ParameterInfo(SpirometryParameter.Fev1Vc, ParameterUnits.Percentage, ParameterType.Forced, 5, ParameterDirection.Undefined),
                                                     new ParameterInfo(SpirometryParameter.Fev3Vc, ParameterUnits.Percentage, ParameterType.Forced, 71, ParameterDirection.Undefined),
                                                     new ParameterInfo(SpirometryParameter.Fef50Vc, ParameterUnits.Percentage, ParameterType.Forced, 72, ParameterDirection.Undefined),
+                                                    new ParameterInfo(SpirometryParameter.Fev6Vc, ParameterUnits.Percentage, ParameterType.Forced, 73, ParameterDirection.Undefined),
+                                                    new ParameterInfo(SpirometryParameter.Fef2575Vc, ParameterUnits.Percentage, ParameterType.Forced, 74, ParameterDirection.Undefined),
                                                     new ParameterInfo(SpirometryParameter.PossibleCough, ParameterUnits.Volume, ParameterType.Forced, 107, ParameterDirection.Undefined, true),
                                                     new ParameterInfo(SpirometryParameter.LungAge, ParameterUnits.AgeInYears, ParameterType.Forced, 108, ParameterDirection.Undefined),
                                                     new ParameterInfo(SpirometryParameter.TimeToPef, ParameterUnits.Time, ParameterType.Forced, 29, ParameterDirection.Expiratory),
@@ -162,13 +166,11 @@ namespace LorveTor.Business.Spirometry
         }
 
         /// <summary>
-        /// Indexes the array by the enum's numeric value rather than searching, so it gives the
-        /// right entry only where array position equals that value; a value past the end throws
-        /// IndexOutOfRangeException.
+        /// Display index of the parameter's catalogue entry (found as in GetInfo).
         /// </summary>
         public static int GetDisplayIndex(SpirometryParameter theIndice)
         {
-            return IndiceInfo[(int) theIndice].DisplayIndex;
+            return GetInfo(theIndice).DisplayIndex;
         }
     }
 }

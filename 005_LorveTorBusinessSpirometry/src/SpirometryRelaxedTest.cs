@@ -8,7 +8,7 @@ namespace LorveTor.Business.Spirometry
     {
         public SpirometryRelaxedTest()
         {
-            Type = TestType.Relaxed;
+            Type = TestType.RelaxedSpirometry;
         }
     }
 }

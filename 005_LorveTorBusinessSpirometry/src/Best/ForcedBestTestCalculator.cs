@@ -41,7 +41,7 @@ namespace LorveTor.Business.Spirometry.Best
 
             var iCountOfTests = 0;
 
-            var list = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.Forced && !t.Excluded)
+            var list = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry && !t.Excluded)
                 .ToList();
 
             if (!list.Any())
@@ -56,9 +56,9 @@ namespace LorveTor.Business.Spirometry.Best
             // These three flags say that every trial, every FVC or every FEV1 in the stage failed
             // quality. When one is set, the matching quality requirement is dropped so a best can
             // still be chosen from bad trials.
-            var forceAccOrgAnyA = assesor.AllTestsAreBadInStage(_examination, TestType.Forced, stage);
-            var forceAccOrgAnyFvc = assesor.AllFvcAreBadInStage(_examination, TestType.Forced, stage);
-            var forceAccOrgAnyFev1 = assesor.AllFev1AreBadInStage(_examination, TestType.Forced, stage);
+            var forceAccOrgAnyA = assesor.AllTestsAreBadInStage(_examination, TestType.ForcedSpirometry, stage);
+            var forceAccOrgAnyFvc = assesor.AllFvcAreBadInStage(_examination, TestType.ForcedSpirometry, stage);
+            var forceAccOrgAnyFev1 = assesor.AllFev1AreBadInStage(_examination, TestType.ForcedSpirometry, stage);
 
             // A trial the user picked overrides every criterion. The first one found is marked
             // UserBest and all automatic choosing is skipped.
@@ -77,9 +77,9 @@ namespace LorveTor.Business.Spirometry.Best
                 {
                     // Every non-AtsBest trial is reset to NotBest before it is judged, so flags
                     // from an earlier run do not survive.
-                    if (test.Stage == stage && test.IsBest != BestCriteria.AtsBest)
+                    if (test.Stage == stage && test.IsBest != BestCriteria.IndividualBest)
                     {
-                        test.IsBest = BestCriteria.NotBest;
+                        test.IsBest = BestCriteria.None;
 
                             if (_useAts2019)
                             {
@@ -131,7 +131,7 @@ namespace LorveTor.Business.Spirometry.Best
                                                 // The previous winner is demoted before the new one
                                                 // is flagged, so at most one trial in the stage
                                                 // holds an automatic best flag.
-                                                spirometryForcedTest.IsBest = BestCriteria.NotBest;
+                                                spirometryForcedTest.IsBest = BestCriteria.None;
                                                 spirometryForcedTest = test;
 
                                                 if (_bestCriteria != ForcedBestCriteria.IndividualBest ||
@@ -162,7 +162,7 @@ namespace LorveTor.Business.Spirometry.Best
                                     else if (GetMeasurementUsedForBest(test) >
                                              GetMeasurementUsedForBest(spirometryForcedTest))
                                     {
-                                        spirometryForcedTest.IsBest = BestCriteria.NotBest;
+                                        spirometryForcedTest.IsBest = BestCriteria.None;
                                         spirometryForcedTest = test;
                                         if (_bestCriteria != ForcedBestCriteria.IndividualBest || LiveTesting)
                                         {
@@ -202,13 +202,13 @@ namespace LorveTor.Business.Spirometry.Best
                 case ForcedBestCriteria.IndividualBest:
                     return BestCriteria.Fev1AndFvc;
                 case ForcedBestCriteria.None:
-                    return BestCriteria.NotBest;
+                    return BestCriteria.None;
                 case ForcedBestCriteria.Pef:
                     return BestCriteria.Pef;
                 case ForcedBestCriteria.UserBest:
                     return BestCriteria.UserBest;
                 default:
-                    return BestCriteria.NotBest;
+                    return BestCriteria.None;
             }
         }
 
@@ -287,15 +287,15 @@ namespace LorveTor.Business.Spirometry.Best
             bool gotFevOrMvv = false;
             // Trials already marked AtsBest are left out, so a combined result stored earlier is
             // never folded into a new one. Excluded trials are left out as well.
-            var testsInThisStage = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.Forced && t.IsBest != BestCriteria.AtsBest && !t.Excluded).ToList();
+            var testsInThisStage = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry && t.IsBest != BestCriteria.IndividualBest && !t.Excluded).ToList();
 
             var checker = new SpirometryForcedTestAtsQualityAssesor(false);
 
             var assesor = new AllTestsInStageBadQualityChecker(checker, false);
 
-            var forceAccOrgAnyA = assesor.AllTestsAreBadInStage(_examination, TestType.Forced, stage);
-            var forceAccOrgAnyFvc = assesor.AllFvcAreBadInStage(_examination, TestType.Forced, stage);
-            var forceAccOrgAnyFev1 = assesor.AllFev1AreBadInStage(_examination, TestType.Forced, stage);
+            var forceAccOrgAnyA = assesor.AllTestsAreBadInStage(_examination, TestType.ForcedSpirometry, stage);
+            var forceAccOrgAnyFvc = assesor.AllFvcAreBadInStage(_examination, TestType.ForcedSpirometry, stage);
+            var forceAccOrgAnyFev1 = assesor.AllFev1AreBadInStage(_examination, TestType.ForcedSpirometry, stage);
 
 
 
@@ -656,8 +656,8 @@ namespace LorveTor.Business.Spirometry.Best
             }
             // The combined result is marked AtsBest and carries the stage and examination id.
             // Later queries tell it apart from real trials by that flag.
-            result.Type = TestType.Forced;
-            result.IsBest = BestCriteria.AtsBest;
+            result.Type = TestType.ForcedSpirometry;
+            result.IsBest = BestCriteria.IndividualBest;
             result.Stage = (ushort)stage;
             result.ExaminationId = _examination.Id;
             result.DateTime = DateTime.Now;
@@ -714,7 +714,7 @@ namespace LorveTor.Business.Spirometry.Best
         /// </summary>
         public ITest GetIndBestTest(int stage, TestType testType)
         {
-            return _examination.Tests.Where(t => t.Type == testType).ToList().FirstOrDefault(t => t.IsBest == BestCriteria.AtsBest && t.Stage == stage);
+            return _examination.Tests.Where(t => t.Type == testType).ToList().FirstOrDefault(t => t.IsBest == BestCriteria.IndividualBest && t.Stage == stage);
         }
 
         /// <summary>
@@ -731,10 +731,10 @@ namespace LorveTor.Business.Spirometry.Best
             bool forceNumberOfTestsInfo = true;
             // The comparison leaves out combined results, excluded trials and the trial being
             // compared, so the trial is never measured against itself.
-            var testsInThisStage = _examination.Tests.Where(t => t.Stage == stage && t.Type == testType && t.IsBest != BestCriteria.AtsBest && t.DateTime != thisTestTime && !t.Excluded).ToList();
+            var testsInThisStage = _examination.Tests.Where(t => t.Stage == stage && t.Type == testType && t.IsBest != BestCriteria.IndividualBest && t.DateTime != thisTestTime && !t.Excluded).ToList();
             var itemCount = testsInThisStage.Count;
             var currentCount = 0;
-            if (testType == TestType.Forced)
+            if (testType == TestType.ForcedSpirometry)
             {
                 var result = new SpirometryForcedTest();
                 result.IsAts2019 = _useAts2019;
@@ -896,14 +896,14 @@ namespace LorveTor.Business.Spirometry.Best
                 var time_to_pef = 0.0;
                 var peakTime = 0.0;
                 bool gotFevOrMvv = false;
-                var testsInThisStage = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.Forced && t.IsBest != BestCriteria.AtsBest && !t.Excluded).ToList();
+                var testsInThisStage = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry && t.IsBest != BestCriteria.IndividualBest && !t.Excluded).ToList();
 
                 var checker = new SpirometryForcedTestAtsQualityAssesor(false);
                 var assesor = new AllTestsInStageBadQualityChecker(checker, false);
 
-                var forceAccOrgAnyA = assesor.AllTestsAreBadInStage(_examination, TestType.Forced, stage);
-                var forceAccOrgAnyFvc = assesor.AllFvcAreBadInStage(_examination, TestType.Forced, stage);
-                var forceAccOrgAnyFev1 = assesor.AllFev1AreBadInStage(_examination, TestType.Forced, stage);
+                var forceAccOrgAnyA = assesor.AllTestsAreBadInStage(_examination, TestType.ForcedSpirometry, stage);
+                var forceAccOrgAnyFvc = assesor.AllFvcAreBadInStage(_examination, TestType.ForcedSpirometry, stage);
+                var forceAccOrgAnyFev1 = assesor.AllFev1AreBadInStage(_examination, TestType.ForcedSpirometry, stage);
 
                 var num = 0;
                 var noResults = true;
@@ -1249,10 +1249,10 @@ namespace LorveTor.Business.Spirometry.Best
                 if (!noResults)
                 {
                     indBestTest = new SpirometryForcedTest();
-                    indBestTest.Type = TestType.NotSet;
-                    indBestTest.Type = TestType.Forced;
-                    indBestTest.IsBest = BestCriteria.NotBest;
-                    indBestTest.IsBest = BestCriteria.AtsBest;
+                    indBestTest.Type = TestType.Unknown;
+                    indBestTest.Type = TestType.ForcedSpirometry;
+                    indBestTest.IsBest = BestCriteria.None;
+                    indBestTest.IsBest = BestCriteria.IndividualBest;
                     indBestTest.Stage = 0;
                     indBestTest.Stage = (ushort)stage;
                     indBestTest.ExaminationId = 0;
@@ -1315,16 +1315,16 @@ namespace LorveTor.Business.Spirometry.Best
             List<ITest> list = this._examination.Tests.Where((t) => t.Type == testType && !t.Excluded).ToList();
             // AtsBest results are skipped so that a combined result is never returned as the best
             // real trial.
-            ITest _ITest = list.FirstOrDefault(t => t.IsBest != BestCriteria.NotBest && t.Stage == stage && t.IsBest != BestCriteria.AtsBest);
+            ITest _ITest = list.FirstOrDefault(t => t.IsBest != BestCriteria.None && t.Stage == stage && t.IsBest != BestCriteria.IndividualBest);
 
             if (_ITest == null && list.Count > 0)
             {
-                if (testType == TestType.Forced)
+                if (testType == TestType.ForcedSpirometry)
                 {
                     ForcedBestTestCalculator bestCalculator = new ForcedBestTestCalculator(this._examination, ForcedBestCriteria.IndividualBest);
                     _ITest = bestCalculator.SetBestTestForStage(stage, false);
                 }
-                else if (testType == TestType.Relaxed)
+                else if (testType == TestType.RelaxedSpirometry)
                 {
                     RelaxedBestTestCalculator bestCalculator2 = new RelaxedBestTestCalculator(this._examination, RelaxedBestCriteria.Vc);
                     _ITest = bestCalculator2.SetBestTestForStage(stage, false);

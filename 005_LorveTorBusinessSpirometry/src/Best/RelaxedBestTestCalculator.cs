@@ -25,7 +25,7 @@ namespace LorveTor.Business.Spirometry.Best
         /// </summary>
         public ITest GetBestTestAtStage(int stage, bool ignoreLastTest = false)
         {
-            var tests = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.Relaxed).ToList();
+            var tests = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.RelaxedSpirometry).ToList();
 
             if (!tests.Any()) return null;
 
@@ -36,7 +36,7 @@ namespace LorveTor.Business.Spirometry.Best
             {
                 if (r.Stage == stage && r.IsUserBest)
                 {
-                    r.IsBest = BestCriteria.Best;
+                    r.IsBest = BestCriteria.RelaxBest;
                     bestTest = r;
                     break;
                 }
@@ -51,7 +51,7 @@ namespace LorveTor.Business.Spirometry.Best
                     // skipped.
                     if (ignoreLastTest && r == tests[tests.Count - 1]) continue; // if ignoring the last test, check if this is and skip if it is
 
-                    if (r.Type == TestType.Relaxed && r.Stage == stage)
+                    if (r.Type == TestType.RelaxedSpirometry && r.Stage == stage)
                     {
                         if (bestTest == null) { bestTest = r; }
                         else if (GetMeasurementUsedForBest(r) > GetMeasurementUsedForBest(bestTest)) { bestTest = r; }
@@ -71,7 +71,7 @@ namespace LorveTor.Business.Spirometry.Best
             // are any manual adjustments necessary
             SpirometryRelaxedTest bestTest = null;
 
-            var tests = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.Relaxed).ToList();
+            var tests = _examination.Tests.Where(t => t.Stage == stage && t.Type == TestType.RelaxedSpirometry).ToList();
 
             if (!tests.Any()) return null;
 
@@ -79,7 +79,7 @@ namespace LorveTor.Business.Spirometry.Best
             {
                 if (r.Stage == stage && r.IsUserBest)
                 {
-                    r.IsBest = BestCriteria.Best;
+                    r.IsBest = BestCriteria.RelaxBest;
                     bestTest = r;
                     break;
                 }
@@ -94,12 +94,12 @@ namespace LorveTor.Business.Spirometry.Best
                     {
                         r.IsBest = BestCriteria.None;
 
-                        if (bestTest == null) { bestTest = r; bestTest.IsBest = BestCriteria.Best; }
+                        if (bestTest == null) { bestTest = r; bestTest.IsBest = BestCriteria.RelaxBest; }
                         else if (GetMeasurementUsedForBest(r) > GetMeasurementUsedForBest(bestTest))
                         {
                             bestTest.IsBest = BestCriteria.None;
                             bestTest = r;
-                            bestTest.IsBest = BestCriteria.Best;
+                            bestTest.IsBest = BestCriteria.RelaxBest;
                         }
                     }
                 }
@@ -134,16 +134,16 @@ namespace LorveTor.Business.Spirometry.Best
         public ITest GetBestTest(int stage, TestType testType)
         {
             var tests = _examination.Tests.Where(t => t.Type == testType).ToList();
-            var bestTest = tests.FirstOrDefault(t => t.IsBest != BestCriteria.None && t.Stage == stage && t.IsBest != BestCriteria.Error);
+            var bestTest = tests.FirstOrDefault(t => t.IsBest != BestCriteria.None && t.Stage == stage && t.IsBest != BestCriteria.IndividualBest);
 
             if (bestTest == null && tests.Count > 0)
             {
-                if (testType == TestType.Forced)
+                if (testType == TestType.ForcedSpirometry)
                 {
                     var test = new ForcedBestTestCalculator(_examination, IndividualBest);
                     bestTest = test.SetBestTestForStage(stage, false);
                 }
-                else if (testType == TestType.Relaxed)
+                else if (testType == TestType.RelaxedSpirometry)
                 {
                     var test = new RelaxedBestTestCalculator(_examination, RelaxedBestCriteria.Vc);
                     bestTest = test.SetBestTestForStage(stage, false);

@@ -57,7 +57,7 @@ namespace LorveTor.Business.Spirometry.Display
         {
             string buffer;
             // Every type other than Forced is labelled as relaxed.
-            if (type == TestType.Forced)
+            if (type == TestType.ForcedSpirometry)
             {
                 buffer = rp.GetString("TestTypeForced");
             }

@@ -6,6 +6,8 @@ namespace LorveTor.Business.Spirometry.Incentive
     public enum IncentiveOptionEnum
     {
         BuildingElectricity,
-        BlowDandelion
+        BlowDandelion,
+        /// <summary>No incentive animation.</summary>
+        None
     }
 }

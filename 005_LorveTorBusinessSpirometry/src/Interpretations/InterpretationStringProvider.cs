@@ -27,7 +27,6 @@ namespace LorveTor.Business.Spirometry.Interpretations
             switch (i)
             {
                 case    InterpretationType.None:
-                case    InterpretationType.Any:
                     return rp.GetString("InterpretationNone");
 
                 case    InterpretationType.VitalStatisticsOutOfRange:

@@ -56,8 +56,8 @@ namespace LorveTor.Business.Spirometry.LungAge
               ushort ageLow = ageOfMaxFev1;
               ushort ageHigh = 100;   //Means "digging up" above 100 (max internal value).
               ushort age = ageOfMaxFev1;
-              if ((patient.NormalValueSet == NormalValueSetType.ECSC) ||
-                  (patient.NormalValueSet == NormalValueSetType.ECSCWithinSex))
+              if ((patient.NormalValueSet == NormalValueSetType.Eccs) ||
+                  (patient.NormalValueSet == NormalValueSetType.EccsZapletal))
               {
                   this.LungAgeMin = 25;
                   this.LungAgeMax = 85;
@@ -79,8 +79,8 @@ namespace LorveTor.Business.Spirometry.LungAge
                       ageLow = ageOfMaxFev1;
                   }
               }
-              else if ((patient.NormalValueSet == NormalValueSetType.GLI) ||
-                       (patient.NormalValueSet == NormalValueSetType.GLIWithinSex))
+              else if ((patient.NormalValueSet == NormalValueSetType.Gli) ||
+                       (patient.NormalValueSet == NormalValueSetType.GliGlobal))
               {
                   this.LungAgeMin = 20;
                   this.LungAgeMax = 95;
@@ -100,7 +100,7 @@ namespace LorveTor.Business.Spirometry.LungAge
                       ageLow = ageOfMaxFev1;
                   }
               }
-              else if (patient.NormalValueSet == NormalValueSetType.GambitSouthAsian)
+              else if (patient.NormalValueSet == NormalValueSetType.Austrian)
               {
                   this.LungAgeMin = 20;
                   this.LungAgeMax = 90;
@@ -243,18 +243,18 @@ namespace LorveTor.Business.Spirometry.LungAge
           // ECSC and GLI sets get their own age ranges; every other set searches from 20 to 100.
           ushort maxAge = 100;
 
-          if (patient.NormalValueSet == NormalValueSetType.ECSC ||
-            patient.NormalValueSet == NormalValueSetType.ECSCWithinSex)
+          if (patient.NormalValueSet == NormalValueSetType.Eccs ||
+            patient.NormalValueSet == NormalValueSetType.EccsZapletal)
           {
             minAge = 25;
             maxAge = 85;
           }
-          else if (patient.NormalValueSet == NormalValueSetType.GLI)
+          else if (patient.NormalValueSet == NormalValueSetType.Gli)
           {
             minAge = 20;
             maxAge = 95;
           }
-          else if (patient.NormalValueSet == NormalValueSetType.GLIWithinSex)
+          else if (patient.NormalValueSet == NormalValueSetType.GliGlobal)
           {
             minAge = 20;
             maxAge = 95;

@@ -22,7 +22,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         public override bool IsInRange(IPatient pat)
         {
             bool result = true;
-            if (pat.Gender.Equals(Gender.INACTIVE))
+            if (pat.Gender.Equals(Gender.Unspecified))
             {
                 result = false;
             }
@@ -66,7 +66,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         /// </summary>
         public override NormalValue GetNormal(SpirometryParameter index, IPatient patient)
         {
-            if (patient.Gender.Equals(Gender.INACTIVE))
+            if (patient.Gender.Equals(Gender.Unspecified))
             {
                 return null;
             }
@@ -99,7 +99,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 // everything else.
                 switch (patient.Gender)
                 {
-                    case Gender.FEMALE:
+                    case Gender.Male:
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
@@ -173,7 +173,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 }
                         }
                         break;
-                    case Gender.MALE:
+                    case Gender.Female:
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
@@ -257,7 +257,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                     age = 25;
                 }
                 // Height is in metres and age in years. polgAge multiplies height and polgHeight
-                // multiplies age. For a female FVC at 165 cm, age 20 (treated as 25): 5.76*1.65 -
+                // multiplies age. For a male FVC at 165 cm, age 20 (treated as 25): 5.76*1.65 -
                 // 0.026*25 - 4.34 = 4.514.
                 polgVal = (polgAge * patient.Height / 100.0 + polgHeight * age + polgConst);
                 double lowerLimit = polgVal - polgRsd;
@@ -280,7 +280,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 double poli = patient.Height;
                 switch (patient.Gender)
                 {
-                    case Gender.FEMALE:
+                    case Gender.Male:
                         {
                             double polgRet;
                             double polgLowerLimit;
@@ -344,7 +344,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                         polgRsd = polgRet - polgLowerLimit;
                                         return CreateNormalValueWithoutFactor(index, patient, polgRet, polgLowerLimit, polgUpperLimit, polgRsd, "LIN");
                                     }
-                                // EVC and IVC reuse the female VC/FVC power law unchanged.
+                                // EVC and IVC reuse the male VC/FVC power law unchanged.
                                 case SpirometryParameter.Evc:
                                 case SpirometryParameter.Ivc:
                                     {
@@ -361,7 +361,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             }
                         }
 
-                    case Gender.MALE:
+                    case Gender.Female:
                         {
                             double polgRet;
                             double polgLowerLimit;
@@ -372,8 +372,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 case SpirometryParameter.Fvc:
                                 case SpirometryParameter.Vc:
                                     {
-                                        // The male VC/FVC uses its own power law, while FEV1 and
-                                        // the flow equations are the same as the female ones.
+                                        // The female VC/FVC uses its own power law, while FEV1 and
+                                        // the flow equations are the same as the male ones.
                                         polgRet = 0.0033 * Math.Pow(poli, 2.72) / 1000.0;
                                         polgLowerLimit = polgRet - polgRet * 0.13 * 1.645;
                                         polgUpperLimit = polgRet + polgRet * 0.13 * 1.645;
@@ -406,8 +406,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                     }
                                 case SpirometryParameter.Fev1Fvc:
                                     {
-                                        // The divisor must use the male FVC power law so that the
-                                        // ratio stays consistent with the male Fvc case.
+                                        // The divisor must use the female FVC power law so that the
+                                        // ratio stays consistent with the female Fvc case.
                                         polgRet = 0.0021 * Math.Pow(poli, 2.8) / (0.0033 * Math.Pow(poli, 2.72)) * 100.0;
                                         polgLowerLimit = polgRet * 0.9;
                                         polgUpperLimit = 0.0;
@@ -442,7 +442,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         public override NormalValueList CreateList(IPatient patient)
         {
             NormalValueList normalValues = new NormalValueList();
-            normalValues.SetId = NormalValueSetType.ECCS_POLGAR;
+            normalValues.SetId = NormalValueSetType.Eccs;
             normalValues.SetName = GetName();
             normalValues.AddRange((from SpirometryParameter param in Enum.GetValues(typeof(SpirometryParameter)) select GetNormal(param, patient)).Where<NormalValue>(
                 delegate (NormalValue normalValue)
@@ -462,7 +462,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
             {
                 case SpirometryParameter.Fvc:
                 case SpirometryParameter.Vc:
-                case SpirometryParameter.Vi:
+                case SpirometryParameter.Fivc:
                 case SpirometryParameter.Evc:
                 case SpirometryParameter.Ivc:
                     {

@@ -26,7 +26,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
             bool result = true;
             // INACTIVE counts as having no usable sex, because the equations exist only for FEMALE
             // and MALE.
-            if (pat.Gender.Equals(Gender.INACTIVE))
+            if (pat.Gender.Equals(Gender.Unspecified))
             {
                 result = false;
             }
@@ -73,7 +73,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         {
             // These guards repeat IsInRange on purpose, so that GetNormal is never evaluated
             // outside the range the equations cover, even when it is called directly.
-            if (patient.Gender.Equals(Gender.INACTIVE))
+            if (patient.Gender.Equals(Gender.Unspecified))
             {
                 return null;
             }
@@ -108,7 +108,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 // other value would leave the coefficients at zero.
                 switch (patient.Gender)
                 {
-                    case Gender.FEMALE:
+                    case Gender.Male:
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
@@ -188,7 +188,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 }
                         }
                         break;
-                    case Gender.MALE:
+                    case Gender.Female:
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
@@ -273,7 +273,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 }
                 // The height is taken in cm and divided by 100 to get metres. The coefficient
                 // names are crossed: polgAge multiplies height and polgHeight multiplies age. For
-                // a male FVC at 180 cm and 40 years: 4.43*1.8 - 0.026*40 - 2.89 = 4.044.
+                // a female FVC at 180 cm and 40 years: 4.43*1.8 - 0.026*40 - 2.89 = 4.044.
                 polgVal = (polgAge * patient.Height / 100.0 + polgHeight * age + polgConst);
                 // The limits are symmetric, predicted value plus or minus polgRsd. In the example
                 // above that gives 4.044 ± 0.71, so 3.334 to 4.754, before the factor is applied.
@@ -297,7 +297,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 double poli = patient.Height;
                 switch (patient.Gender)
                 {
-                    case Gender.FEMALE:
+                    case Gender.Male:
                         {
                             double polgRet;
                             double polgLowerLimit;
@@ -418,9 +418,9 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             }
                         }
 
-                    // The male child block has its own VC, FVC and FEV1 equations. The flow and
-                    // FEV1/FVC equations are the same as the female ones.
-                    case Gender.MALE:
+                    // The female child block has its own VC, FVC and FEV1 equations. The flow and
+                    // FEV1/FVC equations are the same as the male ones.
+                    case Gender.Female:
                         {
                             double polgRet;
                             double polgLowerLimit;
@@ -531,7 +531,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         public override NormalValueList CreateList(IPatient patient)
         {
             NormalValueList normalValues = new NormalValueList();
-            normalValues.SetId = NormalValueSetType.ECCS_ZAPLETAL;
+            normalValues.SetId = NormalValueSetType.EccsZapletal;
             normalValues.SetName = GetName();
             // The nulls from GetNormal are filtered out here, so unsupported parameters and
             // out-of-range patients leave no placeholder.
@@ -554,7 +554,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
             {
                 case SpirometryParameter.Fvc:
                 case SpirometryParameter.Vc:
-                case SpirometryParameter.Vi:
+                case SpirometryParameter.Fivc:
                 case SpirometryParameter.Evc:
                 case SpirometryParameter.Ivc:
                     {

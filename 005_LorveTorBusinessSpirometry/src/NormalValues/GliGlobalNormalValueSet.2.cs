@@ -57,7 +57,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                     {
                         // Pef is not taken from the tables; it uses fixed linear equations and
                         // returns before the table lookup below.
-                        if (patient.Gender == Gender.Unisex)
+                        if (patient.Gender == Gender.Unspecified)
                             return null;
 
                         if (patient.Age > 85)
@@ -142,7 +142,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
             #endregion
 
             // Reached only for Fvc, Fev1, Fev1Fvc and their substitutes; Unisex has no table rows.
-            if (patient.Gender == Gender.Unisex)
+            if (patient.Gender == Gender.Unspecified)
                 return null;
 
             // GLI Equations
@@ -443,7 +443,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         {
             bool i = true;
 
-            if (pat.Gender == Gender.Unisex)
+            if (pat.Gender == Gender.Unspecified)
                 i = false;
 
             if (pat.Age > 90)
@@ -508,7 +508,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
 
         public override NormalValue GetNormal(SpirometryParameter index, IPatient patient)
         {
-            if (patient.Gender == Gender.Unisex)
+            if (patient.Gender == Gender.Unspecified)
                 return null;
 
             if (patient.Age > 90)

@@ -18,12 +18,12 @@ namespace LorveTor.Business.Spirometry.NormalValues
 			// accepted.
 			bool isInRange = true;
 
-			if (pat.Gender == Gender.Other)	//No reference values
+			if (pat.Gender == Gender.Unspecified)	//No reference values
 				isInRange = false;
 
 			// Rounding to two decimals decides the edges: an age of 95.004 rounds to 95.00 and is
 			// accepted, while 2.996 rounds to 3.00 and passes the lower bound.
-			double a = Math.Round(pat.Age,2);
+			double a = Math.Round((double)pat.Age,2);
 			if (a > 95)
 				isInRange = false;
 
@@ -37,6 +37,15 @@ namespace LorveTor.Business.Spirometry.NormalValues
 				isInRange = false;
 			
 			return isInRange;
+		}
+
+		/// <summary>
+		/// Reads the GLI Global tables (GLI_Test, GLI_Coefficient, GLI_Lookup) from the files
+		/// beside the program, see <see cref="GliTableFile"/>.
+		/// </summary>
+		private System.Data.DataSet fillData()
+		{
+			return GliTableFile.ReadGliGlobal();
 		}
 	}
 }

@@ -48,7 +48,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                     // defined for ages 5 to 85.
                     if (index == SpirometryParameter.Pef)
                     {
-                        if (patient.Gender == Gender.Unknown) return null;
+                        if (patient.Gender == Gender.Unspecified) return null;
                         if (patient.Age > 85) return null;
                         if (patient.Age < 5) return null;
                         if (patient.Age >= 20)
@@ -102,7 +102,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 }
             } 
             //fusion FVC, IVC, EVC, VC
-            if (patient.Gender == Gender.Unknown) return null;
+            if (patient.Gender == Gender.Unspecified) return null;
             // The sex code is used as a filter value on the GLI_Test table, so it has to match the
             // gender values stored there.
             bgen = "F";
@@ -120,12 +120,12 @@ namespace LorveTor.Business.Spirometry.NormalValues
             // FEV0.75 and FEV0.75/FVC are only given for Caucasian children aged 3 to 7.
             if (index == SpirometryParameter.Fev075)
             {
-                if (patient.EthnicOrigin != EthnicOrigin.Caucasian) return null;
+                if (patient.EthnicOrigin != EthnicOrigin.GLI_Caucasian) return null;
                 if (thisage > 7 || thisage < 3) return null;
             }
             if (index == SpirometryParameter.Fev075Fvc)
             {
-                if (patient.EthnicOrigin != EthnicOrigin.Caucasian) return null;
+                if (patient.EthnicOrigin != EthnicOrigin.GLI_Caucasian) return null;
                 if (thisage > 7 || thisage < 3) return null;
             }
             if (index == SpirometryParameter.Fef2575)
@@ -144,19 +144,19 @@ namespace LorveTor.Business.Spirometry.NormalValues
 
             switch (patient.EthnicOrigin)
             { 
-                case EthnicOrigin.Caucasian:
+                case EthnicOrigin.GLI_Caucasian:
                     afram = 0; neasia = 0; seasia = 0; othmix = 0;
                     break;
-                case EthnicOrigin.Negroid:
+                case EthnicOrigin.GLI_African_American:
                     afram = 1; neasia = 0; seasia = 0; othmix = 0;
                     break;
-                case EthnicOrigin.NEAsian:
+                case EthnicOrigin.GLI_North_East_Asian:
                     afram = 0; neasia = 1; seasia = 0; othmix = 0;
                     break;
-                case EthnicOrigin.SEAsian:
+                case EthnicOrigin.GLI_South_East_Asian:
                     afram = 0; neasia = 0; seasia = 1; othmix = 0;
                     break;
-                case EthnicOrigin.Mixed:
+                case EthnicOrigin.GLI_Other_Mixed:
                     afram = 0; neasia = 0; seasia = 0; othmix = 1;
                     break;
                 default: return null;

@@ -1,5 +1,4 @@
 using System;
-using SevenSpirometry.NormalValueReferences;
 
 namespace LorveTor.Business.Spirometry.NormalValues
 {
@@ -19,13 +18,13 @@ namespace LorveTor.Business.Spirometry.NormalValues
         public override bool IsInRange(IPatient pat)
         {
             bool inRange = true;
-            if (pat.Gender == Gender.Sonstige)
+            if (pat.Gender == Gender.Unspecified)
             {
                 inRange = false;
             }
             // Age is rounded to two decimals before the bounds checks, so an age of 95.004 becomes
             // 95.0 and still counts as in range; both limits are inclusive.
-            double ageInYears = Math.Round(pat.Age, 2);
+            double ageInYears = Math.Round((double)pat.Age, 2);
             if (ageInYears > 95)
             {
                 inRange = false;
@@ -43,6 +42,15 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 inRange = false;
             }
             return inRange;
+        }
+
+        /// <summary>
+        /// Reads the GLI-2012 tables (GLI_Test, GLI_Coefficient, GLI_Lookup) from the file
+        /// beside the program, see <see cref="GliTableFile"/>.
+        /// </summary>
+        private System.Data.DataSet fillData()
+        {
+            return GliTableFile.ReadGli2012();
         }
     }
 }

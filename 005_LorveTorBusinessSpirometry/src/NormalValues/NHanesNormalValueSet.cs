@@ -10,7 +10,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
         public override NormalValue GetNormal(SpirometryParameter index, IPatient patient)
         {
             // Only male and female have coefficients; for any other gender no value is returned.
-            if (patient.Gender == Gender.Unknown) return null;
+            if (patient.Gender == Gender.Unspecified) return null;
 
             // invoke linear calculation
             double temp1 = 0;
@@ -24,7 +24,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 case Gender.Male:
                     switch (patient.EthnicOrigin)
                     {
-                        case EthnicOrigin.Mexican:
+                        case EthnicOrigin.Hispanic:
                             // For males the child equations apply below age 20.
                             if (patient.Age < 20)
                             {
@@ -103,7 +103,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 }
                             }
                             break;
-                        case EthnicOrigin.Black:
+                        case EthnicOrigin.AfroCaribbean:
                             if (patient.Age < 20)
                             {
                                 switch (index)
@@ -264,7 +264,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 case Gender.Female:
                     switch (patient.EthnicOrigin)
                     {
-                        case EthnicOrigin.Mexican:
+                        case EthnicOrigin.Hispanic:
                             // For females the child equations apply below 18, not 20 as for males.
                             if (patient.Age < 18)
                             {
@@ -343,7 +343,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 }
                             }
                             break;
-                        case EthnicOrigin.Black:
+                        case EthnicOrigin.AfroCaribbean:
                             if (patient.Age < 18)
                             {
                                 switch (index)

@@ -13,7 +13,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 default:
                 case NormalValueSetType.Eccs:
                     return new EccsNormalValueSet();
-                case NormalValueSetType.NHanes:
+                case NormalValueSetType.Nhanes:
                     return new NHanesNormalValueSet();
                 case NormalValueSetType.Gli:
                     return new GliNormalValueSet();

@@ -92,7 +92,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 default:
                 case NormalValueSetType.Eccs:
                     return rp.GetString("NormalValueSetEccs");
-                case NormalValueSetType.NHanes:
+                case NormalValueSetType.Nhanes:
                     return rp.GetString("NormalValueSetNhanes");
                 case NormalValueSetType.Gli:
                     return rp.GetString("NormalValueSetGLI");

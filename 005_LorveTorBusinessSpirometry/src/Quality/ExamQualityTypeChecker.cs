@@ -35,7 +35,7 @@ namespace LorveTor.Business.Spirometry.Quality
         tests.Where(t => t.FirmwareVersion == "" || t.FirmwareVersion.StartsWith("1") || t.FirmwareVersion.StartsWith("2")).ToList();
 
       // Manual-best tests do not decide the outcome but still receive the flag below.
-      nonAts2019Tests.RemoveAll(t => t.IsBest == BestCriteria.Manual);
+      nonAts2019Tests.RemoveAll(t => t.IsBest == BestCriteria.IndividualBest);
 
       if (nonAts2019Tests.Any())
       {

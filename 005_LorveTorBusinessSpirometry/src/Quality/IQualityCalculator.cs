@@ -1,4 +1,3 @@
-using LorveTor.Business.Spirometry.IndicesCalculation;
 using LorveTor.Business.Spirometry.Quality.QualityDetectors;
 
 namespace LorveTor.Business.Spirometry.Quality

@@ -39,10 +39,10 @@ namespace LorveTor.Business.Spirometry.Reproducibility
         /// </summary>
         private void AddReproducibilityForStage(SpirometryExamination examination, int stage, ICollection<ReproducibilityResult> results)
         {
-            if (examination.Tests.Any(t => t.Stage == stage && t.Type == TestType.Relaxed))
+            if (examination.Tests.Any(t => t.Stage == stage && t.Type == TestType.RelaxedSpirometry))
                 results.Add(reproducibilityCriteriaCalculator.GetRelaxedReproCriteria(examination, stage));
 
-            if (examination.Tests.Any(t => t.Stage == stage && t.Type == TestType.Forced))
+            if (examination.Tests.Any(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry))
                 results.Add(reproducibilityCriteriaCalculator.GetForcedReproCriteria(examination, stage));
         }
     }

@@ -174,10 +174,10 @@ public abstract class ReproducibilityCriteria
         result.ResultType = ReproducibilityCriteriaResultType.CriteriaMet;
         result.Stage = stage;
         var acceptableTests = exam.Tests
-            .Where(t => t.Stage == stage && t.Type == TestType.Forced && t.Excluded == false)
+            .Where(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry && t.Excluded == false)
             .ToList();
         var usableTests = exam.Tests
-            .Where(t => t.Stage == stage && t.Type == TestType.Forced && t.IsBest != BestCriteria.BadVariability && t.Excluded == false)
+            .Where(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry && t.IsBest != BestCriteria.IndividualBest && t.Excluded == false)
             .ToList();
         if (acceptableTests.Any() == false)
         {
@@ -526,7 +526,7 @@ public abstract class ReproducibilityCriteria
         var result = new ReproducibilityResult();
         result.ResultType = ReproducibilityCriteriaResultType.CriteriaMetRelaxed;
         result.Stage = stage;
-        var relaxedTests = exam.Tests.Where(t => t.Stage == stage && t.Type == TestType.Relaxed).ToList();
+        var relaxedTests = exam.Tests.Where(t => t.Stage == stage && t.Type == TestType.RelaxedSpirometry).ToList();
         if (relaxedTests.Any() == false)
         {
             return null;
@@ -613,7 +613,7 @@ public abstract class ReproducibilityCriteria
             int numAcceptableFEV1Tests = 0;
             foreach (Test t in exam.Tests)
             {
-                if (t.Type == TestType.Forced && t.Stage == stage && t.IsBest != BestCriteria.BadVariability && t.Excluded == false)
+                if (t.Type == TestType.ForcedSpirometry && t.Stage == stage && t.IsBest != BestCriteria.IndividualBest && t.Excluded == false)
                 {
                     // The as-cast yields null if a Forced test is not a SpirometryForcedTest, and
                     // GetMeasurement then throws.
@@ -736,7 +736,7 @@ public abstract class ReproducibilityCriteria
         {
             foreach (Test t in exam.Tests)
             {
-                if (t.Type == TestType.Forced && t.Stage == stage && t.IsBest != BestCriteria.BadVariability && t.Excluded == false)
+                if (t.Type == TestType.ForcedSpirometry && t.Stage == stage && t.IsBest != BestCriteria.IndividualBest && t.Excluded == false)
                 {
                     SpirometryForcedTest ft = t as SpirometryForcedTest;
                     // Before ATS 2019, a single quality check decides whether both FVC and FEV1
@@ -825,7 +825,7 @@ public abstract class ReproducibilityCriteria
         nextMaxVc = 0.0f;
         foreach (Test t in exam.Tests)
         {
-            if (t.Type == TestType.Relaxed && t.Stage == stage)
+            if (t.Type == TestType.RelaxedSpirometry && t.Stage == stage)
             {
                 SpirometryRelaxedTest rt = t as SpirometryRelaxedTest;
                 numGoodTests++;

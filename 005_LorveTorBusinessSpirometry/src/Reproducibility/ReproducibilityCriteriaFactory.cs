@@ -25,12 +25,12 @@ namespace LorveTor.Business.Spirometry.Reproducibility
             {
                 // Both ATSERS2005 and None use the 2019 ATS/ERS calculator, the only one that
                 // takes the patient's age.
-                case AcceptanceCriteriaTypes.ATSERS2005:
-                case AcceptanceCriteriaTypes.None:
+                case AcceptanceCriteriaTypes.ATSERS:
+                case AcceptanceCriteriaTypes.ATSERS2019:
                     return new AtsErs2019CriteriaCalculator(patAge, resProv);
                 case AcceptanceCriteriaTypes.BTS:
                     return new BtsCriteriaCalculator(resProv);
-                case AcceptanceCriteriaTypes.CUSTOM:
+                case AcceptanceCriteriaTypes.Custom:
                     return new CustomCriteriaCalculator(customCriteriaSettings, resProv);
                 case AcceptanceCriteriaTypes.ARTP:
                     // Only ARTP uses the flow unit and its display string.

@@ -44,13 +44,13 @@ namespace LorveTor.Business.Spirometry.Reproducibility
         {
             switch (type)
             {
-                case AcceptanceCriteriaTypes.None:
+                case AcceptanceCriteriaTypes.ATSERS2019:
                     return $"{_rp.GetString("AcceptanceCriteriaSet")} ({_rp.GetString("AcceptanceCriteriaATSERS2019")}):";
-                case AcceptanceCriteriaTypes.ATSERS2005:
+                case AcceptanceCriteriaTypes.ATSERS:
                     return $"{_rp.GetString("AcceptanceCriteriaSet")} ({_rp.GetString("AcceptanceCriteriaATSERS")}):";
                 case AcceptanceCriteriaTypes.BTS:
                     return $"{_rp.GetString("AcceptanceCriteriaSet")} ({_rp.GetString("AcceptanceCriteriaBTS")}):";
-                case AcceptanceCriteriaTypes.CUSTOM:
+                case AcceptanceCriteriaTypes.Custom:
                     return $"{_rp.GetString("AcceptanceCriteriaSet")} ({_rp.GetString("AcceptanceCriteriaCustom")}):";
                 case AcceptanceCriteriaTypes.ARTP:
                     return $"{_rp.GetString("AcceptanceCriteriaSet")} ({_rp.GetString("AcceptanceCriteriaARTP")}):";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LorveTor.Common;
+using LorveTor.Business.Spirometry.Quality.Ats;
 
 namespace LorveTor.Business.Spirometry.TestAcceptibility
 {
@@ -49,7 +50,7 @@ namespace LorveTor.Business.Spirometry.TestAcceptibility
         var test = (SpirometryTest) iTest;
         // Manual-best and excluded tests take no part in choosing the best values; the same filter
         // must stay in both passes or the spread will mix different test sets.
-        if (test.Stage == stage && test.Type == TestType.AtsWorsening && test.IsBest != BestCriteria.Manual &&
+        if (test.Stage == stage && test.Type == TestType.ForcedSpirometry && test.IsBest != BestCriteria.IndividualBest &&
             !test.Excluded)
         {
           foundValid = true;
@@ -75,7 +76,7 @@ namespace LorveTor.Business.Spirometry.TestAcceptibility
       foreach (var iTest in examination.Tests)
       {
         var test = (SpirometryTest) iTest;
-        if (test.Stage == stage && test.Type == TestType.AtsWorsening && test.IsBest != BestCriteria.Manual &&
+        if (test.Stage == stage && test.Type == TestType.ForcedSpirometry && test.IsBest != BestCriteria.IndividualBest &&
             !test.Excluded)
         {
           // Tests are skipped by Id, not by value, so an equal FVC on another test still counts as
@@ -132,7 +133,7 @@ namespace LorveTor.Business.Spirometry.TestAcceptibility
         // This list keeps excluded tests so their flags are reset to not acceptable and not usable
         // instead of keeping stale values.
         var tests = ((IEnumerable<ITest>) examination.Tests)
-          .Where(t => t.Stage == stage && t.Type == TestType.AtsWorsening && t.IsBest != BestCriteria.Manual).ToList();
+          .Where(t => t.Stage == stage && t.Type == TestType.ForcedSpirometry && t.IsBest != BestCriteria.IndividualBest).ToList();
         // Each item is cast to SpirometryForcedTest, so every matching test must be that type or
         // the loop throws.
         foreach (SpirometryForcedTest test in tests)

@@ -3,7 +3,6 @@ using static LorveTor.Business.Spirometry.Best.ForcedBestCriteria;
 using static LorveTor.Business.Spirometry.Best.RelaxedBestCriteria;
 using LorveTor.Business.Spirometry.NormalValues;
 using NormalValue = LorveTor.Business.Spirometry.NormalValues.NormalValue;
-using VitalStatistics = LorveTor.Business.Spirometry.NormalValues.VitalStatistics;
 using LorveTor.Business.Spirometry.Best;
 
 namespace LorveTor.Business.Spirometry.Interpretations.Artp
@@ -44,7 +43,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
             // chosen reference set; it stays false for a patient outside every age band.
             var oorVital = false;
 
-            if (_patient.NormalValueSet == NormalValueSetType.ECCS_1993)
+            if (_patient.NormalValueSet == NormalValueSetType.Eccs)
             {
                 // Age and height are checked as a pair: an age outside both bands leaves the flag
                 // false whatever the height, so a 90-year-old under ECCS_1993 is out of range.
@@ -55,7 +54,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.ECCS_1993_update)
+            else if (_patient.NormalValueSet == NormalValueSetType.EccsZapletal)
             {
                 if (_patient.Age >= 18 && _patient.Age <= 85)
                 { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
@@ -64,21 +63,21 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.ECCS_2020)
+            else if (_patient.NormalValueSet == NormalValueSetType.GliGlobal)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
                 { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.GLI)
+            else if (_patient.NormalValueSet == NormalValueSetType.Gli)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
                 { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.NHANES_3)
+            else if (_patient.NormalValueSet == NormalValueSetType.Austrian)
             {
                 // A gender other than Male or Female matches neither branch, so under NHANES_3 it
                 // is always reported as out of range.
@@ -109,17 +108,17 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
 
 
             var best = new ForcedBestTestCalculator(_examination, IndividualBest);
-            var indBest = best.GetIndBestValues(stage, TestType.Forced) as SpirometryForcedTest;
+            var indBest = best.GetIndBestValues(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
             // The relaxed best test is optional; when it is null, the forced FVC and the FVC
             // reference are used in its place.
-            var indBestR = best.GetBestTest(stage, TestType.Relaxed) as SpirometryRelaxedTest;
+            var indBestR = best.GetBestTest(stage, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
             if (indBest == null || _predFev1 == null || _predFvc == null || _predVc == null)
             {
                 result.Value = InterpretationType.NotEnoughInformation;
                 return result;
             }
 
-            var tests = exam.GetTests(TestType.Forced).OfType<SpirometryForcedTest>();
+            var tests = exam.GetTests(TestType.ForcedSpirometry).OfType<SpirometryForcedTest>();
             // Even with an individual best available, the stage must still hold at least one
             // forced test in the exam passed in, which can be a different object from
             // _examination.

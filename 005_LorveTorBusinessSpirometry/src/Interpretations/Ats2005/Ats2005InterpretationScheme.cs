@@ -52,7 +52,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
         {
             var i = new Interpretation(InterpretationSchemeType.Ats2005, InterpretationType.None, stage);
             bool rangesOk = false;
-            if (_patient.NormalValueSet == NormalValueSetType.Knudsen)
+            if (_patient.NormalValueSet == NormalValueSetType.Eccs)
             {
                 if ((_patient.Age >= 18 && _patient.Age <= 85 && _patient.Height >= 130 && _patient.Height <= 200) ||
                      (_patient.Age >= 5 && _patient.Age <= 17 && _patient.Height >= 90 && _patient.Height <= 200))
@@ -63,7 +63,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.Miller)
+            else if (_patient.NormalValueSet == NormalValueSetType.EccsZapletal)
             {
                 if ((_patient.Age >= 18 && _patient.Age <= 85 && _patient.Height >= 130 && _patient.Height <= 200) ||
                      (_patient.Age >= 6 && _patient.Age <= 17 && _patient.Height >= 115 && _patient.Height <= 180))
@@ -74,7 +74,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.Hankinson)
+            else if (_patient.NormalValueSet == NormalValueSetType.GliGlobal)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95 && _patient.Height >= 50 && _patient.Height <= 250)
                     rangesOk = true;
@@ -84,7 +84,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.MillerKnudsenSaltvik)
+            else if (_patient.NormalValueSet == NormalValueSetType.Gli)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95 && _patient.Height >= 50 && _patient.Height <= 250)
                     rangesOk = true;
@@ -94,7 +94,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.Nhanes3)
+            else if (_patient.NormalValueSet == NormalValueSetType.Austrian)
             {
                 if (_patient.Gender == Gender.Male)
                 {
@@ -123,8 +123,8 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
             }
 
             var fbc = new ForcedBestTestCalculator(_examination, ForcedBestCriteria.IndividualBest);
-            var fvcBest = fbc.GetIndBestValues(stage, TestType.Forced) as SpirometryForcedTest;
-            var vcBest = fbc.GetBestTest(stage, TestType.Relaxed) as SpirometryRelaxedTest;
+            var fvcBest = fbc.GetIndBestValues(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
+            var vcBest = fbc.GetBestTest(stage, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
 
             if (fvcBest == null || _predFev1 == null || _predFvc == null || _predVc == null)
             {
@@ -134,7 +134,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
 
             // The stage must have at least one forced test in the exam passed in, even when the
             // stored examination already produced a best forced test.
-            if (exam.GetTests(TestType.Forced).OfType<SpirometryForcedTest>().Count(forcedTest => forcedTest.Stage == stage) == 0)
+            if (exam.GetTests(TestType.ForcedSpirometry).OfType<SpirometryForcedTest>().Count(forcedTest => forcedTest.Stage == stage) == 0)
             {
                 i.Value = InterpretationType.NotEnoughInformation;
                 return i;

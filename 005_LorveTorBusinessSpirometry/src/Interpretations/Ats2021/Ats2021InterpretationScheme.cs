@@ -3,7 +3,6 @@ using static LorveTor.Business.Spirometry.Best.ForcedBestCriteria;
 using static LorveTor.Business.Spirometry.Best.RelaxedBestCriteria;
 using LorveTor.Business.Spirometry.NormalValues;
 using NormalValue = LorveTor.Business.Spirometry.NormalValues.NormalValue;
-using VitalStatistics = LorveTor.Business.Spirometry.NormalValues.VitalStatistics;
 using LorveTor.Business.Spirometry.Best;
 
 namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
@@ -40,7 +39,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
             var result = new Interpretation(InterpretationSchemeType.Ats2021, InterpretationType.None, stage);
             var oorVital = false;
 
-            if (_patient.NormalValueSet == NormalValueSetType.ECCS_1993)
+            if (_patient.NormalValueSet == NormalValueSetType.Eccs)
             {
                 if (_patient.Age >= 18 && _patient.Age <= 85)
                 { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
@@ -49,7 +48,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.ECCS_1993_update)
+            else if (_patient.NormalValueSet == NormalValueSetType.EccsZapletal)
             {
                 if (_patient.Age >= 18 && _patient.Age <= 85)
                 { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
@@ -58,21 +57,21 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.ECCS_2020)
+            else if (_patient.NormalValueSet == NormalValueSetType.GliGlobal)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
                 { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.GLI)
+            else if (_patient.NormalValueSet == NormalValueSetType.Gli)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
                 { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
 
                 if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.NHANES_3)
+            else if (_patient.NormalValueSet == NormalValueSetType.Austrian)
             {
                 if (_patient.Gender == Gender.Male)
                 {
@@ -99,7 +98,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
 
             
             var best = new ForcedBestTestCalculator(_examination, IndividualBest);
-            var indBest = best.GetIndBestValues(stage, TestType.Forced) as SpirometryForcedTest;
+            var indBest = best.GetIndBestValues(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
             // The FEV1/FVC reference is not checked here, so a null one reaches the LowerLimit
             // read below.
             if (indBest == null || _predFev1 == null || _predFvc == null)
@@ -108,7 +107,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
                 return result;
             }
 
-            var tests = exam.GetTests(TestType.Forced).OfType<SpirometryForcedTest>();
+            var tests = exam.GetTests(TestType.ForcedSpirometry).OfType<SpirometryForcedTest>();
             if (tests.Count(forcedTest => forcedTest.Stage == stage) == 0)
             {
                 result.Value = InterpretationType.NotEnoughInformation;

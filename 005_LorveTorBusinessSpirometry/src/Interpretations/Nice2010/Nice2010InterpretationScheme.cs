@@ -51,7 +51,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
             bool rangesOk = false;
             // Each reference set is only valid within its own age and height ranges; outside them
             // the result is VitalStatisticsOutOfRange and no grading is done.
-            if (_patient.NormalValueSet == NormalValueSetType.Knudsen)
+            if (_patient.NormalValueSet == NormalValueSetType.Eccs)
             {
                 if ((_patient.Age >= 18 && _patient.Age <= 85 && _patient.Height >= 130 && _patient.Height <= 200) ||
                      (_patient.Age >= 5 && _patient.Age <= 17 && _patient.Height >= 90 && _patient.Height <= 200))
@@ -62,7 +62,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.Miller)
+            else if (_patient.NormalValueSet == NormalValueSetType.EccsZapletal)
             {
                 if ((_patient.Age >= 18 && _patient.Age <= 85 && _patient.Height >= 130 && _patient.Height <= 200) ||
                      (_patient.Age >= 6 && _patient.Age <= 17 && _patient.Height >= 115 && _patient.Height <= 180))
@@ -73,7 +73,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.Hankinson)
+            else if (_patient.NormalValueSet == NormalValueSetType.GliGlobal)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95 && _patient.Height >= 50 && _patient.Height <= 250)
                     rangesOk = true;
@@ -83,7 +83,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.MillerKnudsenSaltvik)
+            else if (_patient.NormalValueSet == NormalValueSetType.Gli)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95 && _patient.Height >= 50 && _patient.Height <= 250)
                     rangesOk = true;
@@ -93,7 +93,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
                     return i;
                 }
             }
-            else if (_patient.NormalValueSet == NormalValueSetType.Nhanes3)
+            else if (_patient.NormalValueSet == NormalValueSetType.Austrian)
             {
                 // NHANES III limits depend on gender; any other gender leaves rangesOk false and
                 // ends out of range.
@@ -125,8 +125,8 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
             }
 
             var fbc = new ForcedBestTestCalculator(_examination, ForcedBestCriteria.IndividualBest);
-            var fvcBest = fbc.GetIndBestValues(stage, TestType.Forced) as SpirometryForcedTest;
-            var vcBest = fbc.GetBestTest(stage, TestType.Relaxed) as SpirometryRelaxedTest;
+            var fvcBest = fbc.GetIndBestValues(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
+            var vcBest = fbc.GetBestTest(stage, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
 
             // Without a best forced test or any of these reference values the ratios below cannot
             // be formed.

@@ -27,7 +27,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
         IMeasurement FVC = test.GetMeasurement(SpirometryParameter.Fvc);
         // Only earlier tests in the same stage count, and excluded ones are included; the loop
         // casts each to SpirometryForcedTest.
-        List<ITest> tests = exam.Tests.Where(t => t.Type == TestType.AtsWorsening &&
+        List<ITest> tests = exam.Tests.Where(t => t.Type == TestType.ForcedSpirometry &&
                                                   t.Stage == test.Stage && t.DateTime < test.DateTime).ToList();
 
         double maxPrevFVC = 0.0;

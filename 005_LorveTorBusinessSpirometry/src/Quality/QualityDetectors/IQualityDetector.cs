@@ -1,4 +1,3 @@
-using LorveTor.Business.Spirometry.IndicesCalculation;
 
 namespace LorveTor.Business.Spirometry.Quality.QualityDetectors
 {

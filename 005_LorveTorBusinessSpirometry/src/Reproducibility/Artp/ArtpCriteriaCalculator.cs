@@ -27,9 +27,9 @@ namespace LorveTor.Business.Spirometry.Reproducibility.Artp
             get { return minGoodTests; }
         }
 
-        public override LorveTor.Business.Spirometry.AcceptanceCriteriaTypes Type 
+        public override LorveTor.Business.AcceptanceCriteriaTypes Type 
         { 
-            get { return LorveTor.Business.Spirometry.AcceptanceCriteriaTypes.ARTP;} 
+            get { return LorveTor.Business.AcceptanceCriteriaTypes.ARTP;} 
         }
 
         /// <summary>

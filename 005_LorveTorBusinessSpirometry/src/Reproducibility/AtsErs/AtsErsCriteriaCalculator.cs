@@ -19,9 +19,9 @@ namespace LorveTor.Business.Spirometry.Reproducibility.AtsErs
             get { return minGoodTests; }
         }
 
-        public override LorveTor.Business.Spirometry.AcceptanceCriteriaTypes Type 
+        public override LorveTor.Business.AcceptanceCriteriaTypes Type 
         { 
-            get { return LorveTor.Business.Spirometry.AcceptanceCriteriaTypes.ATSERS;} 
+            get { return LorveTor.Business.AcceptanceCriteriaTypes.ATSERS;} 
         }
 
         /// <summary>

@@ -22,9 +22,9 @@ namespace LorveTor.Business.Spirometry.Reproducibility.AtsErs2019
             get { return minGoodTests; }
         }
 
-        public override LorveTor.Business.Spirometry.AcceptanceCriteriaTypes Type 
+        public override LorveTor.Business.AcceptanceCriteriaTypes Type 
         { 
-            get { return LorveTor.Business.Spirometry.AcceptanceCriteriaTypes.ATSERS2019;} 
+            get { return LorveTor.Business.AcceptanceCriteriaTypes.ATSERS2019;} 
         }
 
         /// <summary>

@@ -19,9 +19,9 @@ namespace LorveTor.Business.Spirometry.Reproducibility.Bts
             get { return minGoodTests; }
         }
 
-        public override LorveTor.Business.Spirometry.AcceptanceCriteriaTypes Type 
+        public override LorveTor.Business.AcceptanceCriteriaTypes Type 
         { 
-            get { return LorveTor.Business.Spirometry.AcceptanceCriteriaTypes.Bts;} 
+            get { return LorveTor.Business.AcceptanceCriteriaTypes.BTS;} 
         }
 
         /// <summary>

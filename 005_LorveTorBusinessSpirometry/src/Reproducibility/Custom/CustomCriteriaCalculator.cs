@@ -15,9 +15,9 @@ namespace LorveTor.Business.Spirometry.Reproducibility.Custom
             this.rp = resProv;
         }
 
-        public override LorveTor.Business.Spirometry.AcceptanceCriteriaTypes Type 
+        public override LorveTor.Business.AcceptanceCriteriaTypes Type 
         { 
-            get { return LorveTor.Business.Spirometry.AcceptanceCriteriaTypes.Custom; } 
+            get { return LorveTor.Business.AcceptanceCriteriaTypes.Custom; } 
         }
 
         public override int MinimumGoodTests
