@@ -5,7 +5,6 @@ using LorveTor.Wpf.Mvvm;
 using System.Windows.Input;
 using SpiroConnectPcSoftware.ViewModels.Devices;
 using SpiroConnectPcSoftware.Views.Devices;
-using LorveTor.Common.Static;
 using System.IO.Ports;
 
 namespace SpiroConnectPcSoftware.ViewModels.General

@@ -51,7 +51,7 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                 // Designer sample data only. Outside design mode the connection state starts at
                 // the enum default.
                 DeviceConnectionState = DeviceConnectionState.Connected;
-                NormalValueSet = NormalValueSetType.Caucasian;
+                NormalValueSet = NormalValueSetType.Eccs;
                 CurrentPatient = new Patient(normalValueSet) { FirstName = "John", LastName = "Smith" };
             }
 
@@ -102,8 +102,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
             {
                 // Throws when no patient is selected, because currentPatient is dereferenced
                 // without a null check.
-                if (currentPatient.NormalValueSet == NormalValueSetType.Caucasian ||
-                    currentPatient.NormalValueSet == NormalValueSetType.Gambian)
+                if (currentPatient.NormalValueSet == NormalValueSetType.Eccs ||
+                    currentPatient.NormalValueSet == NormalValueSetType.EccsZapletal)
                 {
                     //will only show for Caucasian/Gambian patients who are over 18
                     if (currentPatient.Age >= 18) return true;
@@ -122,7 +122,7 @@ namespace SpiroConnectPcSoftware.ViewModels.General
             {
                 // Also dereferences currentPatient without a null check. Ethnicity is hidden only
                 // for user-defined sets.
-                if (currentPatient.NormalValueSet == NormalValueSetType.UserDefined) return false;
+                if (currentPatient.NormalValueSet == NormalValueSetType.Undefined) return false;
                 return true;                
             }
         }
@@ -146,9 +146,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
         /// <param name="portName">Name of the port if the connection is on, null otherwise</param>
         private void OnConnected(bool on, string portName)
         {
-            // A disconnect maps to NoPatientSelected, not to a separate disconnected value. Every
-            // state except Connected is shown as disconnected.
-            DeviceConnectionState = on ? DeviceConnectionState.Connected : DeviceConnectionState.NoPatientSelected;
+            // Every state except Connected is shown as disconnected.
+            DeviceConnectionState = on ? DeviceConnectionState.Connected : DeviceConnectionState.Disconnected;
         }
 
         /// <summary>

@@ -83,7 +83,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
 
                 // VC is always added to the forced list too, whatever its test type. If VC were
                 // itself a forced parameter it would appear twice.
-                if (param == SpirometryParameter.VC)
+                if (param == SpirometryParameter.Vc)
                 {
                     var localizedString = ip.GetString("Param" + param.ToString());
                     var displayParam =
@@ -102,7 +102,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
             foreach (SpirometryParameter param in Enum.GetValues(typeof(SpirometryParameter)))
             {
                 //Ignore VC...
-                if (param == SpirometryParameter.VC)
+                if (param == SpirometryParameter.Vc)
                     continue;
 
                 var info = ParameterProperties.GetInfo(param);

@@ -41,9 +41,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
             // value the model can hold, or the selection getter falls back to the default pair.
             DateDisplayFormatTypes = new ObservableCollection<KeyValuePair<DateDisplayFormat, string>>()
             {
-                new KeyValuePair<DateDisplayFormat, string>(DateDisplayFormat.MonthDayYear, resource.GetString("DateFormatUs")),
-                new KeyValuePair<DateDisplayFormat, string>(DateDisplayFormat.DayMonthYear, resource.GetString("DateFormatEu")),
-                new KeyValuePair<DateDisplayFormat, string>(DateDisplayFormat.YearMonthDay, resource.GetString("DateFormatUni")),
+                new KeyValuePair<DateDisplayFormat, string>(DateDisplayFormat.American, resource.GetString("DateFormatUs")),
+                new KeyValuePair<DateDisplayFormat, string>(DateDisplayFormat.European, resource.GetString("DateFormatEu")),
+                new KeyValuePair<DateDisplayFormat, string>(DateDisplayFormat.Universal, resource.GetString("DateFormatUni")),
             };
             DateSeparatorTypes = new ObservableCollection<KeyValuePair<DateDisplaySeparator, string>>()
             {

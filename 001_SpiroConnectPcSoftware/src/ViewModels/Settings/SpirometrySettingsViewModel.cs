@@ -34,9 +34,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
             ForcedBestCriteriaTypes = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<ForcedBestCriteria, string>>()
                 {
                     new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.Fev1AndFvc, resourceProvider.GetString("Fev1AndFvc")),
-                    new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.ParamFev1, resourceProvider.GetString("ParamFev1")),
-                    new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.ParamFvc, resourceProvider.GetString("ParamFvc")),
-                    new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.ParamPef, resourceProvider.GetString("ParamPef"))
+                    new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.Fev1, resourceProvider.GetString("ParamFev1")),
+                    new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.Fvc, resourceProvider.GetString("ParamFvc")),
+                    new KeyValuePair<ForcedBestCriteria, string>(ForcedBestCriteria.Pef, resourceProvider.GetString("ParamPef"))
                 };
 
             NormalValueSetTypeTypes = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<NormalValueSetType, string>>()
@@ -45,17 +45,17 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
                     new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.EccsZapletal, resourceProvider.GetString("NormalValueSetEccsZapletal")),
                     new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.Gli, resourceProvider.GetString("NormalValueSetGLI")),
                     new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.GliGlobal, resourceProvider.GetString("NormalValueSetGLIGlobal")),
-                    new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.AustrianSouth, resourceProvider.GetString("NormalValueSetAustrian"))
+                    new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.Austrian, resourceProvider.GetString("NormalValueSetAustrian"))
                 };
 
-            // CustomCriteria must stay in this list. IsCustomAcceptanceCriteria can only become
+            // Custom must stay in this list. IsCustomAcceptanceCriteria can only become
             // true when it is selectable, and the custom tolerance fields depend on that.
             AcceptanceCriteria = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<AcceptanceCriteriaTypes, string>>()
                 {
-                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.AtsErs2019, resourceProvider.GetString("AcceptanceCriteriaATSERS2019")),
-                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.BreatheCritUk, resourceProvider.GetString("AcceptanceCriteriaBTS")),
-                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.ArTpAustralia, resourceProvider.GetString("AcceptanceCriteriaARTP")),
-                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.CustomCriteria, resourceProvider.GetString("AcceptanceCriteriaCustom"))
+                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.ATSERS2019, resourceProvider.GetString("AcceptanceCriteriaATSERS2019")),
+                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.BTS, resourceProvider.GetString("AcceptanceCriteriaBTS")),
+                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.ARTP, resourceProvider.GetString("AcceptanceCriteriaARTP")),
+                    new KeyValuePair<AcceptanceCriteriaTypes, string>(AcceptanceCriteriaTypes.Custom, resourceProvider.GetString("AcceptanceCriteriaCustom"))
                 };
 
             NormalValueGraphDisplayTypes = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<NormalValueGraphDisplayType, string>>()
@@ -70,8 +70,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
             InterpretationSchemeTypes = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<InterpretationSchemeType, string>>()
                 { 
                     new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.Ats2021, resourceProvider.GetString("InterpretationAts2021")),
-                    new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.Ats, resourceProvider.GetString("InterpretationAts2005")),
-                    new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.Nice, resourceProvider.GetString("InterpretationNice2010")),
+                    new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.Ats2005, resourceProvider.GetString("InterpretationAts2005")),
+                    new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.Nice2010, resourceProvider.GetString("InterpretationNice2010")),
                     new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.Artp, resourceProvider.GetString("InterpretationArtp")),
                     new KeyValuePair<InterpretationSchemeType, string>(InterpretationSchemeType.None, resourceProvider.GetString("InterpretationNone"))
                 };
@@ -80,21 +80,21 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
                 {
                     new KeyValuePair<TrendOptionEnum, string>(TrendOptionEnum.AbsoluteValues, resourceProvider.GetString("TrendAbsoluteValues")),
                     new KeyValuePair<TrendOptionEnum, string>(TrendOptionEnum.PredictedPercentage, resourceProvider.GetString("TrendPredictedPercentage")),
-                    new KeyValuePair<TrendOptionEnum, string>(TrendOptionEnum.PredictedZscore, resourceProvider.GetString("TrendPredictedZscore"))
+                    new KeyValuePair<TrendOptionEnum, string>(TrendOptionEnum.PredictedZScore, resourceProvider.GetString("TrendPredictedZscore"))
                 };
 
             TrendStageDisplayOptions = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<TrendStageOptionEnum, string>>()
                 {
-                    new KeyValuePair<TrendStageOptionEnum, string>(TrendStageOptionEnum.DisplayAllStages, resourceProvider.GetString("TrendAllStages")),
-                    new KeyValuePair<TrendStageOptionEnum, string>(TrendStageOptionEnum.DisplayBaseOnly, resourceProvider.GetString("TrendBaseOnly")),
-                    new KeyValuePair<TrendStageOptionEnum, string>(TrendStageOptionEnum.DisplayPostOnly, resourceProvider.GetString("TrendPostOnly"))
+                    new KeyValuePair<TrendStageOptionEnum, string>(TrendStageOptionEnum.AllStages, resourceProvider.GetString("TrendAllStages")),
+                    new KeyValuePair<TrendStageOptionEnum, string>(TrendStageOptionEnum.BaseOnly, resourceProvider.GetString("TrendBaseOnly")),
+                    new KeyValuePair<TrendStageOptionEnum, string>(TrendStageOptionEnum.PostOnly, resourceProvider.GetString("TrendPostOnly"))
                 };
 
             // Only two incentive games are offered. If the model holds any other
             // IncentiveOptionEnum value, ChildIncentiveOption returns a default pair.
             IncentiveDisplayOption = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<IncentiveOptionEnum, string>>()
                 {
-                    new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.PowerBuilding, resourceProvider.GetString("IncentivePowerBuilding")),
+                    new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BuildingElectricity, resourceProvider.GetString("IncentivePowerBuilding")),
                     new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BlowDandelion, resourceProvider.GetString("IncentiveBlowDandelion"))
                 };
         }
@@ -179,12 +179,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
         {
             // Goes through the list lookup. If the model's criteria were missing from
             // AcceptanceCriteria, the default pair's key would be compared instead.
-            get { return SelectedAcceptanceCriteria.Key == AcceptanceCriteriaTypes.CustomCriteria; }
+            get { return SelectedAcceptanceCriteria.Key == AcceptanceCriteriaTypes.Custom; }
         }
 
         /// <summary>
         /// The three custom acceptance values are kept in the model whatever criteria is selected.
-        /// Switching away from CustomCriteria does not clear them.
+        /// Switching away from Custom does not clear them.
         /// </summary>
         public ushort CustomAcceptanceNumberOfTests
         {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using SpiroConnectPcSoftware.ViewModels.Base;
 
 
 namespace SpiroConnectPcSoftware.Views.Updates {
