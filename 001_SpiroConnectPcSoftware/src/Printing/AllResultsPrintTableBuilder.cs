@@ -5,11 +5,11 @@ using System.Linq;
 using LorveTor.Business;
 using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.Display;
-using LorveTor.Business.Spirometry.Display.DecimalValueFormatters;
 using LorveTor.Common;
 using LorveTor.WindowsForms.Printing;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Results;
+using SpiroConnectPcSoftware.ViewModels.Tests;
 
 namespace SpiroConnectPcSoftware.Printing
 {
@@ -99,11 +99,11 @@ namespace SpiroConnectPcSoftware.Printing
                     // third test taken after bronchodilator 1 reads PostBd + "1_3". Stages other
                     // than the two final post stages count as base.
                     string title = rp.GetString("Base") + "_" + testOrder;
-                    if (spirometryTest.Stage == (int)SpirometryStage.FinalPostBd1)
+                    if (spirometryTest.Stage == (int)TestStage.Post1)
                     {
                         title = rp.GetString("PostBd") + "1_" + testOrder;
                     }
-                    else if (spirometryTest.Stage == (int)SpirometryStage.FinalPostBd2)
+                    else if (spirometryTest.Stage == (int)TestStage.Post2)
                     {
                         title = rp.GetString("PostBd") + "2_" + testOrder;
                     }
@@ -115,7 +115,7 @@ namespace SpiroConnectPcSoftware.Printing
                     table.Rows.Add(new PrintTable.Row(new string[] { title, timestamp }));
                     table.Rows.Add(new PrintTable.Row(new string[] { rp.GetString("Param"), rp.GetString("Value"), rp.GetString("PercentPred"), rp.GetString("zScore"), rp.GetString("Percentile"), rp.GetString("Normal"), rp.GetString("NormalLln"), rp.GetString("stDev") }));
 
-                    if (spirometryTest.Type == TestType.Forced)
+                    if (spirometryTest.Type == TestType.ForcedSpirometry)
                     {
                         // The same test is passed as all three compiler arguments, so each forced
                         // test is evaluated on its own rather than against other tests of the
@@ -123,12 +123,12 @@ namespace SpiroConnectPcSoftware.Printing
                         IList<DisplayMeasurement> baseDisplayMeasurements = displayMeasurementCompiler.Compile((SpirometryForcedTest)spirometryTest, (SpirometryForcedTest)spirometryTest, (SpirometryForcedTest)spirometryTest, null, null, null, exam.Patient);
                         // Parameters are printed in DisplayIndex order, not in the order the
                         // settings dictionary holds them.
-                        foreach (KeyValuePair<SpirometryParameter, Boolean> displayParam in settings.SpirometrySettings.DisplayParameters.OrderBy(o => o.Key.GetInfo().DisplayIndex))
+                        foreach (KeyValuePair<SpirometryParameter, Boolean> displayParam in settings.SpirometrySettings.DisplayParameters.OrderBy(o => ParameterProperties.GetInfo(o.Key).DisplayIndex))
                         {
-                            // Corr is printed whenever it is in the settings, even when switched
+                            // VC is printed whenever it is in the settings, even when switched
                             // off or not a forced parameter. All other parameters need to be
                             // enabled and forced.
-                            if ((displayParam.Value && displayParam.Key.GetInfo().TestType == ParameterType.Forced) || displayParam.Key == SpirometryParameter.Corr)
+                            if ((displayParam.Value && ParameterProperties.GetInfo(displayParam.Key).TestType == ParameterType.Forced) || displayParam.Key == SpirometryParameter.Vc)
                             {
 
                                 DisplayMeasurement baseDisplayMeasurement = baseDisplayMeasurements.FirstOrDefault(o => o.Parameter == displayParam.Key);
@@ -155,9 +155,9 @@ namespace SpiroConnectPcSoftware.Printing
                     // Any test that is not forced goes through the relaxed overload with the same
                     // single-test arguments.
                     IList<DisplayMeasurement> baseDisplayMeasurements2 = displayMeasurementCompiler.Compile((SpirometryRelaxedTest)spirometryTest, (SpirometryRelaxedTest)spirometryTest, (SpirometryRelaxedTest)spirometryTest, null, exam.Patient);
-                    foreach (KeyValuePair<SpirometryParameter, Boolean> displayParam in settings.SpirometrySettings.DisplayParameters.OrderBy(o => o.Key.GetInfo().DisplayIndex))
+                    foreach (KeyValuePair<SpirometryParameter, Boolean> displayParam in settings.SpirometrySettings.DisplayParameters.OrderBy(o => ParameterProperties.GetInfo(o.Key).DisplayIndex))
                     {
-                        if (displayParam.Value && displayParam.Key.GetInfo().TestType == ParameterType.Relaxed)
+                        if (displayParam.Value && ParameterProperties.GetInfo(displayParam.Key).TestType == ParameterType.Relaxed)
                         {
 
                             DisplayMeasurement baseDisplayMeasurement = baseDisplayMeasurements2.FirstOrDefault(o => o.Parameter == displayParam.Key);

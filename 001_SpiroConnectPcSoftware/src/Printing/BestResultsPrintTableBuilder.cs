@@ -52,16 +52,16 @@ namespace SpiroConnectPcSoftware.Printing
                 // above zero; a zero or missing value in every stage suppresses the whole relaxed
                 // table.
                 bool displayVEParams = false;
-                var vitalCap = preRelaxed?.GetMeasurement(SpirometryParameter.VitalCapacity);
+                var vitalCap = preRelaxed?.GetMeasurement(SpirometryParameter.Vc);
                 if (vitalCap != null && vitalCap.Value > 0) displayVEParams = true;
 
-                vitalCap = post1Relaxed?.GetMeasurement(SpirometryParameter.VitalCapacity);
+                vitalCap = post1Relaxed?.GetMeasurement(SpirometryParameter.Vc);
                 if (vitalCap != null && vitalCap.Value > 0) displayVEParams = true;
 
-                vitalCap = post2Relaxed?.GetMeasurement(SpirometryParameter.VitalCapacity);
+                vitalCap = post2Relaxed?.GetMeasurement(SpirometryParameter.Vc);
                 if (vitalCap != null && vitalCap.Value > 0) displayVEParams = true;
 
-                if (testType == TestType.Forced || (testType == TestType.Relaxed && displayVEParams))
+                if (testType == TestType.ForcedSpirometry || (testType == TestType.RelaxedSpirometry && displayVEParams))
                 {
                     table.Columns.Add(new PrintTable.Column(BestResultTableColumns.ColumnResultIndice, rp.GetString("Param"), 208, StringAlignment.Near, StringAlignment.Near, true, CustomPrintDocument.fontTableTitle, Color.Transparent, Color.Transparent));
                     table.Columns.Add(new PrintTable.Column(BestResultTableColumns.ColumnResultBase, rp.GetString("Base"), 130, StringAlignment.Center, StringAlignment.Center));
@@ -101,7 +101,7 @@ namespace SpiroConnectPcSoftware.Printing
                     // Forced rows compare each post stage against the baseline forced test and
                     // pass relaxed tests as well; stage 2 reuses the first post relaxed test as
                     // its relaxed counterpart.
-                    if (testType == TestType.Forced)
+                    if (testType == TestType.ForcedSpirometry)
                     {
                         IList<DisplayMeasurement> strPreMeasurements = displayMeasurementCompiler.Compile(pre, pre, pre, pre, preRelaxed, preRelaxed, exam.Patient, null);
                         IList<DisplayMeasurement> strPost1Measurements = displayMeasurementCompiler.Compile(post1, pre, post1, post1, preRelaxed, post1Relaxed, exam.Patient, null);
@@ -114,7 +114,7 @@ namespace SpiroConnectPcSoftware.Printing
                             // PEF is always included in the forced table, even when its display
                             // setting is off; other parameters need the setting on and a forced
                             // expiratory type.
-                            if ((displayParam.Value && ParameterProperties.GetInfo(displayParam.Key).TestType == ParameterType.ForcedExpiratory) || displayParam.Key == SpirometryParameter.PEF)
+                            if ((displayParam.Value && ParameterProperties.GetInfo(displayParam.Key).TestType == ParameterType.Forced) || displayParam.Key == SpirometryParameter.Pef)
                             {
                                 DisplayMeasurement preResult = strPreMeasurements.FirstOrDefault(o => o.Parameter == displayParam.Key);
                                 DisplayMeasurement post1Result = strPost1Measurements.FirstOrDefault(o => o.Parameter == displayParam.Key);
@@ -140,7 +140,7 @@ namespace SpiroConnectPcSoftware.Printing
 
                         foreach (var displayParam in (from o in settings.SpirometrySettings.DisplayParameters orderby ParameterProperties.GetInfo(o.Key).DisplayIndex select o))
                         {
-                            if (displayParam.Value && ParameterProperties.GetInfo(displayParam.Key).TestType == ParameterType.VitalCapacity)
+                            if (displayParam.Value && ParameterProperties.GetInfo(displayParam.Key).TestType == ParameterType.Relaxed)
                             {
                                 DisplayMeasurement preResult = vePreMeasurements.FirstOrDefault(o => o.Parameter == displayParam.Key);
                                 DisplayMeasurement postResult = vePostMeasurements.FirstOrDefault(o => o.Parameter == displayParam.Key);
@@ -156,7 +156,7 @@ namespace SpiroConnectPcSoftware.Printing
                         }
                     }
 
-                    if (testType == TestType.Forced)
+                    if (testType == TestType.ForcedSpirometry)
                     {
                         // The explanation line uses the same colour as below-limit values, so the
                         // two must be changed together.

@@ -27,20 +27,20 @@ namespace SpiroConnectPcSoftware.Printing
                 // Under the ATS best values criterion, the single best test replaces the combined
                 // best values for each stage; for other criteria the best values result is kept.
                 var ftsCalculator = new ForcedBestTestCalculator(exam, _settings.SpirometrySettings.ForcedBestCriteria);
-                var bestPre = ftsCalculator.GetIndBestValues(0, TestType.Forced) as SpirometryForcedTest;
-                if (_settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.ATSBestValues)
+                var bestPre = ftsCalculator.GetIndBestValues(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
+                if (_settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
                 {
-                    bestPre = ftsCalculator.GetIndBestTest(0, TestType.Forced) as SpirometryForcedTest;
+                    bestPre = ftsCalculator.GetIndBestTest(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
                 }
-                var bestPost1 = ftsCalculator.GetIndBestValues(1, TestType.Forced) as SpirometryForcedTest;
-                if (_settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.ATSBestValues)
+                var bestPost1 = ftsCalculator.GetIndBestValues(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
+                if (_settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
                 {
-                    bestPost1 = ftsCalculator.GetIndBestTest(1, TestType.Forced) as SpirometryForcedTest;
+                    bestPost1 = ftsCalculator.GetIndBestTest(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
                 }
-                var bestPost2 = ftsCalculator.GetIndBestValues(2, TestType.Forced) as SpirometryForcedTest;
-                if (_settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.ATSBestValues)
+                var bestPost2 = ftsCalculator.GetIndBestValues(2, TestType.ForcedSpirometry) as SpirometryForcedTest;
+                if (_settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
                 {
-                    bestPost2 = ftsCalculator.GetIndBestTest(2, TestType.Forced) as SpirometryForcedTest;
+                    bestPost2 = ftsCalculator.GetIndBestTest(2, TestType.ForcedSpirometry) as SpirometryForcedTest;
                 }
                 if (bestPre != null)
                 {
@@ -65,9 +65,9 @@ namespace SpiroConnectPcSoftware.Printing
             // calculator.
             var ftsCalculator = new ForcedBestTestCalculator(exam, _settings.SpirometrySettings.ForcedBestCriteria);
             // Relaxed tests always use the best whole test, whatever the forced criterion is.
-            var bestPreRelaxed = ftsCalculator.GetBestTest(0, TestType.Relaxed) as SpirometryRelaxedTest;
-            var bestPost1Relaxed = ftsCalculator.GetBestTest(1, TestType.Relaxed) as SpirometryRelaxedTest;
-            var bestPost2Relaxed = ftsCalculator.GetBestTest(2, TestType.Relaxed) as SpirometryRelaxedTest;
+            var bestPreRelaxed = ftsCalculator.GetBestTest(0, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
+            var bestPost1Relaxed = ftsCalculator.GetBestTest(1, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
+            var bestPost2Relaxed = ftsCalculator.GetBestTest(2, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
             if (bestPreRelaxed != null)
             {
                 bestRelaxedTests.Add(0, bestPreRelaxed);

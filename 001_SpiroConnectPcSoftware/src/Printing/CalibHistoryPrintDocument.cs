@@ -22,10 +22,8 @@ namespace SpiroConnectPcSoftware.Printing
             : base(appName, appVersion, rp)
         {
             // Margins are in hundredths of an inch, so 50 gives half an inch on every side.
-            DefaultPageSettings.Margins.Top = 50;
-            DefaultPageSettings.Margins.Left = 50;
-            DefaultPageSettings.Margins.Right = 50;
-            DefaultPageSettings.Margins.Bottom = 50;
+            // Set as a whole: Mono reads the margins back only when a printer is installed.
+            DefaultPageSettings.Margins = new Margins(50, 50, 50, 50);
 
             DefaultPageSettings.Landscape = true;
             // Landscape is set both on the document defaults and on the printer's defaults, so

@@ -26,9 +26,9 @@ using LorveTor.Business.Spirometry.Best;
 using SpiroConnect;
 using System.Windows.Forms;
 using SpiroConnect.DataAccess.SqLite;
-using SpiroConnect.Printing;
 using SpiroConnectPcSoftware.ViewModels.Tests;
 using SpiroConnectPcSoftware.ViewModels.Trend;
+using LorveTor.Wpf;
 
 namespace SpiroConnectPcSoftware.Printing
 {
@@ -48,10 +48,8 @@ namespace SpiroConnectPcSoftware.Printing
 
 		public ExamPrintDocument(IPatient patient, SpirometryExamination exam, INormalValueSet normalValueSet, SpiroConnectSettings settings, string appName, string appVersion, IResourceProvider rp) : base(appName, appVersion, rp)
 		{
-			DefaultPageSettings.Margins.Top = 50;
-			DefaultPageSettings.Margins.Left = 50;
-			DefaultPageSettings.Margins.Right = 50;
-			DefaultPageSettings.Margins.Bottom = 50;
+			// Set as a whole: Mono reads the margins back only when a printer is installed.
+			DefaultPageSettings.Margins = new Margins(50, 50, 50, 50);
 
 			// Margins are in hundredths of an inch, so each side is 0.5 inch.
 			printTitle = true;
@@ -96,14 +94,14 @@ namespace SpiroConnectPcSoftware.Printing
 			ptPos.Y += (int)fontLabel.GetHeight(e.Graphics);
 			// Origin is not printed for the Thai reference set, but the row still moves down after
 			// BSA.
-			if (exam.Patient.NormalValueSet != NormalValueSetType.Thai)
+			if (exam.Patient.NormalValueSet != NormalValueSetType.GliGlobal)
 			{
 				PrintPatientField(e, rp.GetString("Origin"), patientFormatter.GetEthnicOrigin(patient), ptPos.Y, 0, 2);
 			}
 
 			PrintPatientField(e, rp.GetString("BSA"), patientFormatter.GetBsa(patient), ptPos.Y, 1, 2);
 			ptPos.Y += (int)fontLabel.GetHeight(e.Graphics);
-			if (exam.Patient.NormalValueSet == NormalValueSetType.LorveTor2016 || exam.Patient.NormalValueSet == NormalValueSetType.Wang2018)
+			if (exam.Patient.NormalValueSet == NormalValueSetType.Eccs || exam.Patient.NormalValueSet == NormalValueSetType.EccsZapletal)
 			{
 				if (exam.Patient.Age >= 18) // correction factor only relevant to adults
 				{
@@ -174,30 +172,30 @@ namespace SpiroConnectPcSoftware.Printing
 			AddPrintItem(printList, PrintForcedBestCriteria, e, dummyPrintPageEventArgs);
 			if (exam.isAts2019)
 			{
-				if (exam.Tests.Any(t => t.Type == TestType.Forced))
+				if (exam.Tests.Any(t => t.Type == TestType.ForcedSpirometry))
 				{
 					AddPrintItem(printList, PrintExamGrade, e, dummyPrintPageEventArgs);
 				}
 			}
-			if (exam.Tests.Any(t => t.Type == TestType.Relaxed))
+			if (exam.Tests.Any(t => t.Type == TestType.RelaxedSpirometry))
 			{
 				AddTablePrintItem(printList, PrintRelaxedTestSummary, BuildRelaxedTestSummaryTable(e, false), e, dummyPrintPageEventArgs);
 			}
-			if (exam.Tests.Any(t => t.Type == TestType.Forced))
+			if (exam.Tests.Any(t => t.Type == TestType.ForcedSpirometry))
 			{
 				AddTablePrintItem(printList, PrintForcedTestSummary, BuildForcedTestSummaryTable(e, false), e, dummyPrintPageEventArgs);
-				AddTablePrintItem(printList, PrintForcedSpiroIndices, BuildSpiroIndices(TestType.Forced,exam,settings, displayMeasurementCompiler, rp), e, dummyPrintPageEventArgs);
+				AddTablePrintItem(printList, PrintForcedSpiroIndices, BuildSpiroIndices(TestType.ForcedSpirometry,exam,settings, displayMeasurementCompiler, rp), e, dummyPrintPageEventArgs);
 				AddPrintItem(printList, PrintZScoreGraphSmall, e, dummyPrintPageEventArgs);
 			}
 			AddPrintItem(printList, PrintInterpretation, e, dummyPrintPageEventArgs);
 
-			if (exam.Tests.Any(t => t.Type == TestType.Forced))
+			if (exam.Tests.Any(t => t.Type == TestType.ForcedSpirometry))
 			{
 				AddPrintItem(printList, PrintForcedGraphsSmall, e, dummyPrintPageEventArgs);
 			}
-			if (exam.Tests.Any(t => t.Type == TestType.Relaxed))
+			if (exam.Tests.Any(t => t.Type == TestType.RelaxedSpirometry))
 			{
-				var relaxedSpiroIndicesTable = BuildSpiroIndices(TestType.Relaxed, exam, settings, displayMeasurementCompiler, rp);
+				var relaxedSpiroIndicesTable = BuildSpiroIndices(TestType.RelaxedSpirometry, exam, settings, displayMeasurementCompiler, rp);
 				// An empty relaxed indices table is skipped so that no bare title is printed.
 				if (relaxedSpiroIndicesTable.Rows.Count > 0)
 				{
@@ -248,7 +246,7 @@ namespace SpiroConnectPcSoftware.Printing
 			var thisExamTime = DateTime.Now.AddYears(-150);
 			foreach (SpirometryTest test in exam.Tests)
 			{
-				if (test.DateTime > thisExamTime && test.IsBest != BestCriteria.Ind2017)
+				if (test.DateTime > thisExamTime && test.IsBest != BestCriteria.IndividualBest)
 				{
 					thisExamTime = test.DateTime;
 				}
@@ -296,7 +294,7 @@ namespace SpiroConnectPcSoftware.Printing
 			var rect1 = new Rectangle(x, rect.Y + (int)fontSectionHeader.GetHeight(e.Graphics), width, rect.Height - (int)fontSectionHeader.GetHeight(e.Graphics));
 
 			// Volumetric z-scores are shown under every interpretation scheme except Ats2022.
-			var displayVolumetricZScore = settings.SpirometrySettings.InterpretationSchemeType != InterpretationSchemeType.Ats2022;
+			var displayVolumetricZScore = settings.SpirometrySettings.InterpretationSchemeType != InterpretationSchemeType.Ats2021;
 			using (var zScorePrintHelper = new ZScoreChartPrintHelper())
 			using (var chart = zScorePrintHelper.CreateBitmap(measurements, displayVolumetricZScore, rect1.Width,rect1.Height))
 			{
@@ -363,7 +361,7 @@ namespace SpiroConnectPcSoftware.Printing
 			GraphAutoScaler.SetFlowVolumePrintGraphScales(graphControl, patient, exam, normalValueSet);
 			GraphAutoScaler.SetVolumeTimeGraphScales(volTimeGraphControl, patient, exam, normalValueSet);
 
-			foreach (var test in exam.GetTests(TestType.Forced))
+			foreach (var test in exam.GetTests(TestType.ForcedSpirometry))
 			{
 				if (!test.Excluded)
 				{
@@ -374,14 +372,14 @@ namespace SpiroConnectPcSoftware.Printing
 
 			var calculator = new ForcedBestTestCalculator(exam, settings.SpirometrySettings.ForcedBestCriteria);
 			//UserBest
-			var bestPreTest = calculator.GetBestTest(0, TestType.Forced);
+			var bestPreTest = calculator.GetBestTest(0, TestType.ForcedSpirometry);
 			// A best test the user picked is kept as is. When there is none and the criteria are
 			// Ind2017, the individual best is used instead.
 			if (bestPreTest == null || !bestPreTest.IsUserBest)
             {
-				if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Ind2017)
+				if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
 				{
-					bestPreTest = calculator.GetIndBestTest(0, TestType.Forced);
+					bestPreTest = calculator.GetIndBestTest(0, TestType.ForcedSpirometry);
 				}
             }
 			if (bestPreTest != null)
@@ -390,12 +388,12 @@ namespace SpiroConnectPcSoftware.Printing
 				volTimeGraphControl.AddTest((SpirometryTest)bestPreTest, TestStageColors.BaseColor, _resourceProvider.GetString("BestBase"));
 			}
 
-			var best1Test = calculator.GetBestTest(1, TestType.Forced);
+			var best1Test = calculator.GetBestTest(1, TestType.ForcedSpirometry);
 			if (best1Test == null || !best1Test.IsUserBest)
 			{
-				if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Ind2017)
+				if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
 				{
-					best1Test = calculator.GetIndBestTest(1, TestType.Forced);
+					best1Test = calculator.GetIndBestTest(1, TestType.ForcedSpirometry);
 				}
 			}
 			if (best1Test != null)
@@ -404,12 +402,12 @@ namespace SpiroConnectPcSoftware.Printing
 				volTimeGraphControl.AddTest((SpirometryTest)best1Test, TestStageColors.Post1Color, _resourceProvider.GetString("BestPost1"));
 			}
 
-			var best2Test = calculator.GetBestTest(2, TestType.Forced);
+			var best2Test = calculator.GetBestTest(2, TestType.ForcedSpirometry);
 			if (best2Test == null || !best2Test.IsUserBest)
 			{
-				if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Ind2017)
+				if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
 				{
-					best2Test = calculator.GetIndBestTest(2, TestType.Forced);
+					best2Test = calculator.GetIndBestTest(2, TestType.ForcedSpirometry);
 				}
 			}
 			if (best2Test != null)
@@ -447,7 +445,7 @@ namespace SpiroConnectPcSoftware.Printing
 
 			// The warning is placed under the volume-time graph whenever the baseline best comes
 			// from Ind2017.
-			if (bestPreTest != null && bestPreTest.IsBest == BestCriteria.Ind2017)
+			if (bestPreTest != null && bestPreTest.IsBest == BestCriteria.IndividualBest)
 			{
 				var warningPoint = new Point(rect2.Left, rect2.Bottom);
 				e.Graphics.DrawString(rp.GetString("IndBestGraphWarning"), fontNormal, Brushes.Red, warningPoint);
@@ -468,25 +466,25 @@ namespace SpiroConnectPcSoftware.Printing
 
 			GraphAutoScaler.SetRelaxedVolumeTimeGraphScales(volTimeGraphControl, patient, exam, normalValueSet);
 
-			foreach (var test in exam.GetTests(TestType.Relaxed))
+			foreach (var test in exam.GetTests(TestType.RelaxedSpirometry))
 			{
 				volTimeGraphControl.AddTest((SpirometryTest)test, TestStageColors.NotBestColor, "");
 			}
 
-			var calculator = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.BestFvc);
-			var bestPreTest = calculator.GetBestTest(0, TestType.Relaxed);
+			var calculator = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.Vc);
+			var bestPreTest = calculator.GetBestTest(0, TestType.RelaxedSpirometry);
 			if (bestPreTest != null)
 			{
 				volTimeGraphControl.AddTest((SpirometryTest)bestPreTest, TestStageColors.BaseColor, "");
 			}
 
-			var best1Test = calculator.GetBestTest(1, TestType.Relaxed);
+			var best1Test = calculator.GetBestTest(1, TestType.RelaxedSpirometry);
 			if (best1Test != null)
 			{
 				volTimeGraphControl.AddTest((SpirometryTest)best1Test, TestStageColors.Post1Color, "");
 			}
 
-			var best2Test = calculator.GetBestTest(2, TestType.Relaxed);
+			var best2Test = calculator.GetBestTest(2, TestType.RelaxedSpirometry);
 			if (best2Test != null)
 			{
 				volTimeGraphControl.AddTest((SpirometryTest)best2Test, TestStageColors.Post2Color, "");
@@ -614,16 +612,16 @@ namespace SpiroConnectPcSoftware.Printing
 
 				var detailsList = new List<string>();
 
-				if (exam.Tests.Any(t => t.Stage == 0 && t.Type == TestType.Forced))
+				if (exam.Tests.Any(t => t.Stage == 0 && t.Type == TestType.ForcedSpirometry))
 				{
 					detailsList.Add(_resourceProvider.GetString("ParamFev1") + ": " + exam.Fev1Grade[0] + ", " + _resourceProvider.GetString("ParamFvc") + ": " + exam.FvcGrade[0]);
 				}
 
-				if (exam.Tests.Any(t => t.Stage == 1 && t.Type == TestType.Forced))
+				if (exam.Tests.Any(t => t.Stage == 1 && t.Type == TestType.ForcedSpirometry))
 				{
 					detailsList.Add(_resourceProvider.GetString("ParamFev1") + ": " + exam.Fev1Grade[1] + ", " + _resourceProvider.GetString("ParamFvc") + ": " + exam.FvcGrade[1]);
 				}
-				if (exam.Tests.Any(t => t.Stage == 2 && t.Type == TestType.Forced))
+				if (exam.Tests.Any(t => t.Stage == 2 && t.Type == TestType.ForcedSpirometry))
 				{
 					detailsList.Add(_resourceProvider.GetString("ParamFev1") + ": " + exam.Fev1Grade[2] + ", " + _resourceProvider.GetString("ParamFvc") + ": " + exam.FvcGrade[2]);
 				}
@@ -800,7 +798,7 @@ namespace SpiroConnectPcSoftware.Printing
 			{
 				Brush brush;
 				string text;
-                if (r.ResultType== ReproducibilityCriteriaResultType.AcceptableReproducibilityRelax || r.ResultType == ReproducibilityCriteriaResultType.FailedReproRelaxNotAcc || r.ResultType == ReproducibilityCriteriaResultType.FailedReproR25Exc50R50Pass50)
+                if (r.ResultType== ReproducibilityCriteriaResultType.CriteriaMetRelaxed || r.ResultType == ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed || r.ResultType == ReproducibilityCriteriaResultType.IndeterminableRelaxed)
                 {
 					text = _resourceProvider.GetString("TestTypeRelaxed") + " ";
                 }
@@ -820,15 +818,15 @@ namespace SpiroConnectPcSoftware.Printing
 				
 				switch (r.ResultType)
 				{
-					case ReproducibilityCriteriaResultType.AcceptableReproducibility:
-					case ReproducibilityCriteriaResultType.AcceptableReproducibilityRelax:
+					case ReproducibilityCriteriaResultType.CriteriaMet:
+					case ReproducibilityCriteriaResultType.CriteriaMetRelaxed:
 						brush = Brushes.Green;
 						break;
-					case ReproducibilityCriteriaResultType.FailedReproRelaxNotAcc:
-					case ReproducibilityCriteriaResultType.FailedReproR25Exc50R50Pass50:
+					case ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed:
+					case ReproducibilityCriteriaResultType.IndeterminableRelaxed:
 						brush = Brushes.Red;
 						break;
-					case ReproducibilityCriteriaResultType.No25Exc50Pass50OneAcc:
+					case ReproducibilityCriteriaResultType.Indeterminable:
 						brush = Brushes.Orange;
 						break;
 					default:
@@ -875,9 +873,9 @@ namespace SpiroConnectPcSoftware.Printing
 				if (spirometrySumFinished)
 				{
 					// Make sure there are both Forced and Relax tests to look for.
-					if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Forced))
+					if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.ForcedSpirometry))
                     {
-						if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Relaxed))
+						if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.RelaxedSpirometry))
 						{
 							spirometrySumFinished = false;
 							continue;
@@ -903,7 +901,7 @@ namespace SpiroConnectPcSoftware.Printing
 			{
 				Brush varBrush;
 				string text;
-				if (r.ResultType == ReproducibilityCriteriaResultType.AcceptableReproducibilityRelax || r.ResultType == ReproducibilityCriteriaResultType.FailedReproRelaxNotAcc || r.ResultType == ReproducibilityCriteriaResultType.FailedReproR25Exc50R50Pass50)
+				if (r.ResultType == ReproducibilityCriteriaResultType.CriteriaMetRelaxed || r.ResultType == ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed || r.ResultType == ReproducibilityCriteriaResultType.IndeterminableRelaxed)
 				{
 					text = _resourceProvider.GetString("TestTypeRelaxed") + " ";
 				}
@@ -921,15 +919,15 @@ namespace SpiroConnectPcSoftware.Printing
 				}
 				switch (r.ResultType)
 				{
-					case ReproducibilityCriteriaResultType.AcceptableReproducibility:
-					case ReproducibilityCriteriaResultType.AcceptableReproducibilityRelax:
+					case ReproducibilityCriteriaResultType.CriteriaMet:
+					case ReproducibilityCriteriaResultType.CriteriaMetRelaxed:
 						varBrush = Brushes.Green;
 						break;
-					case ReproducibilityCriteriaResultType.FailedReproRelaxNotAcc:
-					case ReproducibilityCriteriaResultType.FailedReproR25Exc50R50Pass50:
+					case ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed:
+					case ReproducibilityCriteriaResultType.IndeterminableRelaxed:
 						varBrush = Brushes.Red;
 						break;
-					case ReproducibilityCriteriaResultType.No25Exc50Pass50OneAcc:
+					case ReproducibilityCriteriaResultType.Indeterminable:
 						varBrush = Brushes.Orange;
 						break;
 					default:
@@ -944,7 +942,7 @@ namespace SpiroConnectPcSoftware.Printing
 				{ 
 					var result = r;
 
-					if (result.ResultType == ReproducibilityCriteriaResultType.AcceptableReproducibilityRelax || result.ResultType == ReproducibilityCriteriaResultType.FailedReproRelaxNotAcc || result.ResultType == ReproducibilityCriteriaResultType.FailedReproR25Exc50R50Pass50) {
+					if (result.ResultType == ReproducibilityCriteriaResultType.CriteriaMetRelaxed || result.ResultType == ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed || result.ResultType == ReproducibilityCriteriaResultType.IndeterminableRelaxed) {
 						var varPrintMessage = result.VarMessage;
 
 						e.Graphics.DrawString(text + " " + varPrintMessage, fontNormal, varBrush, ptPos);
@@ -1010,9 +1008,9 @@ namespace SpiroConnectPcSoftware.Printing
 
 				if (spirometrySumFinished)
 				{
-					if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Forced))
+					if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.ForcedSpirometry))
                     {
-						if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Relaxed))
+						if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.RelaxedSpirometry))
 						{
 							spirometrySumFinished = false;
 							continue;
@@ -1027,7 +1025,7 @@ namespace SpiroConnectPcSoftware.Printing
 
 		protected virtual Size PrintRelaxedSpiroIndices(PrintPageEventArgs e, int y, int rowOffset, int rowCount)
 		{
-			var table = BuildSpiroIndices(TestType.Relaxed,exam,settings, displayMeasurementCompiler, rp);
+			var table = BuildSpiroIndices(TestType.RelaxedSpirometry,exam,settings, displayMeasurementCompiler, rp);
 
 			if (table==null)
 			{
@@ -1040,7 +1038,7 @@ namespace SpiroConnectPcSoftware.Printing
 
 		protected virtual Size PrintForcedSpiroIndices(PrintPageEventArgs e, int y, int rowOffset, int rowCount)
 		{
-			var table = BuildSpiroIndices(TestType.Forced, exam, settings, displayMeasurementCompiler, rp);
+			var table = BuildSpiroIndices(TestType.ForcedSpirometry, exam, settings, displayMeasurementCompiler, rp);
 			
 			if (table == null)
 			{
@@ -1077,7 +1075,7 @@ namespace SpiroConnectPcSoftware.Printing
 
 		protected virtual Size PrintForcedTestSummary(PrintPageEventArgs e, int y, int rowOffset, int rowCount)
 		{
-			if (exam.GetTests(TestType.Forced).Any())
+			if (exam.GetTests(TestType.ForcedSpirometry).Any())
 			{
 				var table = BuildForcedTestSummaryTable(e, false);
 				table.Draw(e, new Point(e.MarginBounds.Left, y), rowOffset, rowCount);
@@ -1089,7 +1087,7 @@ namespace SpiroConnectPcSoftware.Printing
 
 		protected virtual Size PrintRelaxedTestSummary(PrintPageEventArgs e, int y, int rowOffset, int rowCount)
 		{
-			if (exam.GetTests(TestType.Relaxed).Any())
+			if (exam.GetTests(TestType.RelaxedSpirometry).Any())
 			{
 				var table = BuildRelaxedTestSummaryTable(e, false);
 				table.Draw(e, new Point(e.MarginBounds.Left, y), rowOffset, rowCount);
@@ -1129,7 +1127,7 @@ namespace SpiroConnectPcSoftware.Printing
 		private void CreateTrendGraph(SpiroConnectSettings settings, IResourceProvider resourceProvider, uint patientID, DateTime thisExamTime)
 		{
 
-			var trendview = (TrendViewModel)System.Windows.Application.Current.Properties[Constants.ApplicationProperties.TrendViewModel];
+			var trendview = (TrendViewModel)System.Windows.Application.Current.Properties[ApplicationProperty.TrendViewModel];
 			trendGraphforPrint = trendview.TrendGraph;
 			if (trendGraphforPrint == null)
 			{ //must create a new graph
@@ -1137,7 +1135,7 @@ namespace SpiroConnectPcSoftware.Printing
 			}
 			else
 			{ //was created before, can use that
-				if (settings.SpirometrySettings.TrendSettings.DisplayOption == TrendOptionEnum.ZScore)
+				if (settings.SpirometrySettings.TrendSettings.DisplayOption == TrendOptionEnum.PredictedZScore)
 				{
 					trendview.TrendGraph.zScoreSelected = true;
 				}
@@ -1166,7 +1164,7 @@ namespace SpiroConnectPcSoftware.Printing
 			var firstExamTime = thisExamTime;
 			var lastExamTime = DateTime.Now.AddYears(-150);
 
-			ISqLiteDatabaseFactory factory = new SqLiteDatabaseFactory(settings.GeneralSettings.LastDatabasePath, resourceProvider);
+			IDatabaseFactory factory = new SqLiteDatabaseFactory(settings.GeneralSettings.LastDatabasePath, resourceProvider);
 
 			var examService = new ExamService(factory.CreateExaminationRepository(), factory.CreateForcedTestRepository(), null, new List<IExamination>());
 
@@ -1179,7 +1177,7 @@ namespace SpiroConnectPcSoftware.Printing
 			var showCriteriaMetOnly = settings.SpirometrySettings.TrendSettings.ShowCriteriaMetOnly;
 			var stageOption = settings.SpirometrySettings.TrendSettings.StageOption;
 			// setup the graph for the appropriate view
-			if (option == TrendOptionEnum.ZScore)
+			if (option == TrendOptionEnum.PredictedZScore)
 			{
 				trendGraphforPrint.zScoreSelected = true;
 			}
@@ -1188,7 +1186,7 @@ namespace SpiroConnectPcSoftware.Printing
 			trendGraphforPrint.SetInitialDisplay();
 
 			// get all exams for the patient
-			Exams = examService.ExaminationRepository.GetByPatientId(patientID);
+			Exams = examService.ExaminationRepository.GetByPatientId(patientID).ToList();
 			var TopStage = 0;
 			// use only exams earlier than selected exam  then parse out qualifying tests
 			// also, figure out the range of dates to be displayed.
@@ -1198,10 +1196,10 @@ namespace SpiroConnectPcSoftware.Printing
 				if (e.DateTime <= thisExamTime)
 				{
 					// Load tests for this exam
-					var tests = examService.ForcedTestRepository.GetByExamId(e.Id);
+					var tests = examService.ForcedTestRepository.GetByExamId(e.Id).ToList();
 					// determine quality for each test
 					var qualityCalculator = new LorveTor.Business.Spirometry.Quality.Ats.AtsQualityCalculator(e.Patient, LorveTor.Business.Spirometry.Quality.Ats.AtsQualityFlags.Unknown, settings.SpirometrySettings.GetQualityBitfield());
-					foreach (var test in tests)
+					foreach (SpirometryForcedTest test in tests)
 					{
 						test.AtsQuality = (LorveTor.Business.Spirometry.Quality.Ats.AtsQualityFlags)qualityCalculator.Calculate(test);
 					}
@@ -1327,7 +1325,7 @@ namespace SpiroConnectPcSoftware.Printing
 
 							// The FEV1/FVC ratio has no percent-predicted line, so it is neither
 							// added nor plotted in that mode.
-							if (showRatio && (option != TrendOptionEnum.PercentPredicted))
+							if (showRatio && (option != TrendOptionEnum.PredictedPercentage))
 							{
 								var lstyle = DashStyle.Solid;
 								graphBufferR = new TrendGraphControl.TrendWaveform(Color.Brown, lstyle,
@@ -1338,7 +1336,7 @@ namespace SpiroConnectPcSoftware.Printing
 							{
 								var lstyle = DashStyle.Solid;
 								graphBufferPEF = new TrendGraphControl.TrendWaveform(Color.Blue, lstyle,
-									TrendGraphControl.TrendWaveform.NodeStyleEnum.Square, resourceProvider.GetString("ParamPef"));
+									TrendGraphControl.TrendWaveform.NodeStyleEnum.Rectangle, resourceProvider.GetString("ParamPef"));
 								((GraphControl)trendGraphforPrint).Waveforms.Add(graphBufferPEF);
 							}
 
@@ -1361,7 +1359,7 @@ namespace SpiroConnectPcSoftware.Printing
 								// The predicted list is cached in the application properties. The
 								// cache is rebuilt whenever age, gender, height, weight or factor
 								// differ from this exam's patient.
-								var lastNVL = (LastNormalValueList)System.Windows.Application.Current.Properties[Constants.ApplicationProperties.NormalValueList];
+								var lastNVL = (LastNormalValueList)System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList];
 
 								if (lastNVL != null)
 								{
@@ -1388,7 +1386,7 @@ namespace SpiroConnectPcSoftware.Printing
 									lastNVL.patient = tnew;
 									lastNVL.normalvaluelist = normalValue;
 
-									System.Windows.Application.Current.Properties[Constants.ApplicationProperties.NormalValueList] = lastNVL;
+									System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList] = lastNVL;
 								}
 
 								var passed = true;
@@ -1398,7 +1396,7 @@ namespace SpiroConnectPcSoftware.Printing
 								// hidden only when ShowCriteriaMetOnly is set.
 								foreach (var r in reproducibilityResults)
 								{
-									if (r.ResultType != ReproducibilityCriteriaResultType.AcceptableReproducibility)
+									if (r.ResultType != ReproducibilityCriteriaResultType.CriteriaMet)
 									{
 										passed = false;
 									}
@@ -1413,14 +1411,14 @@ namespace SpiroConnectPcSoftware.Printing
 									}
 									else
 									{
-										if (stageOption == TrendStageOptionEnum.All || (stageOption == TrendStageOptionEnum.Base && stage == 0) || (stageOption == TrendStageOptionEnum.Post && stage > 0))
+										if (stageOption == TrendStageOptionEnum.AllStages || (stageOption == TrendStageOptionEnum.BaseOnly && stage == 0) || (stageOption == TrendStageOptionEnum.PostOnly && stage > 0))
 										{
 											totalResults++;
 											var calculator = new ForcedBestTestCalculator(oneExam, settings.SpirometrySettings.ForcedBestCriteria);
 											Test bestForcedTest = new SpirometryTest();
 											try
 											{
-												bestForcedTest = (SpirometryTest)calculator.GetBestTest(stage, TestType.Forced);
+												bestForcedTest = (SpirometryTest)calculator.GetBestTest(stage, TestType.ForcedSpirometry);
 											}
 											catch
 											{
@@ -1432,7 +1430,7 @@ namespace SpiroConnectPcSoftware.Printing
 												// For an Ind2017 best test, the point is moved to
 												// the latest test time in its stage so that it plots
 												// with that stage.
-												if (bestForcedTest.IsBest == BestCriteria.Ind2017)
+												if (bestForcedTest.IsBest == BestCriteria.IndividualBest)
 												{
 													var testsInStage = oneExam.Tests.Where(t => t.Stage == stage).ToList();
 													var latestDateTime = DateTime.Now.AddYears(-150);
@@ -1457,10 +1455,10 @@ namespace SpiroConnectPcSoftware.Printing
 														SpirometryParameter.Fev1, option, lastNVL.normalvaluelist);
 												}
 
-												if (showRatio && (option != TrendOptionEnum.PercentPredicted))
+												if (showRatio && (option != TrendOptionEnum.PredictedPercentage))
 												{
-													PlotValue(settings, trendGraphforPrint, graphBufferR, tempT, (float)tempT.GetMeasurement(SpirometryParameter.Ratio).Value,
-														SpirometryParameter.Ratio, option, lastNVL.normalvaluelist);
+													PlotValue(settings, trendGraphforPrint, graphBufferR, tempT, (float)tempT.GetMeasurement(SpirometryParameter.Fev1Fvc).Value,
+														SpirometryParameter.Fev1Fvc, option, lastNVL.normalvaluelist);
 												}
 												if (showPEF)
 												{
@@ -1487,11 +1485,11 @@ namespace SpiroConnectPcSoftware.Printing
 
 						switch (option)
 						{
-							case TrendOptionEnum.Absolute:
+							case TrendOptionEnum.AbsoluteValues:
 								((GraphBase)trendGraphforPrint).SetYRange(minY, maxY);
 								trendGraphforPrint.SetYTicks(1);
 								String flowStr;
-								if (settings.DisplaySettings.FlowUnits == FlowUnit.BTPS)
+								if (settings.DisplaySettings.FlowUnits == FlowUnit.Lps)
 								{
 									flowStr = resourceProvider.GetString("TrendAxisXLabel");
 								}
@@ -1503,13 +1501,13 @@ namespace SpiroConnectPcSoftware.Printing
 								((GraphControl)trendGraphforPrint).TitleY = flowStr;
 								((GraphControl)trendGraphforPrint).TitleX = resourceProvider.GetString("TrendAxisYLabel");
 								break;
-							case TrendOptionEnum.PercentPredicted:
+							case TrendOptionEnum.PredictedPercentage:
 								((GraphBase)trendGraphforPrint).SetYRange(minY, maxY + 10);
 								trendGraphforPrint.SetYTicks(10);
 								((GraphControl)trendGraphforPrint).TitleY = resourceProvider.GetString("PercentagePredicted");
 								((GraphControl)trendGraphforPrint).TitleX = resourceProvider.GetString("TrendAxisYLabel");
 								break;
-							case TrendOptionEnum.ZScore:
+							case TrendOptionEnum.PredictedZScore:
 								((GraphBase)trendGraphforPrint).SetYRange(minY, maxY);
 								trendGraphforPrint.SetYTicks(1);
 								((GraphControl)trendGraphforPrint).TitleY = resourceProvider.GetString("zScore");
@@ -1543,8 +1541,8 @@ namespace SpiroConnectPcSoftware.Printing
 				float yValue = 0;
 				switch (trendOption)
 				{
-					case TrendOptionEnum.Absolute:
-						if (indice == SpirometryParameter.Ratio)
+					case TrendOptionEnum.AbsoluteValues:
+						if (indice == SpirometryParameter.Fev1Fvc)
 						{
 							// Ratio values are divided by 10 here so they share the absolute axis
 							// with the volume parameters.
@@ -1552,7 +1550,7 @@ namespace SpiroConnectPcSoftware.Printing
 						}
 						else if (indice == SpirometryParameter.Pef)
 						{
-							if (settings.DisplaySettings.FlowUnits == FlowUnit.BTPS)
+							if (settings.DisplaySettings.FlowUnits == FlowUnit.Lps)
 							{
 								yValue = value;
 							}
@@ -1568,7 +1566,7 @@ namespace SpiroConnectPcSoftware.Printing
 							yValue = value;
 						}
 						break;
-					case TrendOptionEnum.PercentPredicted:
+					case TrendOptionEnum.PredictedPercentage:
 						if (predictedSet != null)
 						{
 							var normVal = predictedSet.GetNormalValue(indice);
@@ -1580,7 +1578,7 @@ namespace SpiroConnectPcSoftware.Printing
 							}
 						}
 						break;
-					case TrendOptionEnum.ZScore:
+					case TrendOptionEnum.PredictedZScore:
 						if (predictedSet != null)
 						{
 							var normVal = predictedSet.GetNormalValue(indice);
@@ -1620,7 +1618,7 @@ namespace SpiroConnectPcSoftware.Printing
 				// are all divided by 100 first. For example, value 75, M 80, L 100 and S 10 become
 				// 0.75, 0.8, 1 and 0.1, which gives z = (0.9375 - 1) / 0.1 = -0.625.
 				case "GLI":// LMS
-					if (normVal.Parameter == SpirometryParameter.Ratio)
+					if (normVal.Parameter == SpirometryParameter.Fev1Fvc)
 					{
 						zscore = (Math.Pow(value / 100 / (normVal.M / 100), normVal.L / 100) - 1) / ((normVal.L / 100) * (normVal.S / 100));
 					}
@@ -1659,7 +1657,7 @@ namespace SpiroConnectPcSoftware.Printing
 				minY = (float)Math.Floor(value);
 			}
 
-			if (trendOption == TrendOptionEnum.ZScore)
+			if (trendOption == TrendOptionEnum.PredictedZScore)
 			{
 				// Mirrors whichever bound has the larger magnitude. Because of this, minY and maxY
 				// are always negatives of each other in z-score mode.

@@ -44,7 +44,7 @@ namespace SpiroConnectPcSoftware.Printing
             // Under ATS2019 the header label differs, because PEF is then included in the
             // variability text.
             string variabilityColumnHeader;
-            if (settings.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.ATS2019)
+            if (settings.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.ATSERS2019)
             {
                 variabilityColumnHeader = rp.GetString("VariancePercentPrintLabelWithPEF");
             }
@@ -67,15 +67,15 @@ namespace SpiroConnectPcSoftware.Printing
             // gets a row.
             for (ushort stage = 0; stage <= 3; stage++)
             {
-                ITest best = bestForcedCalc.GetBestTest(stage, TestType.FORCED);
-                foreach (ITest test in exam.GetTests(TestType.FORCED))
+                ITest best = bestForcedCalc.GetBestTest(stage, TestType.ForcedSpirometry);
+                foreach (ITest test in exam.GetTests(TestType.ForcedSpirometry))
                 {
                     // These casts assume every forced test is a Test and a SpirometryTest; any
                     // other ITest throws InvalidCastException here.
                     Test t = (Test)test;
                     if (t.Stage == stage)
                     {
-                        if (t.IsBest != BestCriteria.ManuallySelected && !t.Excluded)
+                        if (t.IsBest != BestCriteria.IndividualBest && !t.Excluded)
                         {
                             // the job of this page is to show ALL trials except user-selected best
                             PrintTable.Row row = BuildForcedSummaryRow((SpirometryTest)t, (SpirometryTest)best, table, exam, displayMeasurementCompiler, rp, settings);
@@ -109,8 +109,8 @@ namespace SpiroConnectPcSoftware.Printing
             // The best tests are worked out again for every row. The compiler needs both the
             // stage-0 best and the best for this trial's stage to produce the variability strings.
             ForcedBestTestCalculator bestForcedCalc = new ForcedBestTestCalculator(exam, settings.SpirometrySettings.ForcedBestCriteria);
-            ITest bestBlankForcedTest = bestForcedCalc.GetBestTest(0, TestType.FORCED);
-            ITest bestForcedTestForStage = bestForcedCalc.GetBestTest(forcedTest.Stage, TestType.FORCED);
+            ITest bestBlankForcedTest = bestForcedCalc.GetBestTest(0, TestType.ForcedSpirometry);
+            ITest bestForcedTestForStage = bestForcedCalc.GetBestTest(forcedTest.Stage, TestType.ForcedSpirometry);
 
             // We'll use compiled measurements for this so we have the variability values already calculated
             // The availability of strings in DisplayMeasurement{} makes it much more convenient to use here
@@ -123,7 +123,7 @@ namespace SpiroConnectPcSoftware.Printing
             PrintTable.Row row = new PrintTable.Row(false, false, null);
             // The stage cell is added before the loop, and the Column_Stage case adds nothing, so
             // this cell lines up under the first column.
-            row.Cells.Add(new PrintTable.Cell(testFormatter.GetTestStageString((int)forcedTest.Stage, (uint)(int)forcedTest.IsBest != 0, forcedTest.IsUserBest, forcedTest.IsBest == BestCriteria.ManuallySelected)));
+            row.Cells.Add(new PrintTable.Cell(testFormatter.GetTestStageString((int)forcedTest.Stage, (uint)(int)forcedTest.IsBest != 0, forcedTest.IsUserBest, forcedTest.IsBest == BestCriteria.IndividualBest)));
 
             bool showAtsInfo = false;
 
@@ -150,7 +150,7 @@ namespace SpiroConnectPcSoftware.Printing
 
                     case TestSummaryTableColumns.Column_FEV1:
                         {
-                            var measurementFev1 = forcedTest.GetMeasurement(SpirometryParameter.FEV1);
+                            var measurementFev1 = forcedTest.GetMeasurement(SpirometryParameter.Fev1);
                             // ATS2019 colouring: flag 1 shows green, flag 2 dark orange, and any
                             // other value red. A missing measurement prints "?" with no colour.
                             if (forcedTest.IsAts2019)
@@ -169,11 +169,11 @@ namespace SpiroConnectPcSoftware.Printing
                                     fev1Colour = Color.DarkOrange;
                                 }
 
-                                row.Cells.Add(measurementFev1 != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.FEV1, measurementFev1.Value)}", null, fev1Colour) : new PrintTable.Cell("?"));
+                                row.Cells.Add(measurementFev1 != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.Fev1, measurementFev1.Value)}", null, fev1Colour) : new PrintTable.Cell("?"));
                             }
                             else
                             {
-                                row.Cells.Add(measurementFev1 != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.FEV1, measurementFev1.Value)}") : new PrintTable.Cell("?"));
+                                row.Cells.Add(measurementFev1 != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.Fev1, measurementFev1.Value)}") : new PrintTable.Cell("?"));
                             }
                         }
                         break;
@@ -181,7 +181,7 @@ namespace SpiroConnectPcSoftware.Printing
                     case TestSummaryTableColumns.Column_FVC:
                         {
                             showAtsInfo = true;
-                            var measurementFvc = forcedTest.GetMeasurement(SpirometryParameter.FVC);
+                            var measurementFvc = forcedTest.GetMeasurement(SpirometryParameter.Fvc);
                             if (forcedTest.IsAts2019)
                             {
                                 var forcedTestCast = forcedTest as SpirometryForcedTest;
@@ -194,20 +194,20 @@ namespace SpiroConnectPcSoftware.Printing
                                 {
                                     fvcColour = Color.DarkOrange;
                                 }
-                                row.Cells.Add(measurementFvc != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.FVC, measurementFvc.Value)}", null, fvcColour) : new PrintTable.Cell("?"));
+                                row.Cells.Add(measurementFvc != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.Fvc, measurementFvc.Value)}", null, fvcColour) : new PrintTable.Cell("?"));
                             }
                             else
                             {
-                                row.Cells.Add(measurementFvc != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.FVC, measurementFvc.Value)}") : new PrintTable.Cell("?"));
+                                row.Cells.Add(measurementFvc != null ? new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.Fvc, measurementFvc.Value)}") : new PrintTable.Cell("?"));
                             }
                         }
                         break;
 
                     case TestSummaryTableColumns.Column_PEF:
                         // Unlike FEV1 and FVC, PEF is never coloured, even for ATS2019 trials.
-                        IMeasurement measurementPef = forcedTest.GetMeasurement(SpirometryParameter.PEF);
+                        IMeasurement measurementPef = forcedTest.GetMeasurement(SpirometryParameter.Pef);
 
-                        var measurementPefValue = measurementPef == null ? "?" : formatter.GetFormattedValueWithUnits(SpirometryParameter.PEF, measurementPef.Value);
+                        var measurementPefValue = measurementPef == null ? "?" : formatter.GetFormattedValueWithUnits(SpirometryParameter.Pef, measurementPef.Value);
                         row.Cells.Add(new PrintTable.Cell(measurementPefValue));
 
                         break;
@@ -219,7 +219,7 @@ namespace SpiroConnectPcSoftware.Printing
                         string qualityText = "-";
                         if (forcedTestCast2 != null)
                         {
-                            qualityText = new AtsQualityStringProvider(new AtsQualityCheckDisplayPriority(showComoPlusPowerCheck: true),
+                            qualityText = new AtsQualityStringProvider(new AtsQualityCheckDisplayPriority(hideShortBlow: true),
                                 rp, forcedTest.IsAts2019).GetString((uint)forcedTestCast2.AtsQuality);
                         }
 
@@ -232,7 +232,7 @@ namespace SpiroConnectPcSoftware.Printing
                             case AtsQualityFlags.Unknown:
                                 qualityColour = Color.DarkOrange;
                                 break;
-                            case AtsQualityFlags.Acceptable:
+                            case AtsQualityFlags.GoodBlow:
                                 qualityColour = Color.Green;
                                 break;
                         }
@@ -243,19 +243,19 @@ namespace SpiroConnectPcSoftware.Printing
                         }
                         else
                         {
-                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.HesitationOnsetFailure) > 0)
+                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.Hesitation) > 0)
                             {
                                 qualityColour = Color.Red;
                             }
-                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.BackExtrapolationFailure) > 0)
+                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.SlowStart) > 0)
                             {
                                 qualityColour = Color.Red;
                             }
-                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.PefTimeFailure) > 0)
+                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.PoorEffort) > 0)
                             {
                                 qualityColour = Color.Red;
                             }
-                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.EarlyTerminationFailure) > 0)
+                            if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.AbruptEnd) > 0)
                             {
                                 qualityColour = Color.Red;
                             }
@@ -272,7 +272,7 @@ namespace SpiroConnectPcSoftware.Printing
 
                             // A manually selected best gets an empty variability cell. Build never
                             // passes such trials, so this only matters for other callers.
-                            if (forcedTest.IsBest == BestCriteria.ManuallySelected)
+                            if (forcedTest.IsBest == BestCriteria.IndividualBest)
                             {
                                 vsText = "";
                             }

@@ -8,6 +8,7 @@ using LorveTor.WindowsForms.Printing;
 using PdfSharp.Drawing;
 using SpiroConnect.Properties;
 using PdfSharp.Pdf;
+using System.Reflection;
 
 namespace SpiroConnectPcSoftware.Printing
 {
@@ -95,10 +96,11 @@ namespace SpiroConnectPcSoftware.Printing
             }
 
             Rectangle bounds = new Rectangle(0, 0, pageWidth, pageHeight);
-            Rectangle margins = new Rectangle(printDocument.DefaultPageSettings.Margins.Left,
-                printDocument.DefaultPageSettings.Margins.Top,
-                pageWidth - printDocument.DefaultPageSettings.Margins.Left - printDocument.DefaultPageSettings.Margins.Right,
-                pageHeight - printDocument.DefaultPageSettings.Margins.Bottom);
+            Margins pageMargins = GetMargins(printDocument.DefaultPageSettings);
+            Rectangle margins = new Rectangle(pageMargins.Left,
+                pageMargins.Top,
+                pageWidth - pageMargins.Left - pageMargins.Right,
+                pageHeight - pageMargins.Bottom);
 
             float rx;
             float ry;
@@ -153,7 +155,9 @@ namespace SpiroConnectPcSoftware.Printing
                 XGraphics xGraphics = XGraphics.FromPdfPage(page);
                 XImage xImage = XImage.FromFile(imageFileName);
 
-                xGraphics.DrawImage(xImage, new XPoint(0, 0));
+                // Drawn at the page's size: the JPEG's own resolution is not always stored
+                // (libgdiplus writes none), and PDFsharp would then take it as 72 dpi.
+                xGraphics.DrawImage(xImage, 0, 0, page.Width.Point, page.Height.Point);
 
                 xImage.Dispose();
                 xImage = null;
@@ -162,6 +166,24 @@ namespace SpiroConnectPcSoftware.Printing
             }
 
             return document;
+        }
+
+        /// <summary>
+        /// The document's margins. Mono's PageSettings gives them only when a printer is
+        /// installed and otherwise throws InvalidPrinterException; the margins the document set
+        /// are then read from the field that holds them.
+        /// </summary>
+        private static Margins GetMargins(PageSettings pageSettings)
+        {
+            try
+            {
+                return pageSettings.Margins;
+            }
+            catch (InvalidPrinterException)
+            {
+                var field = typeof(PageSettings).GetField("margins", BindingFlags.Instance | BindingFlags.NonPublic);
+                return (Margins)field.GetValue(pageSettings);
+            }
         }
 
         /// <summary>

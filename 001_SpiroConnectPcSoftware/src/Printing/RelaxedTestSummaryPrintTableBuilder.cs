@@ -38,13 +38,13 @@ namespace SpiroConnectPcSoftware.Printing
             table.Columns.Add(new PrintTable.Column(TestSummaryTableColumns.Column_Time, rp.GetString("Time"), 150, StringAlignment.Center, StringAlignment.Center));
             table.Columns.Add(new PrintTable.Column(TestSummaryTableColumns.Column_Date, rp.GetString("Date"), 280, StringAlignment.Center, StringAlignment.Center));
 
-            RelaxedBestTestCalculator bestRelaxedCalc = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.Relaxed);
+            RelaxedBestTestCalculator bestRelaxedCalc = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.Vc);
 
             // Only stages 0, 1 and 2 are printed; relaxed trials at any other stage are left out.
             for (ushort stage = 0; stage <= 2; stage++)
             {
-                ITest best = bestRelaxedCalc.GetBestTest(stage, TestType.RELAXED);
-                foreach (ITest test in exam.GetTests(TestType.RELAXED))
+                ITest best = bestRelaxedCalc.GetBestTest(stage, TestType.RelaxedSpirometry);
+                foreach (ITest test in exam.GetTests(TestType.RelaxedSpirometry))
                 {
                     // The casts assume every relaxed test is a Test and a SpirometryTest.
                     Test t = (Test)test;
@@ -104,10 +104,10 @@ namespace SpiroConnectPcSoftware.Printing
 
                     case TestSummaryTableColumns.Column_VC:
                         {
-                            IMeasurement measurementVC = relaxedTest.GetMeasurement(SpirometryParameter.VC);
+                            IMeasurement measurementVC = relaxedTest.GetMeasurement(SpirometryParameter.Vc);
                             // There is no null check, unlike the forced table: a trial without a
                             // VC measurement throws here.
-                            row.Cells.Add(new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.VC, measurementVC.Value)}"));
+                            row.Cells.Add(new PrintTable.Cell($"{formatter.GetFormattedValueWithUnits(SpirometryParameter.Vc, measurementVC.Value)}"));
                         }
                         break;
                     case TestSummaryTableColumns.Column_Var:

@@ -91,14 +91,14 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
             // criteria whether or not grades are shown.
             AddBlock(ReportBlock.EmptyRow());
 
-            if (exam.HasTestsOfType(TestType.Forced))
+            if (exam.HasTestsOfType(TestType.ForcedSpirometry))
             {
-                AddBlock(BuildBestTestResults(exam, TestType.Forced));
+                AddBlock(BuildBestTestResults(exam, TestType.ForcedSpirometry));
             }
 
-            if (exam.HasTestsOfType(TestType.Slow))
+            if (exam.HasTestsOfType(TestType.RelaxedSpirometry))
             {
-                AddBlock(BuildBestTestResults(exam, TestType.Slow));
+                AddBlock(BuildBestTestResults(exam, TestType.RelaxedSpirometry));
             }
 
             if (_settings.SpirometryPrintSettings.ShowInterpretation)
@@ -115,7 +115,7 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
             AddBlock(ReportBlock.EmptyRow());
             // All-results are always written for forced tests only, even when the exam has slow
             // tests.
-            AddBlock(BuildAllTestResults(exam, TestType.Forced));
+            AddBlock(BuildAllTestResults(exam, TestType.ForcedSpirometry));
 
             // Name the sheet based on date and time
             var name = exam.DateTime.ToString("yyyy-MM-dd_HH-mm-ss");
@@ -155,15 +155,15 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
             if (exam.isAts2019)
             {
                 var examGrades = new List<string>();
-                if (exam.Tests.Any(t => t.Stage == 0 && t.Type == TestType.Forced))
+                if (exam.Tests.Any(t => t.Stage == 0 && t.Type == TestType.ForcedSpirometry))
                 {
                     examGrades.Add($"{_rp.GetString("ParamFev1")}: {exam.Fev1Grade[0]}, {_rp.GetString("ParamFvc")}: {exam.FvcGrade[0]}");
                 }
-                if (exam.Tests.Any(t => t.Stage == 1 && t.Type == TestType.Forced))
+                if (exam.Tests.Any(t => t.Stage == 1 && t.Type == TestType.ForcedSpirometry))
                 {
                     examGrades.Add($"{_rp.GetString("ParamFev1")}: {exam.Fev1Grade[1]}, {_rp.GetString("ParamFvc")}: {exam.FvcGrade[1]}");
                 }
-                if (exam.Tests.Any(t => t.Stage == 2 && t.Type == TestType.Forced))
+                if (exam.Tests.Any(t => t.Stage == 2 && t.Type == TestType.ForcedSpirometry))
                 {
                     examGrades.Add($"{_rp.GetString("ParamFev1")}: {exam.Fev1Grade[2]}, {_rp.GetString("ParamFvc")}: {exam.FvcGrade[2]}");
                 }
@@ -242,8 +242,8 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
             foreach (var r in result)
             {
                 string prefix;
-                if (r.ResultType == ReproducibilityCriteriaResultType.RelaxedReproducible || r.ResultType == ReproducibilityCriteriaResultType.RelaxedReproducibleWithUserBest ||
-                    r.ResultType == ReproducibilityCriteriaResultType.RelaxedReproducibleWithBestEffort)
+                if (r.ResultType == ReproducibilityCriteriaResultType.CriteriaMetRelaxed || r.ResultType == ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed ||
+                    r.ResultType == ReproducibilityCriteriaResultType.IndeterminableRelaxed)
                 {
                     prefix = _rp.GetString("TestTypeRelaxed") + " ";
                 }
@@ -273,9 +273,9 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
                 if (firstOnly)
                 {
                     // If we only want 1 variability, and we have slow and forced for this stage, jump out after the forced
-                    if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Slow))
+                    if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.RelaxedSpirometry))
                     {
-                        if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Forced))
+                        if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.ForcedSpirometry))
                         {
                             firstOnly = false;
                             continue;
@@ -325,8 +325,8 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
             foreach (ReproducibilityResult r in result)
             {
                 string prefix;
-                if (r.ResultType == ReproducibilityCriteriaResultType.RelaxedReproducible || r.ResultType == ReproducibilityCriteriaResultType.RelaxedReproducibleWithUserBest ||
-                    r.ResultType == ReproducibilityCriteriaResultType.RelaxedReproducibleWithBestEffort)
+                if (r.ResultType == ReproducibilityCriteriaResultType.CriteriaMetRelaxed || r.ResultType == ReproducibilityCriteriaResultType.CriteriaNotMetRelaxed ||
+                    r.ResultType == ReproducibilityCriteriaResultType.IndeterminableRelaxed)
                 {
                     prefix = _rp.GetString("TestTypeRelaxed") + " ";
                 }
@@ -372,9 +372,9 @@ namespace SpiroConnectPcSoftware.ExamExports.Excel
                 if (firstOnly)
                 {
                     // If we only want 1 variability, and we have slow and forced for this stage, jump out after the forced
-                    if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Slow))
+                    if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.RelaxedSpirometry))
                     {
-                        if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Forced))
+                        if (exam.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.ForcedSpirometry))
                         {
                             firstOnly = false;
                             continue;

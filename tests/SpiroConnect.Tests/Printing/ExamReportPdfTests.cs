@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using LorveTor.Business;
+using LorveTor.Business.Spirometry;
+using LorveTor.Business.Spirometry.NormalValues;
+using LorveTor.Common;
+using LorveTor.Common.Logging;
+using LorveTor.Common.Patterns;
+using PdfSharp.Pdf.IO;
+using SpiroConnect.Common.DataServices;
+using SpiroConnect.Common.Settings;
+using SpiroConnect.DataAccess.SqLite;
+using SpiroConnectPcSoftware.Printing;
+using Xunit;
+
+namespace SpiroConnect.Tests.Printing
+{
+    /// <summary>
+    /// J17: the examination report saved as a PDF. Forced blows bring the WPF z-score chart and
+    /// the trend section reads WPF application properties, so this report has relaxed blows only
+    /// and no trend (needs an X display: xvfb-run).
+    /// </summary>
+    public class ExamReportPdfTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "sc-reportpdf-" + Guid.NewGuid().ToString("N"));
+        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
+
+        public ExamReportPdfTests()
+        {
+            Singleton<ILogger>.Initialise(new DefaultLoggerFactory());
+            Directory.CreateDirectory(folder);
+            var settingsPath = SpiroConnectSettings.GetFilePath();
+            if (!File.Exists(settingsPath))
+            {
+                new SpiroConnectSettingsXmlFileStorage(settingsPath).Save(new SpiroConnectSettings());
+            }
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void RelaxedExaminationReportIsOneA4Page()
+        {
+            var databasePath = Path.Combine(folder, "report.scd");
+            var databaseFactory = new SqLiteDatabaseFactory(databasePath, resources);
+            databaseFactory.CreateDatabaseManager().CreateDatabase(databasePath);
+            var examService = new ExamService(databaseFactory.CreateExaminationRepository(), databaseFactory.CreateForcedTestRepository(),
+                databaseFactory.CreateRelaxedTestRepository(), new List<IExamination>());
+            var patient = new Patient(NormalValueSetType.Eccs)
+            {
+                FirstName = "Otto", LastName = "Berg", PatientNumber = "P-7", Gender = Gender.Male, DateOfBirth = new DateTime(1960, 6, 1),
+                Height = 178, Weight = 82, EthnicOrigin = EthnicOrigin.Caucasian, Smoker = Smoker.ExSmoker, Factor = 1
+            };
+            databaseFactory.CreatePatientRepository().Add(patient);
+            var stored = new SpirometryExamination { Patient = patient, PatientId = patient.PatientId, DateTime = new DateTime(2026, 4, 2, 10, 0, 0) };
+            examService.AddExamination(stored);
+            foreach (var vc in new[] { 4.1, 4.3 })
+            {
+                var blow = new SpirometryRelaxedTest { ExaminationId = stored.Id, DateTime = stored.DateTime.AddMinutes(vc), Stage = 0 };
+                blow.AddMeasurement(SpirometryParameter.Vc, vc);
+                // The curve: one slow breath out over 6 s, a point every 100 ms (ml, ml/s, ms).
+                for (int ms = 0; ms <= 6000; ms += 100)
+                {
+                    blow.LiveData.Add(new LiveDataPoint((int)(vc * 1000 * ms / 6000), (int)(vc * 1000 / 6), ms));
+                }
+                foreach (SpirometryParameter parameter in Enum.GetValues(typeof(SpirometryParameter)))
+                {
+                    if (blow.GetMeasurement(parameter) == null) blow.AddMeasurement(parameter, 1.0);
+                }
+                examService.AddTest(stored, blow);
+            }
+            var settings = new SpiroConnectSettings();
+            settings.SpirometryPrintSettings.ShowTrend = false;
+            var exam = (SpirometryExamination)examService.GetPopulatedExaminationsById(stored.Id, settings.SpirometrySettings.GetQualityBitfield());
+
+            var document = new ExamPrintDocument(exam.Patient, exam, NormalValueSetFactory.Create(exam.Patient.NormalValueSet), settings, "SpiroConnect", "1.0", resources);
+            var pdf = PdfReader.Open(new MemoryStream(new PdfPrintDocumentCreator().Create(document, false)), PdfDocumentOpenMode.Import);
+
+            Assert.Equal(1, pdf.PageCount);
+            Assert.Equal(8.27 * 72, pdf.Pages[0].Width.Point, 0);
+        }
+    }
+}
