@@ -1039,7 +1039,7 @@ namespace SpiroConnect.Devices
 		{
 			if (_state == State.ONLINE)
 			{
-				if (testType == TestType.Forced)
+				if (testType == TestType.ForcedSpirometry)
 				{
 					CommsChannel.StartForcedLiveTest();
 				}
@@ -1049,7 +1049,7 @@ namespace SpiroConnect.Devices
 				}
 
 				CommsChannel.AcceptLive(true);
-				if (testType == TestType.Forced)
+				if (testType == TestType.ForcedSpirometry)
 				{
 					_state = State.FORCED;
 				}

@@ -201,5 +201,57 @@ namespace SpiroConnect.Devices
         {
             _port.sendNACK();
         }
+
+        /// <summary>
+        /// A plain serial link has no dongle EEPROM, so there is nothing to erase.
+        /// </summary>
+        public void deleteDongleEE()
+        {
+        }
+
+        /// <summary>
+        /// A plain serial link has no dongle to rename.
+        /// </summary>
+        public bool SetDongleName()
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// A plain serial link has no Bluetooth module to reset.
+        /// </summary>
+        public bool ResetBtModule()
+        {
+            return false;
+        }
+
+        public void UnResetBtModule()
+        {
+        }
+
+        public void RequestTabletInfo()
+        {
+            this.SendPacket(DevicePacketType.PKT_TABLET_INFO, 0, null);
+        }
+
+        public void RequestTabletUpload()
+        {
+            this.SendPacket(DevicePacketType.PKT_REQ_TABLET_UPLOAD, 0, null);
+        }
+
+        /// <summary>
+        /// Announces the number of patients that follow, in the format of TabletDataFormat.
+        /// </summary>
+        public void StartPatientDownload(int patientCount)
+        {
+            var data = TabletDataFormat.EncodePatientCount(patientCount);
+            this.SendPacket(DevicePacketType.PKT_TABLET_PATIENT_DOWNLOAD_DETAILS, data.Length, data);
+        }
+
+        public void SendPatient(IPatient patient)
+        {
+            var data = TabletDataFormat.EncodePatient(patient);
+            this.SendPacket(DevicePacketType.PKT_TABLET_PATIENT, data.Length, data);
+        }
     }
 }

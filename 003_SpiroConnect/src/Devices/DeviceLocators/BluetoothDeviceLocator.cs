@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LorveTor.Common.Logging;
-using LorveTor.Windows;
-using InTheHand.Net.Bluetooth;
 
 namespace SpiroConnect.Devices.DeviceLocators
 {

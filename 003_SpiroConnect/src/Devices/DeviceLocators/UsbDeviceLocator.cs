@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LorveTor.Common.Logging;
-using LorveTor.Windows;
 
 namespace SpiroConnect.Devices.DeviceLocators
 {
