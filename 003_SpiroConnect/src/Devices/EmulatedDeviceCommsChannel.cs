@@ -324,8 +324,8 @@ namespace SpiroConnect.Devices
         /// A good forced expiration (EmulatedBlowType.GoodBlow): a 50 ms rise to a peak flow of about
         /// 7.8 L/s, an exponential fall and a plateau, 6 s long; FVC about 4.5 L. Volume is in 0.01
         /// L, flow in 0.01 L/s and time in ms. The results are measured on the curve and placed in
-        /// the slots the live forced test reads: [1] and [6] PEF, [2] FEV1, [3] FEV3, [4] FEV6, [5]
-        /// FVC, [9] FEF25-75, [13] FET, [18] FEV1/FVC and [27] time to PEF.
+        /// their <see cref="Index"/> slots: VC, FEV0.75, FEV1, FEV3, FEV6, FVC, PEF, FEF75,
+        /// FEF25-75, FET, back-extrapolated volume, FEV1/FVC (a ratio) and time to PEF.
         /// </summary>
         private List<LiveDataPoint> ForcedBlow(int startTime, out double[] results)
         {
@@ -347,24 +347,26 @@ namespace SpiroConnect.Devices
             double fev1 = volumeAt(1000);
 
             results = new double[(int)Index.NUM_INDICES];
-            results[0] = fvc;
-            results[1] = pef;
-            results[2] = fev1;
-            results[3] = volumeAt(3000);
-            results[4] = volumeAt(6000);
-            results[5] = fvc;
-            results[6] = pef;
-            results[9] = 0.5 * fvc / (timeAt(0.75 * fvc) - timeAt(0.25 * fvc));
-            results[13] = (points.Last().Time - startTime) / 1000.0;
-            results[18] = fev1 / fvc;
-            results[27] = (points.First(o => o.Flow / 100.0 >= pef).Time - startTime) / 1000.0;
+            results[(int)Index.VC] = fvc;
+            results[(int)Index.FEV0_75] = volumeAt(750);
+            results[(int)Index.FEV1] = fev1;
+            results[(int)Index.FEV3] = volumeAt(3000);
+            results[(int)Index.FEV6] = volumeAt(6000);
+            results[(int)Index.FVC] = fvc;
+            results[(int)Index.PEF] = pef;
+            results[(int)Index.FEF75] = points.First(o => o.Volume / 100.0 >= 0.75 * fvc).Flow / 100.0;
+            results[(int)Index.FEF25_75] = 0.5 * fvc / (timeAt(0.75 * fvc) - timeAt(0.25 * fvc));
+            results[(int)Index.FET] = (points.Last().Time - startTime) / 1000.0;
+            results[(int)Index.Vext] = points.First().Volume / 100.0;
+            results[(int)Index.FEV1_FVC] = fev1 / fvc;
+            results[(int)Index.TIMETOPEF] = (points.First(o => o.Flow / 100.0 >= pef).Time - startTime) / 1000.0;
             return points;
         }
 
         /// <summary>
         /// Three tidal breaths of 0.5 L (3 s each), a full inspiration of 2.5 L over 3 s and a slow
-        /// full expiration to 2.1 L above the tidal level over 6 s: VC 4.6 L. Results: [0] VC,
-        /// [24] tidal volume and [43] peak inspiratory flow.
+        /// full expiration to 2.1 L above the tidal level over 6 s: VC 4.6 L. Results: VC, tidal
+        /// volume, expiratory time (1.5 s) and breathing rate (20 a minute).
         /// </summary>
         private List<LiveDataPoint> RelaxedBlow(int startTime, out double[] results)
         {
@@ -394,9 +396,10 @@ namespace SpiroConnect.Devices
             phase(expiration, 6);
 
             results = new double[(int)Index.NUM_INDICES];
-            results[0] = (points.Max(o => o.Volume) - points.Min(o => o.Volume)) / 100.0;
-            results[24] = tidal;
-            results[43] = -points.Min(o => o.Flow) / 100.0;
+            results[(int)Index.VC] = (points.Max(o => o.Volume) - points.Min(o => o.Volume)) / 100.0;
+            results[(int)Index.VT] = tidal;
+            results[(int)Index.Te] = 1.5;
+            results[(int)Index.FR] = 20;
             return points;
         }
 
@@ -579,9 +582,9 @@ namespace SpiroConnect.Devices
             double[] results;
             var forced = new SpirometryForcedTest { DateTime = examTime.AddSeconds(30) };
             forced.LiveData = ForcedBlow(0, out results);
-            forced.AddMeasurement(SpirometryParameter.Fev1, results[2]);
-            forced.AddMeasurement(SpirometryParameter.Fvc, results[5]);
-            forced.AddMeasurement(SpirometryParameter.Pef, results[6]);
+            forced.AddMeasurement(SpirometryParameter.Fev1, results[(int)Index.FEV1]);
+            forced.AddMeasurement(SpirometryParameter.Fvc, results[(int)Index.FVC]);
+            forced.AddMeasurement(SpirometryParameter.Pef, results[(int)Index.PEF]);
             forced.AddUnitDetails(SerialNumber, FirmwareRevision, DongleMac);
             exam.Tests.Add(forced);
 
@@ -589,7 +592,7 @@ namespace SpiroConnect.Devices
             {
                 var relaxed = new SpirometryRelaxedTest { DateTime = examTime.AddSeconds(90) };
                 relaxed.LiveData = RelaxedBlow(0, out results);
-                relaxed.AddMeasurement(SpirometryParameter.Vc, results[0]);
+                relaxed.AddMeasurement(SpirometryParameter.Vc, results[(int)Index.VC]);
                 relaxed.AddUnitDetails(SerialNumber, FirmwareRevision, DongleMac);
                 exam.Tests.Add(relaxed);
             }

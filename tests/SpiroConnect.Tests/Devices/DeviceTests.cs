@@ -86,7 +86,7 @@ namespace SpiroConnect.Tests.Devices
                 Assert.InRange(results[5], 4.4, 4.6);
                 Assert.Equal(points.Max(o => o.volume) / 100.0, results[5], 2);
                 Assert.InRange(results[2], 3.6, 3.9);
-                Assert.Equal(results[2] / results[5], results[18], 3);
+                Assert.Equal(results[2] / results[5], results[31], 3);
                 Assert.True(device.isConnected());
 
                 points.Clear();

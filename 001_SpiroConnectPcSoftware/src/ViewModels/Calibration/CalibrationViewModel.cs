@@ -68,7 +68,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
             // since the calling the props CalibrationGraphControl and IsWaitingToStart
             // both can call NotifyPropChanged.
             if(this.device.isConnected())
-                LiveTestingState = LiveTestingState.WaitingToStart;
+                LiveTestingState = LiveTestingState.DeviceConnected;
         }
 
         #endregion
@@ -103,17 +103,17 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
 
         public bool IsWaitingToStart
         {
-            get { return LiveTestingState == LiveTestingState.WaitingToStart; }
+            get { return LiveTestingState == LiveTestingState.DeviceConnected; }
         }
 
         public bool IsWaitingOrInProgress
         {
-            get { return LiveTestingState == LiveTestingState.Waiting || LiveTestingState == LiveTestingState.Blowing; }
+            get { return LiveTestingState == LiveTestingState.WaitingForBlow || LiveTestingState == LiveTestingState.BlowInProgress; }
         }
 
         public bool IsBlowComplete
         {
-            get { return LiveTestingState == LiveTestingState.Finished; }
+            get { return LiveTestingState == LiveTestingState.BlowComplete; }
         }
 
         public bool IsPromptVisible
@@ -127,14 +127,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
             {
                 switch (LiveTestingState)
                 {
-                    case LiveTestingState.Disconnected:
+                    case LiveTestingState.DeviceNotConnected:
                         return resourceProvider.GetString("TurnOnSpirometer");
-                    case LiveTestingState.WaitingToStart:
+                    case LiveTestingState.DeviceConnected:
                         return string.Empty;
-                    case LiveTestingState.Waiting:
-                    case LiveTestingState.Blowing:
+                    case LiveTestingState.WaitingForBlow:
+                    case LiveTestingState.BlowInProgress:
                         return resourceProvider.GetString("CalibrationInstructionEmptyThenFill");
-                    case LiveTestingState.Finished:
+                    case LiveTestingState.BlowComplete:
                         return resultString;
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -152,7 +152,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
         /// </summary>
         public void DoNextStep()
         {
-            if (LiveTestingState != LiveTestingState.Disconnected)
+            if (LiveTestingState != LiveTestingState.DeviceNotConnected)
             {
                 if (IsWaitingToStart)
                 {
@@ -180,7 +180,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
         {
             CalibrationGraphControl.ResetLive();
             series.startTest();
-            LiveTestingState = LiveTestingState.Waiting;
+            LiveTestingState = LiveTestingState.WaitingForBlow;
             device.startCalibration();
         }
 
@@ -232,7 +232,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
                 CalibrationGraphControl.ResetLive();
                 CalibrationGraphControl.Step = 1;
                 if (device.isConnected())
-                    LiveTestingState = LiveTestingState.WaitingToStart;
+                    LiveTestingState = LiveTestingState.DeviceConnected;
             }
         }
 
@@ -270,20 +270,20 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
         {
             if (on)
             {
-                LiveTestingState = LiveTestingState.WaitingToStart;
+                LiveTestingState = LiveTestingState.DeviceConnected;
             }
             else
             {
-                if(LiveTestingState == LiveTestingState.Finished)
+                if(LiveTestingState == LiveTestingState.BlowComplete)
                     CalibrationGraphControl.ResetLive();
 
-                if(LiveTestingState == LiveTestingState.Waiting || LiveTestingState == LiveTestingState.Blowing)
+                if(LiveTestingState == LiveTestingState.WaitingForBlow || LiveTestingState == LiveTestingState.BlowInProgress)
                 {
                     series.abort();
                     CalibrationGraphControl.ResetLive();
                 }
 
-                LiveTestingState = LiveTestingState.Disconnected;
+                LiveTestingState = LiveTestingState.DeviceNotConnected;
             }
         }
 
@@ -304,7 +304,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
                 results.volExp.ToString("0.00"),
                 results.volInsp.ToString("0.00"));
 
-            LiveTestingState = LiveTestingState.Finished;
+            LiveTestingState = LiveTestingState.BlowComplete;
             // Index 0 holds expired volume and index 1 inspired volume for this stroke.
             series.addIndex(0, results.volExp);
             series.addIndex(1, results.volInsp);

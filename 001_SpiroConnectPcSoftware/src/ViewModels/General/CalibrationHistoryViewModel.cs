@@ -250,7 +250,7 @@ namespace SpiroConnectPcSoftware.ViewModels.General
         private List<string[]> ReadLinesFromCsv()
         {
             // Expects calibration.csv in the same folder as the last used database.
-            string filepath = Path.GetDirectoryName(settings.GeneralSettings.LastDatabasePath) + "\\calibration.csv";
+            string filepath = Path.Combine(Path.GetDirectoryName(settings.GeneralSettings.LastDatabasePath), "calibration.csv");
 
             var reader = new CalibrationCsvFileReader(filepath);
 

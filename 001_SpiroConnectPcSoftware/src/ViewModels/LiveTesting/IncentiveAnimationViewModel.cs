@@ -4,7 +4,6 @@ using LorveTor.Business.Spirometry.Best;
 using LorveTor.Business.Spirometry.Incentive;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
-using LorveTor.Common.Units.Unit;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnect;
 using SpiroConnect.Common.Settings;
@@ -65,8 +64,8 @@ namespace SpiroConnectPcSoftware.ViewModels.LiveTesting
             // the earlier check.
             this.IncentiveDisplayOption = new ObservableCollection<KeyValuePair<IncentiveOptionEnum, string>>()
             {
-                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.Building, resourceProvider.GetString("IncentivePowerBuilding")),
-                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.Dandelion, resourceProvider.GetString("IncentiveBlowDandelion")),
+                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BuildingElectricity, resourceProvider.GetString("IncentivePowerBuilding")),
+                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BlowDandelion, resourceProvider.GetString("IncentiveBlowDandelion")),
             };
         }
 
@@ -140,7 +139,7 @@ namespace SpiroConnectPcSoftware.ViewModels.LiveTesting
         {
             get
             {
-                return this.LocalIncentiveOption == IncentiveOptionEnum.Dandelion;
+                return this.LocalIncentiveOption == IncentiveOptionEnum.BlowDandelion;
             }
         }
 
@@ -192,10 +191,10 @@ namespace SpiroConnectPcSoftware.ViewModels.LiveTesting
         {
             var targetVolume = 0D;
 
-            var forcedBestTest = new ForcedBestTestCalculator(this.exam, this._settings.ForcedBestCriteria).GetBestTest(stage, LorveTor.Business.TestType.Manouvre) as SpirometryForcedTest;
+            var forcedBestTest = new ForcedBestTestCalculator(this.exam, this._settings.ForcedBestCriteria).GetBestTest(stage, LorveTor.Business.TestType.ForcedSpirometry) as SpirometryForcedTest;
             if (forcedBestTest != null)
             {
-                var fev1 = forcedBestTest.GetMeasurement(SpirometryParameter.Evol1);
+                var fev1 = forcedBestTest.GetMeasurement(SpirometryParameter.Fev1);
                 if (fev1 != null)
                 {
                     // Left at 0 if the best test has no FEV1 value, which hides the target.
@@ -205,7 +204,7 @@ namespace SpiroConnectPcSoftware.ViewModels.LiveTesting
             else
             {
 
-                var fev1NormalValue = this.normalValueList.GetNormalValue(SpirometryParameter.Evol1);
+                var fev1NormalValue = this.normalValueList.GetNormalValue(SpirometryParameter.Fev1);
 
                 if (fev1NormalValue != null)
                 {

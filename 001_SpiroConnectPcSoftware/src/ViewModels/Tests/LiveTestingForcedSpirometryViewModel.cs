@@ -121,7 +121,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             // post1 and post2. A missing best test is skipped.
             if (Stage == 0)
             {
-                SpirometryTest baseTest = (SpirometryTest)forcedBestTestCalculator.GetBestTest(0, TestType.VIT);
+                SpirometryTest baseTest = (SpirometryTest)forcedBestTestCalculator.GetBestTest(0, TestType.ForcedSpirometry);
                 if (baseTest != null)
                 {
                     FlowVolumeGraphControl.AddTest(baseTest, TestStageColors.BaseColor, ResourceProvider.GetString("BestBase"));
@@ -131,7 +131,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             }
             else if (Stage == 1)
             {
-                SpirometryTest baseTest = (SpirometryTest)forcedBestTestCalculator.GetBestTest(0, TestType.VIT);
+                SpirometryTest baseTest = (SpirometryTest)forcedBestTestCalculator.GetBestTest(0, TestType.ForcedSpirometry);
                 if (baseTest != null)
                 {
                     FlowVolumeGraphControl.AddTest(baseTest, TestStageColors.BaseColor, ResourceProvider.GetString("BestBase"));
@@ -139,7 +139,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     VolumeTimeGraphControl.AddTest(baseTest, TestStageColors.BaseColor, ResourceProvider.GetString("BestBase"));
                 }
 
-                SpirometryTest test = (SpirometryTest)forcedBestTestCalculator.GetBestTest(1, TestType.VIT);
+                SpirometryTest test = (SpirometryTest)forcedBestTestCalculator.GetBestTest(1, TestType.ForcedSpirometry);
                 if (test != null)
                 {
                     FlowVolumeGraphControl.AddTest(test, TestStageColors.Post1Color, ResourceProvider.GetString("BestPost1"));
@@ -149,7 +149,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             }
             else if (Stage == 2)
             {
-                SpirometryTest baseTest = (SpirometryTest)forcedBestTestCalculator.GetBestTest(0, TestType.VIT);
+                SpirometryTest baseTest = (SpirometryTest)forcedBestTestCalculator.GetBestTest(0, TestType.ForcedSpirometry);
                 if (baseTest != null)
                 {
                     FlowVolumeGraphControl.AddTest(baseTest, TestStageColors.BaseColor, ResourceProvider.GetString("BestBase"));
@@ -157,7 +157,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     VolumeTimeGraphControl.AddTest(baseTest, TestStageColors.BaseColor, ResourceProvider.GetString("BestBase"));
                 }
 
-                SpirometryTest test = (SpirometryTest)forcedBestTestCalculator.GetBestTest(1, TestType.VIT);
+                SpirometryTest test = (SpirometryTest)forcedBestTestCalculator.GetBestTest(1, TestType.ForcedSpirometry);
                 if (test != null)
                 {
                     FlowVolumeGraphControl.AddTest(test, TestStageColors.Post1Color, ResourceProvider.GetString("BestPost1"));
@@ -165,7 +165,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     VolumeTimeGraphControl.AddTest(test, TestStageColors.Post1Color, ResourceProvider.GetString("BestPost1"));
                 }
 
-                test = (SpirometryTest)forcedBestTestCalculator.GetBestTest(2, TestType.VIT);
+                test = (SpirometryTest)forcedBestTestCalculator.GetBestTest(2, TestType.ForcedSpirometry);
                 if (test != null)
                 {
                     FlowVolumeGraphControl.AddTest(test, TestStageColors.Post2Color, ResourceProvider.GetString("BestPost2"));
@@ -198,7 +198,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             }
             // The device is started last, so the graphs, the new test and the state above are
             // ready before any live data arrives.
-            device.StartLiveTest(TestType.VIT);
+            device.StartLiveTest(TestType.ForcedSpirometry);
         }
 
         /// <summary>
@@ -396,51 +396,51 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             var test = CurrentTest as SpirometryForcedTest;
             test.IsAts2019 = _exam.isAts2019;
 
-            test.AddMeasurement(SpirometryParameter.Pef, results[1]);
+            test.AddMeasurement(SpirometryParameter.Fev075, results[1]);
             test.AddMeasurement(SpirometryParameter.Fev1, results[2]);
-            test.AddMeasurement(SpirometryParameter.Fev1Predicted, results[3]);
+            test.AddMeasurement(SpirometryParameter.Fev3, results[3]);
             test.AddMeasurement(SpirometryParameter.Fev6, results[4]);
             test.AddMeasurement(SpirometryParameter.Fvc, results[5]);
-            test.AddMeasurement(SpirometryParameter.PeakFlow, results[6]);
-            test.AddMeasurement(SpirometryParameter.PeakFlowPred, results[7]);
-            test.AddMeasurement(SpirometryParameter.Ratio, results[8]);
-            test.AddMeasurement(SpirometryParameter.Fef2575, results[9]);
-            test.AddMeasurement(SpirometryParameter.BackExtrapolation, results[10]);
+            test.AddMeasurement(SpirometryParameter.Pef, results[6]);
+            test.AddMeasurement(SpirometryParameter.Fef25, results[7]);
+            test.AddMeasurement(SpirometryParameter.Fef50, results[8]);
+            test.AddMeasurement(SpirometryParameter.Fef75, results[9]);
+            test.AddMeasurement(SpirometryParameter.Fef2575, results[10]);
             test.AddMeasurement(SpirometryParameter.Fiv1, results[11]);
-            test.AddMeasurement(SpirometryParameter.DT_Blow, results[12]);
-            test.AddMeasurement(SpirometryParameter.Fet, results[13]);
-            test.AddMeasurement(SpirometryParameter.PefBtps, results[14]);
-            test.AddMeasurement(SpirometryParameter.PefPred, results[15]);
-            test.AddMeasurement(SpirometryParameter.CrcMinPercent, results[16]);
-            test.AddMeasurement(SpirometryParameter.CrcMaxPercent, results[17]);
-            test.AddMeasurement(SpirometryParameter.Fev1FvcRatio, results[18]);
-            test.AddMeasurement(SpirometryParameter.MedianTimeToPeakFlow, results[27]);
-            // This is median time to peak flow as a percentage of results[5] (FVC). For example,
+            test.AddMeasurement(SpirometryParameter.Fivc, results[12]);
+            test.AddMeasurement(SpirometryParameter.Pif, results[13]);
+            test.AddMeasurement(SpirometryParameter.Fif25, results[14]);
+            test.AddMeasurement(SpirometryParameter.Fif50, results[15]);
+            test.AddMeasurement(SpirometryParameter.Fif75, results[16]);
+            test.AddMeasurement(SpirometryParameter.Met2575, results[17]);
+            test.AddMeasurement(SpirometryParameter.Fet, results[18]);
+            test.AddMeasurement(SpirometryParameter.Ev, results[27]);
+            // This is the back-extrapolated volume as a percentage of results[5] (FVC). For example,
             // 0.12 / 3.0 * 100 = 4. If results[5] is 0, the division gives infinity or NaN and no
             // exception is raised.
-            test.AddMeasurement(SpirometryParameter.MedianTimeToPeakFlowPercent, results[27] / results[5] * 100);
-            test.AddMeasurement(SpirometryParameter.Fef25Pred, results[45]);
-            test.AddMeasurement(SpirometryParameter.Fef75Pred, results[46]);
+            test.AddMeasurement(SpirometryParameter.EvPerc, results[27] / results[5] * 100);
+            test.AddMeasurement(SpirometryParameter.PeakTime, results[45]);
+            test.AddMeasurement(SpirometryParameter.Last500v, results[46]);
             // These device values are ratios and are stored as percentages. For example, 0.85 is
             // stored as 85.
-            test.AddMeasurement(SpirometryParameter.FeV1Pred, results[29] * 100);
-            test.AddMeasurement(SpirometryParameter.FevPercentPred, results[31] * 100);
-            test.AddMeasurement(SpirometryParameter.PefPercentPred, results[33] * 100);
-            test.AddMeasurement(SpirometryParameter.FiVCPercentPred, results[34] * 100);
-            test.AddMeasurement(SpirometryParameter.Fev6PercentFvcPred, results[35] * 100);
-            test.AddMeasurement(SpirometryParameter.Fef2575PercentPred, results[37] * 100);
-            test.AddMeasurement(SpirometryParameter.Fet_Percent, results[38] * 100);
-            test.AddMeasurement(SpirometryParameter.Ratio_Percent, results[39] * 100);
-            test.AddMeasurement(SpirometryParameter.Fev6PercentPred, results[40] * 100);
-            test.AddMeasurement(SpirometryParameter.Fev1_BTPS, results[44]);
+            test.AddMeasurement(SpirometryParameter.Fev075Fvc, results[29] * 100);
+            test.AddMeasurement(SpirometryParameter.Fev1Fvc, results[31] * 100);
+            test.AddMeasurement(SpirometryParameter.Fev3Fvc, results[33] * 100);
+            test.AddMeasurement(SpirometryParameter.Fev075Fev6, results[34] * 100);
+            test.AddMeasurement(SpirometryParameter.Fev1Fev6, results[35] * 100);
+            test.AddMeasurement(SpirometryParameter.Fef50Fvc, results[37] * 100);
+            test.AddMeasurement(SpirometryParameter.Fef2575Fvc, results[38] * 100);
+            test.AddMeasurement(SpirometryParameter.Fir, results[39] * 100);
+            test.AddMeasurement(SpirometryParameter.R50, results[40] * 100);
+            test.AddMeasurement(SpirometryParameter.Mvv, results[44]);
 
             //ATS2019
-            test.AddMeasurement(SpirometryParameter.Fev1Lln, results[47]);
-            test.AddMeasurement(SpirometryParameter.RatioLln, results[48]);
-            test.AddMeasurement(SpirometryParameter.Fev1RatioLln, results[49]);
-            test.AddMeasurement(SpirometryParameter.FeV1PercentPredExp, results[51]);
-            test.AddMeasurement(SpirometryParameter.FeV1RatioLlin, results[52]);
-            test.AddMeasurement(SpirometryParameter.Fef2575PercentPredLln, results[53]);
+            test.AddMeasurement(SpirometryParameter.PossibleCough, results[47]);
+            test.AddMeasurement(SpirometryParameter.TimeToPef, results[48]);
+            test.AddMeasurement(SpirometryParameter.PreviousMIF, results[49]);
+            test.AddMeasurement(SpirometryParameter.PlateauDetected, results[51]);
+            test.AddMeasurement(SpirometryParameter.LoopStartTime, results[52]);
+            test.AddMeasurement(SpirometryParameter.HesitationTime, results[53]);
 
             // add the device information (or information of the device that was last used)
             test.AddUnitDetails(Device.Instance.serialNumber, Device.Instance.firmwareRevision, Device.Instance.donglemac);
@@ -571,14 +571,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
         public static string GetPulsesFilePath()
         {
-            var logDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\SpiroConnect";
-            return logDir + @"\pulses.csv";
+            var logDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "SpiroConnect");
+            return Path.Combine(logDir, "pulses.csv");
         }
 
         public static string GetCsvFilePath()
         {
-            var logDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\SpiroConnect";
-            return logDir + @"\results.csv";
+            var logDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "SpiroConnect");
+            return Path.Combine(logDir, "results.csv");
         }
 
         #region EXP-ONLY

@@ -83,7 +83,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             base.StartBlow();
 
             // Stage 0 best by VC is drawn in red under the live trace as the target to beat.
-            SpirometryTest lastBestTest = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.Vc).GetBestTest(
+            SpirometryTest lastBestTest = (SpirometryTest)new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.Vc).GetBestTest(
                 0,
                 TestType.RelaxedSpirometry
             );
@@ -201,22 +201,22 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             // Result array positions are fixed by the device; only the listed indices are stored.
             spirometryTest.AddMeasurement(SpirometryParameter.Vc, results[0]);
 
-            spirometryTest.AddMeasurement(SpirometryParameter.Flow25pc, results[19]);
-            spirometryTest.AddMeasurement(SpirometryParameter.Flow50pc, results[20]);
-            spirometryTest.AddMeasurement(SpirometryParameter.Flow75pc, results[21]);
-            spirometryTest.AddMeasurement(SpirometryParameter.Flow85pc, results[22]);
-            spirometryTest.AddMeasurement(SpirometryParameter.Mef, results[23]);
-            spirometryTest.AddMeasurement(SpirometryParameter.Tv, results[24]);
-            spirometryTest.AddMeasurement(SpirometryParameter.ExpTime, results[25]);
-            spirometryTest.AddMeasurement(SpirometryParameter.Ins, results[26]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Evc, results[19]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Ivc, results[20]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Ic, results[21]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Tv, results[22]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Ti, results[23]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Te, results[24]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Irv, results[25]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Erv, results[26]);
 
             // Indices 41 and 42 are multiplied by 100 before storage, unlike the others; a reading
             // of 3.2 is stored as 320.
-            spirometryTest.AddMeasurement(SpirometryParameter.Vce, results[41] * 100);
-            spirometryTest.AddMeasurement(SpirometryParameter.Vci, results[42] * 100);
-            spirometryTest.AddMeasurement(SpirometryParameter.Pif, results[43]);
-            spirometryTest.AddMeasurement(SpirometryParameter.PtTo2SToExc, results[50]);
-            spirometryTest.AddMeasurement(SpirometryParameter.AccVolCrit, results[51]);
+            spirometryTest.AddMeasurement(SpirometryParameter.Ti_TTot, results[41] * 100);
+            spirometryTest.AddMeasurement(SpirometryParameter.Tv_Ti, results[42] * 100);
+            spirometryTest.AddMeasurement(SpirometryParameter.Fr, results[43]);
+            spirometryTest.AddMeasurement(SpirometryParameter.TidalUnstable, results[50]);
+            spirometryTest.AddMeasurement(SpirometryParameter.PlateauDetected, results[51]);
 
             // Unit details come from the Device singleton, not from the injected device.
             spirometryTest.AddUnitDetails(Device.Instance.serialNumber, Device.Instance.firmwareRevision, Device.Instance.donglemac);

@@ -83,16 +83,16 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
         public bool IsWaitingToStart
         {
-            // True only in WaitingForCompanionLive, not in WaitingToStart, despite the name.
-            get { return LiveTestingState == LiveTestingState.WaitingForCompanionLive; }
+            // True only in DeviceConnected, not in WaitingForBlow, despite the name.
+            get { return LiveTestingState == LiveTestingState.DeviceConnected; }
         }
 
         public bool IsWaitingOrInProgress
         {
             get
             {
-                return LiveTestingState == LiveTestingState.WaitingToStart ||
-                       LiveTestingState == LiveTestingState.InProgress;
+                return LiveTestingState == LiveTestingState.WaitingForBlow ||
+                       LiveTestingState == LiveTestingState.BlowInProgress;
             }
         }
 
@@ -128,16 +128,16 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             {
                 switch (LiveTestingState)
                 {
-                    case LiveTestingState.WaitingForUnit:
+                    case LiveTestingState.DeviceNotConnected:
                         IsIncentiveComplete = false;
                         return ResourceProvider.GetString("TurnOnSpirometer");
-                    case LiveTestingState.WaitingForCompanionLive:
+                    case LiveTestingState.DeviceConnected:
                         IsIncentiveComplete = false;
                         return "";
-                    case LiveTestingState.WaitingToStart:
+                    case LiveTestingState.WaitingForBlow:
                         IsIncentiveComplete = false;
                         return ResourceProvider.GetString("LiveModeBlowNow");
-                    case LiveTestingState.InProgress:
+                    case LiveTestingState.BlowInProgress:
                         return ResourceProvider.GetString("LiveModeBlowNow");
                     case LiveTestingState.BlowComplete:
                         return ResultString;
@@ -172,13 +172,13 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
         public virtual void StartBlow()
         {
-            LiveTestingState = LiveTestingState.WaitingToStart;
+            LiveTestingState = LiveTestingState.WaitingForBlow;
         }
 
         public virtual void CancelBlow()
         {
             // The state goes back to waiting for the companion before the device is told to stop.
-            LiveTestingState = LiveTestingState.WaitingForCompanionLive;
+            LiveTestingState = LiveTestingState.DeviceConnected;
             device.CancelLiveTest();
 
             // BlowCanceled is raised 500 ms later on the dispatcher, once per cancel; each cancel
