@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SpiroConnect.Common.SoftwareLink;
 using SpiroConnectPcSoftware.SoftwareLink.Dummy;
+using SpiroConnectPcSoftware.SoftwareLink.Gdt;
 using SpiroConnectPcSoftware.SoftwareLink.Generic;
 using SpiroConnectPcSoftware.SoftwareLink.Ixsys;
 using SpiroConnectPcSoftware.SoftwareLink.Numed;
@@ -55,6 +56,18 @@ namespace SpiroConnectPcSoftware.SoftwareLink
                         var executable = arguments[0];
                         var tempFilePath = arguments.Count < 2 ? null : arguments[1];
                         return new IxsysSoftwareLink(executable, tempFilePath);
+                    }
+
+
+                case GdtSoftwareLinkBase.LinkId:
+                    {
+                        // This will throw if the args are not correct
+                        GdtSoftwareLink.CheckCreationArguments(arguments);
+
+                        // The second, optional argument is the results folder.
+                        var patientFilePath = arguments[0];
+                        var resultsFolderPath = arguments.Count < 2 ? null : arguments[1];
+                        return new GdtSoftwareLink(patientFilePath, resultsFolderPath);
                     }
 
 

@@ -1,6 +1,5 @@
 using LorveTor.Business;
 using LorveTor.Common;
-using SpiroConnect.Common.Communication;
 using SpiroConnect.Common.SoftwareLink;
 using System;
 using System.Text;

@@ -17,18 +17,11 @@ using SpiroConnect.Devices;
 using SpiroConnectPcSoftware.ViewModels.General;
 using SpiroConnectPcSoftware.ViewModels.Modules;
 using SpiroConnect.Common;
-using SpiroConnect.Common.Database;
-using SpiroConnectPcSoftware.Business.General;
-using SpiroConnectPcSoftware.Business.Modules;
-using SpiroConnectPcSoftware.Common;
 using SpiroConnectPcSoftware.SoftwareLink;
-using SpiroConnectPcSoftware.Views.ExportImport;
 using System.Reflection;
 using LorveTor.Common.Patterns;
 using LorveTor.Wpf.Threading;
-using SpiroConnectPcSoftware.Common.Extensions;
 using SpiroConnectPcSoftware.ViewModels.MergeTool;
-using SpiroConnectPcSoftware.ViewModels.Modules.Exam;
 using SpiroConnectPcSoftware.ViewModels.TabletTools;
 using SpiroConnectPcSoftware.Views.MergeTool;
 using SpiroConnectPcSoftware.Views.Tablet;
@@ -323,6 +316,7 @@ namespace SpiroConnectPcSoftware.ViewModels
 
             // Initialise the device
             new SpiroConnect.Devices.Device(spiroConnectSettings.GeneralSettings, Singleton<ILogger>.Instance);
+            SpiroConnect.Devices.Device.Instance.TabletConnected += InstanceOnTabletConnected;
 
             var patientFormatter = new PatientFormatter(new LorveTor.Common.DateFormatting.DateTimeFormatter(spiroConnectSettings.DisplaySettings.DateFormat, spiroConnectSettings.DisplaySettings.DateSeparator), spiroConnectSettings.DisplaySettings.HeightUnits,
                                                          spiroConnectSettings.DisplaySettings.WeightUnits, resourceProvider);
@@ -365,9 +359,9 @@ namespace SpiroConnectPcSoftware.ViewModels
             }
 
             // Force the forced best criteria
-            if (spiroConnectSettings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.Pefvc)
+            if (spiroConnectSettings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.Fev1AndFvc)
             {
-                spiroConnectSettings.SpirometrySettings.ForcedBestCriteria = ForcedBestCriteria.Pefvc;
+                spiroConnectSettings.SpirometrySettings.ForcedBestCriteria = ForcedBestCriteria.Fev1AndFvc;
                 new SpiroConnectSettingsXmlFileStorage(SpiroConnectSettings.GetFilePath()).Save(spiroConnectSettings);
             }
         }
@@ -422,10 +416,25 @@ namespace SpiroConnectPcSoftware.ViewModels
 
         private void ShowImportModuleRequested(object sender, EventArgs eventArgs)
         {
+            if (CloseView())
+            {
+                var dateFormatter = new LorveTor.Common.DateFormatting.DateTimeFormatter(spiroConnectSettings.DisplaySettings.DateFormat, spiroConnectSettings.DisplaySettings.DateSeparator);
+                var validator = new SpiroConnect.Common.Validation.PatientValidator(dateFormatter, new SpiroConnect.Common.Validation.LoggedPatientValidationNotifier(resourceProvider),
+                    LorveTor.Common.Units.HeightUnit.Cm, LorveTor.Common.Units.WeightUnit.Kg) { IsPatientNumberRequired = false };
+                var importEngine = new SpiroConnect.Common.DataImport.ImportEngine(new SpiroConnectPcSoftware.DataImport.Tablet.TabletBulkDataImportSource(SpiroConnect.Devices.Device.Instance),
+                    new SpiroConnect.Common.SoftwareLink.SoftwareLinkPatientImporter(DatabaseFactory.CreatePatientRepository(), validator, false),
+                    new SpiroConnect.Common.DataServices.ExamService(DatabaseFactory.CreateExaminationRepository(), DatabaseFactory.CreateForcedTestRepository(),
+                        DatabaseFactory.CreateRelaxedTestRepository(), new System.Collections.Generic.List<IExamination>()));
+                OnShowPartScreenView(this, new DataImportModuleViewModel(importEngine, resourceProvider, spiroConnectSettings));
+            }
         }
 
         private void ShowExportModuleRequested(object sender, EventArgs eventArgs)
         {
+            if (CloseView())
+            {
+                OnShowPartScreenView(this, new PatientExportModuleViewModel(null, resourceProvider, spiroConnectSettings));
+            }
         }
        
         private void ShowMergeToolRequested(object sender, EventArgs e)

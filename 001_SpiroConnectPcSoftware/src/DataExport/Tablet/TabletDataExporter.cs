@@ -12,7 +12,7 @@ namespace SpiroConnectPcSoftware.DataExport.Tablet
 
         public event EventHandler DestinationDetected;
         public event EventHandler PatientExported;
-        public event EventHandler<PatientExportFailureEventArgs> PatientExportFailed;
+        public event System.EventHandler<PatientExportFailureEventArgs> PatientExportFailed;
         public event EventHandler ExportComplete;
 
         public TabletDataExporter(Device device)

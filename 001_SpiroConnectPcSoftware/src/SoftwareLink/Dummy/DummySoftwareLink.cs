@@ -3,7 +3,6 @@ using LorveTor.Business;
 using LorveTor.Business.Spirometry.Display;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
-using LorveTor.WindowsForms.Presentation;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Common.SoftwareLink;
 
@@ -25,9 +24,9 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Dummy
 
         public IPatient FetchPatient()
         {
-            // AllNoDefault is passed to the patient's normal value set, so no particular set is
+            // Undefined is passed to the patient's normal value set, so no particular set is
             // chosen for the patient.
-            Patient patient = new Patient(normalValueSetType: NormalValueSetType.AllNoDefault);
+            Patient patient = new Patient(currentValueSet: NormalValueSetType.Undefined);
             patient.PatientNumber = "012345";
             patient.DateOfBirth = new System.DateTime(1980, 1, 1);
             // Only the creation date changes between calls; every other field is the same each

@@ -36,18 +36,18 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 			var best = new ForcedBestTestCalculator(examination, _settings.ForcedBestCriteria);
 
 
-			var bestTestBase = best.GetIndBestValues(0, TestType.Forced) as SpirometryForcedTest;
-			if ( _settings.ForcedBestCriteria== ForcedBestCriteria.FevPlusFvc)
+			var bestTestBase = best.GetIndBestValues(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
+			if ( _settings.ForcedBestCriteria== ForcedBestCriteria.Fev1AndFvc)
 			{
-				bestTestBase = best.GetIndBestTest(0, TestType.Forced) as SpirometryForcedTest;
+				bestTestBase = best.GetIndBestTest(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
             }
-			var bestTestPost = best.GetIndBestValues(1, TestType.Forced) as SpirometryForcedTest;
-            if (_settings.ForcedBestCriteria == ForcedBestCriteria.FevPlusFvc)
+			var bestTestPost = best.GetIndBestValues(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
+            if (_settings.ForcedBestCriteria == ForcedBestCriteria.Fev1AndFvc)
 			{
-				bestTestPost = best.GetIndBestTest(1, TestType.Forced) as SpirometryForcedTest;
+				bestTestPost = best.GetIndBestTest(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
 			}
-			var relaxTestBase = best.GetBestTest(0, TestType.Relaxed) as SpirometryRelaxedTest;
-			var relaxTestPost = best.GetBestTest(1, TestType.Relaxed) as SpirometryRelaxedTest;
+			var relaxTestBase = best.GetBestTest(0, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
+			var relaxTestPost = best.GetBestTest(1, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
             // Each stage block starts with the date (8432, ddMMyyyy) and time (8439, HHmmss) of
             // its best test. A missing stage writes nothing.
             if (bestTestBase != null)

@@ -7,7 +7,6 @@ using LorveTor.Business.Spirometry.Best;
 using SpiroConnect.Common;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Results;
-using SpiroConnect.Resources;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 {
@@ -37,8 +36,8 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
             // Stage 0 is before medication and stage 1 after; either can be null when no relaxed
             // best test exists, and its block is then skipped.
-            SpirometryRelaxedTest pre = bestTest.GetBestTest(0, TestType.Relaxed) as SpirometryRelaxedTest;
-            SpirometryRelaxedTest post = bestTest.GetBestTest(1, TestType.Relaxed) as SpirometryRelaxedTest;
+            SpirometryRelaxedTest pre = bestTest.GetBestTest(0, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
+            SpirometryRelaxedTest post = bestTest.GetBestTest(1, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
 
             if(pre != null)
             { 

@@ -9,7 +9,6 @@ using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Business.Spirometry.Quality;
 using LorveTor.Business.Spirometry.Reproducibility;
 using LorveTor.Common;
-using SpiroConnect.Common.Gdt;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 {
@@ -107,8 +106,8 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 // Holds stageCnt for one more result when this stage has both relaxed and forced
                 // tests. The flag resets after each advance, so at most two results share a stage.
                 if (firstReproducibilityNotApplicable &&
-                    examination.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Relaxed) && 
-                    examination.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.Forced))
+                    examination.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.RelaxedSpirometry) && 
+                    examination.Tests.Any(t => t.Stage == stageCnt && t.Type == TestType.ForcedSpirometry))
                 {
                     firstReproducibilityNotApplicable = false;
                 }

@@ -45,20 +45,20 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 			// of each parameter is taken on its own, possibly from different efforts. Under the
 			// FevPlusFvc criterion a single whole best test is used instead.
 			var best = new ForcedBestTestCalculator(examination, _settings.ForcedBestCriteria);
-			var bestTestBase = best.GetIndBestValues(0, TestType.Forced) as SpirometryForcedTest;
-			if (_settings.ForcedBestCriteria == ForcedBestCriteria.FevPlusFvc)
+			var bestTestBase = best.GetIndBestValues(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
+			if (_settings.ForcedBestCriteria == ForcedBestCriteria.Fev1AndFvc)
 			{
-				bestTestBase = best.GetIndBestTest(0, TestType.Forced) as SpirometryForcedTest;
+				bestTestBase = best.GetIndBestTest(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
 			}
 
-			var bestTestPost = best.GetIndBestValues(1, TestType.Forced) as SpirometryForcedTest;
-			if (_settings.ForcedBestCriteria == ForcedBestCriteria.FevPlusFvc)
+			var bestTestPost = best.GetIndBestValues(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
+			if (_settings.ForcedBestCriteria == ForcedBestCriteria.Fev1AndFvc)
 			{
-				bestTestPost = best.GetIndBestTest(1, TestType.Forced) as SpirometryForcedTest;
+				bestTestPost = best.GetIndBestTest(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
 			}
 
-			var relaxTestBase = best.GetBestTest(0, TestType.Relaxed) as SpirometryRelaxedTest;
-			var relaxTestPost = best.GetBestTest(1, TestType.Relaxed) as SpirometryRelaxedTest;
+			var relaxTestBase = best.GetBestTest(0, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
+			var relaxTestPost = best.GetBestTest(1, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
 
 			// A null culture is passed here, unlike the results writer, which passes the invariant
 			// culture.
@@ -77,7 +77,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 			WriteLine(new GdtLine("6228", AllDashline));
 
 			// iterate through all possible parameters
-			foreach (SpirometryParameter parameter in new List<SpirometryParameter>((SpirometryParameter[])Enum.GetValues(typeof(SpirometryParameter))).OrderBy(o => ParameterProperties.GetInfo(o).DisplayIndex).Where(o => (ParameterProperties.GetInfo(o).TestType == ParameterType.Forced || o == SpirometryParameter.VolumeAtBegExp)))
+			foreach (SpirometryParameter parameter in new List<SpirometryParameter>((SpirometryParameter[])Enum.GetValues(typeof(SpirometryParameter))).OrderBy(o => ParameterProperties.GetInfo(o).DisplayIndex).Where(o => (ParameterProperties.GetInfo(o).TestType == ParameterType.Forced || o == SpirometryParameter.Ev)))
 			{
 				DisplayMeasurement baseValue = baseList.FirstOrDefault(o => o.Parameter == parameter);
 				DisplayMeasurement postValue = postList.FirstOrDefault(o => o.Parameter == parameter);

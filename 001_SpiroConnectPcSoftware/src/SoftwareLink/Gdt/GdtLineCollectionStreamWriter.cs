@@ -4,13 +4,13 @@ using System.IO;
 namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 {
 	/// <summary>
-	/// Writes each record on its own line. StreamWriter supplies the line ending that the length
-	/// field counts.
+	/// Writes each record on its own line, ended by the CR LF that the length field counts.
 	/// </summary>
 	public class GdtLineCollectionStreamWriter:StreamWriter
 	{
 		public GdtLineCollectionStreamWriter(Stream stream):base(stream)
 		{
+			NewLine = "\r\n";
 		}
 		
 		public void Write(ICollection<GdtLine> gdtLineCollection)

@@ -5,7 +5,6 @@ using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Business.Spirometry.Reproducibility;
 using LorveTor.Common;
-using SpiroConnect.Common.Gdt;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 {

@@ -77,7 +77,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 				                    patient.Gender = Gender.Female;
 				                    break;
 				                default:
-				                    patient.Gender = Gender.Unknown;
+				                    patient.Gender = Gender.Unspecified;
 				                    break;
 				            }
 				            setFields = true;
@@ -162,51 +162,51 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
         /// </summary>
         public EthnicOrigin MapImportedOrigin(NormalValueSetType type, ImportEthinicOrigin importEthinicOrigin)
         {
-            if (type == NormalValueSetType.Quanjer)
+            if (type == NormalValueSetType.Eccs)
             {
                 switch (importEthinicOrigin)
                 {
                     case ImportEthinicOrigin.Caucasian:
                         return EthnicOrigin.Caucasian;
                     case ImportEthinicOrigin.Hispanic:
-                        return EthnicOrigin.Mixed;
+                        return EthnicOrigin.Hispanic;
                     case ImportEthinicOrigin.NorthEastAsian:
                         return EthnicOrigin.Asian;
                     case ImportEthinicOrigin.SouthEastAsian:
                         return EthnicOrigin.Asian;
                     case ImportEthinicOrigin.Polynesian:
-                        return EthnicOrigin.PolynesianMelanesian;
+                        return EthnicOrigin.Polynesian;
                     case ImportEthinicOrigin.AfricanAmerican:
                         return EthnicOrigin.AfroCaribbean;
                     case ImportEthinicOrigin.Other:
-                        return EthnicOrigin.OtherNotListed;
+                        return EthnicOrigin.Other;
                     default:
                         return EthnicOrigin.Unknown;
                 }
             }
-            if (type == NormalValueSetType.ECSC)
+            if (type == NormalValueSetType.Gli)
             {
                 switch (importEthinicOrigin)
                 {
                     case ImportEthinicOrigin.Caucasian:
-                        return EthnicOrigin.EcscCaucasian;
+                        return EthnicOrigin.GLI_Caucasian;
                     case ImportEthinicOrigin.Hispanic:
-                        return EthnicOrigin.EcscNonCaucasian;
+                        return EthnicOrigin.GLI_Other_Mixed;
                     case ImportEthinicOrigin.NorthEastAsian:
-                        return EthnicOrigin.EcscNorthEastAsian;
+                        return EthnicOrigin.GLI_North_East_Asian;
                     case ImportEthinicOrigin.SouthEastAsian:
-                        return EthnicOrigin.EcscSouthEastAsian;
+                        return EthnicOrigin.GLI_South_East_Asian;
                     case ImportEthinicOrigin.Polynesian:
-                        return EthnicOrigin.EcscNonCaucasian;
+                        return EthnicOrigin.GLI_Other_Mixed;
                     case ImportEthinicOrigin.AfricanAmerican:
-                        return EthnicOrigin.EcscAfricanAmerican;
+                        return EthnicOrigin.GLI_African_American;
                     case ImportEthinicOrigin.Other:
-                        return EthnicOrigin.EcscNonCaucasian;
+                        return EthnicOrigin.GLI_Other_Mixed;
                     default:
                         return EthnicOrigin.Unknown;
                 }
             }
-            if (type == NormalValueSetType.ANZ)
+            if (type == NormalValueSetType.GliGlobal)
             {
                 switch (importEthinicOrigin)
                 {
@@ -218,36 +218,36 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                     case ImportEthinicOrigin.AfricanAmerican:
                     case ImportEthinicOrigin.Other:
                         // ANZ has a single category, so every known origin maps to it.
-                        return EthnicOrigin.AnzCaucasian;
+                        return EthnicOrigin.GLIGlobal_Unknown;
                     default:
                         return EthnicOrigin.Unknown;
                 }
             }
-            if (type == NormalValueSetType.OBMM)
+            if (type == NormalValueSetType.Austrian)
             {
                 // OBMM accepts only Caucasian. The patient writer always exports Caucasian for
                 // OBMM, so a round trip gives back the same category.
                 if (importEthinicOrigin != ImportEthinicOrigin.Caucasian)
                     return EthnicOrigin.Unknown;
-                return EthnicOrigin.MexicoMixedChild;
+                return EthnicOrigin.Austrian_Caucasian;
             }
-            if (type == NormalValueSetType.GlobalLiN)
+            if (type == NormalValueSetType.EccsZapletal)
             {
                 switch (importEthinicOrigin)
                 {
                     case ImportEthinicOrigin.Caucasian:
-                        return EthnicOrigin.GlobalLinCaucasian;
+                        return EthnicOrigin.Zapletal_Caucasian;
                     case ImportEthinicOrigin.Hispanic:
-                        return EthnicOrigin.GlobalLinMixed;
+                        return EthnicOrigin.Zapletal_Hispanic;
                     case ImportEthinicOrigin.NorthEastAsian:
                     case ImportEthinicOrigin.SouthEastAsian:
-                        return EthnicOrigin.GlobalLinAsian;
+                        return EthnicOrigin.Zapletal_Asian;
                     case ImportEthinicOrigin.Polynesian:
-                        return EthnicOrigin.GlobalLinPolynesianMelanesian;
+                        return EthnicOrigin.Zapletal_Polynesian;
                     case ImportEthinicOrigin.AfricanAmerican:
-                        return EthnicOrigin.GlobalLinAfroCaribbean;
+                        return EthnicOrigin.Zapletal_AfroCaribbean;
                     case ImportEthinicOrigin.Other:
-                        return EthnicOrigin.GlobalLinOtherNotListed;
+                        return EthnicOrigin.Zapletal_Other;
                     default:
                         return EthnicOrigin.Unknown;
                 }

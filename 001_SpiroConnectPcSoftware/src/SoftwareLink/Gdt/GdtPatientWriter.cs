@@ -24,7 +24,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 			WriteLine(new GdtLine("3103", patient.DateOfBirth.ToString("ddMMyyyy")));
             // An unknown gender writes no 3110 line. On reading, the missing line leaves the
             // patient's default value in place.
-            if( patient.Gender != Gender.Unknown)
+            if( patient.Gender != Gender.Unspecified)
             {
                 WriteLine(new GdtLine("3110", patient.Gender == Gender.Male ? "1" : "2"));
             }
@@ -43,7 +43,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
         private ImportEthinicOrigin MapEthnicOrigin(NormalValueSetType type, EthnicOrigin ethnicOrigin)
         {
-            if (type == NormalValueSetType.Quanjer)
+            if (type == NormalValueSetType.Eccs)
             {
                 switch (ethnicOrigin)
                 {
@@ -55,57 +55,57 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                         return ImportEthinicOrigin.SouthEastAsian;
                     case EthnicOrigin.AfroCaribbean:
                         return ImportEthinicOrigin.AfricanAmerican;
-                    case EthnicOrigin.Mixed:
+                    case EthnicOrigin.Hispanic:
                         return ImportEthinicOrigin.Hispanic;
-                    case EthnicOrigin.None:
-                    case EthnicOrigin.OtherNotListed:
+                    case EthnicOrigin.NonCaucasian:
+                    case EthnicOrigin.Other:
                         return ImportEthinicOrigin.Other;
-                    case EthnicOrigin.PolynesianMelanesian:
+                    case EthnicOrigin.Polynesian:
                         return ImportEthinicOrigin.Polynesian;
                     default:
                         return ImportEthinicOrigin.Unknown;
                 }
             }
-            if (type == NormalValueSetType.ECSC)
+            if (type == NormalValueSetType.Gli)
             {
                 switch (ethnicOrigin)
                 {
-                    case EthnicOrigin.EcscCaucasian:
+                    case EthnicOrigin.GLI_Caucasian:
                         return ImportEthinicOrigin.Caucasian;
-                    case EthnicOrigin.EcscNonCaucasian:
+                    case EthnicOrigin.GLI_Other_Mixed:
                         return ImportEthinicOrigin.Other;
                         
-                    case EthnicOrigin.EcscAfricanAmerican:
+                    case EthnicOrigin.GLI_African_American:
                         return ImportEthinicOrigin.AfricanAmerican;
-                    case EthnicOrigin.EcscNorthEastAsian:
+                    case EthnicOrigin.GLI_North_East_Asian:
                         return ImportEthinicOrigin.NorthEastAsian;
-                    case EthnicOrigin.EcscSouthEastAsian:
+                    case EthnicOrigin.GLI_South_East_Asian:
                         return ImportEthinicOrigin.SouthEastAsian;
                     default:
                         return ImportEthinicOrigin.Unknown;
                 }
             }
-            if (type == NormalValueSetType.OBMM)
+            if (type == NormalValueSetType.Austrian)
             {
                 return ImportEthinicOrigin.Caucasian;
             }
             
-            if (type == NormalValueSetType.GlobalLiN)
+            if (type == NormalValueSetType.EccsZapletal)
             {
                 switch (ethnicOrigin)
                 {
-                    case EthnicOrigin.GlobalLinCaucasian:
+                    case EthnicOrigin.Zapletal_Caucasian:
                         return ImportEthinicOrigin.Caucasian;
-                    case EthnicOrigin.GlobalLinAsian:
+                    case EthnicOrigin.Zapletal_Asian:
                         return ImportEthinicOrigin.SouthEastAsian;
-                    case EthnicOrigin.GlobalLinAfroCaribbean:
+                    case EthnicOrigin.Zapletal_AfroCaribbean:
                         return ImportEthinicOrigin.AfricanAmerican;
-                    case EthnicOrigin.GlobalLinMixed:
+                    case EthnicOrigin.Zapletal_Hispanic:
                         return ImportEthinicOrigin.Hispanic;
-                    case EthnicOrigin.GlobalLinNone:
-                    case EthnicOrigin.GlobalLinOtherNotListed:
+                    case EthnicOrigin.Zapletal_NonCaucasian:
+                    case EthnicOrigin.Zapletal_Other:
                         return ImportEthinicOrigin.Other;
-                    case EthnicOrigin.GlobalLinPolynesianMelanesian:
+                    case EthnicOrigin.Zapletal_Polynesian:
                         return ImportEthinicOrigin.Polynesian;
                     default:
                         return ImportEthinicOrigin.Unknown;

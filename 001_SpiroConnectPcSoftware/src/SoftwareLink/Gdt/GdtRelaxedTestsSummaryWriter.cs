@@ -9,7 +9,6 @@ using LorveTor.Business.Spirometry.Quality;
 using LorveTor.Business.Spirometry.Reproducibility;
 using SpiroConnect.Results;
 using LorveTor.Common;
-using SpiroConnect.Common.Gdt;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 {
@@ -38,11 +37,11 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
         public void Write(SpirometryExamination examination, IPatient patient)
         {
-            RelaxedBestTestCalculator preBestTestCalculator = new RelaxedBestTestCalculator(examination, RelaxedBestCriteria.BestIVC);
+            RelaxedBestTestCalculator preBestTestCalculator = new RelaxedBestTestCalculator(examination, RelaxedBestCriteria.Vc);
             // Only stage 0 and stage 1 are read, and either result may be null when that stage has
             // no relaxed test.
-            var preBest = preBestTestCalculator.GetBestTest(0, TestType.Relaxed) as SpirometryRelaxedTest;
-            var postBest = preBestTestCalculator.GetBestTest(1, TestType.Relaxed) as SpirometryRelaxedTest;
+            var preBest = preBestTestCalculator.GetBestTest(0, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
+            var postBest = preBestTestCalculator.GetBestTest(1, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
             
             // Pre and Post Best groups
             ICollection<DisplayMeasurement> preMeasurements = _displayMeasurementCompiler.Compile(preBest, preBest, preBest, preBest, examination.Patient);
@@ -71,7 +70,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 // Only volume parameters are listed, in display order.
                 foreach (var parameter in from p in SpirometryParameter.GetValues(typeof(SpirometryParameter)).Cast<SpirometryParameter>()
                                           orderby ParameterProperties.GetInfo(p).DisplayIndex
-                                          where ParameterProperties.GetInfo(p).TestType == ParameterType.ByVolume
+                                          where ParameterProperties.GetInfo(p).TestType == ParameterType.Relaxed
                                           select p
                         )
                 {

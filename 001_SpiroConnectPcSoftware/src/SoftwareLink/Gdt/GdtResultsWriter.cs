@@ -62,10 +62,10 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 				// Each record counts with its two line-end characters.
 				length += gdtLine.CompleteLine.Length + 2;
 			}
-			// Adds the length of the number as text, which stands in for the digits of the length
-			// record itself. For example, 1234 characters of lines gives 4 digits, so the result
-			// is 1238.
-			int numberLength = length.ToString(CultureInfo.InvariantCulture).Length;
+			// Adds the length of the number as written (five digits), which stands in for the
+			// digits of the length record itself. For example, 1234 characters of lines gives
+			// "01234", so the result is 1239.
+			int numberLength = length.ToString("D5", CultureInfo.InvariantCulture).Length;
 			length += numberLength;
 			return length;
 		}

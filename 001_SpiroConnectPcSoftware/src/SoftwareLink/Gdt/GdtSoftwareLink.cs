@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using LorveTor.Business;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
@@ -11,22 +13,35 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             ResultsOutputFolderPath = resultsOutputFolderPath;
         }
 
+        /// <summary>
+        /// Only the patient file path, the first argument, is required; the results folder is
+        /// optional (the working directory when omitted).
+        /// </summary>
+        public static void CheckCreationArguments(IList<string> arguments)
+        {
+            if (arguments == null || arguments.Count < 1 || string.IsNullOrEmpty(arguments[0]))
+            {
+                throw new ArgumentException("GDT Link reported the patient file path argument is missing" +
+                                            Environment.NewLine +
+                                            Environment.NewLine +
+                                            "Expected Format: GDT <patient file path> <optional results output folder path>");
+            }
+        }
+
         protected override string GetGdtOutputFilePath(IPatient patient, IExamination examination)
         {
             // Seconds are in the stamp, so exams of one patient differ by name unless they start
             // within the same second.
             string date = examination.DateTime.ToString("yyyy-MM-dd_HH-mm-ss");
-            // The folder path is joined by plain concatenation, so it must already end with a
-            // separator.
-            string file = ResultsOutputFolderPath + "SpiroConnectExam-"
-                                                  + patient.PatientNumber + "-"  + date + ".gdt";
+            string file = Path.Combine(ResultsOutputFolderPath, "SpiroConnectExam-"
+                                                  + patient.PatientNumber + "-"  + date + ".gdt");
             return file;
         }
 
         protected override string GetPdfOutputFilePath(IPatient patient, IExamination examination)
         {
             string date = examination.DateTime.ToString("yyyy-MM-dd_HH-mm-ss");
-            string file = ResultsOutputFolderPath + "SpiroConnectExam-" + patient.PatientNumber + "-" + date + ".pdf";
+            string file = Path.Combine(ResultsOutputFolderPath, "SpiroConnectExam-" + patient.PatientNumber + "-" + date + ".pdf");
             return file;
         }
 
@@ -39,7 +54,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
         protected override string GetFlowVolumeJpgPath(IPatient patient, IExamination examination, int stage)
         {
             string date = examination.DateTime.ToString("yyyy-MM-dd_HH-mm-ss");
-            string file = ResultsOutputFolderPath + "SpiroConnectExam-" + patient.PatientNumber + "-" + date + "-stage"+stage + ".jpg";
+            string file = Path.Combine(ResultsOutputFolderPath, "SpiroConnectExam-" + patient.PatientNumber + "-" + date + "-stage"+stage + ".jpg");
             return file;
         }
     }

@@ -52,15 +52,15 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             set
             {
                 resultsOutputFolderPath = value;
-                // Empty or null falls back to the working directory. The trailing backslash is
-                // always added, because file names are appended by plain string concatenation.
+                // Empty or null falls back to the working directory. The trailing directory
+                // separator is always added.
                 if (string.IsNullOrEmpty(resultsOutputFolderPath))
                 {
                     resultsOutputFolderPath = Environment.CurrentDirectory;
                 }
-                if (!resultsOutputFolderPath.EndsWith("\\"))
+                if (!resultsOutputFolderPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    resultsOutputFolderPath += "\\";
+                    resultsOutputFolderPath += Path.DirectorySeparatorChar;
                 }
             }
         }
@@ -135,7 +135,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             {
                 foreach (SpirometryTest t in exam.Tests)
                 {
-                    if (t.Stage == stage && t.IsBest == BestCriteria.Individual)
+                    if (t.Stage == stage && t.IsBest == BestCriteria.IndividualBest)
                     {
                         addIndBest = false;
                     }
@@ -143,12 +143,12 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             }
 
             ForcedBestTestCalculator forcedBest = new ForcedBestTestCalculator(exam, bestSetting);
-            RelaxedBestTestCalculator relaxedBest = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.FirstRelaxedBest);
+            RelaxedBestTestCalculator relaxedBest = new RelaxedBestTestCalculator(exam, RelaxedBestCriteria.Vc);
 
-            relaxedBest.SetBestTestForStage(stage);
+            relaxedBest.SetBestTestForStage(stage, false);
             // Relaxed and forced bests are set for the stage. Only a non-null forced best is added
             // to exam.Tests, and only when addIndBest is still true.
-            ITest tBest = forcedBest.SetBestTestForStage(stage);
+            ITest tBest = forcedBest.SetBestTestForStage(stage, false);
 
             if (tBest != null)
             {
@@ -171,7 +171,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             {
                 // Stages 0 and 1 get their bests computed only when the criterion is not
                 // Individual.
-                if (settings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.Individual)
+                if (settings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.IndividualBest)
                 {
                     CalculateBestTestsForStage(0, true, exam, settings.SpirometrySettings.ForcedBestCriteria);
                     CalculateBestTestsForStage(1, true, exam, settings.SpirometrySettings.ForcedBestCriteria);
@@ -212,7 +212,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
                 string unitsLabel;
 
-                if (settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerMinute)
+                if (settings.DisplaySettings.FlowUnits == FlowUnit.Lpm)
                 {
                     unitsLabel = resourceProvider.GetString("UnitsShortFormLpm");
                 }
@@ -270,7 +270,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 ForcedBestTestCalculator bestTestCalculator = new ForcedBestTestCalculator(settingForFvGraphs, settings.SpirometrySettings.ForcedBestCriteria);
                 if (stage == 0)
                 {
-                    foreach (ITest test in settingForFvGraphs.GetTests(TestType.Forced))
+                    foreach (ITest test in settingForFvGraphs.GetTests(TestType.ForcedSpirometry))
                     {
                         if (!test.Excluded && test.Stage == 0)
                         {
@@ -278,12 +278,12 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                         }
                     }
 
-                    SpirometryForcedTest selTest = bestTestCalculator.GetBestTest(stage) as SpirometryForcedTest;
+                    SpirometryForcedTest selTest = bestTestCalculator.GetBestTest(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
                     // With Individual criteria the individual best replaces the calculated best,
                     // and it is drawn last in the base colour, on top of the other tests.
-                    if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Individual)
+                    if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
                     {
-                        selTest = bestTestCalculator.GetIndBestTest(0) as SpirometryForcedTest;
+                        selTest = bestTestCalculator.GetIndBestTest(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
                     }
                     if (selTest != null)
                     {
@@ -292,7 +292,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 }
                 else if (stage == 1)
                 {
-                    foreach (ITest test in settingForFvGraphs.GetTests(TestType.Forced))
+                    foreach (ITest test in settingForFvGraphs.GetTests(TestType.ForcedSpirometry))
                     {
                         if (!test.Excluded && test.Stage == 1)
                         {
@@ -302,16 +302,16 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
                     // In the stage-1 image, the stage-0 best is overlaid in the base colour and
                     // the stage-1 best in the post colour.
-                    SpirometryForcedTest selTestBase = bestTestCalculator.GetBestTest(0) as SpirometryForcedTest;
-                    if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Individual)
+                    SpirometryForcedTest selTestBase = bestTestCalculator.GetBestTest(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
+                    if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
                     {
-                        selTestBase = bestTestCalculator.GetIndBestTest(0) as SpirometryForcedTest;
+                        selTestBase = bestTestCalculator.GetIndBestTest(0, TestType.ForcedSpirometry) as SpirometryForcedTest;
                     }
 
-                    SpirometryForcedTest selTest = bestTestCalculator.GetBestTest(1) as SpirometryForcedTest;
-                    if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Individual)
+                    SpirometryForcedTest selTest = bestTestCalculator.GetBestTest(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
+                    if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
                     {
-                        selTest = bestTestCalculator.GetIndBestTest(1) as SpirometryForcedTest;
+                        selTest = bestTestCalculator.GetIndBestTest(1, TestType.ForcedSpirometry) as SpirometryForcedTest;
                     }
 
                     if (selTestBase != null)
@@ -381,7 +381,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             }
             else
             {
-                if (settings.SpirometrySettings.TrendSettings.DisplayOption == TrendOptionEnum.ZScore)
+                if (settings.SpirometrySettings.TrendSettings.DisplayOption == TrendOptionEnum.PredictedZScore)
                 {
                     trendGraph.zScoreSelected = true;
                 }
@@ -412,7 +412,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             bool showPassedOnly = settings.SpirometrySettings.TrendSettings.ShowCriteriaMetOnly;
             TrendStageOptionEnum trendStage = settings.SpirometrySettings.TrendSettings.StageOption;
 
-            if (trendOption == TrendOptionEnum.ZScore)
+            if (trendOption == TrendOptionEnum.PredictedZScore)
             {
                 trendGraph.zScoreSelected = true;
             }
@@ -434,7 +434,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 {
                     examinationForcedTests = (IList<ITest>)examinationService.ForcedTestRepository.GetByExamId(e.Id);
 
-                    AtsQualityCalculator aqc = new AtsQualityCalculator(e.Patient, AtsQualityFlags.Ats2019BackExtrapVol, settings.SpirometrySettings.GetQualityBitfield());
+                    AtsQualityCalculator aqc = new AtsQualityCalculator(e.Patient, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield());
 
                     foreach (SpirometryForcedTest st in examinationForcedTests)
                     {
@@ -451,11 +451,11 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                         // throws, is left out of the trend and its dates are ignored.
                         try
                         {
-                            if (test.GetMeasurement(SpirometryParameter.FVC).Value == 0)
+                            if (test.GetMeasurement(SpirometryParameter.Fvc).Value == 0)
                             {
                                 addTest = false;
                             }
-                            if (test.GetMeasurement(SpirometryParameter.FEV1).Value == 0)
+                            if (test.GetMeasurement(SpirometryParameter.Fev1).Value == 0)
                             {
                                 addTest = false;
                             }
@@ -552,18 +552,18 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
                             if (showFVC)
                             {
-                                FVCWaveform = new TrendGraphControl.TrendWaveform(Color.Green, DashStyle.Solid, TrendGraphControl.TrendWaveform.NodeStyleEnum.FilledCircle, resourceProvider.GetString("ParamFvc"));
+                                FVCWaveform = new TrendGraphControl.TrendWaveform(Color.Green, DashStyle.Solid, TrendGraphControl.TrendWaveform.NodeStyleEnum.CircleFilled, resourceProvider.GetString("ParamFvc"));
 
                                 trendGraph.Waveforms.Add(FVCWaveform);
                             }
 
                             if (showFEV1)
                             {
-                                FEV1Waveform = new TrendGraphControl.TrendWaveform(Color.Purple, DashStyle.Solid, TrendGraphControl.TrendWaveform.NodeStyleEnum.FilledSquare, resourceProvider.GetString("ParamFev1"));
+                                FEV1Waveform = new TrendGraphControl.TrendWaveform(Color.Purple, DashStyle.Solid, TrendGraphControl.TrendWaveform.NodeStyleEnum.RectangleFilled, resourceProvider.GetString("ParamFev1"));
 
                                 trendGraph.Waveforms.Add(FEV1Waveform);
                             }
-                            if (showRatio && trendOption != TrendOptionEnum.Percent)
+                            if (showRatio && trendOption != TrendOptionEnum.PredictedPercentage)
                             {
                                 FEV1FVCWaveform = new TrendGraphControl.TrendWaveform(Color.Brown, DashStyle.Solid, TrendGraphControl.TrendWaveform.NodeStyleEnum.Dash, resourceProvider.GetString("ParamFev1Fvc"));
 
@@ -578,7 +578,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                             uint totalPlots = 0;
 
                             string unitsLabel;
-                            if (settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerMinute)
+                            if (settings.DisplaySettings.FlowUnits == FlowUnit.Lpm)
                             {
                                 unitsLabel = resourceProvider.GetString("UnitsShortFormLpm");
                             }
@@ -631,7 +631,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                 // value reflects only the current stage's result.
                                 foreach (var z in resultCollection)
                                 {
-                                    if (z.ResultType != ReproducibilityCriteriaResultType.Pass)
+                                    if (z.ResultType != ReproducibilityCriteriaResultType.CriteriaMet)
                                     {
                                         addTest = false;
                                     }
@@ -643,16 +643,16 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                     {
                                         // && binds tighter than ||, so this reads: BestCurrent, or
                                         // Pre on stage 0, or Post on any later stage.
-                                        if (trendStage == TrendStageOptionEnum.BestCurrent ||
-                                            trendStage == TrendStageOptionEnum.Pre && stage == 0 ||
-                                            trendStage == TrendStageOptionEnum.Post && stage > 0)
+                                        if (trendStage == TrendStageOptionEnum.AllStages ||
+                                            trendStage == TrendStageOptionEnum.BaseOnly && stage == 0 ||
+                                            trendStage == TrendStageOptionEnum.PostOnly && stage > 0)
                                         {
                                             totalPlots++;
                                             ForcedBestTestCalculator bestTestCalc = new ForcedBestTestCalculator(t, settings.SpirometrySettings.ForcedBestCriteria);
                                             Test tbest = new SpirometryTest();
                                             try
                                             {
-                                                tbest = (SpirometryTest)bestTestCalc.GetBestTest(stage);
+                                                tbest = (SpirometryTest)bestTestCalc.GetBestTest(stage, TestType.ForcedSpirometry);
                                             }
                                             catch
                                             {
@@ -665,7 +665,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                                 // set to the latest test time in its stage, so the
                                                 // point sits at the end of that stage. This changes
                                                 // the DateTime of the best test object itself.
-                                                if (tbest.IsBest == BestCriteria.Individual)
+                                                if (tbest.IsBest == BestCriteria.IndividualBest)
                                                 {
                                                     List<ITest> stageTests = t.Tests.Where(x => x.Stage == stage).ToList();
                                                     DateTime highTestDate = DateTime.Now.AddYears(-150);
@@ -682,19 +682,19 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                                 }
                                                 if (showFVC)
                                                 {
-                                                    PlotValue(settings, trendGraph, FVCWaveform, test, (float)test.GetMeasurement(SpirometryParameter.FVC).Value, SpirometryParameter.FVC, trendOption, lastnvl.normalvaluelist);
+                                                    PlotValue(settings, trendGraph, FVCWaveform, test, (float)test.GetMeasurement(SpirometryParameter.Fvc).Value, SpirometryParameter.Fvc, trendOption, lastnvl.normalvaluelist);
                                                 }
                                                 if (showFEV1)
                                                 {
-                                                    PlotValue(settings, trendGraph, FEV1Waveform, test, (float)test.GetMeasurement(SpirometryParameter.FEV1).Value, SpirometryParameter.FEV1, trendOption, lastnvl.normalvaluelist);
+                                                    PlotValue(settings, trendGraph, FEV1Waveform, test, (float)test.GetMeasurement(SpirometryParameter.Fev1).Value, SpirometryParameter.Fev1, trendOption, lastnvl.normalvaluelist);
                                                 }
-                                                if (showRatio && trendOption != TrendOptionEnum.Percent)
+                                                if (showRatio && trendOption != TrendOptionEnum.PredictedPercentage)
                                                 {
-                                                    PlotValue(settings, trendGraph, FEV1FVCWaveform, test, (float)test.GetMeasurement(SpirometryParameter.FEV1FVC).Value, SpirometryParameter.FEV1FVC, trendOption, lastnvl.normalvaluelist);
+                                                    PlotValue(settings, trendGraph, FEV1FVCWaveform, test, (float)test.GetMeasurement(SpirometryParameter.Fev1Fvc).Value, SpirometryParameter.Fev1Fvc, trendOption, lastnvl.normalvaluelist);
                                                 }
                                                 if (showPEF)
                                                 {
-                                                    PlotValue(settings, trendGraph, PEFWaveform, test, (float)test.GetMeasurement(SpirometryParameter.PEF).Value, SpirometryParameter.PEF, trendOption, lastnvl.normalvaluelist);
+                                                    PlotValue(settings, trendGraph, PEFWaveform, test, (float)test.GetMeasurement(SpirometryParameter.Pef).Value, SpirometryParameter.Pef, trendOption, lastnvl.normalvaluelist);
                                                 }
                                             }
                                         }
@@ -706,11 +706,11 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
                         switch (trendOption)
                         {
-                            case TrendOptionEnum.Value:
+                            case TrendOptionEnum.AbsoluteValues:
                                 trendGraph.SetYRange(minY, maxY);
                                 trendGraph.SetYTicks(1);
                                 string label;
-                                if (settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerSecond)
+                                if (settings.DisplaySettings.FlowUnits == FlowUnit.Lps)
                                 {
                                     label = resourceProvider.GetString("TrendAxisXLabel");
                                 }
@@ -723,7 +723,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                 trendGraph.TitleX = resourceProvider.GetString("TrendAxisYLabel");
                                 break;
 
-                            case TrendOptionEnum.Percent:
+                            case TrendOptionEnum.PredictedPercentage:
                                 // The extra 10 leaves one tick of headroom above the highest
                                 // percentage plotted.
                                 trendGraph.SetYRange(minY, maxY + 10);
@@ -732,7 +732,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                 trendGraph.TitleX = resourceProvider.GetString("TrendAxisYLabel");
                                 break;
 
-                            case TrendOptionEnum.ZScore:
+                            case TrendOptionEnum.PredictedZScore:
                                 trendGraph.SetYRange(minY, maxY);
                                 trendGraph.SetYTicks(1);
                                 trendGraph.TitleY = resourceProvider.GetString("zScore");
@@ -762,16 +762,16 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 float y = 0;
                 switch (trendOption)
                 {
-                    case TrendOptionEnum.Value:
-                        if (indice == SpirometryParameter.FEV1FVC)
+                    case TrendOptionEnum.AbsoluteValues:
+                        if (indice == SpirometryParameter.Fev1Fvc)
                         {
                             // The FEV1/FVC value is divided by 10 in value mode. For example, 75
                             // is plotted as 7.5.
                             y = value / 10;
                         }
-                        else if (indice == SpirometryParameter.PEF)
+                        else if (indice == SpirometryParameter.Pef)
                         {
-                            if (settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerSecond)
+                            if (settings.DisplaySettings.FlowUnits == FlowUnit.Lps)
                             {
                                 y = value;
                             }
@@ -787,7 +787,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                             y = value;
                         }
                         break;
-                    case TrendOptionEnum.Percent:
+                    case TrendOptionEnum.PredictedPercentage:
                         if (predictedSet != null)
                         {
                             NormalValue normVal = predictedSet.GetNormalValue(indice);
@@ -802,7 +802,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                             }
                         }
                         break;
-                    case TrendOptionEnum.ZScore:
+                    case TrendOptionEnum.PredictedZScore:
                         if (predictedSet != null)
                         {
                             NormalValue normVal = predictedSet.GetNormalValue(indice);
@@ -840,7 +840,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                     // The GLI FEV1/FVC parameters M, L and S are stored scaled by 100, and the
                     // value is a percentage, so all are divided by 100 first. For example, 70
                     // against M=80 gives the ratio 0.875.
-                    if (normVal.Parameter == SpirometryParameter.FEV1FVC)
+                    if (normVal.Parameter == SpirometryParameter.Fev1Fvc)
                     {
                         zScore = (Math.Pow((value / 100d) / (normVal.M / 100), normVal.L / 100) - 1) / ((normVal.L / 100) * (normVal.S / 100));
                     }
@@ -872,7 +872,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             }
             // In z-score mode the axis is kept symmetric around zero and at least ±2. For example,
             // max 3 and min -1 become ±3.
-            if (trendOption == TrendOptionEnum.ZScore)
+            if (trendOption == TrendOptionEnum.PredictedZScore)
             {
                 if (Math.Abs(maxY) > Math.Abs(minY))
                 {
@@ -894,7 +894,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
         private bool CreatePdf(string pdfOutputFilePath, IPatient patient, IExamination exam, SpiroConnectSettings settings, IResourceProvider resourceProvider)
         {
             string label;
-            if (settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerSecond)
+            if (settings.DisplaySettings.FlowUnits == FlowUnit.Lps)
             {
                 label = resourceProvider.GetString("TrendAxisXLabel");
             }
@@ -1032,7 +1032,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                         PatientFilePath));
             }
             // An empty path never reaches this check, because the setter already replaces it with
-            // the current directory plus a backslash.
+            // the current directory plus a separator.
             if (!string.IsNullOrEmpty(ResultsOutputFolderPath) && !Directory.Exists(ResultsOutputFolderPath))
             {
                 try
@@ -1057,9 +1057,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
         protected static bool CheckDirectoryAccess(string directory)
         {
             bool success = false;
-            // Plain concatenation works because the setter always ends the folder path with a
-            // backslash.
-            string fullPath = directory + @"tempFile.tmp";
+            string fullPath = Path.Combine(directory, @"tempFile.tmp");
             if (Directory.Exists(directory))
             {
                 try

@@ -1,14 +1,12 @@
 #region
 
 using System.Collections.Generic;
-using log4net;
 using LorveTor.Business;
 using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.Display;
 using LorveTor.Common;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Results;
-using SpiroConnect.Results.ValueFormatters;
 
 #endregion
 
@@ -17,7 +15,6 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
     #region
 
 
-    using LorveTor.Business.Spirometry.Display.DecimalValueFormatters;
 
     #endregion
 

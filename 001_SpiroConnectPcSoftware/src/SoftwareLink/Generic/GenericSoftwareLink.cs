@@ -8,11 +8,7 @@ using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
 using LorveTor.Wpf;
 using SpiroConnect.Common.Settings;
-using SpiroConnectPcSoftware.Data;
 using SpiroConnect.Results;
-using SpiroConnectPcSoftware.Configuration;
-using SpiroConnectPcSoftware.Pdf;
-using SpiroConnect.Common.Gdt;
 using SpiroConnectPcSoftware.SoftwareLink.Gdt;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Generic
@@ -79,9 +75,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Generic
 
         protected override string GetGdtOutputFilePath(IPatient patient, IExamination examination)
         {
-            // Joined by plain concatenation, so the folder must end with a separator to form a
-            // path inside it.
-            return this.ResultsOutputFolderPath + this.ResultsOutputFileName;
+            return Path.Combine(this.ResultsOutputFolderPath, this.ResultsOutputFileName);
         }
 
         protected override string GetPdfOutputFilePath(IPatient patient, IExamination examination)
@@ -97,7 +91,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Generic
             string scrapbook = " (" + patientNumber + date + ")";
 
             string form_name = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + scrapbook + ".pdf";
-            return ResultsOutputFolderPath + form_name;
+            return Path.Combine(ResultsOutputFolderPath, form_name);
         }
 
         protected override string GetFlowVolumeJpgPath(IPatient patient, IExamination examination, int stage)

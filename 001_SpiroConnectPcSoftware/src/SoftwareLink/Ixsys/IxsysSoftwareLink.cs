@@ -8,11 +8,7 @@ using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
 using LorveTor.Wpf;
 using SpiroConnect.Common.Settings;
-using SpiroConnectPcSoftware.Data;
 using SpiroConnect.Results;
-using SpiroConnectPcSoftware.Configuration;
-using SpiroConnectPcSoftware.Pdf;
-using SpiroConnect.Common.Gdt;
 using SpiroConnectPcSoftware.SoftwareLink.Gdt;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Ixsys
@@ -81,9 +77,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Ixsys
 
         protected override string GetGdtOutputFilePath(IPatient patient, IExamination examination)
         {
-            // The folder and file name are joined without a separator, so the folder value must
-            // carry its own trailing separator.
-            return this.ResultsOutputFolderPath + this.ResultsOutputFileName;
+            return Path.Combine(this.ResultsOutputFolderPath, this.ResultsOutputFileName);
         }
 
         protected override string GetPdfOutputFilePath(IPatient patient, IExamination examination)
@@ -99,7 +93,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Ixsys
             string scrapbook = " (" + patientNumber + date + ")";
 
             string form_name = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + scrapbook + ".pdf";
-            return ResultsOutputFolderPath + form_name;
+            return Path.Combine(ResultsOutputFolderPath, form_name);
         }
 
         /// <summary>
@@ -111,12 +105,12 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Ixsys
             if (stage == 0)
             {
                 string path = "FVC.jpg";
-                return ResultsOutputFolderPath + path;
+                return Path.Combine(ResultsOutputFolderPath, path);
             }
             else
             {
                 string path = "FVC_POST.jpg";
-                return ResultsOutputFolderPath + path;
+                return Path.Combine(ResultsOutputFolderPath, path);
             }
         }
     }

@@ -7,11 +7,7 @@ using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
 using SpiroConnect.Common.Settings;
-using SpiroConnectPcSoftware.Data;
 using SpiroConnect.Results;
-using SpiroConnectPcSoftware.Configuration;
-using SpiroConnectPcSoftware.Pdf;
-using SpiroConnect.Common.Gdt;
 using SpiroConnectPcSoftware.SoftwareLink.Gdt;
 
 namespace SpiroConnectPcSoftware.SoftwareLink.Numed
@@ -81,9 +77,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Numed
 
         protected override string GetGdtOutputFilePath(IPatient patient, IExamination examination)
         {
-            // Plain concatenation with no separator added, so the folder value must already end
-            // with one for the name to land inside it.
-            return ResultsOutputFolderPath + ResultsOutputFileName;
+            return Path.Combine(ResultsOutputFolderPath, ResultsOutputFileName);
         }
 
         protected override string GetPdfOutputFilePath(IPatient patient, IExamination examination)
@@ -99,7 +93,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Numed
             string scrapbook = " (" + patientNumber + date + ")";
 
             string form_name = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + scrapbook + ".pdf";
-            return this.ResultsOutputFolderPath + form_name;
+            return Path.Combine(this.ResultsOutputFolderPath, form_name);
         }
 
         protected override string GetFlowVolumeJpgPath(IPatient patient, IExamination examination, int stage)

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Windows.Input;
 using LorveTor.Business;
 using LorveTor.Common;
-using LorveTor.Business.Spirometry.Configuration;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Wpf.Mvvm;
 using LorveTor.Wpf.Threading;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using LorveTor.Wpf.Mvvm;
-using SpiroConnectPcSoftware.ViewModels.Mvvm;
 using SpiroConnectPcSoftware.ViewModels.Patients;
 using System.Windows.Input;
 

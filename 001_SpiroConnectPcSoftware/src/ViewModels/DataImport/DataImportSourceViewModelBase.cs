@@ -64,8 +64,8 @@ namespace SpiroConnectPcSoftware.ViewModels.DataImport
 
                 // Import is enabled only after detection completes and merge only when merge data
                 // is ready; both start the same engine.
-                StatImportCommand = new RelayCommand(() => importEngine.Start(), () => importEngine.Status == ImportStatus.DetectionComplete);
-                StatMergeCommand = new RelayCommand(() => importEngine.Start(), () => importEngine.Status == ImportStatus.MergeDataReady);
+                StatImportCommand = new RelayCommand(() => importEngine.Start(), () => importEngine.Status == ImportStatus.Detected);
+                StatMergeCommand = new RelayCommand(() => importEngine.Start(), () => importEngine.Status == ImportStatus.MergedDataReady);
             }
         }
 
@@ -195,17 +195,17 @@ namespace SpiroConnectPcSoftware.ViewModels.DataImport
         }
 
         public bool IsDetecting => importEngine != null && importEngine.Status == ImportStatus.Detecting;
-        public bool IsDetected => importEngine != null && (importEngine.Status == ImportStatus.DetectionComplete || importEngine.Status == ImportStatus.MergeDataReady);
+        public bool IsDetected => importEngine != null && (importEngine.Status == ImportStatus.Detected || importEngine.Status == ImportStatus.MergedDataReady);
         public bool IsImporting => importEngine != null && importEngine.Status == ImportStatus.Importing;
         /// <summary>
-        /// MergeDataReady counts as both receiving bulk data and detected, so both panels show in
+        /// MergedDataReady counts as both receiving bulk data and detected, so both panels show in
         /// that state.
         /// </summary>
-        public bool IsReceivingBulkData => importEngine != null && (importEngine.Status == ImportStatus.ReceivingBulkData || importEngine.Status == ImportStatus.MergeDataReady);
+        public bool IsReceivingBulkData => importEngine != null && (importEngine.Status == ImportStatus.ReceivingBulkData || importEngine.Status == ImportStatus.MergedDataReady);
         public bool IsComplete => importEngine != null && importEngine.Status == ImportStatus.Complete;
         public bool IsError => importEngine != null && importEngine.Status == ImportStatus.Error;
 
-        public bool IsMergeDataReady => importEngine != null && importEngine.Status == ImportStatus.MergeDataReady;
+        public bool IsMergeDataReady => importEngine != null && importEngine.Status == ImportStatus.MergedDataReady;
 
         public int BulkDataProgress
         {

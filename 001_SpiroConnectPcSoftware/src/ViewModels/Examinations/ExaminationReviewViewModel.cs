@@ -20,12 +20,12 @@ using LorveTor.Common.Files;
 using LorveTor.Common.Logging;
 using LorveTor.Common.Patterns;
 using LorveTor.WindowsForms.Printing;
+using LorveTor.Wpf;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnect.Common.DataServices;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Devices;
 using SpiroConnect.Results;
-using SpiroConnect.TrendGraphControl;
 using SpiroConnectPcSoftware.ExamExports.Excel;
 using SpiroConnectPcSoftware.Printing;
 using SpiroConnectPcSoftware.ViewModels.General;
@@ -113,11 +113,11 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             // Properties.Add throws when the key is already present, so the catch overwrites it
             // instead. The net effect is set-or-replace of the exam manager entry.
-            Application.Current.Properties.Add((int) PropertiesKeys.ExamManager, this.resourceProvider);
+            Application.Current.Properties.Add((int) ApplicationProperty.ResourceProvider, this.resourceProvider);
         }
         catch (Exception)
         {
-            Application.Current.Properties[(int) PropertiesKeys.ExamManager] = this.resourceProvider;
+            Application.Current.Properties[(int) ApplicationProperty.ResourceProvider] = this.resourceProvider;
         }
 
         // An existing exam keeps its stored patient. A new exam snapshots the current patient,
@@ -173,7 +173,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             lungAgeCalculator,
             normalValueSet, this.settings.SpirometrySettings, false);
         forcedBestTestCalculator = new ForcedBestTestCalculator(model, this.settings.SpirometrySettings.ForcedBestCriteria);
-        relaxedBestTestCalculator = new RelaxedBestTestCalculator(model, RelaxedBestCriteria.SlowVc);
+        relaxedBestTestCalculator = new RelaxedBestTestCalculator(model, RelaxedBestCriteria.Vc);
         TestAsyncCollectionViewModel = new TestAsyncCollectionViewModel(model, dtFormatter, displayMeasurementCompiler,
             normalValueSet, settings.SpirometrySettings.NormalValueGraphDisplay, settings, this.resourceProvider, this.examService);
         TestAsyncCollectionViewModel.BeginPopulatingCollection();
@@ -186,12 +186,12 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         StartCommand = new RelayCommand(() => StartTest(StartupTestType, 0), () => IsEmptyExam);
         ExcludeCommand = new RelayCommand(() => ExcludeTest(), () => this.AllowExcludeSelected);
         IncludeCommand = new RelayCommand(() => IncludeTest(), () => this.AllowIncludeSelected);
-        HowToCommand = new RelayCommand(() => ShowHowTo(), () => StartupTestType == TestType.Relaxed && IsEmptyExam);
+        HowToCommand = new RelayCommand(() => ShowHowTo(), () => StartupTestType == TestType.RelaxedSpirometry && IsEmptyExam);
         AddForcedBaseTestCommand = new RelayCommand(() => CheckThenStartBaseForced(), () => this.AllowAddForcedBase);
-        AddRelaxedBaseTestCommand = new RelayCommand(() => StartTest(TestType.Relaxed, 0));
+        AddRelaxedBaseTestCommand = new RelayCommand(() => StartTest(TestType.RelaxedSpirometry, 0));
         AddForcedPost1TestCommand = new RelayCommand(() => CheckThenStartPost1Forced(), () => AllowAddPost1);
 
-        CaldeMexBtnCommand = new RelayCommand(() => UpdateCaldemexReports(), () => this.IsCaldeMexApiConfigured && (this.TypedModel.CaldeMexPftReport == null || (this.TypedModel.CaldeMexQcPostReport == null) && (this.AllowAddPost2Relax || this.AllowAddPost2)) && (TestAsyncCollectionViewModel.Selected != null && TestAsyncCollectionViewModel.Selected.Model.Type == TestType.Forced));
+        CaldeMexBtnCommand = new RelayCommand(() => UpdateCaldemexReports(), () => this.IsCaldeMexApiConfigured && (this.TypedModel.CaldeMexPftReport == null || (this.TypedModel.CaldeMexQcPostReport == null) && (this.AllowAddPost2Relax || this.AllowAddPost2)) && (TestAsyncCollectionViewModel.Selected != null && TestAsyncCollectionViewModel.Selected.Model.Type == TestType.ForcedSpirometry));
         AddForcedPost2TestCommand = new RelayCommand(() => CheckThenStartPost2Forced(), () => AllowAddPost2);
         AddRelaxedPost1TestCommand = new RelayCommand(() => CheckThenStartPost1Relaxed(), () => AllowAddPost1Relax);
         AddRelaxedPost2TestCommand = new RelayCommand(() => CheckThenStartPost2Relaxed(), () => AllowAddPost2Relax);
@@ -206,7 +206,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         ExportPdfCommand = new RelayCommand(PdfAllReports, () => IsReviewingLiveTest == false && TestAsyncCollectionViewModel.Collection.Count > 0);
         ExportXlsCommand = new RelayCommand(async () => await GenerateXlsReport(), () => IsReviewingLiveTest == false && TestAsyncCollectionViewModel.Collection.Count > 0);
         BestCommand = new RelayCommand(SetBestTest, () => this.AllowSetBest);
-        UnSetBestCommand = new RelayCommand(UnSetBestTest, () => (IsReviewingLiveTest == false) && (TestAsyncCollectionViewModel.Collection.Count > 0) && ((TestAsyncCollectionViewModel.Selected.Model.IsBest == BestCriteria.UserSet) || (TestAsyncCollectionViewModel.Selected.Model.IsBest == BestCriteria.UserSetAndBlowIndicator && TestAsyncCollectionViewModel.Selected.Model.IsUserBest == true)));
+        UnSetBestCommand = new RelayCommand(UnSetBestTest, () => (IsReviewingLiveTest == false) && (TestAsyncCollectionViewModel.Collection.Count > 0) && ((TestAsyncCollectionViewModel.Selected.Model.IsBest == BestCriteria.UserBest) || (TestAsyncCollectionViewModel.Selected.Model.IsBest == BestCriteria.UserBest && TestAsyncCollectionViewModel.Selected.Model.IsUserBest == true)));
         RemoveSelectedTestCommand = new RelayCommand(RemoveSelectedTest, () => this.AllowRemoveSelected);
         EditTemperatureCommand = new RelayCommand(EditTemperature, () => (IsReviewingLiveTest == false) && (Device.Instance.isConnected() == true) && ((TestAsyncCollectionViewModel.Collection.Count == 0 || AllowAddPost1 || AllowAddPost2 || AllowAddPost1Relax || AllowAddPost2Relax) && (ShowTemp == Visibility.Visible)));
         CancelEditTemperatureCommand = new RelayCommand(EditTemperature, () => (IsReviewingLiveTest == false) && (Device.Instance.isConnected() == true) && ((TestAsyncCollectionViewModel.Collection.Count == 0 || AllowAddPost1 || AllowAddPost2 || AllowAddPost1Relax || AllowAddPost2Relax) && (ShowTemp == Visibility.Visible)));
@@ -225,7 +225,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         
         this.InterpretationType = $"{this.resourceProvider.GetString("Interpretation_upper")} ({this.interpretationStringProvider.GetSource(settings.SpirometrySettings.InterpretationSchemeType)}):";
 
-        if (settings.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.ATS2019)
+        if (settings.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.ATSERS2019)
         {
             this.AcceptanceType = $"{this.resourceProvider.GetString("Acceptance_upper")} ({this.resourceProvider.GetString("AcceptanceCriteriaATSERS2019")}):";
         }
@@ -260,7 +260,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         CalculateReproducibilityResults();
 
         //toggle the trend graph
-        trendVM = (TrendViewModel)Application.Current.Properties[(int)PropertiesKeys.TrendViewModel];
+        trendVM = (TrendViewModel)Application.Current.Properties[(int)ApplicationProperty.TrendViewModel];
         if (trendVM != null)
         {
             // The node handler is attached only when the graph has no selected exam yet. Removing
@@ -362,7 +362,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     /// Clicking a trend node loads that test's examination into TrendExam and asks the host to
     /// close this view. Clicks are ignored while a live blow is under review.
     /// </summary>
-    protected virtual void OnTrendNodeSelected(object sender, NodeSelectedEventArgs e)
+    protected virtual void OnTrendNodeSelected(object sender, SpiroConnect.TrendGraphControl.NodeSelectedEventArgs e)
     {
         if (this.IsReviewingLiveTest == false)
         {
@@ -591,13 +591,13 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         // Normal; any other blow is cancelled.
         if (!on && LiveWorkflowState == LiveWorkflowState.PerformingLiveBlow)
         {
-            if (this.LiveTestingViewModel != null && this.LiveTestingViewModel.CurrentTest.Type == TestType.Forced)
+            if (this.LiveTestingViewModel != null && this.LiveTestingViewModel.CurrentTest.Type == TestType.ForcedSpirometry)
             {
-                if ((int)Application.Current.Properties[(int)PropertiesKeys.BlowType] ==
+                if ((int)Application.Current.Properties[(int)ApplicationProperty.BlowType] ==
                     (int)LiveTestingViewModelBase.BlowType.Calibration) //for calibration, show message
                 {
                     LiveTestingViewModel.ViewBlow();
-                    Application.Current.Properties[(int)PropertiesKeys.BlowType] =
+                    Application.Current.Properties[(int)ApplicationProperty.BlowType] =
                         (int)LiveTestingViewModelBase.BlowType.Normal;
                 }
                 else
@@ -709,24 +709,24 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         // written back through its type's repository.
         foreach (var test in TypedModel.Tests)
         {
-            if (test.Stage == stage && test.Type == type && test.IsBest != BestCriteria.BlowIndicator)
+            if (test.Stage == stage && test.Type == type && test.IsBest != BestCriteria.IndividualBest)
             {
                 if (test == TestAsyncCollectionViewModel.Selected.Model && (test.IsUserBest == false))
                 {
-                    test.IsBest = BestCriteria.UserSet;
+                    test.IsBest = BestCriteria.UserBest;
                     test.IsUserBest = true;
                 }
                 else
                 {
-                    test.IsBest = BestCriteria.NotBest;
+                    test.IsBest = BestCriteria.None;
                     test.IsUserBest = false;
                 }
 
-                if (test.Type == TestType.Forced)
+                if (test.Type == TestType.ForcedSpirometry)
                 {
                     examService.ForcedTestRepository.Modify(test);
                 }
-                else if (test.Type == TestType.Relaxed)
+                else if (test.Type == TestType.RelaxedSpirometry)
                 {
                     examService.RelaxedTestRepository.Modify(test);
                 }
@@ -747,7 +747,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             var remove = 0;
             foreach (var test in TypedModel.Tests)
             {
-                if (test.IsBest == BestCriteria.BlowIndicator && test.Stage == j)
+                if (test.IsBest == BestCriteria.IndividualBest && test.Stage == j)
                 {
                     remove = 1;
                     break;
@@ -788,17 +788,17 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             {
                 // Only user-chosen bests are cleared, and each is persisted. Calculated best flags
                 // are rebuilt by the recalculation below.
-                if (test.IsBest == BestCriteria.UserSet ||
-                    test.IsBest == BestCriteria.UserSetAndBlowIndicator)
+                if (test.IsBest == BestCriteria.UserBest ||
+                    test.IsBest == BestCriteria.UserBest)
                 {
-                    test.IsBest = BestCriteria.NotBest;
+                    test.IsBest = BestCriteria.None;
                     test.IsUserBest = false;
 
-                    if (test.Type == TestType.Forced)
+                    if (test.Type == TestType.ForcedSpirometry)
                     {
                         examService.ForcedTestRepository.Modify(test);
                     }
-                    else if (test.Type == TestType.Relaxed)
+                    else if (test.Type == TestType.RelaxedSpirometry)
                     {
                         examService.RelaxedTestRepository.Modify(test);
                     }
@@ -819,7 +819,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             var remove = 0;
             foreach (var test in TypedModel.Tests)
             {
-                if (test.IsBest == BestCriteria.BlowIndicator && test.Stage == j)
+                if (test.IsBest == BestCriteria.IndividualBest && test.Stage == j)
                 {
                     remove = 1;
                     break;
@@ -876,7 +876,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     {
         string str;
 
-        if (settings.DisplaySettings.FlowUnits == FlowUnit.LitresPerMin)
+        if (settings.DisplaySettings.FlowUnits == FlowUnit.Lpm)
         {
             str = resourceProvider.GetString("UnitsShortFormLpm");
         }
@@ -962,7 +962,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         if(SensorTemp != null)
             Device.Instance.SendTemperature(Convert.ToInt32(SensorTemp.Replace("°C", "")));
 
-        if (type == TestType.Forced)
+        if (type == TestType.ForcedSpirometry)
         {
             var incentiveViewModel =
                 new IncentiveAnimationViewModel(this.TypedModel, normalValueList, this.settings.SpirometrySettings.NormalValueGraphDisplay, resourceProvider, settings.SpirometrySettings);
@@ -972,7 +972,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             var qualityFlags =
                 this.settings.SpirometrySettings.GetQualityBitfield();
             this.qualCal = new AtsQualityCalculator(examP,
-                                                    AtsQualityFlags.Acceptable,
+                                                    AtsQualityFlags.GoodBlow,
                                                     qualityFlags);
             LiveTestingViewModel = new LiveTestingForcedSpirometryViewModel(examP,
                 incentiveViewModel, normalValueList, this.settings.SpirometrySettings.NormalValueGraphDisplay, qualCal,
@@ -1015,7 +1015,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             TestAsyncCollectionViewModel.Selected.Model.ForceGoodQuality = false;
             TestAsyncCollectionViewModel.Selected.Model.Excluded = true;
-            TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.NotBest;
+            TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.None;
             LiveTestingViewModel.UpdateQuality((SpirometryForcedTest)LiveTestingViewModel.CurrentTest);
             CalculateTestAcceptability();
             TestAsyncCollectionViewModel.Selected.UpdateAcceptabilitySummary();
@@ -1038,9 +1038,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             }
             else
             {
-                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.Acceptable, settings.SpirometrySettings.GetQualityBitfield());
+                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield());
                 ((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model).AtsQuality = (AtsQualityFlags)qualCal.Calculate((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model);
-                TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.NotBest;
+                TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.None;
                 CalculateTestAcceptability();
                 TestAsyncCollectionViewModel.Selected?.UpdateAcceptabilitySummary();
                 TestAsyncCollectionViewModel.RefreshView();
@@ -1084,9 +1084,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             }
             else
             {
-                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.Acceptable, settings.SpirometrySettings.GetQualityBitfield());
+                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield());
                 ((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model).AtsQuality = (AtsQualityFlags)qualCal.Calculate((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model);
-                TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.NotBest;
+                TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.None;
                 CalculateTestAcceptability();
                 TestAsyncCollectionViewModel.Selected?.UpdateAcceptabilitySummary();
                 TestAsyncCollectionViewModel.RefreshView();
@@ -1105,13 +1105,13 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             var include = false;
             // Indicator tests cannot be excluded.
             if (TestAsyncCollectionViewModel.Selected != null &&
-                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.Forced &&
-                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.BlowIndicator)
+                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.ForcedSpirometry &&
+                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.IndividualBest)
             {
                 var testCount = 0;
                 foreach (var vm in TestAsyncCollectionViewModel.Collection)
                 {
-                    if (vm.Model.Type == TestType.Forced &&
+                    if (vm.Model.Type == TestType.ForcedSpirometry &&
                         vm.Model.Stage == TestAsyncCollectionViewModel.Selected.Model.Stage &&
                         vm.ExcludeChecked == false)
                     {
@@ -1137,7 +1137,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             var include = false;
             if (TestAsyncCollectionViewModel.Selected != null &&
-                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.Forced &&
+                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.ForcedSpirometry &&
                 TestAsyncCollectionViewModel.Selected.Model.Excluded)
             {
                 include = true;
@@ -1184,7 +1184,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             else
             {
 
-                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.Acceptable, settings.SpirometrySettings.GetQualityBitfield());
+                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield());
                 ((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model).AtsQuality = (AtsQualityFlags)qualCal.Calculate((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model);
                 CalculateTestAcceptability();
                 CalculateBestTestsForStage(TestAsyncCollectionViewModel.Selected.Model.Stage, false);
@@ -1238,9 +1238,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             }
             else
             {
-                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.Acceptable, settings.SpirometrySettings.GetQualityBitfield());
+                qualCal = new AtsQualityCalculator(examP, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield());
                 ((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model).AtsQuality = (AtsQualityFlags)qualCal.Calculate((SpirometryForcedTest)TestAsyncCollectionViewModel.Selected.Model);
-                TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.NotBest;
+                TestAsyncCollectionViewModel.Selected.Model.IsBest = BestCriteria.None;
                 CalculateTestAcceptability();
                 CalculateBestTestsForStage(TestAsyncCollectionViewModel.Selected.Model.Stage, false);
                 TestAsyncCollectionViewModel.Selected?.UpdateAcceptabilitySummary();
@@ -1316,17 +1316,17 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         get
         {
             var show = false;
-            if (TestAsyncCollectionViewModel.Selected != null && TestAsyncCollectionViewModel.Selected.Model.Type == TestType.Forced)
+            if (TestAsyncCollectionViewModel.Selected != null && TestAsyncCollectionViewModel.Selected.Model.Type == TestType.ForcedSpirometry)
             {
                 var test = TestAsyncCollectionViewModel.Selected.Model as SpirometryForcedTest;
                 show = true;
                 // Mark-as-good is offered only for forced tests that are not already acceptable
                 // and do not carry the back-extrapolated volume flag.
-                if ((test.AtsQuality & AtsQualityFlags.Acceptable) == AtsQualityFlags.Acceptable)
+                if ((test.AtsQuality & AtsQualityFlags.GoodBlow) == AtsQualityFlags.GoodBlow)
                 {
                     show = false;
                 }
-                if((test.AtsQuality & AtsQualityFlags.BackExtrapolatedVolumeGreaterThan150ml) == AtsQualityFlags.BackExtrapolatedVolumeGreaterThan150ml)
+                if((test.AtsQuality & AtsQualityFlags.SlowStart) == AtsQualityFlags.SlowStart)
                     show = false;
             }
 
@@ -1347,18 +1347,18 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             // live blow is under review.
             if (IsReviewingLiveTest == false &&
                 TestAsyncCollectionViewModel.Collection.Count > 0 &&
-                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.BlowIndicator &&
-                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.UserSet &&
-                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.UserSetAndBlowIndicator &&
-                TestAsyncCollectionViewModel.Selected.Model.IsBest == BestCriteria.NotBest &&
-                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.Forced)
+                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.IndividualBest &&
+                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.UserBest &&
+                TestAsyncCollectionViewModel.Selected.Model.IsBest != BestCriteria.UserBest &&
+                TestAsyncCollectionViewModel.Selected.Model.IsBest == BestCriteria.None &&
+                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.ForcedSpirometry)
             {
                 var test = TestAsyncCollectionViewModel.Selected.Model as SpirometryForcedTest;
                 // Pre-2019 tests must be exactly Acceptable. ATS 2019 tests need FEV1 and FVC each
                 // to be acceptable or usable.
                 if (test.IsAts2019 == false)
                 {
-                    if (test.AtsQuality == AtsQualityFlags.Acceptable)
+                    if (test.AtsQuality == AtsQualityFlags.GoodBlow)
                     {
                         include = true;
                     }
@@ -1391,9 +1391,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             // A forced base test can be added only after a relaxed base exists and no forced base
             // exists yet.
-            if (base.Model.Tests.Count(t => t.Type == TestType.Relaxed && t.Stage == 0) > 0)
+            if (base.Model.Tests.Count(t => t.Type == TestType.RelaxedSpirometry && t.Stage == 0) > 0)
             {
-                return base.Model.Tests.Count(t => t.Type == TestType.Forced && t.Stage == 0) == 0;
+                return base.Model.Tests.Count(t => t.Type == TestType.ForcedSpirometry && t.Stage == 0) == 0;
             }
 
             return false;
@@ -1404,9 +1404,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     {
         get
         {
-            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.Forced) > 0)
+            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.ForcedSpirometry) > 0)
             {
-                return base.Model.Tests.Count(t => t.Stage == 1 && t.Type == TestType.Forced) == 0;
+                return base.Model.Tests.Count(t => t.Stage == 1 && t.Type == TestType.ForcedSpirometry) == 0;
             }
 
             return false;
@@ -1419,7 +1419,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         get
         {
             return IsReviewingLiveTest == true && TestAsyncCollectionViewModel.Collection.Count > 0 &&
-                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.Forced && !string.IsNullOrWhiteSpace(settings.SpirometryCaldemexSettings.CaldeMexApiKeyId) && !string.IsNullOrWhiteSpace(settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
+                TestAsyncCollectionViewModel.Selected.Model.Type == TestType.ForcedSpirometry && !string.IsNullOrWhiteSpace(settings.SpirometryCaldemexSettings.CaldeMexApiKeyId) && !string.IsNullOrWhiteSpace(settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
         }
     }
 
@@ -1435,13 +1435,13 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     {
         get
         {
-            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.Forced) > 0)
+            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.ForcedSpirometry) > 0)
             {
                 // Forced stages must be added in order: base, then post 1, then post 2, one run
                 // each.
-                if (base.Model.Tests.Count(t => t.Stage == 1 && t.Type == TestType.Forced) > 0)
+                if (base.Model.Tests.Count(t => t.Stage == 1 && t.Type == TestType.ForcedSpirometry) > 0)
                 {
-                    return base.Model.Tests.Count(t => t.Stage == 2 && t.Type == TestType.Forced) == 0;
+                    return base.Model.Tests.Count(t => t.Stage == 2 && t.Type == TestType.ForcedSpirometry) == 0;
                 }
             }
 
@@ -1453,7 +1453,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     {
         get
         {
-            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.Relaxed) > 0)
+            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.RelaxedSpirometry) > 0)
             {
                 // Relaxed post 1 requires a relaxed base and no stage 1 test of either type.
                 return base.Model.Tests.Count(t => t.Stage == 1) == 0;
@@ -1467,9 +1467,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     {
         get
         {
-            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.Relaxed) > 0)
+            if (base.Model.Tests.Count(t => t.Stage == 0 && t.Type == TestType.RelaxedSpirometry) > 0)
             {
-                if (base.Model.Tests.Count(t => t.Stage == 1 && t.Type == TestType.Relaxed) > 0)
+                if (base.Model.Tests.Count(t => t.Stage == 1 && t.Type == TestType.RelaxedSpirometry) > 0)
                 {
                     // Relaxed post 2 requires relaxed base and post 1 and no stage 2 test of
                     // either type.
@@ -1531,7 +1531,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         LiveTestingViewModel.CurrentTest.IsAts2019 = base.Model.isAts2019;
         
 
-        if (LiveTestingViewModel.CurrentTest.Type == TestType.Forced)
+        if (LiveTestingViewModel.CurrentTest.Type == TestType.ForcedSpirometry)
         {
             // Forced quality is applied to the whole exam before the blow is added and graded.
             this.qualCal.UpdateExamForQuality(base.Model);
@@ -1549,13 +1549,13 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
 
         var markgood = this.AllowMarkGood;
 
-        if (LiveTestingViewModel.CurrentTest.Type == TestType.Forced)
+        if (LiveTestingViewModel.CurrentTest.Type == TestType.ForcedSpirometry)
         {
             var fev1Acc = TestAsyncCollectionViewModel.Selected.Model.IsFev1Acceptable;
             if (fev1Acc)
             {
                 // Only forced tests of the same stage taken before the new blow are compared.
-                List<ITest> expTests = TypedModel.Tests.Where(t => t.Type == TestType.Forced && t.Stage == TestAsyncCollectionViewModel.Selected.Model.Stage && t.DateTime < TestAsyncCollectionViewModel.Selected.Model.DateTime).ToList<ITest>();
+                List<ITest> expTests = TypedModel.Tests.Where(t => t.Type == TestType.ForcedSpirometry && t.Stage == TestAsyncCollectionViewModel.Selected.Model.Stage && t.DateTime < TestAsyncCollectionViewModel.Selected.Model.DateTime).ToList<ITest>();
                 double max = 0;
                 foreach (ITest test in expTests)
                 {
@@ -1827,12 +1827,12 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             if (MessageBox.Show(this.resourceProvider.GetString("OldExamWarning"), "", System.Windows.MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                StartTest(TestType.Forced, 0);
+                StartTest(TestType.ForcedSpirometry, 0);
             }
         }
         else
         {
-            StartTest(TestType.Forced, 0);
+            StartTest(TestType.ForcedSpirometry, 0);
         }
 
     }
@@ -1868,9 +1868,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         var hasPost = false;
         foreach (var s in TypedModel.Tests)
         {
-            if (s.Stage == 0 && s.Type == TestType.Forced)
+            if (s.Stage == 0 && s.Type == TestType.ForcedSpirometry)
                 hasBase = true;
-            if (s.Stage == 1 && s.Type == TestType.Forced)
+            if (s.Stage == 1 && s.Type == TestType.ForcedSpirometry)
                 hasPost = true;
         }
 
@@ -1938,9 +1938,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         var hasPost = false;
         foreach (var s in TypedModel.Tests)
         {
-            if (s.Stage == 0 && s.Type == TestType.Forced)
+            if (s.Stage == 0 && s.Type == TestType.ForcedSpirometry)
                 hasBase = true;
-            if (s.Stage == 1 && s.Type == TestType.Forced)
+            if (s.Stage == 1 && s.Type == TestType.ForcedSpirometry)
                 hasPost = true;
 
         }
@@ -2028,7 +2028,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
 
             // Automatic best tests are refreshed before printing unless best selection is
             // user-set.
-            if (this.settings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.UserSet)
+            if (this.settings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.UserBest)
             {
                 CalculateBestTestsForStage(0, true);
                 CalculateBestTestsForStage(1, true);
@@ -2282,7 +2282,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
     private void CheckThenStartPost1Forced()
     {
         var hadRecentBase = false;
-        var latestBase = TypedModel.Tests.Where(t => t.Stage == 0 && t.Type == TestType.Forced).OrderBy(o => o.DateTime).Last();
+        var latestBase = TypedModel.Tests.Where(t => t.Stage == 0 && t.Type == TestType.ForcedSpirometry).OrderBy(o => o.DateTime).Last();
         // A forced base blow within the last 15 minutes triggers the bronchodilator wait warning
         // before post 1. Last() needs at least one forced base test; the command guard
         // AllowAddPost1 requires one.
@@ -2298,19 +2298,19 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             if (MessageBox.Show(this.resourceProvider.GetString("OldExamWarning"), "", System.Windows.MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                StartTest(TestType.Forced, 1);
+                StartTest(TestType.ForcedSpirometry, 1);
             }
         }
         else if (hadRecentBase)
         {
             if (MessageBox.Show(this.resourceProvider.GetString("WarningBdWaitTimeNotMet"), "", System.Windows.MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                StartTest(TestType.Forced, 1);
+                StartTest(TestType.ForcedSpirometry, 1);
             }
         }
         else
         {
-            StartTest(TestType.Forced, 1);
+            StartTest(TestType.ForcedSpirometry, 1);
         }
     }
 
@@ -2321,12 +2321,12 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             if (MessageBox.Show(this.resourceProvider.GetString("OldExamWarning"), "", System.Windows.MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                StartTest(TestType.Forced, 2);
+                StartTest(TestType.ForcedSpirometry, 2);
             }
         }
         else
         {
-            StartTest(TestType.Forced, 2);
+            StartTest(TestType.ForcedSpirometry, 2);
         }
     }
 
@@ -2337,12 +2337,12 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             if (MessageBox.Show(this.resourceProvider.GetString("OldExamWarning"), "", System.Windows.MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                StartTest(TestType.Relaxed, 1);
+                StartTest(TestType.RelaxedSpirometry, 1);
             }
         }
         else
         {
-            StartTest(TestType.Relaxed, 1);
+            StartTest(TestType.RelaxedSpirometry, 1);
         }
     }
 
@@ -2353,12 +2353,12 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             if (MessageBox.Show(this.resourceProvider.GetString("OldExamWarning"), "", System.Windows.MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                StartTest(TestType.Relaxed, 2);
+                StartTest(TestType.RelaxedSpirometry, 2);
             }
         }
         else
         {
-            StartTest(TestType.Relaxed, 2);
+            StartTest(TestType.RelaxedSpirometry, 2);
         }
     }
 
@@ -2368,7 +2368,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             this.NotesTabVisibility = Visibility.Visible;
             var curStage = 0;
-            var curTestType = TestType.Forced;
+            var curTestType = TestType.ForcedSpirometry;
 
             if (LiveTestingViewModel != null)
             {
@@ -2380,7 +2380,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
 
             // With user-set best criteria, the best test for the finished stage is recalculated,
             // and the indicator test is added to the list once live mode has ended.
-            if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.UserSet)
+            if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.UserBest)
             {
                 if (LiveTestingViewModel != null)
                 {
@@ -2417,7 +2417,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             if(settings.SpirometrySettings.RecordUnitDetailsInExamNotes == true)
             {
                 var strAdd = "";
-                if(curTestType == TestType.Forced)
+                if(curTestType == TestType.ForcedSpirometry)
                 {
                     strAdd = resourceProvider.GetString("TestTypeForced");
                 }
@@ -2461,7 +2461,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
                 var forcedBase = false;
                 foreach (var s in TypedModel.Tests)
                 {
-                    if (s.Stage == curStage && s.Type == TestType.Forced)
+                    if (s.Stage == curStage && s.Type == TestType.ForcedSpirometry)
                         forcedBase = true;
                 }
 
@@ -2638,7 +2638,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             foreach (var test in TypedModel.Tests)
             {
-                if (test.Stage == stage && test.IsBest == BestCriteria.BlowIndicator)
+                if (test.Stage == stage && test.IsBest == BestCriteria.IndividualBest)
                 {
                     addIndBest = false;
                 }

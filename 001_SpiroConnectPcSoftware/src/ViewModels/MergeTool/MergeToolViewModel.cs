@@ -3,13 +3,9 @@ using LorveTor.Common;
 using System.Windows;
 using System.Windows.Input;
 using LorveTor.Business;
-using LorveTor.Business.System;
 using LorveTor.Common.Files;
 using LorveTor.Common.Units;
-using LorveTor.Common.Utils;
-using LorveTor.Common.ValueParsing;
 using LorveTor.Wpf.Mvvm;
-using SpiroConnect.Common.CaldemexLinking;
 using SpiroConnect.Common.DataAccess;
 using SpiroConnect.Common.DataImport;
 using SpiroConnect.Common.DataServices;
@@ -26,13 +22,10 @@ using LorveTor.Common.DateFormatting;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Common.Validation;
 using LorveTor.Common.DateFormatting;
-using LorveTor.WindowsForms;
 using Syncfusion.XlsIO;
 using System.Collections.Generic;
 using LorveTor.Common.Units;
 using LorveTor.Business.Spirometry;
-using LorveTor.Common.Extensions;
-using LorveTor.Common.Static;
 using SpiroConnectPcSoftware.Calibration;
 using System.Linq;
 using SpiroConnect.Common.Settings;
@@ -125,8 +118,8 @@ namespace SpiroConnectPcSoftware.ViewModels.MergeTool
                     this.spiroConnectSettings.DisplaySettings.DateFormat,
                     this.spiroConnectSettings.DisplaySettings.DateSeparator),
                 patientValidationNotifier,
-                HeightUnit.Centimetre,
-                WeightUnit.Kilogram)
+                HeightUnit.Cm,
+                WeightUnit.Kg)
             {
                 IsPatientNumberRequired = false
             };

@@ -203,7 +203,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
                     // sheet is added; the one-file-per-exam path leaves both steps to the
                     // exporter.
                     exam.Tests = exam.Tests.OrderBy(o => o.DateTime).ToList();
-                    IExaminationTestAcceptibilityCriteriaCompiler examinationTestAcceptibilityCriteriaCompiler =
+                    ExaminationTestAcceptibilityCriteriaCompiler examinationTestAcceptibilityCriteriaCompiler =
                    new ExaminationTestAcceptibilityCriteriaCompiler();
                     // The patient's age is cast to uint, so a negative age would wrap to a large
                     // number.

@@ -134,8 +134,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             bool headerExisting = false;
             // The old log sits in the roaming application data folder; the new one sits next to
             // the database file, so it follows the database if that is moved.
-            string oldLogDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\SpiroConnect\\calibration.csv";
-            string curLogDir = Path.GetDirectoryName(databaseFactory.DatabaseFilePath) + "\\calibration.csv";
+            string oldLogDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SpiroConnect", "calibration.csv");
+            string curLogDir = Path.Combine(Path.GetDirectoryName(databaseFactory.DatabaseFilePath), "calibration.csv");
 
             // If the target already exists it already has a header row, so the header of the old
             // file is skipped to avoid a second header in the middle of the data.
@@ -306,8 +306,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             // Patient selection is blocked while a software link patient is set, so the linked
             // patient cannot be swapped during the session.
             ShowPatientsViewCommand = new RelayCommand(ShowPatientSelection, () => !IsInSoftwareLinkMode);
-            ShowForcedSpirometryViewCommand = new RelayCommand(() => ShowLiveWindow(TestType.Forced), () => true);
-            ShowRelaxedSpirometryViewCommand = new RelayCommand(() => ShowLiveWindow(TestType.Relaxed), () => true);
+            ShowForcedSpirometryViewCommand = new RelayCommand(() => ShowLiveWindow(TestType.ForcedSpirometry), () => true);
+            ShowRelaxedSpirometryViewCommand = new RelayCommand(() => ShowLiveWindow(TestType.RelaxedSpirometry), () => true);
             ShowSettingsViewCommand = new RelayCommand(() => SettingsViewModel.OpenSettingsWindow(resourceProvider, exceptionReporter), () => true);
             ShowExaminationsViewCommand = new RelayCommand(OpenExamWindow, () => true);
             ShowCalibrationViewCommand = new RelayCommand(() => NotifyChangePartScreen(new CalibrationModuleViewModel(databaseFactory.DatabaseFilePath, SpiroConnectSettings.DisplaySettings, resourceProvider, exceptionReporter)), () => true);
@@ -577,7 +577,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             // The quality bitfield from the current settings decides how the loaded exam's tests
             // are populated.
             var exam = examService.GetPopulatedExaminationsById(id, SpiroConnectSettings.SpirometrySettings.GetQualityBitfield());
-            ExamReviewModuleViewModel examReviewModulevM = new ExamReviewModuleViewModel(TestType.Forced, 
+            ExamReviewModuleViewModel examReviewModulevM = new ExamReviewModuleViewModel(TestType.ForcedSpirometry, 
                                                                                          examService,
                                                                                          SpiroConnectSettings,
                                                                                          resourceProvider,

@@ -10,12 +10,10 @@ using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
 using LorveTor.Common.DateFormatting;
 using SpiroConnect.Common;
-using SpiroConnect.Common.Commands;
 using SpiroConnect.Common.DataAccess;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Common.Validation;
 using SpiroConnect.DataServices;
-using SpiroConnect.Data.Common;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnectPcSoftware.ViewModels.General;
 using SpiroConnectPcSoftware.ViewModels.Patients;
@@ -235,7 +233,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             // For current, past or both smokers with zero pack years, this answer replaces the
             // earlier one when the setting allows the prompt, so a Yes followed by a No ends as
             // No.
-            if(patient.Smoker == Smoker.Current || patient.Smoker == Smoker.Both || patient.Smoker == Smoker.Past)
+            if(patient.Smoker == Smoker.LightSmoker || patient.Smoker == Smoker.HeavySmoker || patient.Smoker == Smoker.ExSmoker)
             {
                 if (patient.PackYears == 0 && spirometrySettings.ShowPackYearsPrompt)
                 {

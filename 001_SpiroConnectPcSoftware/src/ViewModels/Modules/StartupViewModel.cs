@@ -186,8 +186,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
                     validationNotifier = new LoggedPatientValidationNotifier(resourceProvider);
                     patientValidator = new PatientValidator(new DateTimeFormatter(spiroConnectSettings.DisplaySettings.DateFormat, spiroConnectSettings.DisplaySettings.DateSeparator),
                                                              validationNotifier,
-                                                             HeightUnit.CM,
-                                                             WeightUnit.KG)
+                                                             HeightUnit.Cm,
+                                                             WeightUnit.Kg)
                     {
                         IsSmokerRequired = true
                     };
@@ -245,7 +245,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
         {
             bool rerun = false;
 
-            if (pat.Smoker == Smoker.EX_LESS_VALUE || pat.Smoker == Smoker.EX_MORE_VALUE || pat.Smoker == Smoker.YES)
+            if (pat.Smoker == Smoker.ExSmoker || pat.Smoker == Smoker.HeavySmoker || pat.Smoker == Smoker.LightSmoker)
             {
                 if (pat.PackYears == 0)
                 {
@@ -269,17 +269,17 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
 
                                 FieldEnabled =
                                     {
-                                        [PatientField.PATIENT_NUMBER] = false,
-                                        [PatientField.GENDER] = false,
-                                        [PatientField.SMOKER] = false,
-                                        [PatientField.FIRST_NAME] = false,
-                                        [PatientField.DATE_OF_BIRTH] = false,
-                                        [PatientField.HEIGHT] = false,
-                                        [PatientField.LAST_NAME] = false,
-                                        [PatientField.LAST_MODIFIED_TIME] = false,
-                                        [PatientField.PACK_YEARS] = true,
-                                        [PatientField.WEIGHT] = false,
-                                        [PatientField.MEDICAL_ID_NUMBER] = true
+                                        [PatientField.PatientNumber] = false,
+                                        [PatientField.Gender] = false,
+                                        [PatientField.Smoker] = false,
+                                        [PatientField.FirstName] = false,
+                                        [PatientField.DateOfBirth] = false,
+                                        [PatientField.Height] = false,
+                                        [PatientField.LastName] = false,
+                                        [PatientField.Factor] = false,
+                                        [PatientField.PackYears] = true,
+                                        [PatientField.Weight] = false,
+                                        [PatientField.EthnicOrigin] = true
                                     }
                             };
 
@@ -342,7 +342,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             // keeps the first stored serial number and lets startup continue.
             try
             {
-                Application.Current.Properties.Add(ApplicationProperties.UnitSN, unitSN);
+                Application.Current.Properties.Add(LorveTor.Wpf.ApplicationProperty.UnitSN, unitSN);
             }
             catch 
             { }
@@ -421,7 +421,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
                 }
 
                 // Disable ID as this will allow a duplicate patient ID
-                vm.FieldEnabled[PatientField.PATIENT_NUMBER] = false;
+                vm.FieldEnabled[PatientField.PatientNumber] = false;
 
                 var editWindow = new PatientEditPopupWindow(vm)
                 {
@@ -512,11 +512,11 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
                     Singleton<ILogger>.Instance.Log("settings found, loading.");
                     spiroConnectSettings = settingsStorage.Load();
 
-                    // PreTestQC is replaced by CASS2016AcceptanceCriteria, and the change is
+                    // PreTestQC is replaced by ATSERS2019, and the change is
                     // saved, so the stored setting holds the new value from now on.
                     if (spiroConnectSettings.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.PreTestQC)
                     {
-                        spiroConnectSettings.SpirometrySettings.AcceptanceCriteria = AcceptanceCriteriaTypes.CASS2016AcceptanceCriteria;
+                        spiroConnectSettings.SpirometrySettings.AcceptanceCriteria = AcceptanceCriteriaTypes.ATSERS2019;
                         SaveSettings(settingsStorage, spiroConnectSettings);
                     }
                 }

@@ -111,7 +111,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
         /// Initializes a new instance of the PatientEditViewModel class.
         /// </summary>
         public PatientEditViewModel()
-            : this(new Patient(NormalValueSetType.Eccs), NormalValueSetType.Eccs, "dd/MM/yyyy", HeightUnit.Centimetres, WeightUnit.Kilograms)
+            : this(new Patient(NormalValueSetType.Eccs), NormalValueSetType.Eccs, "dd/MM/yyyy", HeightUnit.Cm, WeightUnit.Kg)
         {
             _model.DateOfBirth = new DateTime(2000, 1, 1);
             // Goes through the Factor setter, so both the model and the factor text get the
@@ -217,14 +217,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
         }
 
         /// <summary>
-        /// Pack-years are hidden for the Active, Former and NonSmoker states and shown for any
-        /// other Smoker value.
+        /// Pack-years are hidden for the Unspecified, NotProvided and NonSmoker states and shown for
+        /// smokers and ex-smokers.
         /// </summary>
         public bool IsPackYearsDisplayed
         {
             get
             {
-                if (_model.Smoker == LorveTor.Business.Smoker.Active || _model.Smoker == LorveTor.Business.Smoker.Former || _model.Smoker == LorveTor.Business.Smoker.NonSmoker)
+                if (_model.Smoker == LorveTor.Business.Smoker.Unspecified || _model.Smoker == LorveTor.Business.Smoker.NotProvided || _model.Smoker == LorveTor.Business.Smoker.NonSmoker)
                 {
                     return false;
                 }
@@ -391,7 +391,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
         {
             get
             {
-                if (EthnicOriginCollection.FirstOrDefault(o => o.Key == _model.EthnicOrigin).Key == LorveTor.Business.EthnicOrigin.NotApplicable)
+                if (EthnicOriginCollection.FirstOrDefault(o => o.Key == _model.EthnicOrigin).Key == LorveTor.Business.EthnicOrigin.Unknown)
                 {
                     return NormalValueSetCollection.FirstOrDefault(o => o.Key == Patient.GetNormalValueSetForOrigin(Patient.GetDefaultOriginforNormalSet(currentValueSet)));
                 }
@@ -410,7 +410,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
                 currentValueSet = Patient.GetNormalValueSetForOrigin(_model.EthnicOrigin);
                 SetupEthnicOriginCollection();
                 NotifyPropertyChanged(() => IsFactorDisplayed);
-                _model.EthnicOrigin = LorveTor.Business.EthnicOrigin.NotApplicable;
+                _model.EthnicOrigin = LorveTor.Business.EthnicOrigin.Unknown;
                 NotifyPropertyChanged(() => EthnicOrigin);
                 NotifyPropertyChanged(() => AllPropertiesValid);
                 // This runs after the origin is cleared, so the factor becomes the default for
@@ -742,24 +742,24 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
             {
                 foreach (EthnicOrigin originType in Enum.GetValues(typeof(EthnicOrigin)))
                 {
-                    if (originType >= LorveTor.Business.EthnicOrigin.NotApplicable && originType <= LorveTor.Business.EthnicOrigin.Other && currentValueSet == NormalValueSetType.Eccs)
+                    if (originType >= LorveTor.Business.EthnicOrigin.Unknown && originType <= LorveTor.Business.EthnicOrigin.Other && currentValueSet == NormalValueSetType.Eccs)
                     {
                         EthnicOriginCollection.Add(new KeyValuePair<EthnicOrigin, string>(originType,resourceProvider.GetString("Origin" + originType)));
                     }
-                    else if (originType >= LorveTor.Business.EthnicOrigin.IndigenousAustralian && originType <= LorveTor.Business.EthnicOrigin.NativeIndian && currentValueSet == NormalValueSetType.GLI)
+                    else if (originType >= LorveTor.Business.EthnicOrigin.GLI_Caucasian && originType <= LorveTor.Business.EthnicOrigin.GLI_Other_Mixed && currentValueSet == NormalValueSetType.Gli)
                     {
                         EthnicOriginCollection.Add(new KeyValuePair<EthnicOrigin, string>(originType,resourceProvider.GetString("Origin" + originType)));
                     }
-                    else if (originType == LorveTor.Business.EthnicOrigin.Baltic && currentValueSet == NormalValueSetType.GLIGlobal)
+                    else if (originType == LorveTor.Business.EthnicOrigin.GLIGlobal_Unknown && currentValueSet == NormalValueSetType.GliGlobal)
                     {
                         var baltic = new KeyValuePair<EthnicOrigin, string>(originType,resourceProvider.GetString("Origin" + originType));
                         EthnicOriginCollection.Add(baltic);
                     }
-                    else if(originType == LorveTor.Business.EthnicOrigin.Austrian && (currentValueSet == NormalValueSetType.Austrian))
+                    else if(originType == LorveTor.Business.EthnicOrigin.Austrian_Caucasian && (currentValueSet == NormalValueSetType.Austrian))
                     {
                         EthnicOriginCollection.Add(new KeyValuePair<EthnicOrigin, string>(originType, resourceProvider.GetString("Origin" + originType)));
                     }
-                    else if (originType >= LorveTor.Business.EthnicOrigin.Austria && originType <= LorveTor.Business.EthnicOrigin.West && currentValueSet == NormalValueSetType.EccsZapletal)
+                    else if (originType >= LorveTor.Business.EthnicOrigin.Zapletal_Caucasian && originType <= LorveTor.Business.EthnicOrigin.Zapletal_Other && currentValueSet == NormalValueSetType.EccsZapletal)
                     {
                         EthnicOriginCollection.Add(new KeyValuePair<EthnicOrigin, string>(originType, resourceProvider.GetString("Origin" + originType)));
                     }
@@ -777,8 +777,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
             {
                 NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.Eccs, resourceProvider.GetString("NormalValueSetEccs")));
                 NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.EccsZapletal, resourceProvider.GetString("NormalValueSetEccsZapletal")));
-                NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.GLI, resourceProvider.GetString("NormalValueSetGLI")));
-                NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.GLIGlobal, resourceProvider.GetString("NormalValueSetGLIGlobal")));
+                NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.Gli, resourceProvider.GetString("NormalValueSetGLI")));
+                NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.GliGlobal, resourceProvider.GetString("NormalValueSetGLIGlobal")));
                 NormalValueSetCollection.Add(new KeyValuePair<NormalValueSetType, string>(NormalValueSetType.Austrian, resourceProvider.GetString("NormalValueSetAustrian")));
             }
         }

@@ -97,7 +97,7 @@ namespace SpiroConnectPcSoftware.ViewModels.TabletTools
         {
             IPatientValidationNotifier patientValidationNotifier = new LoggedPatientValidationNotifier(resourceProvider);
             var dateFormatter = new DateTimeFormatter(spiroConnectSettings.DisplaySettings.DateFormat, spiroConnectSettings.DisplaySettings.DateSeparator);
-            var validator = new PatientValidator(dateFormatter, patientValidationNotifier, LorveTor.Common.Units.HeightUnit.Centimeters, LorveTor.Common.Units.WeightUnit.Kilograms);
+            var validator = new PatientValidator(dateFormatter, patientValidationNotifier, LorveTor.Common.Units.HeightUnit.Cm, LorveTor.Common.Units.WeightUnit.Kg);
 
             // The patient list is read-only here; patients are only selected for sending to the
             // tablet, not added, edited or removed.
@@ -132,7 +132,7 @@ namespace SpiroConnectPcSoftware.ViewModels.TabletTools
             var dateFormatter = new DateTimeFormatter(spiroConnectSettings.DisplaySettings.DateFormat, spiroConnectSettings.DisplaySettings.DateSeparator);
             // Imported tablet patients may lack a patient number, unlike patients validated for
             // export.
-            var validator = new PatientValidator(dateFormatter, patientValidationNotifier, LorveTor.Common.Units.HeightUnit.Centimeters, LorveTor.Common.Units.WeightUnit.Kilograms)
+            var validator = new PatientValidator(dateFormatter, patientValidationNotifier, LorveTor.Common.Units.HeightUnit.Cm, LorveTor.Common.Units.WeightUnit.Kg)
                                                     {
                                                         IsPatientNumberRequired = false
                                                     };

@@ -38,10 +38,10 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             String fev1AcceptabilityText = String.Empty;
 
             // Only generate for acceptability for a forced test
-            if (test.Type == TestType.Forced && displayMeasurements != null)
+            if (test.Type == TestType.ForcedSpirometry && displayMeasurements != null)
             {
                 // Check if Fev1 is included
-                DisplayMeasurement Fev1DisplayMeasurement = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.FEV1);
+                DisplayMeasurement Fev1DisplayMeasurement = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.Fev1);
                 if (Fev1DisplayMeasurement != null)
                 {
                     // Acceptable is checked before usable, so a test flagged as both is worded as
@@ -60,7 +60,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     }
                 }
 
-                if (displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.FVC) != null)
+                if (displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.Fvc) != null)
                 {
                     if (Fev1DisplayMeasurement != null)
                     {

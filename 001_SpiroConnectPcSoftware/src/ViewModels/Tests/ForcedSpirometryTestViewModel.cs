@@ -293,7 +293,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             VolumeTimeGraphControl.SetExpOnlyMode(settings.SpirometrySettings.ExpiratoryOnlyMode);
             // A test chosen under the individual criterion is labelled with the short warning text
             // on the volume-time graph, while the flow-volume graph always labels it as current.
-            if (Model.IsBest == BestCriteria.Individual)
+            if (Model.IsBest == BestCriteria.IndividualBest)
             {
                 VolumeTimeGraphControl.AddTest(Model as SpirometryTest, Color.Blue, ResourceProvider.GetString("IndBestGraphWarningShort"));
             }
@@ -315,7 +315,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             // The calculator is built before the null check on exam; only its Get calls are
             // guarded.
             var bestCalculator = new ForcedBestTestCalculator(exam, settings.SpirometrySettings.ForcedBestCriteria);
-            if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.Individual)
+            if (settings.SpirometrySettings.ForcedBestCriteria == ForcedBestCriteria.IndividualBest)
             {
                 bestCritrIsIndividual = true;
             }
@@ -325,7 +325,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
             if (exam != null)
             {
-                var spirometryTest = (SpirometryTest)bestCalculator.GetBestTest((uint)TestStage.BaseLine, TestType.Forced);
+                var spirometryTest = (SpirometryTest)bestCalculator.GetBestTest((int)TestStage.BaseLine, TestType.ForcedSpirometry);
                 // A user-chosen best is always kept. Otherwise, under the individual criterion the
                 // individual best replaces it, and under any other criterion a best marked
                 // Individual is dropped so it is not shown.
@@ -333,8 +333,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 {
                     if (bestCritrIsIndividual)
                     {
-                        spirometryTest = (SpirometryTest)bestCalculator.GetIndBestTest((uint) TestStage.BaseLine, TestType.Forced);
-                    }else if (spirometryTest != null && spirometryTest.IsBest == BestCriteria.Individual)
+                        spirometryTest = (SpirometryTest)bestCalculator.GetIndBestTest((int) TestStage.BaseLine, TestType.ForcedSpirometry);
+                    }else if (spirometryTest != null && spirometryTest.IsBest == BestCriteria.IndividualBest)
                     {
                         spirometryTest = null;
                     }
@@ -352,14 +352,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 }
 
                 // Same selection as baseline, repeated for the first post stage.
-                spirometryTest = (SpirometryTest)bestCalculator.GetBestTest((uint)TestStage.Post1, TestType.Forced);
+                spirometryTest = (SpirometryTest)bestCalculator.GetBestTest((int)TestStage.Post1, TestType.ForcedSpirometry);
                 if (spirometryTest == null || !spirometryTest.IsUserBest)
                 {
                     if (bestCritrIsIndividual)
                     {
-                        spirometryTest = (SpirometryTest)bestCalculator.GetIndBestTest((uint)TestStage.Post1, TestType.Forced);
+                        spirometryTest = (SpirometryTest)bestCalculator.GetIndBestTest((int)TestStage.Post1, TestType.ForcedSpirometry);
                     }
-                    else if (spirometryTest != null && spirometryTest.IsBest == BestCriteria.Individual)
+                    else if (spirometryTest != null && spirometryTest.IsBest == BestCriteria.IndividualBest)
                     {
                         spirometryTest = null;
                     }
@@ -378,14 +378,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 }
 
                 // Same selection as baseline, repeated for the second post stage.
-                spirometryTest = (SpirometryTest)bestCalculator.GetBestTest((uint)TestStage.Post2, TestType.Forced);
+                spirometryTest = (SpirometryTest)bestCalculator.GetBestTest((int)TestStage.Post2, TestType.ForcedSpirometry);
                 if (spirometryTest == null || !spirometryTest.IsUserBest)
                 {
                     if (bestCritrIsIndividual)
                     {
-                        spirometryTest = (SpirometryTest)bestCalculator.GetIndBestTest((uint)TestStage.Post2, TestType.Forced);
+                        spirometryTest = (SpirometryTest)bestCalculator.GetIndBestTest((int)TestStage.Post2, TestType.ForcedSpirometry);
                     }
-                    else if (spirometryTest != null && spirometryTest.IsBest == BestCriteria.Individual)
+                    else if (spirometryTest != null && spirometryTest.IsBest == BestCriteria.IndividualBest)
                     {
                         spirometryTest = null;
                     }
@@ -421,15 +421,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             // adds its marker only when IsUserBest is also set.
             get
             {
-                if (settings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.Individual)
+                if (settings.SpirometrySettings.ForcedBestCriteria != ForcedBestCriteria.IndividualBest)
                     return ResourceProvider.GetString("ForcedSpirometryTest") +
-                           (Model.IsBest == BestCriteria.User && Model.IsUserBest ? " " + ResourceProvider.GetString("BestTypeUser") :
-                           Model.IsBest == BestCriteria.Individual? " " + ResourceProvider.GetString("BestTypeIndividual") :
+                           (Model.IsBest == BestCriteria.UserBest && Model.IsUserBest ? " " + ResourceProvider.GetString("BestTypeUser") :
+                           Model.IsBest == BestCriteria.IndividualBest? " " + ResourceProvider.GetString("BestTypeIndividual") :
                            Model.IsBest != BestCriteria.None ? " " + ResourceProvider.GetString("BestTypeNormalBrackets") : "");
                 
                 return ResourceProvider.GetString("ForcedSpirometryTest") +
-                       (Model.IsBest == BestCriteria.User && Model.IsUserBest ? " " + ResourceProvider.GetString("BestTypeUser") :
-                       Model.IsBest == BestCriteria.Individual ? " " + ResourceProvider.GetString("BestTypeIndividual") : "");
+                       (Model.IsBest == BestCriteria.UserBest && Model.IsUserBest ? " " + ResourceProvider.GetString("BestTypeUser") :
+                       Model.IsBest == BestCriteria.IndividualBest ? " " + ResourceProvider.GetString("BestTypeIndividual") : "");
             }
         }
 
@@ -722,17 +722,17 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
         public string DisplayFev1
         {
-            get { return GetDisplayParameter(SpirometryParameter.FEV1); }
+            get { return GetDisplayParameter(SpirometryParameter.Fev1); }
         }
 
         public string DisplayFvc
         {
-            get { return GetDisplayParameter(SpirometryParameter.FVC); }
+            get { return GetDisplayParameter(SpirometryParameter.Fvc); }
         }
 
         public string DisplayPef
         {
-            get { return GetDisplayParameter(SpirometryParameter.PEF); }
+            get { return GetDisplayParameter(SpirometryParameter.Pef); }
         }
 
         public String DisplayQuality
@@ -817,27 +817,27 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 if (test != null)
                 {
                     AtsQualityFlags quality = test.AtsQuality;
-                    if (quality == AtsQualityFlags.Good)
+                    if (quality == AtsQualityFlags.GoodBlow)
                     {
                         return Color.Green;
                     }
-                    if ((quality & AtsQualityFlags.EndOfTestCriteriaNotMet) > 0)
+                    if ((quality & AtsQualityFlags.ForceGoodQuality) > 0)
                     {
                         return Color.Green;
                     }
-                    else if ((quality & AtsQualityFlags.BackExtrapolation) > 0)
+                    else if ((quality & AtsQualityFlags.SlowStart) > 0)
                     {
                         return Color.Red;
                     }
-                    else if ((quality & AtsQualityFlags.BackExtrapGreaterThanLimit) > 0)
+                    else if ((quality & AtsQualityFlags.Hesitation) > 0)
                     {
                         return Color.Red;
                     }
-                    else if ((quality & AtsQualityFlags.ForwardExtrapGreaterThanLimit) > 0)
+                    else if ((quality & AtsQualityFlags.AbruptEnd) > 0)
                     {
                         return Color.Red;
                     }
-                    else if ((quality & AtsQualityFlags.VolumeLostAtStart) > 0)
+                    else if ((quality & AtsQualityFlags.PoorEffort) > 0)
                     {
                         return Color.Red;
                     }

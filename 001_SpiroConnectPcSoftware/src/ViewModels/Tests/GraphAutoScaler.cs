@@ -46,23 +46,23 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     if (forcedTest != null)
                     {
                         // Time exhaled
-                        IMeasurement exhaledTimeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.ForcedTimeExhaled);
+                        IMeasurement exhaledTimeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Fet);
                         // Only a larger value replaces the running maximum, so tests without this
                         // measurement leave it untouched.
-                        if (exhaledTimeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.ForcedTimeExhaled).Value > timeMaxExhaled)
+                        if (exhaledTimeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.Fet).Value > timeMaxExhaled)
                         {
                             timeMaxExhaled = exhaledTimeMaxMeasurement.Value;
                         }
 
                         // Volume exhaled
-                        IMeasurement exhaledVolumeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.FVC);
-                        if (exhaledVolumeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.FVC).Value > volumeMaxExhaled)
+                        IMeasurement exhaledVolumeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Fvc);
+                        if (exhaledVolumeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.Fvc).Value > volumeMaxExhaled)
                         {
                             volumeMaxExhaled = exhaledVolumeMaxMeasurement.Value;
                         }
 
                         // Time inhaled
-                        IMeasurement inhaledTimeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.ForcedTimeInhaled);
+                        IMeasurement inhaledTimeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Ti);
                         if (inhaledTimeMaxMeasurement != null && inhaledTimeMaxMeasurement.Value > timeMaxInhaled)
                         {
                             timeMaxInhaled = inhaledTimeMaxMeasurement.Value;
@@ -75,7 +75,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             Double VolumeUpperLimit = 0;
             if (normalValueSet != null)
             {
-                NormalValue volumeUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.FVC, exam.Patient);
+                NormalValue volumeUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Fvc, exam.Patient);
                 if (volumeUpperLimitNormalValue != null)
                 {
                     VolumeUpperLimit = volumeUpperLimitNormalValue.UpperLimit;
@@ -190,15 +190,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     if (forcedTest != null)
                     {
                         // Flow
-                        IMeasurement flowMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.MaximumFlow);
+                        IMeasurement flowMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Pef);
                         if (flowMaxMeasurement != null && flowMaxMeasurement.Value > flowMax)
                         {
                             flowMax = flowMaxMeasurement.Value;
                         }
 
                         // Volume
-                        IMeasurement volumeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.FVC);
-                        if (volumeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.FVC).Value > volumeMax)
+                        IMeasurement volumeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Fvc);
+                        if (volumeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.Fvc).Value > volumeMax)
                         {
                             volumeMax = volumeMaxMeasurement.Value;
                         }
@@ -210,12 +210,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             Double FlowUpperLimit = 0, VolumeUpperLimit = 0;
             if (normalValueSet != null)
             {
-                NormalValue flowUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.MaximumFlow, exam.Patient);
+                NormalValue flowUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Pef, exam.Patient);
                 if (flowUpperLimitNormalValue != null)
                 {
                     FlowUpperLimit = flowUpperLimitNormalValue.UpperLimit;
                 }
-                NormalValue volumeUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.FVC, exam.Patient);
+                NormalValue volumeUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Fvc, exam.Patient);
                 if (volumeUpperLimitNormalValue != null)
                 {
                     VolumeUpperLimit = volumeUpperLimitNormalValue.UpperLimit;
@@ -300,15 +300,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     if (forcedTest != null)
                     {
                         // Flow
-                        IMeasurement flowMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.MaximumFlow);
+                        IMeasurement flowMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Pef);
                         if (flowMaxMeasurement != null && flowMaxMeasurement.Value > flowMax)
                         {
                             flowMax = flowMaxMeasurement.Value;
                         }
 
                         // Volume
-                        IMeasurement volumeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.FVC);
-                        if (volumeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.FVC).Value > volumeMax)
+                        IMeasurement volumeMaxMeasurement = forcedTest.GetMeasurement(SpirometryParameter.Fvc);
+                        if (volumeMaxMeasurement != null && forcedTest.GetMeasurement(SpirometryParameter.Fvc).Value > volumeMax)
                         {
                             volumeMax = volumeMaxMeasurement.Value;
                         }
@@ -320,12 +320,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             Double FlowUpperLimit = 0, VolumeUpperLimit = 0;
             if (normalValueSet != null)
             {
-                NormalValue flowUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.MaximumFlow, exam.Patient);
+                NormalValue flowUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Pef, exam.Patient);
                 if (flowUpperLimitNormalValue != null)
                 {
                     FlowUpperLimit = flowUpperLimitNormalValue.UpperLimit;
                 }
-                NormalValue volumeUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.FVC, exam.Patient);
+                NormalValue volumeUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Fvc, exam.Patient);
                 if (volumeUpperLimitNormalValue != null)
                 {
                     VolumeUpperLimit = volumeUpperLimitNormalValue.UpperLimit;
@@ -409,15 +409,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     if (relaxedTest != null)
                     {
                         // Maximum exhaled tenth of a second
-                        relaxedTest.GetMeasurement(SpirometryParameter.VolumeExhaledTenthSecondInt32);
+                        relaxedTest.GetMeasurement(SpirometryParameter.Evc);
                         // Maximum inhaled tenth of a second
-                        IMeasurement inhaledMaxMeasurement = relaxedTest.GetMeasurement(SpirometryParameter.VolumeInhaledTenthSecondInt32);
+                        IMeasurement inhaledMaxMeasurement = relaxedTest.GetMeasurement(SpirometryParameter.Ivc);
                         if (inhaledMaxMeasurement != null && inhaledMaxMeasurement.Value > volumeInhaledTenthSecondMax)
                         {
                             volumeInhaledTenthSecondMax = inhaledMaxMeasurement.Value;
                         }
                         // Maximum exhaled except tenth of a second
-                        IMeasurement exhaledMaxMeasurement = relaxedTest.GetMeasurement(SpirometryParameter.VolumeExhaled);
+                        IMeasurement exhaledMaxMeasurement = relaxedTest.GetMeasurement(SpirometryParameter.Evc);
                         // This maximum is taken from the VolumeExhaled measurement, not the
                         // tenth-second one.
                         if (exhaledMaxMeasurement != null && exhaledMaxMeasurement.Value > volumeExhaledTenthSecondMax)
@@ -437,13 +437,13 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             // Increase the volume except first half second to include the upper limit (if greater than the current max)
             if (normalValueSet != null)
             {
-                NormalValue volumeInhaledUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.VolumeInhaledTenthSecondInt32, exam.Patient);
+                NormalValue volumeInhaledUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Ivc, exam.Patient);
                 if (volumeInhaledUpperLimitNormalValue != null)
                 {
                     volumeInhaledUpperLimit = volumeInhaledUpperLimitNormalValue.UpperLimit;
                 }
 
-                NormalValue volumeExhaledUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.VolumeExhaled, exam.Patient);
+                NormalValue volumeExhaledUpperLimitNormalValue = normalValueSet.GetNormal(SpirometryParameter.Evc, exam.Patient);
                 if (volumeExhaledUpperLimitNormalValue != null)
                 {
                     volumeExhaledUpperLimit = volumeExhaledUpperLimitNormalValue.UpperLimit;

@@ -20,6 +20,17 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
     /// </summary>
     public abstract class LiveTestingViewModelBase : ViewModelBase
     {
+        /// <summary>
+        /// Values of the blow-type flag kept in the application properties under key 100: 0 for a
+        /// normal blow, 1 while blows are taken for calibration (their results are not completed
+        /// as tests).
+        /// </summary>
+        public enum BlowType
+        {
+            Normal = 0,
+            Calibration = 1
+        }
+
         protected readonly IPatient patient;
         protected readonly Device device;
         protected readonly IResourceProvider ResourceProvider;

@@ -256,7 +256,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                        +
                        (Model.IsBest != BestCriteria.None && Model.IsUserBest
                            ? " " + ResourceProvider.GetString("BestTypeUser")
-                           : Model.IsBest == BestCriteria.Normal
+                           : Model.IsBest == BestCriteria.RelaxBest
                                ? " " + ResourceProvider.GetString("BestTypeNormalBrackets")
                                : "");
             }

@@ -1,7 +1,6 @@
 using LorveTor.Business;
 using LorveTor.Business.Spirometry.Best;
 using LorveTor.Common.DateFormatting;
-using LorveTor.Wpf.CustomUserControls.PopupMessageBoxes;
 using LorveTor.Wpf.Mvvm;
 using LorveTor.Wpf.Threading;
 using SpiroConnect.Common.Settings;
@@ -15,7 +14,6 @@ using System.Linq;
 using System.Windows.Data;
 using LorveTor.Business.Spirometry.NormalValues;
 using SpiroConnect.Common.DataServices;
-using SpiroConnectPcSoftware.Common;
 using LorveTor.Common;
 using LorveTor.Common.Logging;
 // ReSharper disable ExpressionIsAlwaysNull
@@ -106,7 +104,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                         foreach (ITest test in copyTests)
                         {
                             //add relaxed test
-                            if ((test.Stage == stage) && (test.Type == TestType.Relaxed))
+                            if ((test.Stage == stage) && (test.Type == TestType.RelaxedSpirometry))
                             {
                                 AddTest(test, copyTests);
                             }
@@ -115,12 +113,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                         foreach (ITest test in copyTests)
                         {
                             //add forced test
-                            if ((test.Stage == stage) && (test.Type == TestType.Forced))
+                            if ((test.Stage == stage) && (test.Type == TestType.ForcedSpirometry))
                             {
-                                // A forced test marked best by user choice is kept only while the
-                                // forced best criteria setting is UserChoice. Otherwise the test
+                                // The combined individual-best test is kept only while the
+                                // forced best criteria setting is UserBest. Otherwise the test
                                 // is left out of the exam.
-                                if ((test.IsBest != BestCriteria.UserChoice) || (settings.SpirometrySettings.ForcedBestCriteria == Business.Spirometry.Best.ForcedBestCriteria.UserChoice))
+                                if ((test.IsBest != BestCriteria.IndividualBest) || (settings.SpirometrySettings.ForcedBestCriteria == Business.Spirometry.Best.ForcedBestCriteria.UserBest))
                                 {
                                     AddTest(test, copyTests);
                                 }
@@ -271,12 +269,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
         public void RecalculateDisplayMeasurementsForStage(ushort stage)
         {
-            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.Forced)))
+            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.ForcedSpirometry)))
             {
                 testVm.DisplayMeasurementCollection = new System.Collections.ObjectModel.ObservableCollection<DisplayMeasurement>(CalculateDisplayMeasurementsForForcedTest(testVm.Model as Business.Spirometry.SpirometryForcedTest));
             }
 
-            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.Relaxed)))
+            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.RelaxedSpirometry)))
             {
                 testVm.DisplayMeasurementCollection = new System.Collections.ObjectModel.ObservableCollection<DisplayMeasurement>(CalculateDisplayMeasurementsForRelaxedTest(testVm.Model as Business.Spirometry.SpirometryRelaxedTest));
             }
@@ -287,12 +285,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         /// </summary>
         public void RecalculateDisplayMeasurementsForStageLiveTesting(ushort stage)
         {
-            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.Forced)))
+            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.ForcedSpirometry)))
             {
                 testVm.DisplayMeasurementCollection = new System.Collections.ObjectModel.ObservableCollection<DisplayMeasurement>(CalculateDisplayMeasurementsForForcedTest(testVm.Model as Business.Spirometry.SpirometryForcedTest));
             }
 
-            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.Relaxed)))
+            foreach (var testVm in Collection.Where(o => (o.Model.Stage == stage && o.Model.Type == TestType.RelaxedSpirometry)))
             {
                 testVm.DisplayMeasurementCollection = new System.Collections.ObjectModel.ObservableCollection<DisplayMeasurement>(CalculateDisplayMeasurementsForRelaxedTest(testVm.Model as Business.Spirometry.SpirometryRelaxedTest));
             }
@@ -303,11 +301,11 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         {
             // Relaxed bests are always taken with UserChoice criteria, whatever the forced setting
             // is.
-            var testCalc = new ForcedBestTestCalculator(exam, Business.Spirometry.Best.ForcedBestCriteria.UserChoice);
+            var testCalc = new ForcedBestTestCalculator(exam, Business.Spirometry.Best.ForcedBestCriteria.UserBest);
             return displayMeasurementCompiler.Compile(test,
-                                   testCalc.GetBestTest(0, TestType.Relaxed) as Business.Spirometry.SpirometryRelaxedTest,
-                                   testCalc.GetBestTest(test.Stage, TestType.Relaxed) as Business.Spirometry.SpirometryRelaxedTest,
-                                   testCalc.GetVarCompareValues(test.Stage, TestType.Relaxed, test.DateTime) as Business.Spirometry.SpirometryRelaxedTest,
+                                   testCalc.GetBestTest(0, TestType.RelaxedSpirometry) as Business.Spirometry.SpirometryRelaxedTest,
+                                   testCalc.GetBestTest(test.Stage, TestType.RelaxedSpirometry) as Business.Spirometry.SpirometryRelaxedTest,
+                                   testCalc.GetVarCompareValues(test.Stage, TestType.RelaxedSpirometry, test.DateTime) as Business.Spirometry.SpirometryRelaxedTest,
                                    exam.Patient);
         }
 
@@ -320,15 +318,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             var testCalc = new ForcedBestTestCalculator(exam, settings.SpirometrySettings.ForcedBestCriteria);
             // Forced tests use per-parameter best values, which may come from different tests,
             // while relaxed tests use one whole best test.
-            var forcedPreBestTest = testCalc.GetIndBestValues(0, TestType.Forced) as Business.Spirometry.SpirometryForcedTest;
-            var relaxedPreBestTest = testCalc.GetBestTest(0, TestType.Relaxed) as Business.Spirometry.SpirometryRelaxedTest;
+            var forcedPreBestTest = testCalc.GetIndBestValues(0, TestType.ForcedSpirometry) as Business.Spirometry.SpirometryForcedTest;
+            var relaxedPreBestTest = testCalc.GetBestTest(0, TestType.RelaxedSpirometry) as Business.Spirometry.SpirometryRelaxedTest;
 
-            var forcedPostBestTest = testCalc.GetIndBestValues(test.Stage, TestType.Forced) as Business.Spirometry.SpirometryForcedTest;
+            var forcedPostBestTest = testCalc.GetIndBestValues(test.Stage, TestType.ForcedSpirometry) as Business.Spirometry.SpirometryForcedTest;
             // The comparison values depend on the test's DateTime, so changing a test's time can
             // change its variability figures.
-            var forcedVarCompareTest = testCalc.GetVarCompareValues(test.Stage, TestType.Forced, test.DateTime) as Business.Spirometry.SpirometryForcedTest;
+            var forcedVarCompareTest = testCalc.GetVarCompareValues(test.Stage, TestType.ForcedSpirometry, test.DateTime) as Business.Spirometry.SpirometryForcedTest;
 
-            var relaxedPostBestTest = testCalc.GetBestTest(test.Stage, TestType.Relaxed) as Business.Spirometry.SpirometryRelaxedTest;
+            var relaxedPostBestTest = testCalc.GetBestTest(test.Stage, TestType.RelaxedSpirometry) as Business.Spirometry.SpirometryRelaxedTest;
 
             return displayMeasurementCompiler.Compile(test, forcedPreBestTest, forcedPostBestTest, forcedVarCompareTest, relaxedPreBestTest, relaxedPostBestTest, exam.Patient);
         }

@@ -177,7 +177,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             {
                 // Any non-zero IsBest value counts as best. UserChoice is passed on separately so
                 // the formatter can mark it apart.
-                return _testFormatter.GetTestStageString(Model.Stage, (uint)Model.IsBest != 0, Model.IsUserBest, Model.IsBest == BestCriteria.UserChoice);
+                return _testFormatter.GetTestStageString(Model.Stage, (uint)Model.IsBest != 0, Model.IsUserBest, Model.IsBest == BestCriteria.IndividualBest);
             }
         }
 
@@ -185,7 +185,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         {
             get
             {
-                return _testFormatter.GetTestTypeAndStageString(Model.Type, Model.Stage, (uint)Model.IsBest != 0, Model.IsUserBest, (Model.IsBest == BestCriteria.UserChoice));
+                return _testFormatter.GetTestTypeAndStageString(Model.Type, Model.Stage, (uint)Model.IsBest != 0, Model.IsUserBest, (Model.IsBest == BestCriteria.IndividualBest));
             }
         }
 

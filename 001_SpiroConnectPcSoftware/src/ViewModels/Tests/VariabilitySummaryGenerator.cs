@@ -45,16 +45,16 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         {
             var ret = "";
 
-            if (test.Type == TestType.Forced)
+            if (test.Type == TestType.ForcedSpirometry)
             {   
                 if (displayMeasurements != null)
                 {
                     var display = displayMeasurements
-                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.FEV1);
+                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.Fev1);
                     if (display != null)
                         ret += $"{display.Name}: {display.VariabilityPercent}{this.resourceProvider.GetString("UnitsShortFormPercent")} ({display.VariabilityVolume}{this.resourceProvider.GetString("UnitsShortFormMilliLitres")})";
                     var dispFVC = displayMeasurements
-                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.FVC);
+                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.Fvc);
                     if (dispFVC != null)
                     {
                         if (display != null)
@@ -68,7 +68,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     // the configured flow unit and not in mL.
                     if (setting.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.ARTP)
                     {
-                        var dispPEF = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.PEF);
+                        var dispPEF = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.Pef);
                         if (dispPEF != null)
                         {
                             // The separator before PEF depends only on FVC, so with FEV1 present
@@ -78,7 +78,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                                 ret += " ";
                             }
                             string PEFFlow_Units;
-                            if (this.setting.DisplaySettings.FlowUnits == LorveTor.Business.Spirometry.Settings.FlowUnit.Liters_Per_Minute)
+                            if (this.setting.DisplaySettings.FlowUnits == LorveTor.Business.Spirometry.Settings.FlowUnit.Lpm)
                             {
                                 PEFFlow_Units = this.resourceProvider.GetString("UnitsShortFormLpm");
                             }
@@ -88,7 +88,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                             }
                             ret += $"{dispPEF.Name}: {dispPEF.VariabilityPercent}{this.resourceProvider.GetString("UnitsShortFormPercent")} ({dispPEF.VariabilityVolume}{PEFFlow_Units})";
                         }
-                        var dispFEF75 = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.FEF75);
+                        var dispFEF75 = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.Fef75);
                         if (dispFEF75 != null)
                         {
                             ret += " " + $"{dispFEF75.Name}: {dispFEF75.VariabilityVolume}{this.resourceProvider.GetString("UnitsShortFormMilliLitres")}";
@@ -101,12 +101,12 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 if (displayMeasurements != null)
                 {
                     var display = displayMeasurements
-                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.VCBTPS);
+                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.Vc);
                     // Falls back to the SI VC parameter when VCBTPS is missing or shows "-".
                     if (display == null||display.Value=="-")
                     {
                         display = displayMeasurements
-                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.VCBTPS_SI);
+                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.Evc);
                     }
 
                     if (display != null)
@@ -138,7 +138,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         {
             var ret = "";
             string Flow_Units;
-            if (this.setting.DisplaySettings.FlowUnits == LorveTor.Business.Spirometry.Settings.FlowUnit.Liters_Per_Minute)
+            if (this.setting.DisplaySettings.FlowUnits == LorveTor.Business.Spirometry.Settings.FlowUnit.Lpm)
             {
                 Flow_Units = this.resourceProvider.GetString("UnitsShortFormLpm");
             }
@@ -146,7 +146,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             {
                 Flow_Units = this.resourceProvider.GetString("UnitsShortFormLps");
             }
-            if (test.Type == TestType.Forced)
+            if (test.Type == TestType.ForcedSpirometry)
             {   
                 // A best test is compared with itself, so fixed zeros are returned without looking
                 // at the measurements. The ARTP form adds a third zero for PEF in the flow unit.
@@ -161,11 +161,11 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     if (displayMeasurements != null)
                     {
                         var display = displayMeasurements
-                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.FEV1);
+                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.Fev1);
                         if (display != null)
                             ret += $"{RemoveSpaceIfARTP(display.PercentOfThisStageBest)} ({RemoveSpaceIfARTP(display.MlChangeFromThisStageBest)})";
                         var dispFVC = displayMeasurements
-                                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.FVC);
+                                        .FirstOrDefault(o => o.Parameter == SpirometryParameter.Fvc);
                         if (dispFVC != null)
                         {
                             if (display != null)
@@ -177,7 +177,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
 
                         if (setting.SpirometrySettings.AcceptanceCriteria == AcceptanceCriteriaTypes.ARTP)
                         {
-                            var dispPEF = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.PEF);
+                            var dispPEF = displayMeasurements.FirstOrDefault(o => o.Parameter == SpirometryParameter.Pef);
                             if (dispPEF != null)
                             {
                                 if (dispFVC != null)
@@ -200,13 +200,13 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 else if (displayMeasurements != null)
                     {
                         var display = displayMeasurements
-                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.VCBTPS);
+                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.Vc);
                     // Also falls back to the SI VC parameter when VCBTPS shows the literal "0.00
                     // L", so the fallback depends on that exact formatted text.
                     if (display == null || display.Value == "-" || display.Value == "0.00 L")
                     {
                         display = displayMeasurements
-                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.VCBTPS_SI);
+                            .FirstOrDefault(o => o.Parameter == SpirometryParameter.Evc);
                     }
                     if (display != null)
                             ret += $"{display.PercentOfThisStageBest} ({display.MlChangeFromThisStageBest})";

@@ -53,7 +53,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
          trendEthnicity    = TrendEthnicity;
          tempTrendSettings = temporaryTrendSettings;
          string title;
-         if ( settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerSecond )
+         if ( settings.DisplaySettings.FlowUnits == FlowUnit.Lps )
             title = rp.GetString( "TrendAxisXLabel" );
          else
             title = rp.GetString( "TrendAxisXLabel_LPM" );
@@ -91,7 +91,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
 
          showStage = new System.Collections.ObjectModel.ObservableCollection<KeyValuePair<TrendStageOptionEnum, string>>
          {
-            new KeyValuePair<TrendStageOptionEnum, string>( TrendStageOptionEnum.All,       rp.GetString( "TrendAllStages" ) ),
+            new KeyValuePair<TrendStageOptionEnum, string>( TrendStageOptionEnum.AllStages,       rp.GetString( "TrendAllStages" ) ),
             new KeyValuePair<TrendStageOptionEnum, string>( TrendStageOptionEnum.BaseOnly,  rp.GetString( "TrendBaseOnly" ) ),
             new KeyValuePair<TrendStageOptionEnum, string>( TrendStageOptionEnum.PostOnly,  rp.GetString( "TrendPostOnly" ) )
          };
@@ -203,7 +203,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                }
 
             compiler.Compile( (SpirometryExamination)exam, (uint)exam.Patient.Age );
-            var calc = new AtsQualityCalculator( exam.Patient, AtsQualityFlags.Pass, settings.SpirometrySettings.GetQualityBitfield() );
+            var calc = new AtsQualityCalculator( exam.Patient, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield() );
             // This loop covers every loaded test, including those rejected above.
             foreach ( SpirometryForcedTest test in tests )
                {
@@ -301,7 +301,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
          // are added to it.
          var cutExam = new SpirometryExamination { DateTime = exam.DateTime, ExamNotes = exam.ExamNotes, Id = exam.Id, Patient = exam.Patient, PatientId = exam.PatientId };
          var tests = (IList<ITest>)examServ.ForcedTestRepository.GetByExamId( exam.Id );
-         var calc = new AtsQualityCalculator( exam.Patient, AtsQualityFlags.Pass, settings.SpirometrySettings.GetQualityBitfield() );
+         var calc = new AtsQualityCalculator( exam.Patient, AtsQualityFlags.GoodBlow, settings.SpirometrySettings.GetQualityBitfield() );
          foreach ( SpirometryForcedTest test in tests )
             {
             test.AtsQuality = (AtsQualityFlags)calc.Calculate( test );
@@ -421,7 +421,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                   color = Color.Black;
                   }
 
-               waveFvc = new TrendGraphControl.TrendWaveform( color, pen, TrendGraphControl.TrendWaveform.NodeStyleEnum.Square, rp.GetString( "ParamFvc" ) );
+               waveFvc = new TrendGraphControl.TrendWaveform( color, pen, TrendGraphControl.TrendWaveform.NodeStyleEnum.Rectangle, rp.GetString( "ParamFvc" ) );
                trendGraph1.Waveforms.Add( waveFvc );                              // add FVC waveform
                }
 
@@ -441,7 +441,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
 
             // The FEV1/FVC curve is never drawn as percent predicted. The same condition guards
             // its plotting below, so waveFev1FVC is only used when it was created in this call.
-            if ( ShowFEV1FVC && trendOption != TrendOptionEnum.PercentPred )
+            if ( ShowFEV1FVC && trendOption != TrendOptionEnum.PredictedPercentage )
                {
                var pen = DashStyle.Solid;
                var color = Color.Brown;
@@ -473,7 +473,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             // draw trend waveforms
             uint addedExamsCount = 0;
             string unitsShortForm;
-            if ( settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerMinute )
+            if ( settings.DisplaySettings.FlowUnits == FlowUnit.Lpm )
                 unitsShortForm = rp.GetString("UnitsShortFormLpm");
             else
                 unitsShortForm = rp.GetString("UnitsShortFormLps");
@@ -517,7 +517,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                // starts at 0 for the baseline, and higher values are post stages.
                foreach ( var item in crit )
                   {
-                  if ( item.ResultType == ReproducibilityCriteriaResultType.Passed )
+                  if ( item.ResultType == ReproducibilityCriteriaResultType.CriteriaMet )
                      {
                      hasData = true; //criterias are met
                      }
@@ -529,7 +529,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                   // When quality-only is off, stages that fail the criteria are still plotted.
                   if ( hasData || QualityMetOnly == false )
                      {
-                     if ( stageSetting == TrendStageOptionEnum.All || ( stageSetting == TrendStageOptionEnum.BaseOnly && stage == 0 ) || ( stageSetting == TrendStageOptionEnum.PostOnly && stage > 0 ) ) //stage selection
+                     if ( stageSetting == TrendStageOptionEnum.AllStages || ( stageSetting == TrendStageOptionEnum.BaseOnly && stage == 0 ) || ( stageSetting == TrendStageOptionEnum.PostOnly && stage > 0 ) ) //stage selection
                         {
                         // This counts a stage once it passes the filters, even if no best test is
                         // found for it afterwards.
@@ -538,7 +538,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                         Test best = new SpirometryTest();
                         try
                         {
-                           best = (SpirometryTest)calc.GetBestTest( stage, TestType.Forced );
+                           best = (SpirometryTest)calc.GetBestTest( stage, TestType.ForcedSpirometry );
                         }
                         catch
                         {
@@ -551,7 +551,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                            var bestForcedTest = best as SpirometryForcedTest;
 
                            //if best test is taken from "different date"
-                           if (best.IsBest == BestCriteria.DifferentTestDay)
+                           if (best.IsBest == BestCriteria.IndividualBest)
                               {
                               var allTestsForStage = exam.Tests.Where( t => t.Stage == stage ).ToList();
                               DateTime latestDate = DateTime.Now.AddYears(-150);
@@ -576,9 +576,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                               PlotValue( waveFev1, bestForcedTest, (float)bestForcedTest.GetMeasurement( SpirometryParameter.Fev1 ).Value, SpirometryParameter.Fev1, lst.normalvaluelist ); // add FEV1 value to the waveform
                               }
 
-                           if ( ShowFEV1FVC && trendOption != TrendOptionEnum.PercentPred )
+                           if ( ShowFEV1FVC && trendOption != TrendOptionEnum.PredictedPercentage )
                               {
-                              PlotValue( waveFev1FVC, bestForcedTest, (float)bestForcedTest.GetMeasurement( SpirometryParameter.Ratio ).Value, SpirometryParameter.Ratio, lst.normalvaluelist ); // add FEV1/FVC value to the waveform
+                              PlotValue( waveFev1FVC, bestForcedTest, (float)bestForcedTest.GetMeasurement( SpirometryParameter.Fev1Fvc ).Value, SpirometryParameter.Fev1Fvc, lst.normalvaluelist ); // add FEV1/FVC value to the waveform
                               }
 
                            if ( ShowPEF )
@@ -607,11 +607,11 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
          // set the Y range again, Y value may be altered during drawing waveforms
          switch ( trendOption )
             {
-            case TrendOptionEnum.Measured:
+            case TrendOptionEnum.AbsoluteValues:
                trendGraph1.SetYRange( minY, maxY );
                trendGraph1.SetYTicks( 1 );
                string title;
-               if ( settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerSecond )
+               if ( settings.DisplaySettings.FlowUnits == FlowUnit.Lps )
                   title = rp.GetString( "TrendAxisXLabel" );
                else
                   title = rp.GetString( "TrendAxisXLabel_LPM" );
@@ -619,7 +619,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                trendGraph1.TitleX         = rp.GetString( "TrendAxisYLabel" );
                GraphInfo                  = rp.GetString( "TrendZoomInfo1" );
                break;
-            case TrendOptionEnum.PercentPred:
+            case TrendOptionEnum.PredictedPercentage:
                // A 10-unit margin is added above the percent range so the top points are not
                // clipped. Ticks here are every 10 percent.
                trendGraph1.SetYRange( minY, ( maxY + 10 ) );
@@ -628,7 +628,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                trendGraph1.TitleX         = rp.GetString( "TrendAxisYLabel" );
                GraphInfo                  = rp.GetString( "TrendZoomInfo1" );
                break;
-            case TrendOptionEnum.Zscore:
+            case TrendOptionEnum.PredictedZScore:
                trendGraph1.SetYRange( minY, maxY );
                trendGraph1.SetYTicks( 1 );
                trendGraph1.TitleY                  = rp.GetString( "zScore" );
@@ -655,13 +655,13 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             float plotValue = 0;
             switch ( trendOption )
                {
-               case TrendOptionEnum.Measured:
+               case TrendOptionEnum.AbsoluteValues:
                   // The ratio value is divided by 10 before plotting. Example: 752 becomes 75.2.
-                  if ( indice == SpirometryParameter.Ratio ) // convert the FEV1/FVC ratio from 0.xx to xx.x%
+                  if ( indice == SpirometryParameter.Fev1Fvc ) // convert the FEV1/FVC ratio from 0.xx to xx.x%
                      plotValue = value / 10f;
                   else if ( indice == SpirometryParameter.Pef )
                       { //convert PEF lpm to lps if needed
-                      if (settings.DisplaySettings.FlowUnits == FlowUnit.LitersPerSecond)
+                      if (settings.DisplaySettings.FlowUnits == FlowUnit.Lps)
                           plotValue = value;
                       else 
                           plotValue = value * 0.6f;
@@ -669,7 +669,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                   else
                      plotValue = value;
                   break;
-               case TrendOptionEnum.PercentPred:
+               case TrendOptionEnum.PredictedPercentage:
                   if ( predictedSet != null )
                      {
                      var normValue = predictedSet.GetNormalValue( indice );
@@ -680,7 +680,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                         }
                      }
                   break;
-               case TrendOptionEnum.Zscore:
+               case TrendOptionEnum.PredictedZScore:
                   if ( predictedSet != null )
                      {
                      var normValue = predictedSet.GetNormalValue( indice );
@@ -721,7 +721,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                z = ( c - d ) / normVal.SD;
                break;
             case "GLI":
-               if ( normVal.Parameter == SpirometryParameter.Ratio )
+               if ( normVal.Parameter == SpirometryParameter.Fev1Fvc )
                   {
                   // The ratio's M, L and S values are scaled by 100 here, so value/100 and each
                   // term/100 put them on the same scale. Example: value 75, M 80, L 100, S 10
@@ -755,7 +755,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             minY = (float)Math.Floor( value );
          // In z-score mode the range is made symmetric around zero and is at least -2..2. This
          // keeps the ±1.645 band lines drawn by the overlay inside the plot.
-         if ( trendOption == TrendOptionEnum.Zscore )
+         if ( trendOption == TrendOptionEnum.PredictedZScore )
             {
             // Example: with minY -3 and maxY 1.4, the range becomes -3..3. With minY -0.5 and maxY
             // 1, it becomes -1..1 and then is widened to -2..2.
@@ -774,14 +774,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
 
       public bool MeasuredVal
          {
-         get { return trendOption == TrendOptionEnum.Measured; }
+         get { return trendOption == TrendOptionEnum.AbsoluteValues; }
          set
             {
-            if ( value && trendOption != TrendOptionEnum.Measured )
+            if ( value && trendOption != TrendOptionEnum.AbsoluteValues )
                {
-               trendOption = TrendOptionEnum.Measured;
+               trendOption = TrendOptionEnum.AbsoluteValues;
                if (tempTrendSettings != null)
-                  tempTrendSettings.DisplayOption = TrendOptionEnum.Measured;
+                  tempTrendSettings.DisplayOption = TrendOptionEnum.AbsoluteValues;
                // All three option setters raise change for "PercentPred" only.
                NotifyPropertyChanged( "PercentPred" );
                AddTrendWaveforms();
@@ -791,14 +791,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
 
       public bool PercentPred
          {
-         get { return trendOption == TrendOptionEnum.PercentPred; }
+         get { return trendOption == TrendOptionEnum.PredictedPercentage; }
          set
             {
-            if ( value && trendOption != TrendOptionEnum.PercentPred )
+            if ( value && trendOption != TrendOptionEnum.PredictedPercentage )
                {
-               trendOption = TrendOptionEnum.PercentPred;
+               trendOption = TrendOptionEnum.PredictedPercentage;
                if ( tempTrendSettings != null )
-                  tempTrendSettings.DisplayOption = TrendOptionEnum.PercentPred;
+                  tempTrendSettings.DisplayOption = TrendOptionEnum.PredictedPercentage;
                NotifyPropertyChanged( "PercentPred" );
                AddTrendWaveforms();
                }
@@ -807,14 +807,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
 
       public bool ZScore
          {
-         get { return trendOption == TrendOptionEnum.Zscore; }
+         get { return trendOption == TrendOptionEnum.PredictedZScore; }
          set
             {
-            if ( value && trendOption != TrendOptionEnum.Zscore )
+            if ( value && trendOption != TrendOptionEnum.PredictedZScore )
                {
-               trendOption = TrendOptionEnum.Zscore;
+               trendOption = TrendOptionEnum.PredictedZScore;
                if ( tempTrendSettings != null )
-                  tempTrendSettings.DisplayOption = TrendOptionEnum.Zscore;
+                  tempTrendSettings.DisplayOption = TrendOptionEnum.PredictedZScore;
                NotifyPropertyChanged( "PercentPred" );
                AddTrendWaveforms();
                }
@@ -951,7 +951,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
 
       protected void TrendGraph_OnDrawBackgroundOverlay( Graphics graphics )
          {
-         if ( trendOption == TrendOptionEnum.Zscore )
+         if ( trendOption == TrendOptionEnum.PredictedZScore )
             {
             Color innerColor  = Color.Bisque;
             Color innerColor2 = Color.PaleGreen;

@@ -46,9 +46,9 @@ namespace SpiroConnectPcSoftware.ViewModels.ZScores
         public void SetChartData(IEnumerable<DisplayMeasurement> measurements, bool allowVC)
         {
             List<ZScoreChartPoint> chartPoints = new List<ZScoreChartPoint>();
-            var vcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.VC);
-            var svcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.SVC);
-            var fev1Measurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.FEV1);
+            var vcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Vc);
+            var svcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1Vc);
+            var fev1Measurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1);
             bool evcIsBest = false;
             // The VC set needs allowVC, a VC z-score and an SVC z-score; without an SVC z-score
             // the default set is used.
@@ -72,15 +72,15 @@ namespace SpiroConnectPcSoftware.ViewModels.ZScores
             // Points are added in this order, which is the order the chart shows them.
             if (evcIsBest)
             {
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.SVC)));
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.VC)));
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.FVC)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1Vc)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Vc)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fvc)));
             }
             else
             {
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.FEV1FVCRatio)));
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.FEV1)));
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.FVC)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1Fvc)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fvc)));
             }
 
             // A new collection is assigned rather than filling the old one, so the setter raises

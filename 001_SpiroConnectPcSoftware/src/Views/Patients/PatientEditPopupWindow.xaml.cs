@@ -1,5 +1,4 @@
 using System.Windows;
-using SpiroConnect.EntityFramework;
 using SpiroConnectPcSoftware.ViewModels.Patients;
 
 namespace SpiroConnectPcSoftware.Views.Patients

@@ -1,7 +1,4 @@
-using LorveTor.Business.Base;
-using SpiroConnectPcSoftware.Localization;
 using SpiroConnectPcSoftware.Properties;
-using SpiroConnectPcSoftware.ViewModels.Base;
 using SpiroConnectPcSoftware.ViewModels.Tests;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using SpiroConnect.EntityFramework;
 using SpiroConnectPcSoftware.ViewModels;
 using SpiroConnectPcSoftware.ViewModels.Tests;
 

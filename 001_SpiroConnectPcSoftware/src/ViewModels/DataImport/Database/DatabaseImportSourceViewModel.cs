@@ -1,13 +1,10 @@
 using LorveTor.Business;
-using LorveTor.Business.Spirometry.Configuration;
-using LorveTor.Business.Spirometry.Examination;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
 using LorveTor.Wpf.Mvvm;
 using LorveTor.Wpf.Threading;
 using SpiroConnect.Common.DataImport;
 using SpiroConnect.Common.Settings;
-using SpiroConnectPcSoftware.ViewModels.Mvvm;
 using SpiroConnectPcSoftware.ViewModels.Patients;
 
 namespace SpiroConnectPcSoftware.ViewModels.DataImport.Database

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using SpiroConnectPcSoftware.ViewModels.DataExport.Tablet;
 
 namespace SpiroConnectPcSoftware.Views.DataExport.Tablet
 {
