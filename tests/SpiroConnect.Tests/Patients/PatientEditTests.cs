@@ -5,13 +5,12 @@ using System.Runtime.Serialization;
 using LorveTor.Business;
 using LorveTor.Business.Demispan;
 using LorveTor.Common;
-using LorveTor.Common.DateFormatting;
 using LorveTor.Common.Logging;
 using LorveTor.Common.Patterns;
 using SpiroConnect.Common.DataAccess;
 using SpiroConnect.Common.Settings;
-using SpiroConnect.Common.Validation;
 using SpiroConnect.DataAccess.SqLite;
+using SpiroConnectPcSoftware.ViewModels.Modules;
 using SpiroConnectPcSoftware.ViewModels.Patients;
 using Xunit;
 
@@ -42,18 +41,43 @@ namespace SpiroConnect.Tests.Patients
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
 
-        [Fact]
-        public void PatientNumberTooLongIsRefusedAndAValidOneAccepted()
+        /// <summary>
+        /// The module's constructor reaches WPF (status bar, Application.Current), so the module
+        /// is made without it, holding what its add path reads.
+        /// </summary>
+        private PatientModuleViewModel PatientModule()
         {
             var settings = new SpiroConnectSettings();
-            var display = settings.DisplaySettings;
-            var validator = new PatientValidator(new DateTimeFormatter(display.DateFormat, display.DateSeparator),
-                new LoggedPatientValidationNotifier(resources), display.HeightUnits, display.WeightUnits);
-            var edit = new PatientEditViewModel(new Patient(NormalValueSetType.Gli) { DateOfBirth = new DateTime(1980, 1, 1) },
-                NormalValueSetType.Gli, "dd/MM/yyyy", display.HeightUnits, display.WeightUnits, validator, resources);
+            var module = (PatientModuleViewModel)FormatterServices.GetUninitializedObject(typeof(PatientModuleViewModel));
+            module.PatientRepository = patients;
+            module.DisplaySettings = settings.DisplaySettings;
+            SetField(module, "spirometrySettings", settings.SpirometrySettings);
+            SetField(module, "resourceProvider", resources);
+            return module;
+        }
+
+        private static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+        }
+
+        [Fact]
+        public void PatientNumberTooLongOrTakenIsRefusedAndAFreeOneAccepted()
+        {
+            patients.Add(new Patient(NormalValueSetType.Gli)
+            {
+                PatientNumber = "P100", FirstName = "Ann", LastName = "Lee", DateOfBirth = new DateTime(1970, 5, 1),
+                Gender = Gender.Female, Height = 165, Weight = 60, EthnicOrigin = EthnicOrigin.GLI_Caucasian, Factor = 1
+            });
+            var module = PatientModule();
+            module.ShowAddPatient(new Patient(NormalValueSetType.Gli) { DateOfBirth = new DateTime(1980, 1, 1) });
+            var edit = module.PatientViewModel;
 
             edit.PatientNumber = new string('9', 26);
             Assert.Contains("25", edit["PatientNumber"]);
+
+            edit.PatientNumber = "P100";
+            Assert.Equal(resources.GetString("PatientNumberExists"), edit["PatientNumber"]);
 
             edit.PatientNumber = "P101";
             Assert.Equal("", edit["PatientNumber"]);

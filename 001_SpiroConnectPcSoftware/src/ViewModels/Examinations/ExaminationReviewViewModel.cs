@@ -1881,7 +1881,8 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             {
                 var qReportClient = new QualityControlClient(
                         settings.SpirometryCaldemexSettings.CaldeMexApiKeyId,
-                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
+                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret,
+                        settings.SpirometryCaldemexSettings.CaldeMexQcBaseAddress);
 
                 var report = qReportClient.PostSession(TypedModel, 0);
                 var bytes = Convert.FromBase64String(report.pdf);
@@ -1900,7 +1901,8 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             {
                 var qReportClient = new QualityControlClient(
                         settings.SpirometryCaldemexSettings.CaldeMexApiKeyId,
-                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
+                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret,
+                        settings.SpirometryCaldemexSettings.CaldeMexQcBaseAddress);
 
                 var report = qReportClient.PostSession(TypedModel, 1);
                 var bytes = Convert.FromBase64String(report.pdf);
@@ -1953,7 +1955,8 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             {
                 var qReportClient = new QualityControlClient(
                         settings.SpirometryCaldemexSettings.CaldeMexApiKeyId,
-                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
+                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret,
+                        settings.SpirometryCaldemexSettings.CaldeMexQcBaseAddress);
 
                 var report = qReportClient.PostSession(TypedModel, 0);
                 var bytes = Convert.FromBase64String(report.pdf);
@@ -1974,7 +1977,8 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
             {
                 var qReportClient = new QualityControlClient(
                         settings.SpirometryCaldemexSettings.CaldeMexApiKeyId,
-                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret);
+                        settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret,
+                        settings.SpirometryCaldemexSettings.CaldeMexQcBaseAddress);
 
                 var report = qReportClient.PostSession(TypedModel, 1);
                 var bytes = Convert.FromBase64String(report.pdf);
@@ -1997,7 +2001,8 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
                 var qReportClient = new CaldeMex.PFT.PftReportClient(
                         settings.SpirometryCaldemexSettings.CaldeMexApiKeyId,
                                 settings.SpirometryCaldemexSettings.CaldeMexApiKeySecret,
-                                this.settings.GeneralSettings.UiCulture);
+                                this.settings.GeneralSettings.UiCulture,
+                                settings.SpirometryCaldemexSettings.CaldeMexPftBaseAddress);
 
                 var report = qReportClient.PostReport(TypedModel);
                 var bytes = Convert.FromBase64String(report.pdf);
