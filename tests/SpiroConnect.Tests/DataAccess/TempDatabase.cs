@@ -27,18 +27,14 @@ namespace SpiroConnect.Tests.DataAccess
             Directory.CreateDirectory(Folder);
 
             // The repositories take the normal value set from the stored settings, which start-up
-            // always creates. The path is built with backslashes: under Mono the file is checked under
-            // that name but read through a URI, where they become '/', so both places get the file.
+            // always creates.
             var settingsPath = SpiroConnectSettings.GetFilePath();
             lock (SettingsLock)
             {
-                foreach (var path in new[] { settingsPath, settingsPath.Replace('\\', Path.DirectorySeparatorChar) })
+                if (!File.Exists(settingsPath))
                 {
-                    if (!File.Exists(path))
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        new SpiroConnectSettingsXmlFileStorage(path).Save(new SpiroConnectSettings());
-                    }
+                    Directory.CreateDirectory(Path.GetDirectoryName(settingsPath));
+                    new SpiroConnectSettingsXmlFileStorage(settingsPath).Save(new SpiroConnectSettings());
                 }
             }
 

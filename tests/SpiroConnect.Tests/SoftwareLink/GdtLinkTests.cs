@@ -24,7 +24,8 @@ namespace SpiroConnect.Tests.SoftwareLink
 {
     /// <summary>
     /// A software-link run: the GDT patient file is imported into a new database at start (J02)
-    /// and the examination is written back as a GDT result file on exit (J03).
+    /// and the examination is written back as a GDT result file on exit (J03); the PDF report and
+    /// the flow-volume images of the exit need WPF and are not made here.
     /// </summary>
     public class GdtLinkTests : IDisposable
     {
@@ -119,9 +120,12 @@ namespace SpiroConnect.Tests.SoftwareLink
             // The PDF report needs WPF (the UI dispatcher), so only the GDT file is written here.
             new SoftwareLinkShutdownProcessor(link, new SpiroConnectSettings(), resources).Run(patient, new List<IExamination> { exam });
 
-            var written = File.ReadAllLines(Path.Combine(folder, "pat-SDMARESULT.GDT")).Select(l => new GdtLine(l)).ToList();
-            Assert.Contains(written, l => l.Code == "8315" && l.Value == "GENERIC");
-            Assert.Contains(written, l => l.Code == "3000" && l.Value == "P-80");
+            var resultFile = Path.Combine(folder, "pat-SDMARESULT.GDT");
+            var written = File.ReadAllLines(resultFile).Select(l => new GdtLine(l)).ToList();
+            Func<string, string> value = code => written.First(l => l.Code == code).Value;
+            Assert.Equal(new FileInfo(resultFile).Length, long.Parse(value("8100")));
+            Assert.Equal(new[] { "6310", "GENERIC", "P-80", "Smith", "15031970", "2" },
+                new[] { value("8000"), value("8315"), value("3000"), value("3101"), value("3103"), value("3110") });
             Assert.Contains(written, l => l.Code == "8420" && l.Value == "2.85");
         }
 
