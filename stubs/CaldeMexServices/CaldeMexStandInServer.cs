@@ -185,7 +185,7 @@ namespace CaldeMexServices
                     best_trial_fvc = best == null ? (double?)null : value(best.Values, "FVC"),
                     best_trial_index = best == null ? (double?)null : best.Index,
                     best_trial_pef = best == null ? (double?)null : value(best.Values, "PEF"),
-                    best_trial_tfe = best == null ? (double?)null : value(best.Values, "FET"),
+                    best_trial_tfe = best == null ? (double?)null : value(best.Values, "TFE"),
                     fev1_grade = fev1Grade,
                     fvc_grade = fvcGrade,
                     overall_grade = string.CompareOrdinal(fev1Grade, fvcGrade) >= 0 ? fev1Grade : fvcGrade

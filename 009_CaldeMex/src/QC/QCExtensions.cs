@@ -46,7 +46,7 @@ namespace CaldeMex.QC
                     newTrial.volume = sp.LiveData.Select(ld => ld.Volume / 100.0).ToList();
 
                     // Only FVC, FEV1, PEF and TFE are sent. Each name is the upper-cased enum
-                    // name.
+                    // name, except the forced expiratory time (Fet), which the service names TFE.
                     foreach (SpirometryMeasurement m in sp.Measurements.Cast<SpirometryMeasurement>().Where(m => m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Fvc ||
                                                                                                                 m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Fev1 ||
                                                                                                                 m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Pef||
@@ -54,7 +54,7 @@ namespace CaldeMex.QC
                     {
                         newTrial.parameters.Add(new Parameter()
                         {
-                            name = m.Parameter.ToString().ToUpper(),
+                            name = m.Parameter == LorveTor.Business.Spirometry.SpirometryParameter.Fet ? "TFE" : m.Parameter.ToString().ToUpper(),
                             value = m.Value
                         });
                     }

@@ -52,7 +52,7 @@ namespace SpiroConnect.Tests.CaldeMex
                 Assert.Equal(7, (int)trial["trial_id"]);
                 Assert.Equal(new[] { 0.0, 1.5 }, trial["time"].Select(t => (double)t));
                 Assert.Equal(new[] { 0.0, 8.2 }, trial["flow"].Select(t => (double)t));
-                Assert.Equal(new[] { "FET", "FEV1", "FVC", "PEF" }, trial["parameters"].Select(p => (string)p["name"]).OrderBy(n => n));
+                Assert.Equal(new[] { "FEV1", "FVC", "PEF", "TFE" }, trial["parameters"].Select(p => (string)p["name"]).OrderBy(n => n));
                 Assert.Equal(3.1, result.session_result.best_trial_fev1);
                 Assert.Equal("42", result.session_id);
                 Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Convert.FromBase64String(result.pdf)));

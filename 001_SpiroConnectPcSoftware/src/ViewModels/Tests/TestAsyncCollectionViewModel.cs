@@ -115,10 +115,10 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                             //add forced test
                             if ((test.Stage == stage) && (test.Type == TestType.ForcedSpirometry))
                             {
-                                // The combined individual-best test is kept only while the
+                                // A forced test marked best by user choice is kept only while the
                                 // forced best criteria setting is UserBest. Otherwise the test
                                 // is left out of the exam.
-                                if ((test.IsBest != BestCriteria.IndividualBest) || (settings.SpirometrySettings.ForcedBestCriteria == Business.Spirometry.Best.ForcedBestCriteria.UserBest))
+                                if ((test.IsBest != BestCriteria.UserBest) || (settings.SpirometrySettings.ForcedBestCriteria == Business.Spirometry.Best.ForcedBestCriteria.UserBest))
                                 {
                                     AddTest(test, copyTests);
                                 }

@@ -18,7 +18,7 @@ namespace SpiroConnect.DataAccess.SqlServerCe
         {
             this.dbResource = dbResource;
             this.resourceProvider = resourceProvider;
-            // A shared documents folder for all users, with a trailing backslash already in place
+            // A shared documents folder for all users, with a trailing separator already in place
             // for the dialogs.
             _defaultInitialFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "SpiroConnect", "Database") + Path.DirectorySeparatorChar;
         }
