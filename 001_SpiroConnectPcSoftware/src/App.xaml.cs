@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;
+using LorveTor.Wpf;
 using LorveTor.Wpf.ExceptionHandling;
 using LorveTor.Wpf.Threading;
 using Microsoft.Shell;
@@ -29,6 +30,9 @@ namespace SpiroConnectPcSoftware
         {
             // register the run-time exception handling
             Application.Current.DispatcherUnhandledException += OnDispatcherUnhandledException;
+
+            // The converters read the resource provider when the views create them.
+            Application.Current.Properties[ApplicationProperty.ResourceProvider] = new SpiroConnect.LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
 
             // The chart licence must be registered before any chart control is created.
             SyncfusionLicenseProvider.RegisterLicense("<syncfusion-license-key>");

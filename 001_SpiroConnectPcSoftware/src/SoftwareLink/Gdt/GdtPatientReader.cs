@@ -145,7 +145,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 				            importedVal = (ImportEthinicOrigin)Enum.Parse(typeof (ImportEthinicOrigin), keyValues[1], true);
 				        }
 
-				        patient.EthnicOrigin = MapImportedOrigin(patient.NormalValueSet, importedVal);
+				        patient.EthnicOrigin = MapImportedOrigin(_currentValueSet, importedVal);
 				        break;
 				    }
 				case "Factor":
