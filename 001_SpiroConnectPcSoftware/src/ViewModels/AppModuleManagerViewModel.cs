@@ -421,11 +421,15 @@ namespace SpiroConnectPcSoftware.ViewModels
                 var dateFormatter = new LorveTor.Common.DateFormatting.DateTimeFormatter(spiroConnectSettings.DisplaySettings.DateFormat, spiroConnectSettings.DisplaySettings.DateSeparator);
                 var validator = new SpiroConnect.Common.Validation.PatientValidator(dateFormatter, new SpiroConnect.Common.Validation.LoggedPatientValidationNotifier(resourceProvider),
                     LorveTor.Common.Units.HeightUnit.Cm, LorveTor.Common.Units.WeightUnit.Kg) { IsPatientNumberRequired = false };
-                var importEngine = new SpiroConnect.Common.DataImport.ImportEngine(new SpiroConnectPcSoftware.DataImport.Tablet.TabletBulkDataImportSource(SpiroConnect.Devices.Device.Instance),
+                // The source listens to the device's tablet events until the module closes.
+                var importSource = new SpiroConnectPcSoftware.DataImport.Tablet.TabletBulkDataImportSource(SpiroConnect.Devices.Device.Instance);
+                var importEngine = new SpiroConnect.Common.DataImport.ImportEngine(importSource,
                     new SpiroConnect.Common.SoftwareLink.SoftwareLinkPatientImporter(DatabaseFactory.CreatePatientRepository(), validator, false),
                     new SpiroConnect.Common.DataServices.ExamService(DatabaseFactory.CreateExaminationRepository(), DatabaseFactory.CreateForcedTestRepository(),
                         DatabaseFactory.CreateRelaxedTestRepository(), new System.Collections.Generic.List<IExamination>()));
-                OnShowPartScreenView(this, new DataImportModuleViewModel(importEngine, resourceProvider, spiroConnectSettings));
+                var importModule = new DataImportModuleViewModel(importEngine, resourceProvider, spiroConnectSettings);
+                importModule.ViewClosed += (s, a) => importSource.Dispose();
+                OnShowPartScreenView(this, importModule);
             }
         }
 

@@ -630,14 +630,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
                 if (result == MessageBoxResult.OK)
                 {
                     CurrentTaskDescription = resourceProvider.GetString("UpgradingDatabaseStatus");
-                    // Both the backup source and its name come from the saved settings path, not
-                    // from databaseFactory.DatabaseFilePath.
-                    var databaseBeforeUpgradePath = spiroConnectSettings.GeneralSettings.LastDatabasePath;
+                    // The backup is of the database being upgraded, which File > Open sets on the
+                    // factory before its path is saved to the settings.
+                    var databaseBeforeUpgradePath = databaseFactory.DatabaseFilePath;
                     var databaseVersion = databaseVersionManager.GetCurrentDbSchemaVersion();
                     // The backup name carries the schema version being upgraded from, so each
                     // version is backed up at most once. For example, "data.scd" at version 5
                     // becomes "data.scd.5.bkp". An existing backup is never overwritten.
-                    var databaseBackupFilePath = spiroConnectSettings.GeneralSettings.LastDatabasePath + "." + databaseVersion.ToString() + ".bkp";
+                    var databaseBackupFilePath = databaseBeforeUpgradePath + "." + databaseVersion.ToString() + ".bkp";
 
                     if (!File.Exists(databaseBackupFilePath))
                         File.Copy(databaseBeforeUpgradePath, databaseBackupFilePath);
