@@ -23,6 +23,7 @@ using SpiroConnect.Common.Settings;
 using SpiroConnect.DataAccess.SqLite;
 using SpiroConnect.Results;
 using SpiroConnectPcSoftware.ViewModels.Tests;
+using SpiroConnect.Tests.DataAccess;
 using Xunit;
 
 namespace SpiroConnect.Tests.Examinations
@@ -31,29 +32,17 @@ namespace SpiroConnect.Tests.Examinations
     /// Reviewing a stored examination (J13): the tests it shows with their measured, predicted and
     /// z-score values, and the best and exclude choices made on them.
     /// </summary>
-    public class ExamReviewTests : IDisposable
+    public class ExamReviewTests : TempDatabase
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "sc-review-" + Guid.NewGuid().ToString("N"));
-        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
         private readonly SpiroConnectSettings settings = new SpiroConnectSettings();
         private readonly IPatientRepository patients;
         private readonly ExamService examService;
 
         public ExamReviewTests()
         {
-            Singleton<ILogger>.Initialise(new DefaultLoggerFactory());
-            Directory.CreateDirectory(folder);
-            var databasePath = Path.Combine(folder, "review.scd");
-            var databaseFactory = new SqLiteDatabaseFactory(databasePath, resources);
-            databaseFactory.CreateDatabaseManager().CreateDatabase(databasePath);
-            patients = databaseFactory.CreatePatientRepository();
-            examService = new ExamService(databaseFactory.CreateExaminationRepository(), databaseFactory.CreateForcedTestRepository(),
-                databaseFactory.CreateRelaxedTestRepository(), new List<IExamination>());
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
+            patients = Factory.CreatePatientRepository();
+            examService = new ExamService(Factory.CreateExaminationRepository(), Factory.CreateForcedTestRepository(),
+                Factory.CreateRelaxedTestRepository(), new List<IExamination>());
         }
 
         /// <summary>
@@ -93,14 +82,14 @@ namespace SpiroConnect.Tests.Examinations
         {
             var normalValueSet = NormalValueSetFactory.Create(exam.Patient.NormalValueSet);
             var compiler = new DisplayMeasurementCompiler(settings.SpirometrySettings.DisplayParameters, settings.SpirometrySettings.AlwaysDisplayFevx,
-                resources, new ParameterFormatter(resources, settings.DisplaySettings.FlowUnits, settings.SpirometrySettings.MvvFactor),
+                Resources, new ParameterFormatter(Resources, settings.DisplaySettings.FlowUnits, settings.SpirometrySettings.MvvFactor),
                 new LungAgeCalculator(normalValueSet), normalValueSet, settings.SpirometrySettings, false);
             var list = (TestAsyncCollectionViewModel)FormatterServices.GetUninitializedObject(typeof(TestAsyncCollectionViewModel));
             var fields = new Dictionary<string, object>
             {
                 { "exam", exam }, { "dateTimeFormatter", new DateTimeFormatter(settings.DisplaySettings.DateFormat, settings.DisplaySettings.DateSeparator) },
                 { "displayMeasurementCompiler", compiler }, { "predictedGraphDisplay", settings.SpirometrySettings.NormalValueGraphDisplay },
-                { "resourceProvider", resources }, { "settings", settings }
+                { "resourceProvider", Resources }, { "settings", settings }
             };
             foreach (var field in fields)
             {

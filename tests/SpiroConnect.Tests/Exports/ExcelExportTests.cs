@@ -14,6 +14,7 @@ using SpiroConnect.Common.DataServices;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.DataAccess.SqLite;
 using SpiroConnectPcSoftware.ExamExports.Excel;
+using SpiroConnect.Tests.DataAccess;
 using Xunit;
 
 namespace SpiroConnect.Tests.Exports
@@ -22,37 +23,15 @@ namespace SpiroConnect.Tests.Exports
     /// J18 and J19: examinations stored through the program's repositories are exported to Excel
     /// and the workbook is read back with ClosedXML.
     /// </summary>
-    public class ExcelExportTests : IDisposable
+    public class ExcelExportTests : TempDatabase
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "sc-xlsx-" + Guid.NewGuid().ToString("N"));
-        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
         private readonly SpiroConnectSettings settings = new SpiroConnectSettings();
-        private readonly SqLiteDatabaseFactory databaseFactory;
         private readonly ExamService examService;
 
         public ExcelExportTests()
         {
-            Singleton<ILogger>.Initialise(new DefaultLoggerFactory());
-            Directory.CreateDirectory(folder);
-
-            // The examination repository takes the normal value set from the stored settings,
-            // which start-up always creates.
-            var settingsPath = SpiroConnectSettings.GetFilePath();
-            if (!File.Exists(settingsPath))
-            {
-                new SpiroConnectSettingsXmlFileStorage(settingsPath).Save(new SpiroConnectSettings());
-            }
-
-            var databasePath = Path.Combine(folder, "export.scd");
-            databaseFactory = new SqLiteDatabaseFactory(databasePath, resources);
-            databaseFactory.CreateDatabaseManager().CreateDatabase(databasePath);
-            examService = new ExamService(databaseFactory.CreateExaminationRepository(), databaseFactory.CreateForcedTestRepository(),
-                databaseFactory.CreateRelaxedTestRepository(), new List<IExamination>());
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
+            examService = new ExamService(Factory.CreateExaminationRepository(), Factory.CreateForcedTestRepository(),
+                Factory.CreateRelaxedTestRepository(), new List<IExamination>());
         }
 
         /// <summary>Stores a patient and an examination of three forced blows, then loads it back.</summary>
@@ -64,7 +43,7 @@ namespace SpiroConnect.Tests.Exports
                 DateOfBirth = new DateTime(1970, 3, 15), Height = 165, Weight = 60, EthnicOrigin = EthnicOrigin.Caucasian,
                 Smoker = Smoker.NonSmoker, Factor = 1
             };
-            databaseFactory.CreatePatientRepository().Add(patient);
+            Factory.CreatePatientRepository().Add(patient);
 
             var exam = new SpirometryExamination { Patient = patient, PatientId = patient.PatientId, DateTime = when };
             examService.AddExamination(exam);
@@ -96,18 +75,18 @@ namespace SpiroConnect.Tests.Exports
         public void OneExaminationIsWrittenWithItsPatientAndBestValues()
         {
             var exam = StoreExamination("P-42", new DateTime(2026, 3, 5, 14, 7, 9), 2.91, 3.12, 3.05);
-            var file = Path.Combine(folder, ExcelExaminationExporter.GetReportFileName(exam) + ".xlsx");
+            var file = Path.Combine(Folder, ExcelExaminationExporter.GetReportFileName(exam) + ".xlsx");
 
-            new ExcelExaminationExporter(settings, resources).Export(file, exam, NormalValueSetFactory.Create(exam.Patient.NormalValueSet), false);
+            new ExcelExaminationExporter(settings, Resources).Export(file, exam, NormalValueSetFactory.Create(exam.Patient.NormalValueSet), false);
 
             using (var workbook = new XLWorkbook(file))
             {
                 var sheet = workbook.Worksheet(1);
                 Assert.Equal("2026-03-05_14-07-09", sheet.Name);
-                Assert.Equal("P-42", ValueBeside(sheet, resources.GetString("PatientID")));
-                Assert.Contains("Smith", ValueBeside(sheet, resources.GetString("Name")));
+                Assert.Equal("P-42", ValueBeside(sheet, Resources.GetString("PatientID")));
+                Assert.Contains("Smith", ValueBeside(sheet, Resources.GetString("Name")));
                 // The best forced blow is the one with the largest FEV1 + FVC.
-                Assert.StartsWith("3.12", ValueBeside(sheet, resources.GetString("ParamFev1")));
+                Assert.StartsWith("3.12", ValueBeside(sheet, Resources.GetString("ParamFev1")));
             }
         }
     
@@ -116,11 +95,11 @@ namespace SpiroConnect.Tests.Exports
         {
             var first = StoreExamination("P-1", new DateTime(2026, 1, 10, 9, 0, 0), 2.50, 2.60);
             var second = StoreExamination("P-2", new DateTime(2026, 2, 20, 16, 30, 0), 3.40, 3.30);
-            var file = Path.Combine(folder, "Spirometry Reports.xlsx");
+            var file = Path.Combine(Folder, "Spirometry Reports.xlsx");
 
             // As the examination selection does it: tests in time order and acceptability
             // compiled before each sheet is added.
-            using (var exporter = new ExcelExaminationMultisheetExporter(settings, resources))
+            using (var exporter = new ExcelExaminationMultisheetExporter(settings, Resources))
             {
                 exporter.Start();
                 foreach (var exam in new[] { first, second })
@@ -135,10 +114,10 @@ namespace SpiroConnect.Tests.Exports
             using (var workbook = new XLWorkbook(file))
             {
                 Assert.Equal(new[] { "2026-01-10_09-00-00", "2026-02-20_16-30-00" }, workbook.Worksheets.Select(o => o.Name));
-                Assert.Equal("P-1", ValueBeside(workbook.Worksheet(1), resources.GetString("PatientID")));
-                Assert.StartsWith("2.60", ValueBeside(workbook.Worksheet(1), resources.GetString("ParamFev1")));
-                Assert.Equal("P-2", ValueBeside(workbook.Worksheet(2), resources.GetString("PatientID")));
-                Assert.StartsWith("3.40", ValueBeside(workbook.Worksheet(2), resources.GetString("ParamFev1")));
+                Assert.Equal("P-1", ValueBeside(workbook.Worksheet(1), Resources.GetString("PatientID")));
+                Assert.StartsWith("2.60", ValueBeside(workbook.Worksheet(1), Resources.GetString("ParamFev1")));
+                Assert.Equal("P-2", ValueBeside(workbook.Worksheet(2), Resources.GetString("PatientID")));
+                Assert.StartsWith("3.40", ValueBeside(workbook.Worksheet(2), Resources.GetString("ParamFev1")));
             }
         }
     }

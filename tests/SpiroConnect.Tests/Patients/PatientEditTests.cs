@@ -12,6 +12,7 @@ using SpiroConnect.Common.Settings;
 using SpiroConnect.DataAccess.SqLite;
 using SpiroConnectPcSoftware.ViewModels.Modules;
 using SpiroConnectPcSoftware.ViewModels.Patients;
+using SpiroConnect.Tests.DataAccess;
 using Xunit;
 
 namespace SpiroConnect.Tests.Patients
@@ -20,25 +21,13 @@ namespace SpiroConnect.Tests.Patients
     /// Adding a patient (J10): the patient module's edit view model validates the patient number
     /// through the validator and, for duplicates, through the module's lookup in the database.
     /// </summary>
-    public class PatientEditTests : IDisposable
+    public class PatientEditTests : TempDatabase
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "sc-patients-" + Guid.NewGuid().ToString("N"));
-        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
         private readonly IPatientRepository patients;
 
         public PatientEditTests()
         {
-            Singleton<ILogger>.Initialise(new DefaultLoggerFactory());
-            Directory.CreateDirectory(folder);
-            var databasePath = Path.Combine(folder, "patients.scd");
-            var databaseFactory = new SqLiteDatabaseFactory(databasePath, resources);
-            databaseFactory.CreateDatabaseManager().CreateDatabase(databasePath);
-            patients = databaseFactory.CreatePatientRepository();
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
+            patients = Factory.CreatePatientRepository();
         }
 
         /// <summary>
@@ -52,7 +41,7 @@ namespace SpiroConnect.Tests.Patients
             module.PatientRepository = patients;
             module.DisplaySettings = settings.DisplaySettings;
             SetField(module, "spirometrySettings", settings.SpirometrySettings);
-            SetField(module, "resourceProvider", resources);
+            SetField(module, "resourceProvider", Resources);
             return module;
         }
 
@@ -77,7 +66,7 @@ namespace SpiroConnect.Tests.Patients
             Assert.Contains("25", edit["PatientNumber"]);
 
             edit.PatientNumber = "P100";
-            Assert.Equal(resources.GetString("PatientNumberExists"), edit["PatientNumber"]);
+            Assert.Equal(Resources.GetString("PatientNumberExists"), edit["PatientNumber"]);
 
             edit.PatientNumber = "P101";
             Assert.Equal("", edit["PatientNumber"]);

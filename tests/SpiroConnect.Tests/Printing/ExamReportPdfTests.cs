@@ -12,6 +12,7 @@ using SpiroConnect.Common.DataServices;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.DataAccess.SqLite;
 using SpiroConnectPcSoftware.Printing;
+using SpiroConnect.Tests.DataAccess;
 using Xunit;
 
 namespace SpiroConnect.Tests.Printing
@@ -21,41 +22,19 @@ namespace SpiroConnect.Tests.Printing
     /// the trend section reads WPF application properties, so this report has relaxed blows only
     /// and no trend (needs an X display: xvfb-run).
     /// </summary>
-    public class ExamReportPdfTests : IDisposable
+    public class ExamReportPdfTests : TempDatabase
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "sc-reportpdf-" + Guid.NewGuid().ToString("N"));
-        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
-
-        public ExamReportPdfTests()
-        {
-            Singleton<ILogger>.Initialise(new DefaultLoggerFactory());
-            Directory.CreateDirectory(folder);
-            var settingsPath = SpiroConnectSettings.GetFilePath();
-            if (!File.Exists(settingsPath))
-            {
-                new SpiroConnectSettingsXmlFileStorage(settingsPath).Save(new SpiroConnectSettings());
-            }
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
-        }
-
         [Fact]
         public void RelaxedExaminationReportIsOneA4Page()
         {
-            var databasePath = Path.Combine(folder, "report.scd");
-            var databaseFactory = new SqLiteDatabaseFactory(databasePath, resources);
-            databaseFactory.CreateDatabaseManager().CreateDatabase(databasePath);
-            var examService = new ExamService(databaseFactory.CreateExaminationRepository(), databaseFactory.CreateForcedTestRepository(),
-                databaseFactory.CreateRelaxedTestRepository(), new List<IExamination>());
+            var examService = new ExamService(Factory.CreateExaminationRepository(), Factory.CreateForcedTestRepository(),
+                Factory.CreateRelaxedTestRepository(), new List<IExamination>());
             var patient = new Patient(NormalValueSetType.Eccs)
             {
                 FirstName = "Otto", LastName = "Berg", PatientNumber = "P-7", Gender = Gender.Male, DateOfBirth = new DateTime(1960, 6, 1),
                 Height = 178, Weight = 82, EthnicOrigin = EthnicOrigin.Caucasian, Smoker = Smoker.ExSmoker, Factor = 1
             };
-            databaseFactory.CreatePatientRepository().Add(patient);
+            Factory.CreatePatientRepository().Add(patient);
             var stored = new SpirometryExamination { Patient = patient, PatientId = patient.PatientId, DateTime = new DateTime(2026, 4, 2, 10, 0, 0) };
             examService.AddExamination(stored);
             foreach (var vc in new[] { 4.1, 4.3 })
@@ -77,7 +56,7 @@ namespace SpiroConnect.Tests.Printing
             settings.SpirometryPrintSettings.ShowTrend = false;
             var exam = (SpirometryExamination)examService.GetPopulatedExaminationsById(stored.Id, settings.SpirometrySettings.GetQualityBitfield());
 
-            var document = new ExamPrintDocument(exam.Patient, exam, NormalValueSetFactory.Create(exam.Patient.NormalValueSet), settings, "SpiroConnect", "1.0", resources);
+            var document = new ExamPrintDocument(exam.Patient, exam, NormalValueSetFactory.Create(exam.Patient.NormalValueSet), settings, "SpiroConnect", "1.0", Resources);
             var pdf = PdfReader.Open(new MemoryStream(new PdfPrintDocumentCreator().Create(document, false)), PdfDocumentOpenMode.Import);
 
             Assert.Equal(1, pdf.PageCount);

@@ -18,6 +18,7 @@ using SpiroConnect.DataAccess.SqLite;
 using SpiroConnectPcSoftware.SoftwareLink;
 using SpiroConnectPcSoftware.SoftwareLink.Gdt;
 using SpiroConnectPcSoftware.SoftwareLink.Generic;
+using SpiroConnect.Tests.DataAccess;
 using Xunit;
 
 namespace SpiroConnect.Tests.SoftwareLink
@@ -27,36 +28,15 @@ namespace SpiroConnect.Tests.SoftwareLink
     /// and the examination is written back as a GDT result file on exit (J03); the PDF report and
     /// the flow-volume images of the exit need WPF and are not made here.
     /// </summary>
-    public class GdtLinkTests : IDisposable
+    public class GdtLinkTests : TempDatabase
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "sc-gdtlink-" + Guid.NewGuid().ToString("N"));
         private readonly string patientFile;
-        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
         private readonly IPatientRepository patients;
 
         public GdtLinkTests()
         {
-            Singleton<ILogger>.Initialise(new DefaultLoggerFactory());
-            Directory.CreateDirectory(folder);
-            patientFile = Path.Combine(folder, "pat.gdt");
-
-            var databasePath = Path.Combine(folder, "link.scd");
-            var databaseFactory = new SqLiteDatabaseFactory(databasePath, resources);
-            databaseFactory.CreateDatabaseManager().CreateDatabase(databasePath);
-            patients = databaseFactory.CreatePatientRepository();
-
-            // The patient reader takes the normal value set from the stored settings, which start-up
-            // always creates.
-            var settingsPath = SpiroConnectSettings.GetFilePath();
-            if (!File.Exists(settingsPath))
-            {
-                new SpiroConnectSettingsXmlFileStorage(settingsPath).Save(new SpiroConnectSettings());
-            }
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
+            patientFile = Path.Combine(Folder, "pat.gdt");
+            patients = Factory.CreatePatientRepository();
         }
 
         /// <summary>A GDT record: three-digit length (with CR LF), four-digit code, value.</summary>
@@ -73,9 +53,9 @@ namespace SpiroConnect.Tests.SoftwareLink
         private SoftwareLinkStartupProcessor CreateStartupProcessor()
         {
             var validator = new PatientValidator(new DateTimeFormatter(DateDisplayFormat.European, DateDisplaySeparator.Slash),
-                new LoggedPatientValidationNotifier(resources)) { IsSmokerRequired = true };
+                new LoggedPatientValidationNotifier(Resources)) { IsSmokerRequired = true };
             var importer = new SoftwareLinkPatientImporter(patients, validator, false);
-            return new SoftwareLinkStartupProcessor(new GenericSoftwareLink(patientFile, null), importer, resources);
+            return new SoftwareLinkStartupProcessor(new GenericSoftwareLink(patientFile, null), importer, Resources);
         }
 
         [Fact]
@@ -118,9 +98,9 @@ namespace SpiroConnect.Tests.SoftwareLink
             var link = new GenericSoftwareLink(patientFile, null);
 
             // The PDF report needs WPF (the UI dispatcher), so only the GDT file is written here.
-            new SoftwareLinkShutdownProcessor(link, new SpiroConnectSettings(), resources).Run(patient, new List<IExamination> { exam });
+            new SoftwareLinkShutdownProcessor(link, new SpiroConnectSettings(), Resources).Run(patient, new List<IExamination> { exam });
 
-            var resultFile = Path.Combine(folder, "pat-SDMARESULT.GDT");
+            var resultFile = Path.Combine(Folder, "pat-SDMARESULT.GDT");
             var written = File.ReadAllLines(resultFile).Select(l => new GdtLine(l)).ToList();
             Func<string, string> value = code => written.First(l => l.Code == code).Value;
             Assert.Equal(new FileInfo(resultFile).Length, long.Parse(value("8100")));
