@@ -450,21 +450,24 @@ namespace SpiroConnect.Devices
             PutWord(data, 2, volInsp * 100);
             PutWord(data, 4, _pplExp * 10);
             PutWord(data, 6, _pplInsp * 10);
-            data[8] = (byte)_lastCal.Minute;
-            data[9] = (byte)_lastCal.Second;
-            data[10] = (byte)_lastCal.Day;
-            data[11] = (byte)_lastCal.Hour;
-            data[12] = (byte)(_lastCal.Year - 2000);
-            data[13] = (byte)_lastCal.Month;
+            PutDate(data, 8, _lastCal);
             PutWord(data, 14, _volCheckExp * 100);
             PutWord(data, 16, _volCheckInsp * 100);
-            data[18] = (byte)_lastCalCheck.Minute;
-            data[19] = (byte)_lastCalCheck.Second;
-            data[20] = (byte)_lastCalCheck.Day;
-            data[21] = (byte)_lastCalCheck.Hour;
-            data[22] = (byte)(_lastCalCheck.Year - 2000);
-            data[23] = (byte)_lastCalCheck.Month;
+            PutDate(data, 18, _lastCalCheck);
             return data;
+        }
+
+        /// <summary>
+        /// Six bytes in the order Device reads them: minute, second, day, hour, year - 2000, month.
+        /// </summary>
+        private static void PutDate(byte[] data, int offset, DateTime date)
+        {
+            data[offset] = (byte)date.Minute;
+            data[offset + 1] = (byte)date.Second;
+            data[offset + 2] = (byte)date.Day;
+            data[offset + 3] = (byte)date.Hour;
+            data[offset + 4] = (byte)(date.Year - 2000);
+            data[offset + 5] = (byte)date.Month;
         }
 
         private static void PutWord(byte[] data, int offset, double value)
