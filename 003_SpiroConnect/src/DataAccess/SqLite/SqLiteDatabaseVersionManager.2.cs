@@ -57,26 +57,23 @@ namespace SpiroConnect.DataAccess.SqLite
 					{
 						var anonymousNumber = patientId.ToString();
 
-						using (var patientCommand = connection.CreateCommand())
+						// The patient row and the patient copies in its examinations.
+						foreach (var commandText in new[]
 						{
-							patientCommand.Transaction = transaction;
-							patientCommand.CommandText = "UPDATE Patient SET FirstName = @FirstName, LastName = @LastName, PatientNumber = @PatientNumber WHERE Id = @PatientId";
-							AddParameter(patientCommand, "@FirstName", AnonymousFirstName);
-							AddParameter(patientCommand, "@LastName", anonymousNumber);
-							AddParameter(patientCommand, "@PatientNumber", anonymousNumber);
-							AddParameter(patientCommand, "@PatientId", patientId);
-							patientCommand.ExecuteNonQuery();
-						}
-
-						using (var examinationCommand = connection.CreateCommand())
+							"UPDATE Patient SET FirstName = @FirstName, LastName = @LastName, PatientNumber = @PatientNumber WHERE Id = @PatientId",
+							"UPDATE Examination SET Exam_FirstName = @FirstName, Exam_LastName = @LastName, Exam_PatientNumber = @PatientNumber WHERE PatientId = @PatientId"
+						})
 						{
-							examinationCommand.Transaction = transaction;
-							examinationCommand.CommandText = "UPDATE Examination SET Exam_FirstName = @FirstName, Exam_LastName = @LastName, Exam_PatientNumber = @PatientNumber WHERE PatientId = @PatientId";
-							AddParameter(examinationCommand, "@FirstName", AnonymousFirstName);
-							AddParameter(examinationCommand, "@LastName", anonymousNumber);
-							AddParameter(examinationCommand, "@PatientNumber", anonymousNumber);
-							AddParameter(examinationCommand, "@PatientId", patientId);
-							examinationCommand.ExecuteNonQuery();
+							using (var command = connection.CreateCommand())
+							{
+								command.Transaction = transaction;
+								command.CommandText = commandText;
+								AddParameter(command, "@FirstName", AnonymousFirstName);
+								AddParameter(command, "@LastName", anonymousNumber);
+								AddParameter(command, "@PatientNumber", anonymousNumber);
+								AddParameter(command, "@PatientId", patientId);
+								command.ExecuteNonQuery();
+							}
 						}
 					}
 
