@@ -150,7 +150,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Acceptability is set to use {0}.
+        ///   Looks up a localized string similar to Acceptability is set to use.
         /// </summary>
         public static string AcceptanceCriteriaSet {
             get {
@@ -588,7 +588,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Higher means better quality ATS 2019 - teal for Gold, green for Silver, yellow for Bronze, red for none. {0} to view test feedback..
+        ///   Looks up a localized string similar to Higher means better quality ATS 2019 - teal for Gold, green for Silver, yellow for Bronze, red for none..
         /// </summary>
         public static string AtsErs2019PrintColourString {
             get {
@@ -1074,10 +1074,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Unable to export file. Please close it first and try again.
-        ///
-        ///Exchange file:
-        ///{0}.
+        ///   Looks up a localized string similar to Unable to export file. Please close it first and try again..
         /// </summary>
         public static string CalibHistoryExportFailure {
             get {
@@ -1466,7 +1463,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to This dongle is required to be able to communicate with your Spiroconnect spirometer bearing serial number {0}..
+        ///   Looks up a localized string similar to This dongle is required to be able to communicate with your Spiroconnect spirometer..
         /// </summary>
         public static string CheckDongle10 {
             get {
@@ -1923,7 +1920,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to You are about to delete the selected items. This cannot be undone. Are you sure you want to continue?. {0} item{1} selected..
+        ///   Looks up a localized string similar to You are about to delete the selected items. This cannot be undone. Are you sure you want to continue?.
         /// </summary>
         public static string DeleteConfirm {
             get {
@@ -2136,7 +2133,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to At around one minute {0} can then be selected again to check for improved breathing..
+        ///   Looks up a localized string similar to At around one minute it can then be selected again to check for improved breathing..
         /// </summary>
         public static string E11_21 {
             get {
@@ -2172,7 +2169,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to If this does not occur then perform a test and after return {0} button and reduce the reference value in Weight and Height fields by 1-2 and re-perform the test until you can match the pressed score..
+        ///   Looks up a localized string similar to If this does not occur then perform a test and after return reduce the reference value in Weight and Height fields by 1-2 and re-perform the test until you can match the pressed score..
         /// </summary>
         public static string E11_25 {
             get {
@@ -2525,7 +2522,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to An error occurred while performing the export of patients. {0} patients were successfully exported..
+        ///   Looks up a localized string similar to An error occurred while performing the export of patient .
         /// </summary>
         public static string ExportPatientFailure1 {
             get {
@@ -2534,7 +2531,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to An error occurred while performing the export of patients, no patients were exported..
+        ///   Looks up a localized string similar to , the patient was not exported: .
         /// </summary>
         public static string ExportPatientFailure2 {
             get {
@@ -2651,7 +2648,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Field {0} is out of range. Valid input is between {1} and {2}..
+        ///   Looks up a localized string similar to Field {0} is out of range. Valid input is {1}..
         /// </summary>
         public static string FieldOutOfRange {
             get {
@@ -2754,7 +2751,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Forced Base Used: .
+        ///   Looks up a localized string similar to Forced Base Used: {0}.
         /// </summary>
         public static string ForcedBaseTestCount {
             get {
@@ -2792,7 +2789,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Forced Post Used: .
+        ///   Looks up a localized string similar to Forced Post Used: {0}.
         /// </summary>
         public static string ForcedPostTestCount {
             get {
@@ -3138,7 +3135,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to An error occurred while performing the import of patients{0}. {1} patients and {2} examinations of {3} available were imported..
+        ///   Looks up a localized string similar to An error occurred while performing the import of patient {0} ({1} {2}).{3}{4}.
         /// </summary>
         public static string ImportPatientFailure1 {
             get {
@@ -3147,7 +3144,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0} patients and {1} examinations were successfully imported..
+        ///   Looks up a localized string similar to Patient {0} {1} ({2}) was successfully imported..
         /// </summary>
         public static string ImportPatientSuccess1 {
             get {
@@ -4500,7 +4497,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Page {0} of {1}.
+        ///   Looks up a localized string similar to Page.
         /// </summary>
         public static string Page {
             get {
@@ -5085,7 +5082,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Modifying Patient Details - {0}.
+        ///   Looks up a localized string similar to Modifying Patient Details.
         /// </summary>
         public static string PatientModifyingStatus {
             get {
@@ -5294,7 +5291,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Plateau reached at {0} seconds, patient started to inhale {1} seconds into the test.
+        ///   Looks up a localized string similar to Plateau reached, patient started to inhale.
         /// </summary>
         public static string PlateauReachedInhale {
             get {
@@ -5771,7 +5768,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Early part of exhalation is too slow: PEF = {0} L/s at {1}ms..
+        ///   Looks up a localized string similar to Early part of exhalation is too slow..
         /// </summary>
         public static string QualityCheckSlowStartExplain {
             get {
@@ -5843,7 +5840,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Relaxed Base Used: .
+        ///   Looks up a localized string similar to Relaxed Base Used: {0}.
         /// </summary>
         public static string RelaxedBaseTestCount {
             get {
@@ -5876,7 +5873,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Relaxed Post Used: .
+        ///   Looks up a localized string similar to Relaxed Post Used: {0}.
         /// </summary>
         public static string RelaxedPostTestCount {
             get {
@@ -5984,7 +5981,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Repeatability not achieved within tolerance for FEV1 (&gt;150ml).
+        ///   Looks up a localized string similar to Repeatability not achieved within tolerance for FEV1 (&gt;{0}ml).
         /// </summary>
         public static string ReproducabilityCriteria_NotMetFEV1 {
             get {
@@ -5993,7 +5990,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Repeatability not achieved within tolerance for FVC (&gt;150ml).
+        ///   Looks up a localized string similar to Repeatability not achieved within tolerance for FVC (&gt;{0}ml).
         /// </summary>
         public static string ReproducabilityCriteria_NotMetFVC {
             get {
@@ -6002,7 +5999,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Greatest corresponding FVC &amp; FVC for a test in forced spirometry differ by more than 150ml.
+        ///   Looks up a localized string similar to Greatest corresponding FVC &amp; FVC for a test in forced spirometry differ by more than {0}{1}.
         /// </summary>
         public static string ReproducabilityCriteria_NotMetFvcVcDiff {
             get {
@@ -6011,7 +6008,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Repeatability not achieved within tolerance for PEF (&gt;0.75L/s or &gt; 15% of greatest)..
+        ///   Looks up a localized string similar to Repeatability not achieved within tolerance for PEF (&gt;{0}{1} or &gt; 15% of greatest)..
         /// </summary>
         public static string ReproducabilityCriteria_NotMetPEF {
             get {
@@ -6020,7 +6017,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Greatest FVC &amp; greatest VC differ by more than 150ml.
+        ///   Looks up a localized string similar to Greatest FVC &amp; greatest VC differ by more than {0}ml.
         /// </summary>
         public static string ReproducabilityCriteria_NotMetVC {
             get {
@@ -6624,7 +6621,7 @@ namespace SpiroConnect.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SpiroConnect import will add this examination to those stored for the {0} of {1}. Do you want to continue?.
+        ///   Looks up a localized string similar to SpiroConnect import will add this examination to those stored for this patient. Do you want to continue?.
         /// </summary>
         public static string SoftwareLinkExaminationExistsPrompt {
             get {

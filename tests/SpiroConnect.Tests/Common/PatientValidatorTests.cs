@@ -11,22 +11,8 @@ namespace SpiroConnect.Tests.Common
 {
     public class PatientValidatorTests
     {
-        private class FormatProvider : IResourceProvider
-        {
-            public string GetString(string name)
-            {
-                switch (name)
-                {
-                    case "FieldLengthOutOfRange": return "{0} length {1}-{2}";
-                    case "FieldOutOfRange": return "{0} range {1}";
-                    case "FieldMissing": return "{0} missing";
-                    case "FieldInvalid": return "{0} invalid";
-                    default: return MissingStringToken;
-                }
-            }
-
-            public string MissingStringToken => "?";
-        }
+        // The program's own texts, as the program reads them.
+        private readonly IResourceProvider resources = new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager);
 
         private static Patient ValidPatient()
         {
@@ -45,7 +31,7 @@ namespace SpiroConnect.Tests.Common
         [Fact]
         public void MissingNumberAndOverlongNameAreRejected()
         {
-            var notifier = new LoggedPatientValidationNotifier(new FormatProvider());
+            var notifier = new LoggedPatientValidationNotifier(resources);
             var patient = ValidPatient();
             patient.PatientNumber = null;
             patient.FirstName = new string('a', 51);
@@ -53,14 +39,14 @@ namespace SpiroConnect.Tests.Common
             Assert.False(Validator(notifier).Validate(patient, out IList<PatientField> fields));
 
             Assert.Equal(new[] { PatientField.PatientNumber, PatientField.FirstName }, fields);
-            Assert.Equal("FirstName length 0-50", notifier.FailureReasonMessage);
+            Assert.Equal("The length of field First Name must be between 0 and 50 characters.", notifier.FailureReasonMessage);
             Assert.True(Validator(notifier).Validate(ValidPatient()));
         }
 
         [Fact]
         public void UnsetGenderSmokerAndOriginAreRejectedWhereRequired()
         {
-            var notifier = new LoggedPatientValidationNotifier(new FormatProvider());
+            var notifier = new LoggedPatientValidationNotifier(resources);
             var patient = ValidPatient();
             patient.Gender = Gender.Unspecified;
             patient.Smoker = Smoker.Unspecified;
@@ -69,7 +55,7 @@ namespace SpiroConnect.Tests.Common
 
             Assert.False(validator.Validate(patient, out IList<PatientField> fields));
             Assert.Equal(new[] { PatientField.Gender, PatientField.EthnicOrigin }, fields);
-            Assert.Equal("EthnicOrigin invalid", notifier.FailureReasonMessage);
+            Assert.Equal("Field EthnicOrigin is invalid.", notifier.FailureReasonMessage);
 
             validator.IsSmokerRequired = true;
             validator.IsUnknownEthnicOriginAllowed = true;
@@ -80,7 +66,7 @@ namespace SpiroConnect.Tests.Common
         [Fact]
         public void OutOfRangeValuesAreRejectedWithTheRangeInTheUsersUnits()
         {
-            var notifier = new LoggedPatientValidationNotifier(new FormatProvider());
+            var notifier = new LoggedPatientValidationNotifier(resources);
             var patient = ValidPatient();
             patient.DateOfBirth = DateTime.Today.AddMonths(-6);
             patient.Factor = 1.6f;
@@ -90,9 +76,9 @@ namespace SpiroConnect.Tests.Common
             Assert.False(Validator(notifier, HeightUnit.Inches).Validate(patient, out IList<PatientField> fields));
 
             Assert.Equal(new[] { PatientField.DateOfBirth, PatientField.Height, PatientField.Factor }, fields);
-            Assert.Equal("Factor range 0.5-1.5", notifier.FailureReasonMessage);
+            Assert.Equal("Field Factor is out of range. Valid input is 0.5-1.5.", notifier.FailureReasonMessage);
             Assert.False(Validator(notifier, HeightUnit.Inches).ValidateHeight(19));
-            Assert.Equal("Height range 8-118", notifier.FailureReasonMessage);
+            Assert.Equal("Field Height is out of range. Valid input is 8-118.", notifier.FailureReasonMessage);
         }
     }
 }
