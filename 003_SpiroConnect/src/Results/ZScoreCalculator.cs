@@ -39,11 +39,11 @@ namespace SpiroConnect.Results
                             }
                         case "GLI":
                             {
-                                if (measurement.Parameter == SpirometryParameter.Fev1 ||
-                                    measurement.Parameter == SpirometryParameter.Fev6)
+                                if (ParameterProperties.GetInfo(measurement.Parameter).IndiceType == ParameterUnits.Percentage)
                                 {
-                                    // For Fev1 and Fev6, the value, M, L and S are each divided by
-                                    // 100 first. For example, L = 100 becomes an exponent of 1.
+                                    // The GLI sets scale L, M and S of the percentage parameters
+                                    // by 100, so the value, M, L and S are each divided by 100
+                                    // first. For example, L = 100 becomes an exponent of 1.
                                     z = (Math.Pow(((measurement.Value / 100) / (normalValue.M / 100)), (normalValue.L / 100)) - 1) / ((normalValue.L / 100) * (normalValue.S / 100));
                                 }
                                 else

@@ -109,11 +109,9 @@ namespace CaldeMex.PFT
             //Look through tests to see what best criteria is being used.
             foreach (ITest test in examination.Tests)
             {
-                // This is a direct cast, so any test that is not a SpirometryForcedTest throws
-                // InvalidCastException.
-                LorveTor.Business.Spirometry.SpirometryForcedTest sbft = (LorveTor.Business.Spirometry.SpirometryForcedTest)test;
-                if (sbft.Type == TestType.ForcedSpirometry && sbft.Stage == 0 && sbft.IsBest != BestCriteria.None)
+                if (test.Type == TestType.ForcedSpirometry && test.Stage == 0 && test.IsBest != BestCriteria.None)
                 {
+                    LorveTor.Business.Spirometry.SpirometryForcedTest sbft = (LorveTor.Business.Spirometry.SpirometryForcedTest)test;
                     // The criterion is read from the first matching test, which assumes IsBest
                     // values line up with ForcedBestCriteria.
                     bc = (LorveTor.Business.Spirometry.Best.ForcedBestCriteria)sbft.IsBest;

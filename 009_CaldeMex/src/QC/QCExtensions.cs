@@ -30,10 +30,10 @@ namespace CaldeMex.QC
 
             foreach (SpirometryTest sp in examination.Tests)
             {
-                // A trial is sent only if it is a forced expiratory test, marked best in some way,
-                // from this stage and not excluded. If nothing matches, the session goes out with
-                // an empty trials list.
-                if (sp.Type == LorveTor.Business.TestType.ForcedSpirometry && sp.IsBest != LorveTor.Business.BestCriteria.None && sp.Stage == stage && !sp.Excluded)
+                // A trial is sent only if it is a recorded forced expiratory test (not the
+                // composite individual-best test), marked best in some way, from this stage and
+                // not excluded. If nothing matches, the session goes out with an empty trials list.
+                if (sp.Type == LorveTor.Business.TestType.ForcedSpirometry && sp.IsBest != LorveTor.Business.BestCriteria.None && sp.IsBest != LorveTor.Business.BestCriteria.IndividualBest && sp.Stage == stage && !sp.Excluded)
                 {
                     Trial newTrial = new Trial();
                     // Convert.ToInt32 throws OverflowException when the id is outside the int

@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ using LorveTor.Business.Spirometry.Quality.Ats;
 using LorveTor.Business.Spirometry.Reproducibility;
 using LorveTor.Business.Spirometry.Settings;
 using LorveTor.Business.Spirometry.TestAcceptibility;
+using SpiroConnect.Results;
 using Xunit;
 using static SpiroConnect.Tests.BusinessSpirometry.SpirometryTestData;
 
@@ -144,6 +146,20 @@ namespace SpiroConnect.Tests.BusinessSpirometry
             var age = global.Tables["GLI_Coefficient"].Select("coefName = 'AGE' AND testID=" + fev1Fvc.ItemArray[0]).Single();
             Assert.Equal(new object[] { -0.9920, -0.0461306, 0.144358 }, age.ItemArray.Skip(2));
             Assert.Equal(6, global.Tables["GLI_Test"].Rows.Count);
+        }
+
+        [Fact]
+        public void GliZScoresFollowTheLmsFormulaForVolumesAndForTheRatiosTheSetsScaleBy100()
+        {
+            // L, M and S as the GLI sets hand them on (their GetNormal reads WPF's Application):
+            // as computed for FEV1, times 100 for FEV1/FVC, a percentage.
+            var fev1 = new NormalValue(SpirometryParameter.Fev1, 3.2, 2.5, 3.9, 0, 1.2, 3.2, 0.12);
+            var ratio = new NormalValue(SpirometryParameter.Fev1Fvc, 80, 70, 90, 0, 100 * 5.0, 100 * 0.80, 100 * 0.07);
+
+            Assert.Equal((Math.Pow(3.0 / 3.2, 1.2) - 1) / (1.2 * 0.12),
+                ZScoreCalculator.CalculateZScore(new SpirometryMeasurement(SpirometryParameter.Fev1, 3.0), fev1).Value, 6);
+            Assert.Equal((Math.Pow(0.76 / 0.80, 5.0) - 1) / (5.0 * 0.07),
+                ZScoreCalculator.CalculateZScore(new SpirometryMeasurement(SpirometryParameter.Fev1Fvc, 76), ratio).Value, 6);
         }
     }
 }

@@ -43,7 +43,10 @@ namespace SpiroConnect.Tests.CaldeMex
         {
             using (var server = new CaldeMexStandInServer("id", "secret"))
             {
-                var result = new QualityControlClient("id", "secret", server.BaseAddress).PostSession(Exam(), 0);
+                // The review adds the composite individual-best test (never recorded, id 0) to the examination.
+                var exam = Exam();
+                exam.Tests.Add(Trial(0, 3.3, 4.2, BestCriteria.IndividualBest));
+                var result = new QualityControlClient("id", "secret", server.BaseAddress).PostSession(exam, 0);
 
                 var session = server.LastSession;
                 Assert.Equal("42", (string)session["session_id"]);
@@ -60,11 +63,13 @@ namespace SpiroConnect.Tests.CaldeMex
         }
 
         [Fact]
-        public void PftReportSendsPatientAndPreValuesAndReturnsThePdf()
+        public void PftReportOfAnExamWithARelaxedTestSendsPatientAndPreValuesAndReturnsThePdf()
         {
             using (var server = new CaldeMexStandInServer("id", "secret"))
             {
-                var result = new PftReportClient("id", "secret", "fr-MC", server.BaseAddress).PostReport(Exam());
+                var exam = Exam();
+                exam.Tests.Insert(0, new SpirometryRelaxedTest { Id = 6, Stage = 0, DateTime = exam.DateTime });
+                var result = new PftReportClient("id", "secret", "fr-MC", server.BaseAddress).PostReport(exam);
 
                 var report = server.LastReport;
                 Assert.Equal("fr", server.LastHeaders["lang-pdf"]);

@@ -122,6 +122,21 @@ namespace SpiroConnect.Tests.Examinations
 
             // The z-score chart shows FEV1/FVC, FEV1 and FVC with the z-scores of the list.
             Assert.Contains(first.ZScoreChartViewModel.ChartData, p => p.Label == fev1.Name && Math.Abs(p.Value - fev1.ZScoreValue.Value) < 1e-9);
+
+            // Given the rows of the examination's relaxed test too (VC above FEV1, EVC shown as
+            // outside English), it shows the volumes: slow expiratory VC, VC and FVC.
+            var relaxed = new SpirometryRelaxedTest { DateTime = exam.DateTime.AddMinutes(9), Stage = 0 };
+            foreach (SpirometryParameter parameter in Enum.GetValues(typeof(SpirometryParameter)))
+            {
+                relaxed.AddMeasurement(parameter, parameter == SpirometryParameter.Vc ? 5.5 : parameter == SpirometryParameter.Evc ? 5.4 : 1.0);
+            }
+            settings.SpirometrySettings.DisplayParameters[SpirometryParameter.Evc] = true;
+            var relaxedVm = list.AddTest(relaxed);
+            list.RecalculateDisplayMeasurementsForStage(0);
+            var rows = first.DisplayMeasurementCollection.Concat(relaxedVm.DisplayMeasurementCollection).ToList();
+            first.ZScoreChartViewModel.SetChartData(rows, true);
+            Assert.Equal(new[] { SpirometryParameter.Evc, SpirometryParameter.Vc, SpirometryParameter.Fvc }.Select(p => rows.First(m => m.Parameter == p))
+                .Select(m => m.Name + " " + m.ZScoreValue), first.ZScoreChartViewModel.ChartData.Select(p => p.Label + " " + p.Value));
         }
 
         [Fact]

@@ -115,10 +115,10 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                             //add forced test
                             if ((test.Stage == stage) && (test.Type == TestType.ForcedSpirometry))
                             {
-                                // A forced test marked best by user choice is kept only while the
-                                // forced best criteria setting is UserBest. Otherwise the test
-                                // is left out of the exam.
-                                if ((test.IsBest != BestCriteria.UserBest) || (settings.SpirometrySettings.ForcedBestCriteria == Business.Spirometry.Best.ForcedBestCriteria.UserBest))
+                                // The composite individual-best test is kept only while the
+                                // forced best criteria setting is IndividualBest. Otherwise it
+                                // is left out of the list.
+                                if ((test.IsBest != BestCriteria.IndividualBest) || (settings.SpirometrySettings.ForcedBestCriteria == Business.Spirometry.Best.ForcedBestCriteria.IndividualBest))
                                 {
                                     AddTest(test, copyTests);
                                 }

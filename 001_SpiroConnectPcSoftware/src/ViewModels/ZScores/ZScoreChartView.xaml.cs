@@ -47,7 +47,7 @@ namespace SpiroConnectPcSoftware.ViewModels.ZScores
         {
             List<ZScoreChartPoint> chartPoints = new List<ZScoreChartPoint>();
             var vcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Vc);
-            var svcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1Vc);
+            var svcMeasurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Evc);
             var fev1Measurement = measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1);
             bool evcIsBest = false;
             // The VC set needs allowVC, a VC z-score and an SVC z-score; without an SVC z-score
@@ -72,7 +72,7 @@ namespace SpiroConnectPcSoftware.ViewModels.ZScores
             // Points are added in this order, which is the order the chart shows them.
             if (evcIsBest)
             {
-                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fev1Vc)));
+                AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Evc)));
                 AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Vc)));
                 AddChartPoint(chartPoints, CreateChartPoint(measurements.FirstOrDefault(m => m.Parameter == SpirometryParameter.Fvc)));
             }
