@@ -576,6 +576,45 @@ namespace SpiroConnect.Devices
             QueuePacket(DevicePacketType.ACK, new byte[0]);
         }
 
+        /// <summary>
+        /// What a live forced or relaxed test keeps of a meter's results (the live testing view
+        /// models' OnDeviceResults), by result slot and scale; a tablet's tests keep the same.
+        /// </summary>
+        private static readonly (SpirometryParameter Parameter, Index Slot, double Scale)[] ForcedResults =
+        {
+            (SpirometryParameter.Fev075, Index.FEV0_75, 1), (SpirometryParameter.Fev1, Index.FEV1, 1), (SpirometryParameter.Fev3, Index.FEV3, 1),
+            (SpirometryParameter.Fev6, Index.FEV6, 1), (SpirometryParameter.Fvc, Index.FVC, 1), (SpirometryParameter.Pef, Index.PEF, 1),
+            (SpirometryParameter.Fef25, Index.FEF25, 1), (SpirometryParameter.Fef50, Index.FEF50, 1), (SpirometryParameter.Fef75, Index.FEF75, 1),
+            (SpirometryParameter.Fef2575, Index.FEF25_75, 1), (SpirometryParameter.Fiv1, Index.FIV1, 1), (SpirometryParameter.Fivc, Index.FIVC, 1),
+            (SpirometryParameter.Pif, Index.PIF, 1), (SpirometryParameter.Fif25, Index.FIF25, 1), (SpirometryParameter.Fif50, Index.FIF50, 1),
+            (SpirometryParameter.Fif75, Index.FIF75, 1), (SpirometryParameter.Met2575, Index.MET25_75, 1), (SpirometryParameter.Fet, Index.FET, 1),
+            (SpirometryParameter.Ev, Index.Vext, 1), (SpirometryParameter.PeakTime, Index.PEAKTIME, 1), (SpirometryParameter.Last500v, Index.LAST500V, 1),
+            (SpirometryParameter.Fev075Fvc, Index.FEV0_75_FVC, 100), (SpirometryParameter.Fev1Fvc, Index.FEV1_FVC, 100),
+            (SpirometryParameter.Fev3Fvc, Index.FEV3_FVC, 100), (SpirometryParameter.Fev075Fev6, Index.FEV0_75_FEV6, 100),
+            (SpirometryParameter.Fev1Fev6, Index.FEV1_FEV6, 100), (SpirometryParameter.Fef50Fvc, Index.FEF50_FVC, 100),
+            (SpirometryParameter.Fef2575Fvc, Index.MMEF_FVC, 100), (SpirometryParameter.Fir, Index.FIV1_FIVC, 100), (SpirometryParameter.R50, Index.R50, 100),
+            (SpirometryParameter.Mvv, Index.MVVind, 1), (SpirometryParameter.PossibleCough, Index.POSSIBLE_COUGH, 1),
+            (SpirometryParameter.TimeToPef, Index.TIMETOPEF, 1), (SpirometryParameter.PreviousMIF, Index.PREV_MIF, 1),
+            (SpirometryParameter.PlateauDetected, Index.PLATEAU_DETECTED, 1), (SpirometryParameter.LoopStartTime, Index.LOOP_START_TIME, 1),
+            (SpirometryParameter.HesitationTime, Index.HESITATION_TIME, 1)
+        };
+
+        private static readonly (SpirometryParameter Parameter, Index Slot, double Scale)[] RelaxedResults =
+        {
+            (SpirometryParameter.Vc, Index.VC, 1), (SpirometryParameter.Evc, Index.EVC, 1), (SpirometryParameter.Ivc, Index.IVC, 1),
+            (SpirometryParameter.Ic, Index.IC, 1), (SpirometryParameter.Tv, Index.VT, 1), (SpirometryParameter.Ti, Index.Ti, 1),
+            (SpirometryParameter.Te, Index.Te, 1), (SpirometryParameter.Irv, Index.IRV, 1), (SpirometryParameter.Erv, Index.ERV, 1),
+            (SpirometryParameter.Ti_TTot, Index.Ti_Ttot, 100), (SpirometryParameter.Tv_Ti, Index.VT_Ti, 100), (SpirometryParameter.Fr, Index.FR, 1),
+            (SpirometryParameter.TidalUnstable, Index.TIDAL_UNSTABLE, 1), (SpirometryParameter.PlateauDetected, Index.PLATEAU_DETECTED, 1)
+        };
+
+        private static void AddResults(SpirometryTest test, double[] results, (SpirometryParameter Parameter, Index Slot, double Scale)[] kept)
+        {
+            foreach (var result in kept)
+                test.AddMeasurement(result.Parameter, results[(int)result.Slot] * result.Scale);
+            test.AddUnitDetails(SerialNumber, FirmwareRevision, DongleMac);
+        }
+
         private void RecordTabletExam(ImportedPatient patient, bool withRelaxedTest)
         {
             var now = DateTime.Now;
@@ -585,18 +624,15 @@ namespace SpiroConnect.Devices
             double[] results;
             var forced = new SpirometryForcedTest { DateTime = examTime.AddSeconds(30) };
             forced.LiveData = ForcedBlow(0, out results);
-            forced.AddMeasurement(SpirometryParameter.Fev1, results[(int)Index.FEV1]);
-            forced.AddMeasurement(SpirometryParameter.Fvc, results[(int)Index.FVC]);
-            forced.AddMeasurement(SpirometryParameter.Pef, results[(int)Index.PEF]);
-            forced.AddUnitDetails(SerialNumber, FirmwareRevision, DongleMac);
+            AddResults(forced, results, ForcedResults);
+            forced.AddMeasurement(SpirometryParameter.EvPerc, results[(int)Index.Vext] / results[(int)Index.FVC] * 100);
             exam.Tests.Add(forced);
 
             if (withRelaxedTest)
             {
                 var relaxed = new SpirometryRelaxedTest { DateTime = examTime.AddSeconds(90) };
                 relaxed.LiveData = RelaxedBlow(0, out results);
-                relaxed.AddMeasurement(SpirometryParameter.Vc, results[(int)Index.VC]);
-                relaxed.AddUnitDetails(SerialNumber, FirmwareRevision, DongleMac);
+                AddResults(relaxed, results, RelaxedResults);
                 exam.Tests.Add(relaxed);
             }
             patient.Exams.Add(exam);

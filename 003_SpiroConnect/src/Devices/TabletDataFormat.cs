@@ -32,9 +32,12 @@ namespace SpiroConnect.Devices
     public static class TabletDataFormat
     {
         /// <summary>
-        /// Longest text field in bytes; longer texts are cut so a patient record fits one packet.
+        /// Longest text field in bytes, the most its one-byte length holds; longer texts are cut.
+        /// The texts the patient validator accepts (a number of 25 characters, names of 50) take at
+        /// most 3 bytes a character, so every one is carried whole and a patient record still fits
+        /// one packet.
         /// </summary>
-        public const int MaxTextBytes = 64;
+        public const int MaxTextBytes = 255;
 
         public static byte[] EncodePatientCount(int count)
         {

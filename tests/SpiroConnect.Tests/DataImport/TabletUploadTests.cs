@@ -30,6 +30,11 @@ namespace SpiroConnect.Tests.DataImport
         public void UploadStoresTheTabletsExaminations()
         {
             ImportEngine engine = null;
+            var cyrillic = new Patient(NormalValueSetType.Eccs)
+            {
+                PatientNumber = "C-1", FirstName = "Ivan", LastName = new string('Ж', 50), DateOfBirth = new DateTime(1970, 2, 3), Gender = Gender.Male,
+                Height = 175, Weight = 70, EthnicOrigin = EthnicOrigin.Caucasian, Factor = 1
+            };
             EmulatedDeviceCommsChannel.EmulateTablet = true;
             try
             {
@@ -37,6 +42,13 @@ namespace SpiroConnect.Tests.DataImport
                 {
                     var device = new Device(new GeneralSettings { UseDeviceEmulator = true }, EmulatedDeviceLoop.Logger);
                     Assert.True(EmulatedDeviceLoop.PumpUntil(device.isTabletConnected, 10000), "tablet not connected");
+
+                    // A patient of this database, named in 50 Cyrillic letters, is examined on the tablet too.
+                    Factory.CreatePatientRepository().Add(cyrillic);
+                    var downloaded = false;
+                    device.AllPatientsDownloaded += (sender, e) => downloaded = true;
+                    device.StartPatientDownload(new List<IPatient> { cyrillic });
+                    Assert.True(EmulatedDeviceLoop.PumpUntil(() => downloaded, 10000), "download not complete");
 
                     var settings = new SpiroConnectSettings();
                     var validator = new PatientValidator(new DateTimeFormatter(settings.DisplaySettings.DateFormat, settings.DisplaySettings.DateSeparator),
@@ -79,9 +91,10 @@ namespace SpiroConnect.Tests.DataImport
 
             Assert.Equal(ImportStatus.Complete, engine.Status);
             Assert.Equal(100, engine.BulkDataProgress);
-            Assert.Equal(1, engine.SuccessfullyImportedPatents);
-            Assert.Equal(1, engine.TotalNewExams);
-            Assert.Equal(2, engine.TotalNewTests);
+            Assert.Equal(2, engine.SuccessfullyImportedPatents);
+            Assert.Equal(2, engine.TotalNewExams);
+            Assert.Equal(3, engine.TotalNewTests);
+            Assert.Single(Factory.CreateExaminationRepository().GetByPatientId(cyrillic.PatientId));
             var patient = Factory.CreatePatientRepository().GetByPatientNumber("EMU-0001");
             Assert.Equal(new[] { "Ada", "Emulated" }, new[] { patient.FirstName, patient.LastName });
             var exams = Factory.CreateExaminationRepository().GetByPatientId(patient.PatientId);
@@ -90,6 +103,9 @@ namespace SpiroConnect.Tests.DataImport
             Assert.Equal(patient.PatientId, relaxed.PatientId);
             Assert.Equal("EMU00001", ((SpirometryRelaxedTest)relaxed).UnitSN);
             Assert.True(((SpirometryRelaxedTest)relaxed).GetMeasurement(SpirometryParameter.Vc).Value > 1);
+            // The forced test reads back like one recorded by the meter.
+            var forced = (SpirometryForcedTest)Factory.CreateForcedTestRepository().GetByExamId(exams.Single().Id).Single();
+            Assert.InRange(forced.GetMeasurement(SpirometryParameter.Fev1Fvc).Value, 50, 100);
         }
     }
 }
