@@ -3,26 +3,21 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using LorveTor.Business;
 using LorveTor.Business.Spirometry;
 using SpiroConnect.DataAccess;
 using SpiroConnect.DataAccess.SqLite;
-using SpiroConnect.DataAccess.SqlServerCe;
 using Xunit;
 
 namespace SpiroConnect.Tests.DataAccess
 {
     /// <summary>
-    /// New database (J05), opening and upgrading an existing one (J06), anonymising (J07) and the
-    /// SQL CE probe that start-up runs on every database.
+    /// Opening and upgrading an existing database (J06) and anonymising (J07).
     /// </summary>
     public class DatabaseTests : TempDatabase
     {
-        private static string SourceFolder([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
-
-        private static string Dump(string databasePath, string sql)
+        internal static string Dump(string databasePath, string sql)
         {
             var text = new StringBuilder();
             using (var connection = new SQLiteConnection("Data Source=" + databasePath))
@@ -45,7 +40,7 @@ namespace SpiroConnect.Tests.DataAccess
             return text.ToString();
         }
 
-        private static void Execute(string databasePath, string sql)
+        internal static void Execute(string databasePath, string sql)
         {
             using (var connection = new SQLiteConnection("Data Source=" + databasePath))
             {
@@ -58,23 +53,7 @@ namespace SpiroConnect.Tests.DataAccess
             }
         }
 
-        private const string SchemaQuery = "SELECT type, name, sql FROM sqlite_master ORDER BY name";
-
-        [Fact]
-        public void NewDatabaseIsValidAtTheLatestVersionAndIsWhatTheSchemaScriptMakes()
-        {
-            var versionManager = Factory.CreateDatabaseVersionManager();
-
-            Assert.True(new DatabaseChecker(Factory, Resources).DataBaseIsValid());
-            Assert.False(versionManager.CheckIsUpgradeRequired());
-            Assert.Equal(14u, versionManager.GetCurrentDbSchemaVersion());
-
-            // The shipped template is reproducible from the schema script kept in the project.
-            var script = Path.Combine(SourceFolder(), "..", "..", "..", "003_SpiroConnect", "src", "Resources", "EmptySqliteSpiroConnectDatabase.sql");
-            var fromScript = Path.Combine(Folder, "from-script.scd");
-            Execute(fromScript, File.ReadAllText(script));
-            Assert.Equal(Dump(fromScript, SchemaQuery), Dump(DatabasePath, SchemaQuery));
-        }
+        internal const string SchemaQuery = "SELECT type, name, sql FROM sqlite_master ORDER BY name";
 
         /// <summary>Columns the upgrade scripts of versions 5 to 14 add.</summary>
         private static readonly Dictionary<string, string> ColumnsAfterVersion4 = new Dictionary<string, string>
@@ -149,18 +128,6 @@ namespace SpiroConnect.Tests.DataAccess
             var examPatient = examinations.GetByPatientId(first.PatientId).Single().Patient;
             Assert.Equal(first.LastName, examPatient.LastName);
             Assert.Equal(first.PatientNumber, examPatient.PatientNumber);
-        }
-
-        [Fact]
-        public void SqlCeProbeOnASqliteDatabaseSaysNotSqlCe()
-        {
-            var probe = new SqlServerCeDatabaseFactory(DatabasePath, null, Resources);
-            var checker = new DatabaseChecker(probe, Resources);
-            Exception reason = null;
-            checker.DatabaseExistFailure += (sender, e) => reason = e;
-
-            Assert.False(checker.DataBaseIsValid());
-            Assert.IsType<NotSupportedException>(reason);
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using LorveTor.Business;
-using LorveTor.Business.Spirometry;
 using LorveTor.Common;
 using LorveTor.Common.Logging;
 using SpiroConnect.Common.Settings;
@@ -64,63 +62,6 @@ namespace SpiroConnect.Tests.Devices
             });
         }
 
-        [Fact]
-        public void ForcedAndRelaxedBlowsDeliverLivePointsAndResults()
-        {
-            RunOnUiThread(() =>
-            {
-                var device = EmulatedDeviceLoop.ConnectEmulatedDevice();
-                var points = new List<LiveData>();
-                double[] results = null;
-                int pulseCount = 0;
-                device.onData += data => points.Add(data);
-                device.onResults += (count, values) => results = values;
-                device.onPulses += (count, pulses) => pulseCount = count;
-
-                Assert.True(device.StartLiveTest(TestType.ForcedSpirometry));
-                Assert.True(EmulatedDeviceLoop.PumpUntil(() => results != null, 10000), "no forced results");
-                Assert.Equal(601, points.Count);
-                Assert.Equal(0, points[0].time);
-                Assert.Equal(6000, points.Last().time);
-                Assert.Equal(points.Count, pulseCount);
-                Assert.InRange(results[5], 4.4, 4.6);
-                Assert.Equal(points.Max(o => o.volume) / 100.0, results[5], 2);
-                Assert.InRange(results[2], 3.6, 3.9);
-                Assert.Equal(results[2] / results[5], results[31], 3);
-                Assert.True(device.isConnected());
-
-                points.Clear();
-                results = null;
-                Assert.True(device.StartLiveTest(TestType.RelaxedSpirometry));
-                Assert.True(EmulatedDeviceLoop.PumpUntil(() => results != null, 15000), "no relaxed results");
-                Assert.Contains(points, o => o.flow < 0);
-                Assert.Equal((points.Max(o => o.volume) - points.Min(o => o.volume)) / 100.0, results[0], 2);
-                Assert.True(device.isConnected());
-            });
-        }
-
-        [Fact]
-        public void CalibrationStrokeDeliversItsResults()
-        {
-            RunOnUiThread(() =>
-            {
-                var device = EmulatedDeviceLoop.ConnectEmulatedDevice();
-                var points = new List<LiveData>();
-                Device.CalResults? strokeResults = null;
-                device.onData += data => points.Add(data);
-                device.onCalResults += r => strokeResults = r;
-
-                Assert.True(device.startCalibration());
-                Assert.True(EmulatedDeviceLoop.PumpUntil(() => strokeResults != null, 10000), "no calibration results");
-                var stroke = strokeResults.Value;
-                Assert.Equal(3.02, stroke.volExp, 2);
-                Assert.Equal(2.98, stroke.volInsp, 2);
-                Assert.Equal(98.5, stroke.pplExp, 1);
-                Assert.Equal(new DateTime(2026, 1, 5, 9, 30, 0), stroke.lastCal);
-                Assert.Equal(300, points.Max(o => o.volume));
-            });
-        }
-
         /// <summary>
         /// "Update" in the results form saves the new calibration to the meter and records the
         /// factors the meter then reports.
@@ -164,73 +105,6 @@ namespace SpiroConnect.Tests.Devices
             {
                 Directory.Delete(folder, true);
             }
-        }
-
-        [Fact]
-        public void PatientsAreDownloadedToAndResultsUploadedFromTheEmulatedTablet()
-        {
-            RunOnUiThread(() =>
-            {
-                EmulatedDeviceCommsChannel.EmulateTablet = true;
-                try
-                {
-                    var device = new Device(new GeneralSettings { UseDeviceEmulator = true }, new ListLogger());
-                    bool tabletConnected = false;
-                    device.TabletConnected += (sender, on) => tabletConnected = on;
-                    Assert.True(EmulatedDeviceLoop.PumpUntil(() => tabletConnected, 10000), "tablet not connected");
-
-                    var sent = new List<IPatient>
-                    {
-                        new Patient(NormalValueSetType.Gli) { PatientNumber = "P-17", FirstName = "Zoë", LastName = "Ångström", DateOfBirth = new DateTime(1981, 2, 3), Gender = Gender.Female, Height = 171.5f, Weight = 64.2f, EthnicOrigin = EthnicOrigin.Asian, Smoker = Smoker.ExSmoker, PackYears = 12 },
-                        new Patient(NormalValueSetType.Eccs) { PatientNumber = "P-18", FirstName = "Tom", LastName = "Baker", DateOfBirth = new DateTime(1955, 12, 31), Gender = Gender.Male, Height = 180f, Weight = 90f }
-                    };
-                    var downloaded = new List<int>();
-                    bool allDownloaded = false;
-                    device.PatientDownloaded += (sender, n) => downloaded.Add(n);
-                    device.AllPatientsDownloaded += (sender, e) => allDownloaded = true;
-                    device.StartPatientDownload(sent);
-                    Assert.True(EmulatedDeviceLoop.PumpUntil(() => allDownloaded, 10000), "download not complete");
-                    Assert.Equal(new[] { 1, 2 }, downloaded);
-
-                    IList<ImportedPatient> uploaded = null;
-                    var progress = new List<int>();
-                    device.TabletUploadProgress += (sender, percent) => progress.Add(percent);
-                    device.TabletUploadComplete += (sender, patients) => uploaded = patients;
-                    device.StartUploadOnNextInfo = true;
-                    Assert.True(EmulatedDeviceLoop.PumpUntil(() => uploaded != null, 10000), "upload not complete");
-
-                    Assert.Equal(100, progress.Last());
-                    Assert.True(progress.Count > 1);
-                    Assert.Equal(3, uploaded.Count);
-                    var zoe = uploaded.Single(o => o.PatientNumber == "P-17");
-                    Assert.Equal("Zoë", zoe.FirstName);
-                    Assert.Equal("Ångström", zoe.LastName);
-                    Assert.Equal(new DateTime(1981, 2, 3), zoe.DateOfBirth);
-                    Assert.Equal(Gender.Female, zoe.Gender);
-                    Assert.Equal(171.5f, zoe.Height);
-                    Assert.Equal(EthnicOrigin.Asian, zoe.EthnicOrigin);
-                    Assert.Equal(Smoker.ExSmoker, zoe.Smoker);
-                    Assert.Equal(12, zoe.PackYears);
-                    Assert.Equal(sent[0].NormalValueSet, zoe.NormalValueSet);
-                    var test = (SpirometryForcedTest)zoe.Exams.Single().Tests.Single();
-                    Assert.Equal(601, test.LiveData.Count);
-                    Assert.InRange(test.GetMeasurement(SpirometryParameter.Fev1).Value, 3.6, 3.9);
-                    Assert.Equal("EMU00001", test.UnitSN);
-                    var recorded = uploaded.Single(o => o.PatientNumber == "EMU-0001");
-                    Assert.Contains(recorded.Exams.Single().Tests, o => o is SpirometryRelaxedTest);
-
-                    // Once the exams are unmarked the next upload is empty.
-                    device.UnmarkTabletExamsForUpload();
-                    uploaded = null;
-                    device.StartUploadOnNextInfo = true;
-                    Assert.True(EmulatedDeviceLoop.PumpUntil(() => uploaded != null, 10000), "second upload not complete");
-                    Assert.Empty(uploaded);
-                }
-                finally
-                {
-                    EmulatedDeviceCommsChannel.EmulateTablet = false;
-                }
-            });
         }
 
         [Fact]

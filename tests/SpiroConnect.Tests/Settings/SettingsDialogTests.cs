@@ -48,8 +48,6 @@ namespace SpiroConnect.Tests.Settings
             SpiroConnectSettings settings = storage.Load();
             var vm = new SettingsViewModel(settings, new LocalisedResourceProvider(SpiroConnect.Properties.Resources.ResourceManager));
 
-            vm.SpirometryCaldemexSettingsViewModel.CaldeMexQcBaseAddress = "http://127.0.0.1:5001/";
-            vm.SpirometryCaldemexSettingsViewModel.CaldeMexPftBaseAddress = "http://127.0.0.1:5002/";
             vm.SpirometrySettingsViewModel.SelectedAcceptanceCriteria =
                 vm.SpirometrySettingsViewModel.AcceptanceCriteria.First(c => c.Key == AcceptanceCriteriaTypes.Custom);
             vm.SpirometrySettingsViewModel.CustomAcceptanceTolerance = 175;
@@ -66,8 +64,6 @@ namespace SpiroConnect.Tests.Settings
             storage.Save(settings);
             SpiroConnectSettings loaded = new SpiroConnectSettingsXmlFileStorage(file).Load();
 
-            Assert.Equal("http://127.0.0.1:5001/", loaded.SpirometryCaldemexSettings.CaldeMexQcBaseAddress);
-            Assert.Equal("http://127.0.0.1:5002/", loaded.SpirometryCaldemexSettings.CaldeMexPftBaseAddress);
             Assert.Equal(AcceptanceCriteriaTypes.Custom, loaded.SpirometrySettings.AcceptanceCriteria);
             Assert.Equal(175u, loaded.SpirometrySettings.CustomAcceptanceCriteriaSettings.Tolerance);
             Assert.Equal("Clinic 7", loaded.SpirometryPrintSettings.ReportTitle);

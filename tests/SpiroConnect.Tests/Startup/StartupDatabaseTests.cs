@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using LorveTor.Common.ExceptionHandling;
 using SpiroConnect.DataAccess.SqLite;
 using SpiroConnect.Tests.DataAccess;
@@ -19,6 +20,8 @@ namespace SpiroConnect.Tests.Startup
             public void ReportException(string errorMessage, Exception exception) => throw new Exception(errorMessage, exception);
         }
 
+        private static string SourceFolder([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
+
         [Fact]
         public void NewDatabaseKeepsTheOldFileAsBackupAndValidatesAtTheLatestVersion()
         {
@@ -34,6 +37,12 @@ namespace SpiroConnect.Tests.Startup
             Assert.Equal(path, factory.DatabaseFilePath);
             Assert.False(factory.CreateDatabaseVersionManager().CheckIsUpgradeRequired());
             Assert.Empty(factory.CreatePatientRepository().GetRecentlyCreated(10));
+
+            // The shipped template is reproducible from the schema script kept in the project.
+            var script = Path.Combine(SourceFolder(), "..", "..", "..", "003_SpiroConnect", "src", "Resources", "EmptySqliteSpiroConnectDatabase.sql");
+            var fromScript = Path.Combine(Folder, "from-script.scd");
+            DatabaseTests.Execute(fromScript, File.ReadAllText(script));
+            Assert.Equal(DatabaseTests.Dump(fromScript, DatabaseTests.SchemaQuery), DatabaseTests.Dump(path, DatabaseTests.SchemaQuery));
         }
     }
 }

@@ -90,35 +90,5 @@ namespace SpiroConnectPcSoftware.ViewModels.Settings
 
         #endregion
 
-        #region Base addresses
-
-        /// <summary>
-        /// Base address of the quality-control report service.
-        /// </summary>
-        public string CaldeMexQcBaseAddress
-        {
-            get { return Model.CaldeMexQcBaseAddress; }
-            set
-            {
-                Model.CaldeMexQcBaseAddress = value;
-                NotifyPropertyChanged(() => CaldeMexQcBaseAddress);
-            }
-        }
-
-        /// <summary>
-        /// Base address of the PFT interpretation report service.
-        /// </summary>
-        public string CaldeMexPftBaseAddress
-        {
-            get { return Model.CaldeMexPftBaseAddress; }
-            set
-            {
-                Model.CaldeMexPftBaseAddress = value;
-                NotifyPropertyChanged(() => CaldeMexPftBaseAddress);
-            }
-        }
-
-        #endregion
-
     }
 }
