@@ -91,6 +91,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
 
         public ICommand HelpCheckDongleCommand { get; protected set; }
 
+        public ICommand HelpUseLocalBluetoothCommand { get; protected set; }
+
         public MainMenuViewModel( IResourceProvider resourceProvider, IExceptionReporter  exceptionReporter, SpiroConnectSettings settings, AppModuleManagerViewModel appModuleViewModel)
         {        
             this.resourceProvider = resourceProvider;
@@ -223,6 +225,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
              HelpTroubleConnectingCommand = new RelayCommand(HelpWithConnection, () => true);
 
              HelpCheckDongleCommand = new RelayCommand(HelpWithDongle, () => true);
+
+             HelpUseLocalBluetoothCommand = new RelayCommand(HelpWithLocalBluetooth, () => true);
         }
 
         private void ShowTabletToolsWindow()
@@ -355,6 +359,20 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                 Owner = Application.Current.MainWindow
             };
             checkDongleView.ShowDialog();
+        }
+
+        private void HelpWithLocalBluetooth()
+        {
+            UseLocalBluetoothViewModel useLocalBluetoothViewModel = new UseLocalBluetoothViewModel(resourceProvider);
+            PopupWindow dialog = new PopupWindow
+            {
+                DataContext = useLocalBluetoothViewModel,
+                Title = "Local Bluetooth",
+                Owner = Application.Current.MainWindow
+            };
+            useLocalBluetoothViewModel.Start();
+            dialog.ShowDialog();
+            useLocalBluetoothViewModel.Closed();
         }
     }
 }
