@@ -9,10 +9,14 @@ using SpiroConnect.Common.Settings;
 using SpiroConnect.Devices;
 using Xunit;
 
+// Test classes run one at a time: under Mono, libgdiplus (cairo, pango) can crash the test host
+// when two tests draw or measure text at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SpiroConnect.Tests.LiveTesting
 {
     /// <summary>
-    /// The tests on the loop below run alone, after the parallel ones: Device.Instance is one for
+    /// The tests on the loop below run alone: Device.Instance is one for
     /// the process, and so is the X display's WinForms state.
     /// </summary>
     [CollectionDefinition(Name, DisableParallelization = true)]
