@@ -34,6 +34,9 @@ namespace SpiroConnectPcSoftware.DataImport.Database
         /// </summary>
         private IResourceProvider rp;
 
+        // True once the ".scd" import file has been upgraded and validated
+        private bool sourceValid;
+
         public event EventHandler SourceDetected;
 
         public event EventHandler MergeDataReady;
@@ -58,6 +61,7 @@ namespace SpiroConnectPcSoftware.DataImport.Database
                 if (CheckAndUpgradeDatabase(importFileName) &&
                     ValidateDatabase(importFileName))
                 {
+                    sourceValid = true;
                     // Handlers cannot be attached before the constructor returns, so this raise is
                     // never observed. Callers use DetectSource instead.
                     if (SourceDetected != null)
@@ -72,7 +76,7 @@ namespace SpiroConnectPcSoftware.DataImport.Database
         {
             // Extraction only starts when someone listens for SourceDetected. With no subscriber
             // nothing is loaded and Start hands over an empty list.
-            if (SourceDetected != null)
+            if (SourceDetected != null && sourceValid)
             {
                 SourceDetected(this, new EventArgs());
                 StartPrep();
@@ -82,23 +86,30 @@ namespace SpiroConnectPcSoftware.DataImport.Database
         List<ImportedPatient> plist;
 
         /// <summary>
-        /// This is async void, so callers cannot await it and exceptions from the task are not
-        /// observed here. Progress and MergeDataReady run on a worker thread.
+        /// This is async void, so callers cannot await it. Exceptions from the task are shown to
+        /// the user here. Progress and MergeDataReady run on a worker thread.
         /// </summary>
         public async void StartPrep()
         {
-            await Task.Factory.StartNew(() =>
+            try
             {
-                ExtractDb();
-                return true;
-            });
+                await Task.Factory.StartNew(() =>
+                {
+                    ExtractDb();
+                    return true;
+                });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         /// <summary>
         /// Copies every patient with its examinations and tests into plist. All ids are zeroed so
         /// the current database assigns new keys on merge instead of clashing with the source ids.
         /// </summary>
-        public async void ExtractDb()
+        public void ExtractDb()
         {
             var patientRep = sqLiteFactory.CreatePatientRepository();
             var examRep = sqLiteFactory.CreateExaminationRepository();
