@@ -63,9 +63,8 @@ namespace SpiroConnectPcSoftware.Printing
                 table.Columns.Add(new PrintTable.Column(
                     BASE_ZSCORE_COLUMN, rp.GetString("zScore"), 114,
                     StringAlignment.Center, StringAlignment.Center, false));
-                // The percentile column is optional, but the per-test header row below always
-                // includes the Percentile label. With the setting off, that header has one label
-                // more than the table has columns.
+                // The percentile column is optional, and the per-test header row below includes
+                // the Percentile label only when the column is shown.
                 if (settings.SpirometrySettings.ShowPercentileColumn)
                 {
                     table.Columns.Add(new PrintTable.Column(
@@ -113,7 +112,9 @@ namespace SpiroConnectPcSoftware.Printing
                     string timestamp = spirometryTest.DateTime.ToString("yyyy-MM-dd_HH-mm-ss");
 
                     table.Rows.Add(new PrintTable.Row(new string[] { title, timestamp }));
-                    table.Rows.Add(new PrintTable.Row(new string[] { rp.GetString("Param"), rp.GetString("Value"), rp.GetString("PercentPred"), rp.GetString("zScore"), rp.GetString("Percentile"), rp.GetString("Normal"), rp.GetString("NormalLln"), rp.GetString("stDev") }));
+                    table.Rows.Add(new PrintTable.Row(settings.SpirometrySettings.ShowPercentileColumn
+                        ? new string[] { rp.GetString("Param"), rp.GetString("Value"), rp.GetString("PercentPred"), rp.GetString("zScore"), rp.GetString("Percentile"), rp.GetString("Normal"), rp.GetString("NormalLln"), rp.GetString("stDev") }
+                        : new string[] { rp.GetString("Param"), rp.GetString("Value"), rp.GetString("PercentPred"), rp.GetString("zScore"), rp.GetString("Normal"), rp.GetString("NormalLln"), rp.GetString("stDev") }));
 
                     if (spirometryTest.Type == TestType.ForcedSpirometry)
                     {
