@@ -1350,6 +1350,7 @@ namespace SpiroConnectPcSoftware.Printing
 							{
 								flowUnitStr = resourceProvider.GetString("UnitsShortFormLps");
 							}
+							System.Windows.Application.Current.Properties.Remove(ApplicationProperty.NormalValueList);
 							foreach (var oneExam in examsList)
 							{
 
@@ -1358,7 +1359,8 @@ namespace SpiroConnectPcSoftware.Printing
 
 								// The predicted list is cached in the application properties. The
 								// cache is rebuilt whenever age, gender, height, weight or factor
-								// differ from this exam's patient.
+								// differ from this exam's patient, and cleared before the first exam,
+								// so no list built for another reference set or ethnicity is reused.
 								var lastNVL = (LastNormalValueList)System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList];
 
 								if (lastNVL != null)
