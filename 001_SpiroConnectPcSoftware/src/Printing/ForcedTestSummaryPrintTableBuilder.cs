@@ -227,7 +227,7 @@ namespace SpiroConnectPcSoftware.Printing
                         // checks below then take over: bit 2048 forces green, and if it is clear,
                         // any of the four listed failure bits forces red.
                         Color qualityColour = Color.DarkOrange;
-                        switch (forcedTestCast2.AtsQuality)
+                        switch (forcedTestCast2?.AtsQuality)
                         {
                             case AtsQualityFlags.Unknown:
                                 qualityColour = Color.DarkOrange;
@@ -237,11 +237,11 @@ namespace SpiroConnectPcSoftware.Printing
                                 break;
                         }
 
-                        if (((uint)forcedTestCast2.AtsQuality & 2048) > 0)
+                        if (forcedTestCast2 != null && ((uint)forcedTestCast2.AtsQuality & 2048) > 0)
                         {
                             qualityColour = Color.Green;
                         }
-                        else
+                        else if (forcedTestCast2 != null)
                         {
                             if (((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.Hesitation) > 0)
                             {
