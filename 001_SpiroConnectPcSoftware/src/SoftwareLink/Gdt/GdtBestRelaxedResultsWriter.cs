@@ -60,8 +60,8 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             if (post != null)
             {
                 // The pre test (null when there is none) is passed second, so post values can be
-                // compiled against it; the culture passed is null, unlike the pre block.
-                var postList = displayMeasurementCompiler.Compile(post, pre, post, post, examination.Patient, null);
+                // compiled against it; the invariant culture is passed, as in the pre block.
+                var postList = displayMeasurementCompiler.Compile(post, pre, post, post, examination.Patient, CultureInfo.InvariantCulture);
 
                 WriteLine(new GdtLine("8432", post.DateTime.ToString("ddMMyyyy")));
                 WriteLine(new GdtLine("8439", post.DateTime.ToString("HHmmss")));
