@@ -999,11 +999,12 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                     }
                     catch (Exception)
                     {
-
+                        return false;
                     }
                 }
                 catch (Exception)
                 {
+                    return false;
                 }
                 finally
                 {
