@@ -40,12 +40,12 @@ namespace SpiroConnectPcSoftware.Updating
             // DownloadUrl is empty when none was.
             if ((bool)e.Result)
             {
-                CheckForUpdateFinished(this, e);
+                if (CheckForUpdateFinished != null) CheckForUpdateFinished(this, e);
             }
             else
             {
                 
-                CheckForUpdateFailed(this, new EventArgs());
+                if (CheckForUpdateFailed != null) CheckForUpdateFailed(this, new EventArgs());
             }
         }
 
