@@ -118,6 +118,8 @@ namespace SpiroConnectPcSoftware.ViewModels
                     }
 
                     var titleSize = g.MeasureString(completeTitle.Trim(), System.Drawing.SystemFonts.CaptionFont);
+                    g.Dispose();
+                    bitmap.Dispose();
                     if (titleSize.Width <= width)
                     {
                         break;
@@ -493,7 +495,10 @@ namespace SpiroConnectPcSoftware.ViewModels
         private void OnShowPartScreenView(object sender, IAppModuleViewModel appModuleViewModel)
         {
             PartScreenViewModel = appModuleViewModel;
-            FullScreenViewModel = null;
+            if (FullScreenViewModel != null)
+            {
+                FullScreenViewModel = null;
+            }
         }
 
         /// <summary>
