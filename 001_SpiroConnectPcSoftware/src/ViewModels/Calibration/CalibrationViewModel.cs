@@ -67,7 +67,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Calibration
             // set this after creating the CalibrationGraphControl
             // since the calling the props CalibrationGraphControl and IsWaitingToStart
             // both can call NotifyPropChanged.
-            if(this.device.isConnected())
+            if(this.device != null && this.device.isConnected())
                 LiveTestingState = LiveTestingState.DeviceConnected;
         }
 
