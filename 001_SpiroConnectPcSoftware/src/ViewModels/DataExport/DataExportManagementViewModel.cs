@@ -31,6 +31,7 @@ namespace SpiroConnectPcSoftware.ViewModels.DataExport
         public void Reset()
         {
             PatientSelectionVisible = true;
+            DataExportVisible = false;
             // Switched off on every reset, so a normal-value warning does not interrupt picking
             // patients for export.
             PatientSelectionVm.PatientCollectionViewModel.AllowNormalValueWarning = false;
