@@ -2111,7 +2111,20 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         // Order: the exam report first, then the PFT, base QC and post QC reports when present.
         var files = GetSpirometryQcPftReports();
 
-        var mergedPdfs = MergePdfs(files);
+        byte[] mergedPdfs;
+        try
+        {
+            mergedPdfs = MergePdfs(files);
+        }
+        catch (Exception ex)
+        {
+            this.exceptionReporter.ReportException(ex);
+            PdfAllReportsTimer = null;
+            this.BusyVm.ClearBusy();
+            trendVM.TrendGraph.WeArePrinting = false;
+            trendVM.TrendGraph.SetToFullDateRange();
+            return;
+        }
 
         if (PdfAllReports_Save)
         {
@@ -2610,8 +2623,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             examService.UpdateExamination(TypedModel);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            exceptionReporter.ReportException(e);
         }
     }
 
