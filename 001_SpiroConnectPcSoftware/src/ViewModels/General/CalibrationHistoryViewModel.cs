@@ -12,6 +12,7 @@ namespace SpiroConnectPcSoftware.ViewModels.General
     using SpiroConnectPcSoftware.Printing;
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Reflection;
@@ -301,8 +302,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                         var arg3 = cleanLine[20];
 
                         // A failed parse leaves 0, which counts as within range.
-                        float.TryParse(arg1, out float arg1f);
-                        float.TryParse(arg2, out float arg2f);
+                        float.TryParse(arg1, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg1f);
+                        float.TryParse(arg2, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg2f);
 
                         // When either value at index 18 or 19 has a magnitude of at least 6, an
                         // "OK" result in column 20 is relabelled as out of range; other results
@@ -328,8 +329,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                         var arg2 = line.ElementAt(19);
                         var arg3 = line.ElementAt(20);
 
-                        float.TryParse(arg1, out float arg1f);
-                        float.TryParse(arg2, out float arg2f);
+                        float.TryParse(arg1, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg1f);
+                        float.TryParse(arg2, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg2f);
                         if (Math.Abs(arg1f) >= 6 || (Math.Abs(arg2f) >= 6))
                         {
                             // Out of range
@@ -350,9 +351,9 @@ namespace SpiroConnectPcSoftware.ViewModels.General
 
         private List<string[]> FilterAndSortLines()
         {
-            // DateTime.Parse throws on a bad date in column 2, while IsWithinPeriod uses TryParse
+            // A bad date in column 2 sorts last here, while IsWithinPeriod uses TryParse
             // and just excludes such rows.
-            return Filter(_csvLines).OrderByDescending(x => DateTime.Parse(x[2])).ToList();
+            return Filter(_csvLines).OrderByDescending(x => DateTime.TryParse(x[2], out DateTime d) ? d : DateTime.MinValue).ToList();
         }
 
         private List<string[]> Filter(List<string[]> rawList)
