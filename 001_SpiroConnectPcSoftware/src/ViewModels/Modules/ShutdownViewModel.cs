@@ -32,7 +32,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
 			this.softwareLinkShutdownProcessor = softwareLinkShutdownProcessor;
 			this.exceptionReporter = exceptionReporter;
 			this.resourceProvider = resourceProvider;
-			CurrentTaskDescription = resourceProvider.GetString("PerformingShutdownTasks");
+			if (resourceProvider != null)
+				CurrentTaskDescription = resourceProvider.GetString("PerformingShutdownTasks");
 		}
 
 		public ShutdownViewModel ()
