@@ -205,7 +205,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         private void _cancelTimer_Tick(object sender, EventArgs e)
         {
             // Stopped first so the tick fires only once.
-            this.cancelTimer.Stop();
+            ((DispatcherTimer)sender).Stop();
             RaiseBlowCanceled();
         }
 
@@ -265,6 +265,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             device.onData -= OnDeviceData;
             device.onConnected -= OnDeviceConnected;
             device.onResults -= OnDeviceResults;
+            device.onPulses -= OnDevicePulses;
         }
 
         protected void RaiseBlowComplete()
