@@ -34,7 +34,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
       {
       readonly SpiroConnectSettings     settings;
       private TrendGraphControl         trendGraph1;
-      private readonly ExamService      examServ;
+      private ExamService      examServ;
       private readonly IResourceProvider rp;
       private uint                      patID;
       public  TrendSettings             tempTrendSettings;
@@ -150,7 +150,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             {
             var db      = new SqLiteDatabaseFactory( settings.GeneralSettings.LastDatabasePath,
                                                      rp );
-            var examSrv = new ExamService( db.CreateExaminationRepository(),
+            examServ    = new ExamService( db.CreateExaminationRepository(),
                                            db.CreateForcedTestRepository(),
                                            null,
                                            new List<IExamination>() );
@@ -478,6 +478,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             else
                 unitsShortForm = rp.GetString("UnitsShortFormLps");
 
+            System.Windows.Application.Current.Properties.Remove( NormalValueSetsPropertyKey );
             foreach ( var exam in exams )
                {
                var crit =    new ExaminationReproducibilityCriteriaCompiler( new ReproducibilityCriteriaFactory()
@@ -488,8 +489,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                                                                   .Compile( (SpirometryExamination)exam );
 
                // The normal-value list is cached in application properties under a fixed key. It
-               // is rebuilt only when age, gender, height, weight or factor differ from the cached
-               // patient.
+               // is cleared before the first exam of each drawing, so one built for another
+               // reference set or ethnicity is not reused, and then rebuilt only when age, gender,
+               // height, weight or factor differ from the cached patient.
                var lst = (LastNormalValueList)System.Windows.Application.Current.Properties[NormalValueSetsPropertyKey];
                if(lst != null)
                {
@@ -972,8 +974,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                // between ±1.645.
                graphics.FillRectangle( brush_inner_if, (int)trendGraph1.GraphRectangle.Left, (float)trendGraph1.AxisY.ScaledValueToLogicalValue( 0 ),
                    (int)( trendGraph1.GraphRectangle.Right - trendGraph1.GraphRectangle.Left ), (float)trendGraph1.AxisY.ScaledValueToLogicalValue( 0 ) - trendGraph1.GraphRectangle.Top );
-               graphics.FillRectangle( brush_inner_if, (int)trendGraph1.GraphRectangle.Left, (int)trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ),
-                   (int)( trendGraph1.GraphRectangle.Right - trendGraph1.GraphRectangle.Left ), trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ) ); // draw a quadrangle for an inner field
+               graphics.FillRectangle( brush_inner_if, (int)trendGraph1.GraphRectangle.Left, (int)Math.Min( trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ), trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ) ),
+                   (int)( trendGraph1.GraphRectangle.Right - trendGraph1.GraphRectangle.Left ), (int)Math.Abs( trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ) - trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ) ) ); // draw a quadrangle for an inner field
 
                }
             // This pen width is in the graphics' current units. The lines mark z = ±1.645.
