@@ -57,6 +57,7 @@ namespace SpiroConnectPcSoftware.Views.LiveTesting
                 SetTargetVolume(viewModel.TargetVolume);
                 ResetAnimation();
 
+                timerFace?.Stop();
                 timerFace = new DispatcherTimer
                 {
                     Interval = new TimeSpan(0, 0, 0, 0, 50)
