@@ -53,6 +53,12 @@ namespace SpiroConnectPcSoftware.Views.LiveTesting
 
                 // The timer runs on the UI dispatcher, so the tick handler can set
                 // pictureBoxBg.Source directly.
+                if (timerFace != null)
+                {
+                    timerFace.Stop();
+                    timerFace.Tick -= TimerFaceOnTick;
+                }
+
                 timerFace = new DispatcherTimer { Interval = new TimeSpan(0, 0, 0, 0, 50) };
                 timerFace.Tick += TimerFaceOnTick;
                 timerFace.Start();
