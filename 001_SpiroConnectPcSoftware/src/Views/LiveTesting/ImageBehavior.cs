@@ -204,16 +204,16 @@ namespace SpiroConnectPcSoftware.Views.LiveTesting
             BitmapSource prevFrame = null;
             FrameInfo prevInfo = null;
 
-            // Indices are clamped to the last frame. If start is then not below end, no key frames
-            // are added and frame 0 is shown.
+            // Start is clamped to the last frame and the exclusive end to the frame count. If start
+            // is then not below end, no key frames are added and frame 0 is shown.
             if (startFrameIndex >= decoder.Frames.Count)
             {
                 startFrameIndex = decoder.Frames.Count - 1;
             }
 
-            if (endFrameIndex >= decoder.Frames.Count)
+            if (endFrameIndex > decoder.Frames.Count)
             {
-                endFrameIndex = decoder.Frames.Count - 1;
+                endFrameIndex = decoder.Frames.Count;
             }
 
             for (var i = startFrameIndex; i < endFrameIndex; i++)
