@@ -104,9 +104,8 @@ namespace SpiroConnectPcSoftware.Views.Tests {
 
             viewModel.FlowVolumeGraphControl.SetExpOnlyMode(viewModel.ExpOnlyMode);    
             
-            // The control is reassigned to the combined tab's host even when another tab is
-            // selected.
-            FlowVolumeGraph_both.Child = viewModel.FlowVolumeGraphControl;                
+            // The control is reassigned to the host of the currently selected tab.
+            UpdateHostedFlowVolumeControl();
         }
         #endregion        
     }
