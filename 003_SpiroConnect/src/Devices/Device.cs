@@ -451,7 +451,8 @@ namespace SpiroConnect.Devices
 					handlePatientDownloadAck(ev);
 					break;
 				case State.WAIT_PATIENT_SENT:
-					handlePatientSentAck(ev);
+					if (ev == Event.TIMER || packetData.PacketType != DevicePacketType.PKT_TABLET_INFO)
+						handlePatientSentAck(ev);
 					break;
 				case State.QUERY_VOLTS:
 				case State.QUERY_MAC:
@@ -1010,7 +1011,12 @@ namespace SpiroConnect.Devices
 
 		public void stopCalibration()
 		{
-			if (isConnected())
+			if (_state == State.CALIBRATE)
+			{
+				CommsChannel.AcceptLive(false);
+				_state = State.ONLINE;
+			}
+			else if (isConnected())
 			{
 				_state = State.ONLINE;
 			}
@@ -1180,8 +1186,16 @@ namespace SpiroConnect.Devices
 				{
 					TabletPatientDownloadReady(this, new EventArgs());
 				}
-				// This assumes a non-empty list. With zero patients, indexing the list throws
-				// ArgumentOutOfRangeException.
+				// With zero patients, the download completes at once.
+				if (currentPatient == patientDownloadList.Count)
+				{
+					if (AllPatientsDownloaded != null)
+					{
+						AllPatientsDownloaded(this, new EventArgs());
+					}
+					_state = State.TABLET_ONLINE;
+					return;
+				}
 				CommsChannel.SendPatient(patientDownloadList[currentPatient++]);
 				_state = State.WAIT_PATIENT_SENT;
 				return;

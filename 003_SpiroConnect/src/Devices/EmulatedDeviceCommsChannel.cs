@@ -140,7 +140,7 @@ namespace SpiroConnect.Devices
         /// <summary>
         /// Raises up to ItemsPerTick queued replies. When nothing is queued, the heartbeat goes out:
         /// PKT_ALIVE from a meter, PKT_TABLET_INFO from a tablet (not while a patient download waits
-        /// for its patients, since any packet counts as an acknowledgement then).
+        /// for its patients).
         /// </summary>
         private void TimerOnTick(object sender, EventArgs eventArgs)
         {
