@@ -116,8 +116,9 @@ namespace SpiroConnect.Devices.DeviceLocators
                             string t1 = fname.Remove(0, 4);
                             if (cname.CompareTo(t1) == 0)
                             {
-                                channel.Open(fname);
-                                channel.deleteDongleEE();
+                                var eeChannel = dongle > 0 ? new UsbDeviceCommsChannel(new UsbPort("dummy", _logger)) : channel;
+                                eeChannel.Open(fname);
+                                eeChannel.deleteDongleEE();
                             }
                         }
                     }
@@ -151,7 +152,11 @@ namespace SpiroConnect.Devices.DeviceLocators
 
             var latestPortNames = channel.GetPortNames();
 
-            if (latestPortNames.Length != _lastPortNames.Length)
+            if (latestPortNames == null || _lastPortNames == null)
+            {
+                retVal = latestPortNames != _lastPortNames;
+            }
+            else if (latestPortNames.Length != _lastPortNames.Length)
             {
                 //changes detected
                 retVal = true;
