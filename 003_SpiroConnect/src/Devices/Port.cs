@@ -318,6 +318,7 @@ namespace SpiroConnect.Devices
 			}
 			if ((rxType == (byte)DevicePacketType.PKT_RESULTS) || rxType == (byte)DevicePacketType.PKT_CAL_RESULTS || rxType == (byte)DevicePacketType.PKT_TABLET_UPLOAD)
 				sendNACK();
+			state = State.IDLE;
 		}
 
 		/// <summary>

@@ -1636,15 +1636,15 @@ namespace SpiroConnect.Devices
 			}
 			else
 			{
-				// On a bad checksum, types 15, 5 and 152 get a NACK, and sendNACK returns the
-				// parser to IDLE. For any other type the state stays CHECKSUM, so the next byte is
-				// tested as a checksum too.
+				// On a bad checksum, types 15, 5 and 152 get a NACK. The parser returns to IDLE
+				// for every type.
 				if ((rxType == 15) ||
 					(rxType == 5) ||
 					(rxType == 152))
 				{
 					sendNACK();
 				}
+				state = State.IDLE;
 			}
 		}
 
