@@ -36,9 +36,9 @@ namespace SpiroConnect.Devices
 
         private void SerialMessageReceived(Port.PacketData packetData)
         {
-            // Every incoming packet, live and result packets included, is dropped unless
-            // PacketRecieved has a subscriber, even when MessageRecieved is subscribed.
-            if (PacketRecieved != null)
+            // Every incoming packet is dropped unless PacketRecieved or MessageRecieved has a
+            // subscriber.
+            if (PacketRecieved != null || MessageRecieved != null)
             {
                 PacketRecievedEventArgs prea = new PacketRecievedEventArgs((DevicePacketType)packetData.type, packetData.len, packetData.data);
                 // The live flag is checked before the packet type, so a live packet goes out as
@@ -67,7 +67,10 @@ namespace SpiroConnect.Devices
                     // Only packets that are neither live nor results reach PacketRecieved, so
                     // IsLiveData is always false here.
                     prea.IsLiveData = packetData.live;
-                    PacketRecieved(this, prea);
+                    if (PacketRecieved != null)
+                    {
+                        PacketRecieved(this, prea);
+                    }
                 }
             }
         }
