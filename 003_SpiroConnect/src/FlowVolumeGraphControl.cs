@@ -19,6 +19,7 @@ namespace SpiroConnect
         /// carry into the next.
         /// </summary>
         private float volumeShift = 0.0f;
+        private float liveVolumeShift = 0.0f;
         public FlowVolumeGraphControl()
             : base ()
         {
@@ -27,6 +28,7 @@ namespace SpiroConnect
         public override void Reset()
         {
             volumeShift = 0.0f;
+            liveVolumeShift = 0.0f;
             base.Reset();
         }
 
@@ -112,9 +114,9 @@ namespace SpiroConnect
             if (volume < 0)
             {
                 float t = Math.Abs(volume);
-                if (t > volumeShift)
+                if (t > liveVolumeShift)
                 {
-                    volumeShift = t;
+                    liveVolumeShift = t;
                     if (LiveWaveForm.Points.Count > 0 && LiveWaveForm.Points.Count % 5 == 0)
                     {
                         this.Refresh();
@@ -124,9 +126,9 @@ namespace SpiroConnect
 
             // The base class is given the same shift, so earlier live points are presumably drawn
             // with it too.
-            xShift = volumeShift;
+            xShift = liveVolumeShift;
 
-            base.PlotLivePoint(volume + volumeShift, flow);
+            base.PlotLivePoint(volume + liveVolumeShift, flow);
         }
 
         public override void AddLivePoint(float x, float y)
@@ -323,6 +325,7 @@ namespace SpiroConnect
                 }
                 else if (FEV1 != null && FEV1.LowerLimit > 0 && PEF.LowerLimit > 0)
                 {
+                    borderpoints = new PointF[7];
                     borderpoints[0].X = (float)AxisX.ScaledValueToLogicalValue(0);
                     borderpoints[0].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
