@@ -29,7 +29,7 @@ namespace SpiroConnect
 		/// enum order.
 		/// </summary>
 		static string [] indexNames = {"VC", "FEV0.75", "FEV1", "FEV3", "FEV6", "FVC", "PEF", "FEF25", "FEF50", "FEF75", "FEF25-75", "FIV1", "FIVC", "PIF", "FIF25", "FIF50", "FIF75", "MET25-75", "FET", "EVC", "IVC", "IC", "VT", "Ti", "Te", "IRV", "ERV", "Vext", "FEV0.75/VC", "FEV0.75/FVC", "FEV1/VC", "FEV1/FVC", "FEV3/VC", "FEV3/FVC", "FEV0.75/FEV6", "FEV1/FEV6", "FEF50/VC", "FEF50/FVC", "MMEF/FVC", "FIV1/FIVC", "R50", "Ti/Ttot", "VT/Ti", "FR", "MVV(ind)", "POSSIBLE_COUGH", "TIMETOPEF", "PREV_MIF", "TIDAL_UNSTABLE", "PLATEAU_DETECTED", "LOOP_START_TIME", "HESITATION_TIME" };
-		static string[] indexUnits = { "L", "L", "L", "L", "L", "L", "L/S", "L/S", "L/S", "L/S", "L/S", "L", "L", "L/S", "L/S", "L/S", "L/S", "S", "S", "L", "L", "L", "S", "S", "S", "L", "L", "L", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "L", "L", "S", "L/S", "", "", "S", "S" };
+		static string[] indexUnits = { "L", "L", "L", "L", "L", "L", "L/S", "L/S", "L/S", "L/S", "L/S", "L", "L", "L/S", "L/S", "L/S", "L/S", "S", "S", "L", "L", "L", "L", "S", "S", "L", "L", "L", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "%", "L", "L", "S", "L/S", "", "", "S", "S" };
 
 		// Spirometry Quality 
 		public Quality quality;
