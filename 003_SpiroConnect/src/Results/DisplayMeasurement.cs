@@ -140,11 +140,11 @@ namespace SpiroConnect.Results
                         float f2 = 0;
                         // The matched text is parsed with the invariant culture. A parse failure
                         // means "not below".
-                        if (!float.TryParse(m1.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f1))
+                        if (!float.TryParse(m1.Value.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f1))
                         {
                             return false;
                         }
-                        if (!float.TryParse(m2.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f2))
+                        if (!float.TryParse(m2.Value.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f2))
                         {
                             return false;
                         }
@@ -207,11 +207,11 @@ namespace SpiroConnect.Results
                     {
                         float f1 = 0;
                         float f2 = 0;
-                        if (!float.TryParse(m1.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f1))
+                        if (!float.TryParse(m1.Value.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f1))
                         {
                             return false;
                         }
-                        if (!float.TryParse(m2.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f2))
+                        if (!float.TryParse(m2.Value.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f2))
                         {
                             return false;
                         }
@@ -224,16 +224,15 @@ namespace SpiroConnect.Results
                     {
 
 
-                        // This branch parses the raw strings without removing " %". A value such
-                        // as "85 %" fails the parse and yields false.
+                        // As in the Value check, the exact text " %" is removed before parsing.
                         int intBestValue = 0;
                         int intLowerLimit = 0;
 
-                        if (!int.TryParse(this.BestValue, out intBestValue))
+                        if (!int.TryParse(this.BestValue.Replace(" %", ""), out intBestValue))
                         {
                             return false;
                         }
-                        if (!int.TryParse(this.LowerLimit, out intLowerLimit))
+                        if (!int.TryParse(this.LowerLimit.Replace(" %", ""), out intLowerLimit))
                         {
                             return false;
                         }
@@ -268,11 +267,11 @@ namespace SpiroConnect.Results
                     {
                         float f1 = 0;
                         float f2 = 0;
-                        if (!float.TryParse(m1.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f1))
+                        if (!float.TryParse(m1.Value.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f1))
                         {
                             return false;
                         }
-                        if (!float.TryParse(m2.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f2))
+                        if (!float.TryParse(m2.Value.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out f2))
                         {
                             return false;
                         }
@@ -285,16 +284,15 @@ namespace SpiroConnect.Results
                     {
 
 
-                        // As in the BestValue check, no " %" is removed before parsing, so
-                        // percent-suffixed text yields false.
+                        // As in the BestValue check, the exact text " %" is removed before parsing.
                         int intBestValue = 0;
                         int intLowerLimit = 0;
 
-                        if (!int.TryParse(this.BestBaseResult, out intBestValue))
+                        if (!int.TryParse(this.BestBaseResult.Replace(" %", ""), out intBestValue))
                         {
                             return false;
                         }
-                        if (!int.TryParse(this.LowerLimit, out intLowerLimit))
+                        if (!int.TryParse(this.LowerLimit.Replace(" %", ""), out intLowerLimit))
                         {
                             return false;
                         }
