@@ -123,8 +123,8 @@ namespace SpiroConnect
                 for (int j = 1; (beforeMaxPoint - j) > 0; j++)
                 {
                     newWaveform.Points.Insert(0, new PointF((spiroTest.LiveData[beforeMaxPoint - j].Time - preMax.Time - FEV1Time) / 1000.0f, (spiroTest.LiveData[beforeMaxPoint - j].Volume - preMax.Volume) / 100.0f));
-                    // This adds absolute sample times, not time gaps.
-                    cumTime += (spiroTest.LiveData[beforeMaxPoint - j]).Time;
+                    // This holds the time of the sample just prepended.
+                    cumTime = (spiroTest.LiveData[beforeMaxPoint - j]).Time;
                     if (cumTime < toTime)
                     {
                         break;
