@@ -588,7 +588,7 @@ namespace LorveTor.Business.Spirometry.Best
                                 ev_perc = Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.Ev).Value) / Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value) * 100.0;
                                 try
                                 {
-                                    time_to_pef = Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.PeakTime).Value);
+                                    time_to_pef = Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.TimeToPef).Value);
                                 }
                                 catch
                                 {
@@ -626,7 +626,7 @@ namespace LorveTor.Business.Spirometry.Best
                             ev_perc = Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.Ev).Value) / Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value) * 100.0;
                             try
                             {
-                                time_to_pef = Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.PeakTime).Value);
+                                time_to_pef = Convert.ToDouble(spirometryForcedTest.GetMeasurement(SpirometryParameter.TimeToPef).Value);
                             }
                             catch
                             {

@@ -29,6 +29,7 @@ namespace SpiroConnect.Tests.BusinessSpirometry
             var best = Blow(2, 3.2, 3.95);
             var third = Blow(3, 2.9, 4.1);
             var slowStart = Blow(4, 3.6, 4.6, AtsQualityFlags.SlowStart);
+            best.GetMeasurement(SpirometryParameter.TimeToPef).Value = 0.08;
             var exam = Exam(Man40(), false, first, best, third, slowStart);
 
             var combined = new ForcedBestTestCalculator(exam, ForcedBestCriteria.Fev1AndFvc).SetBestTestForStage(0, false) as SpirometryForcedTest;
@@ -37,6 +38,7 @@ namespace SpiroConnect.Tests.BusinessSpirometry
             Assert.All(new[] { first, third, slowStart }, t => Assert.Equal(BestCriteria.None, t.IsBest));
             Assert.Equal(3.2, combined.GetMeasurement(SpirometryParameter.Fev1).Value, 3);
             Assert.Equal(4.1, combined.GetMeasurement(SpirometryParameter.Fvc).Value, 3);
+            Assert.Equal(0.08, combined.GetMeasurement(SpirometryParameter.TimeToPef).Value, 3);
         }
 
         [Fact]
