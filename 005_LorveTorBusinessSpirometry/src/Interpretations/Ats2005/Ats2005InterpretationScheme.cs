@@ -126,7 +126,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
             var fvcBest = fbc.GetIndBestValues(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
             var vcBest = fbc.GetBestTest(stage, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
 
-            if (fvcBest == null || _predFev1 == null || _predFvc == null || _predVc == null)
+            if (fvcBest == null || _predFev1 == null || _predFvc == null || _predVc == null || _predFev1Fvc == null)
             {
                 i.Value = InterpretationType.NotEnoughInformation;
                 return i;
@@ -148,7 +148,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2005
             IMeasurement fev1Fvc = fvcBest.GetMeasurement(SpirometryParameter.Fev1Fvc);
             // Any missing measurement stops the grading here, before .Value would dereference
             // null.
-            if (fev1 == null || vc == null || fev1Fvc == null)
+            if (fev1 == null || vc == null || fvc == null || fev1Fvc == null)
             {
                 i.Value = InterpretationType.NotEnoughInformation;
                 return i;
