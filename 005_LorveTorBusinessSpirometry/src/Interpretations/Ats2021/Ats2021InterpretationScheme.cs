@@ -99,9 +99,9 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
             
             var best = new ForcedBestTestCalculator(_examination, IndividualBest);
             var indBest = best.GetIndBestValues(stage, TestType.ForcedSpirometry) as SpirometryForcedTest;
-            // The FEV1/FVC reference is not checked here, so a null one reaches the LowerLimit
+            // The FEV1/FVC reference is checked here too, so a null one never reaches the LowerLimit
             // read below.
-            if (indBest == null || _predFev1 == null || _predFvc == null)
+            if (indBest == null || _predFev1 == null || _predFvc == null || _predFev1Fvc == null)
             {
                 result.Value = InterpretationType.NotEnoughInformation;
                 return result;
@@ -117,8 +117,8 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
             var forcedFvc = indBest.GetMeasurement(SpirometryParameter.Fvc);
             var forcedFev1 = indBest.GetMeasurement(SpirometryParameter.Fev1);
             var forcedFev1Fvc = indBest.GetMeasurement(SpirometryParameter.Fev1Fvc);
-            // The forced FVC is not included in this null check, although its value is read below.
-            if (forcedFev1 == null || forcedFev1Fvc == null)
+            // The forced FVC is included in this null check, since its value is read below.
+            if (forcedFvc == null || forcedFev1 == null || forcedFev1Fvc == null)
             {
                 result.Value = InterpretationType.NotEnoughInformation;
                 return result;
