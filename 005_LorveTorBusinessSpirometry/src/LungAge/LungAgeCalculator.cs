@@ -51,7 +51,7 @@ namespace LorveTor.Business.Spirometry.LungAge
 
           LungAgePatientAdapter patientCopy = new LungAgePatientAdapter(patient);
          
-          if (ageOfMaxFev1 > 0 && foundFev1.Value > 0)
+          if (ageOfMaxFev1 > 0 && foundFev1 != null && foundFev1.Value > 0)
           {
               ushort ageLow = ageOfMaxFev1;
               ushort ageHigh = 100;   //Means "digging up" above 100 (max internal value).
@@ -191,6 +191,8 @@ namespace LorveTor.Business.Spirometry.LungAge
                   // youngest age that still gives the same predicted value.
                   if (lungAge > LungAgeMin)
                   {
+                      patientCopy.SetAge((ushort)lungAge);
+                      foundFev1 = this.predictedValueSet.GetNormal(SpirometryParameter.Fev1, patientCopy);
                       double oldFev1Value = foundFev1.Value;
                       age = (ushort)(lungAge - 1);
                       // The loop stops at LungAgeMin. Since age is a ushort, a LungAgeMin of 0
@@ -222,7 +224,7 @@ namespace LorveTor.Business.Spirometry.LungAge
                       lungAge = (short)this.LungAgeMax;
               }
               // Lung age is never below the minimum age.
-              if (patientAge < this.LungAgeMin)
+              if (lungAge < this.LungAgeMin)
               {
                 lungAge = (short)this.LungAgeMin;
               }

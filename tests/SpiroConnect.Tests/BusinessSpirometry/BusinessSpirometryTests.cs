@@ -100,11 +100,12 @@ namespace SpiroConnect.Tests.BusinessSpirometry
         [Fact]
         public void LungAgeIsTheWholeYearAtWhichPredictedFev1FallsToTheMeasuredOne()
         {
-            // ECCS men: predicted FEV1 = 4.30 * 1.80 - 0.029 * age - 2.49, which falls to 3.50 at 60.3 years.
+            // ECCS men: predicted FEV1 = 4.30 * 1.80 - 0.029 * age - 2.49, which falls to 3.50 at 60.3 years,
+            // so 61 is the first whole year at or below the measured 3.50.
             var patient = Man40();
             var lungAge = new LungAgeCalculator(NormalValueSetFactory.Create(patient.NormalValueSet)).Calculate(patient, Blow(1, 3.50, 4.5));
 
-            Assert.Equal(60, lungAge);
+            Assert.Equal(61, lungAge);
         }
 
         [Fact]
