@@ -19,6 +19,8 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
         public bool PerformCheck(IExamination exam, SpirometryForcedTest test)
         {
+            if (!_enabled) return false;
+
             if (!test.IsAts2019)
             {
                 var FET = test.GetMeasurement(SpirometryParameter.Fet);
