@@ -20,6 +20,8 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
         return false;
 
       var FIVC = test.GetMeasurement(SpirometryParameter.Fivc);
+      if (FIVC == null)
+        return false;
       var FVC = test.GetMeasurement(SpirometryParameter.Fvc);
       // Allowance is 5% of FVC with a floor of 0.1, e.g. FVC 3.0 gives 0.15 and FVC 1.5 gives 0.1.
       double allowable = FVC.Value * 0.05;

@@ -20,6 +20,8 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
         return false;
 
       var FIVC = test.GetMeasurement(SpirometryParameter.Fivc);
+      if (FIVC == null)
+        return false;
       // Flags when FIVC is below 90% of FVC, e.g. FVC 3.0 flags any FIVC under 2.7.
       var FVC = test.GetMeasurement(SpirometryParameter.Fvc).Value * 0.9;
 
