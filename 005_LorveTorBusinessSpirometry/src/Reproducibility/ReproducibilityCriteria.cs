@@ -181,8 +181,7 @@ public abstract class ReproducibilityCriteria
             .ToList();
         if (acceptableTests.Any() == false)
         {
-            // With no eligible efforts the summary is a dash, although the later branches may
-            // still replace it.
+            // With no eligible efforts the summary is a dash and the result is returned at once.
             result.VarMessage = "-";
             if (exam.isAts2019)
             {
@@ -193,6 +192,7 @@ public abstract class ReproducibilityCriteria
                 result.MessageList.Add(new ReproducibilityMessage("ReproducabilityCriteria_InsufficientForcedTests", MinimumGoodTests));
             }
             result.ResultType = ReproducibilityCriteriaResultType.CriteriaNotMet;
+            return (result);
         }
         float tolerance = 10f;
         float diff = 0f;
