@@ -256,7 +256,7 @@ namespace LorveTor.Common.Xml
             return ReadValue(
                 node,
                 defaultValue,
-                text => Convert.ToDateTime(text));
+                text => DateTime.TryParse(text, out var value) ? value : defaultValue);
         }
 
         public DateTime ReadSetting(string path, DateTime defaultValue)
