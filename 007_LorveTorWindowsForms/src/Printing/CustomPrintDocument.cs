@@ -87,6 +87,7 @@ namespace LorveTor.WindowsForms.Printing
         {
             this.currPage = 0u;
             this.totalPages = 0u;
+            this.printList.Clear();
             base.OnBeginPrint(e);
         }
 
@@ -112,10 +113,9 @@ namespace LorveTor.WindowsForms.Printing
             // The page bounds are passed through unscaled.
             var newEventArgs = new PrintPageEventArgs(e.Graphics, newMarginBounds, e.PageBounds, newPageSettings);
             e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-            // The layout cursor starts from the unscaled top margin. AddPrintItem and
-            // AddTablePrintItem compare it against the scaled bounds of newEventArgs, so page
-            // breaks are computed in mixed units.
-            this.cursorLocationY = e.MarginBounds.Top;
+            // The layout cursor starts from the scaled top margin, matching the bounds of
+            // newEventArgs that AddPrintItem and AddTablePrintItem compare it against.
+            this.cursorLocationY = newMarginBounds.Top;
 
             // The first page does the whole layout pass. It runs every draw routine once against
             // the dummy args to measure it, then assigns each item a page and a Y position. Later
@@ -290,17 +290,16 @@ namespace LorveTor.WindowsForms.Printing
                 // The row height matches PrintTable.CalculateSize: the font height plus 6 units of
                 // padding above and below.
                 int newRows = availableSpace / (int)(table.FontRow.GetHeight(e.Graphics) + 6.0f + 6.0f);
-                // A fragment of 5 rows or fewer is not placed. The table moves to the next page,
-                // and newRows still reduces calculatedHeight even though those rows were not
-                // placed.
+                // A fragment of 5 rows or fewer is not placed, and the table moves to the next
+                // page.
                 if (newRows > 5)
                 {
                     printItemList.Add(new PrintItem(this.totalPages, this.cursorLocationY, printDelegate, rowOffset, newRows));
                     rowOffset += newRows;
+                    calculatedHeight -= newRows * ((int)table.FontRow.GetHeight(e.Graphics) + 6 + 6);
                 }
                 this.totalPages++;
                 this.cursorLocationY = e.MarginBounds.Top + headerHeight;
-                calculatedHeight -= newRows * ((int)table.FontRow.GetHeight(e.Graphics) + 6 + 6);
             }
             // The final item has rowCount 0, which makes Draw render every row from rowOffset to
             // the end.
@@ -962,9 +961,8 @@ namespace LorveTor.WindowsForms.Printing
                                 else if (cell.AutoExpand)
                                 {
                                     // An auto-expanding cell takes the table width minus the width
-                                    // of the previous column. This relies on c being at least 1,
-                                    // since the first cell would index Columns[-1].
-                                    drawArea.Width = this.CalculateSize(e.Graphics).Width - this.Columns[c - 1].Width;
+                                    // of the columns before it.
+                                    drawArea.Width = this.CalculateSize(e.Graphics).Width - (drawArea.X - location.X);
                                 }
                                 else
                                 {
@@ -1004,16 +1002,15 @@ namespace LorveTor.WindowsForms.Printing
                                 // of the table.
                                 if (c == row.Cells.Count - 1 && row.Cells.Count < this.Columns.Count && !row.OneColumnRow)
                                 {
-                                    cellText.Width = e.MarginBounds.Width - this.CalculateSize(e.Graphics).Width;
+                                    cellText.Width = e.MarginBounds.Right - cellText.Left;
                                 }
 
                                 var cellAlignment = new StringFormat();
                                 cellAlignment.LineAlignment = StringAlignment.Center;
                                 if (cell.UseColAlignment)
                                 {
-                                    // The header alignment of the column is used here, not
-                                    // AlignRow.
-                                    cellAlignment.Alignment = col.AlignHeader;
+                                    // The row alignment of the column is used here.
+                                    cellAlignment.Alignment = col.AlignRow;
                                 }
                                 else
                                 {

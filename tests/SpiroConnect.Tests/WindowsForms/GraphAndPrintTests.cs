@@ -89,7 +89,7 @@ namespace SpiroConnect.Tests.WindowsForms
                 // nowhere else.
                 var black = Bounds(bitmap, 0, c => c.R < 60 && c.G < 60 && c.B < 60);
                 Assert.True(black.Width > 100 && black.Height > 30, $"title area {black}");
-                Assert.True(black.Left >= 300 && black.Top >= 100 && black.Bottom < 400, $"title area {black}");
+                Assert.True(black.Left >= 300 && black.Top >= 300 && black.Bottom < 400, $"title area {black}");
                 // Footer rule (gray, 3 wide) across the margin width, 35 units above the bottom
                 // margin; the footer texts (dark gray, anti-aliased) below it, from the left to
                 // the right margin.
