@@ -203,13 +203,13 @@ namespace SpiroConnect.Common.DataImport
 		}
 
 		/// <summary>
-		/// An exam is matched by its date and time alone, not by patient, so an existing exam at
-		/// the same moment receives these tests even if it belongs to someone else.
+		/// An exam is matched by its date and time, and only an existing exam belonging to this
+		/// patient receives these tests; otherwise the exam is added for this patient.
 		/// </summary>
 		private void ImportExam(Patient patient, IExamination exam)
 		{
 			IExamination importedExam = examService.ExaminationRepository.GetByDate(exam.DateTime);
-			if (importedExam == null)
+			if (importedExam == null || importedExam.PatientId != patient.PatientId)
 			{
 				exam.PatientId = patient.PatientId;
 				examService.AddExamination(exam);

@@ -68,6 +68,36 @@ namespace SpiroConnect.Tests.DataImport
             return condition();
         }
 
+        private SqLiteDatabaseFactory OtherDatabase(out string otherPath)
+        {
+            otherPath = Path.Combine(Folder, "Other site.scd");
+            var otherFactory = new SqLiteDatabaseFactory(otherPath, Resources);
+            otherFactory.CreateDatabaseManager().CreateDatabase(otherPath);
+            return otherFactory;
+        }
+
+        /// <summary>
+        /// Merges the other database into the current one, checking the test count offered on the way.
+        /// </summary>
+        private ImportEngine Merge(string otherPath, int testsToMerge)
+        {
+            var settings = new SpiroConnectSettings();
+            var source = new DatabaseBulkDataImportSource(otherPath, DatabasePath, Resources);
+            var validator = new PatientValidator(new DateTimeFormatter(settings.DisplaySettings.DateFormat, settings.DisplaySettings.DateSeparator),
+                new LoggedPatientValidationNotifier(Resources), HeightUnit.Cm, WeightUnit.Kg) { IsPatientNumberRequired = false };
+            var engine = new ImportEngine(source, new SoftwareLinkPatientImporter(Factory.CreatePatientRepository(), validator, true), Exams(Factory));
+
+            engine.Initialise();
+            Assert.True(WaitFor(() => engine.Status == ImportStatus.MergedDataReady), "merge data not ready: " + engine.Status);
+            Assert.Equal(testsToMerge, engine.TotalTestsToMerge);
+            Assert.Equal(100, engine.BulkDataProgress);
+            engine.Start();
+            Assert.True(WaitFor(() => engine.Status == ImportStatus.Complete || engine.Status == ImportStatus.Error));
+            Assert.Null(engine.LastError);
+            Assert.Equal(ImportStatus.Complete, engine.Status);
+            return engine;
+        }
+
         [Fact]
         public void MergeAddsNewPatientsExamsAndTestsAndSkipsThoseAlreadyPresent()
         {
@@ -78,9 +108,7 @@ namespace SpiroConnect.Tests.DataImport
 
             // The other database: the same Anna and examination with that test plus a new one, and a
             // new patient Ben with a forced and a relaxed test.
-            var otherPath = Path.Combine(Folder, "Other site.scd");
-            var otherFactory = new SqLiteDatabaseFactory(otherPath, Resources);
-            otherFactory.CreateDatabaseManager().CreateDatabase(otherPath);
+            var otherFactory = OtherDatabase(out string otherPath);
             var otherAnna = NewPatient("Anna", "Smith", "P-1");
             var ben = NewPatient("Ben", "Jones", "P-7");
             ben.Gender = Gender.Male;
@@ -93,20 +121,7 @@ namespace SpiroConnect.Tests.DataImport
             relaxed.AddMeasurement(SpirometryParameter.Vc, 4.1);
             AddExam(otherExams, ben, new DateTime(2024, 4, 2, 11, 0, 0), Forced(new DateTime(2024, 4, 2, 11, 1, 0), 3.1), relaxed);
 
-            var settings = new SpiroConnectSettings();
-            var source = new DatabaseBulkDataImportSource(otherPath, DatabasePath, Resources);
-            var validator = new PatientValidator(new DateTimeFormatter(settings.DisplaySettings.DateFormat, settings.DisplaySettings.DateSeparator),
-                new LoggedPatientValidationNotifier(Resources), HeightUnit.Cm, WeightUnit.Kg) { IsPatientNumberRequired = false };
-            var engine = new ImportEngine(source, new SoftwareLinkPatientImporter(Factory.CreatePatientRepository(), validator, true), Exams(Factory));
-
-            engine.Initialise();
-            Assert.True(WaitFor(() => engine.Status == ImportStatus.MergedDataReady), "merge data not ready: " + engine.Status);
-            Assert.Equal(4, engine.TotalTestsToMerge);
-            Assert.Equal(100, engine.BulkDataProgress);
-            engine.Start();
-            Assert.True(WaitFor(() => engine.Status == ImportStatus.Complete || engine.Status == ImportStatus.Error));
-            Assert.Null(engine.LastError);
-            Assert.Equal(ImportStatus.Complete, engine.Status);
+            var engine = Merge(otherPath, 4);
 
             Assert.Equal(2, engine.SuccessfullyImportedPatents);
             Assert.Equal(1, engine.TotalNewExams);
@@ -121,6 +136,27 @@ namespace SpiroConnect.Tests.DataImport
             Assert.Equal(patients[1].PatientId, benExam.PatientId);
             Assert.Equal(3.1, ((SpirometryForcedTest)benExam.Tests.Single(o => o is SpirometryForcedTest)).GetMeasurement(SpirometryParameter.Fev1).Value, 5);
             Assert.Equal(4.1, ((SpirometryRelaxedTest)benExam.Tests.Single(o => o is SpirometryRelaxedTest)).GetMeasurement(SpirometryParameter.Vc).Value, 5);
+        }
+
+        [Fact]
+        public void AnExamAtTheSameTimeAsAnotherPatientsStaysWithItsOwnPatient()
+        {
+            var anna = NewPatient("Anna", "Smith", "P-1");
+            Factory.CreatePatientRepository().Add(anna);
+            AddExam(Exams(Factory), anna, SharedExamTime, Forced(SharedExamTime.AddMinutes(1), 2.5));
+            var otherFactory = OtherDatabase(out string otherPath);
+            var ben = NewPatient("Ben", "Jones", "P-7");
+            otherFactory.CreatePatientRepository().Add(ben);
+            AddExam(Exams(otherFactory), ben, SharedExamTime, Forced(SharedExamTime.AddMinutes(2), 3.1));
+
+            Merge(otherPath, 1);
+
+            var exams = Exams(Factory);
+            var benId = Factory.CreatePatientRepository().GetAll().Single(o => o.PatientNumber == "P-7").PatientId;
+            var benExam = exams.GetPopulatedExaminationsById(exams.ExaminationRepository.GetByPatientId(benId).Single().Id, 0);
+            Assert.Equal(3.1, ((SpirometryForcedTest)benExam.Tests.Single()).GetMeasurement(SpirometryParameter.Fev1).Value, 5);
+            var annaExam = exams.GetPopulatedExaminationsById(exams.ExaminationRepository.GetByPatientId(anna.PatientId).Single().Id, 0);
+            Assert.Single(annaExam.Tests);
         }
     }
 }
