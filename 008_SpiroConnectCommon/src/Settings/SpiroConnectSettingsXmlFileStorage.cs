@@ -142,7 +142,7 @@ namespace SpiroConnect.Common.Settings
 				defaultShowGreenBorder = true;
 			}
 
-			settings.SpirometrySettings.ForcedBestCriteria = (ForcedBestCriteria)Enum.Parse(typeof(ForcedBestCriteria), settingsFile.ReadSetting("Settings/Spirometry", "ForcedBestCriteria", ""));
+			settings.SpirometrySettings.ForcedBestCriteria = (ForcedBestCriteria)Enum.Parse(typeof(ForcedBestCriteria), settingsFile.ReadSetting("Settings/Spirometry", "ForcedBestCriteria", settings.SpirometrySettings.ForcedBestCriteria.ToString()));
 			// This parse passes ignoreCase true, so "gold2014" is accepted. The other Enum.Parse
 			// calls here are case-sensitive and throw on a name with different casing.
 			settings.SpirometrySettings.NormalValueSet = (NormalValueSetType)Enum.Parse(typeof(NormalValueSetType), settingsFile.ReadSetting("Settings/Spirometry", "NormalValueSet", defaultNormalValueSet.ToString()), true);
@@ -241,8 +241,8 @@ namespace SpiroConnect.Common.Settings
 
 			settings.DisplaySettings.DateFormat = (DateDisplayFormat)Enum.Parse(typeof(DateDisplayFormat), settingsFile.ReadSetting("Settings/Display", "DateFormat", defaultDateFormat.ToString()));
             settings.DisplaySettings.DateSeparator = (DateDisplaySeparator)Enum.Parse(typeof(DateDisplaySeparator), settingsFile.ReadSetting("Settings/Display", "DateSeparator", defaultDateSeparator.ToString()));
-            settings.DisplaySettings.HeightUnits = (HeightUnit)Enum.Parse(typeof(HeightUnit), settingsFile.ReadSetting("Settings/Display", "HeightUnits", ""));
-            settings.DisplaySettings.WeightUnits = (WeightUnit)Enum.Parse(typeof(WeightUnit), settingsFile.ReadSetting("Settings/Display", "WeightUnits", ""));
+            settings.DisplaySettings.HeightUnits = (HeightUnit)Enum.Parse(typeof(HeightUnit), settingsFile.ReadSetting("Settings/Display", "HeightUnits", settings.DisplaySettings.HeightUnits.ToString()));
+            settings.DisplaySettings.WeightUnits = (WeightUnit)Enum.Parse(typeof(WeightUnit), settingsFile.ReadSetting("Settings/Display", "WeightUnits", settings.DisplaySettings.WeightUnits.ToString()));
             settings.DisplaySettings.FlowUnits = (FlowUnit)Enum.Parse(typeof(FlowUnit), settingsFile.ReadSetting("Settings/Display", "FlowUnits", defaultSpirometryFlowUnits.ToString()));
 		}
 

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using LorveTor.Business;
+using LorveTor.Business.Spirometry.Best;
 using LorveTor.Common;
+using LorveTor.Common.Units;
 using Microsoft.Win32;
 using SpiroConnect.Common.Settings;
 using SpiroConnectPcSoftware.ViewModels.Settings;
@@ -69,6 +72,21 @@ namespace SpiroConnect.Tests.Settings
             Assert.Equal("Clinic 7", loaded.SpirometryPrintSettings.ReportTitle);
             Assert.Equal(forcedShown, loaded.SpirometrySettings.DisplayParameters[forced.Parameter]);
             Assert.Equal(relaxedShown, loaded.SpirometrySettings.DisplayParameters[relaxed.Parameter]);
+        }
+
+        [Fact]
+        public void ASettingsFileWithoutTheBestCriteriaOrUnitsLoadsTheirDefaults()
+        {
+            new SpiroConnectSettingsXmlFileStorage(file).Save(new SpiroConnectSettings());
+            var xml = XDocument.Load(file);
+            xml.Descendants().Where(o => new[] { "ForcedBestCriteria", "HeightUnits", "WeightUnits" }.Contains(o.Name.LocalName)).Remove();
+            xml.Save(file);
+
+            SpiroConnectSettings loaded = new SpiroConnectSettingsXmlFileStorage(file).Load();
+
+            Assert.Equal(ForcedBestCriteria.Fev1AndFvc, loaded.SpirometrySettings.ForcedBestCriteria);
+            Assert.Equal(HeightUnit.Cm, loaded.DisplaySettings.HeightUnits);
+            Assert.Equal(WeightUnit.Kg, loaded.DisplaySettings.WeightUnits);
         }
 
         [Fact]
