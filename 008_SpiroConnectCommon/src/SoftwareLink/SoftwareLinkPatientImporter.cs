@@ -105,10 +105,12 @@ namespace SpiroConnect.Common.SoftwareLink
                 if(_patientValidator != null && _patientValidator.IsPatientNumberRequired == false)
                 {
                     // Blank and "TABLET_" numbers are matched by date of birth and creation date,
-                    // and DateCreated.Value throws when it has no value.
+                    // and give no match when there is no creation date.
                     if(patient.PatientNumber == "" || patient.PatientNumber == "TABLET_")
                     {
-                        DatabasePatient = _patientRepository.GetByDobDoc(patient.DateOfBirth, patient.DateCreated.Value);
+                        DatabasePatient = patient.DateCreated.HasValue
+                            ? _patientRepository.GetByDobDoc(patient.DateOfBirth, patient.DateCreated.Value)
+                            : null;
                     }
                     else
                     {
