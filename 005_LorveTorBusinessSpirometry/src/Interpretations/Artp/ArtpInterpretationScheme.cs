@@ -112,7 +112,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
             // The relaxed best test is optional; when it is null, the forced FVC and the FVC
             // reference are used in its place.
             var indBestR = best.GetBestTest(stage, TestType.RelaxedSpirometry) as SpirometryRelaxedTest;
-            if (indBest == null || _predFev1 == null || _predFvc == null || _predVc == null)
+            if (indBest == null || _predFev1 == null || _predFvc == null || _predVc == null || _predFev1Fvc == null)
             {
                 result.Value = InterpretationType.NotEnoughInformation;
                 return result;
@@ -141,7 +141,7 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
             
             var forcedFev1 = indBest.GetMeasurement(SpirometryParameter.Fev1);
             var forcedFev1Fvc = indBest.GetMeasurement(SpirometryParameter.Fev1Fvc);
-            if (forcedFev1 == null || forcedMeasurementForFvcUsedForCalculation == null || forcedFev1Fvc == null)
+            if (forcedFvc == null || forcedFev1 == null || forcedMeasurementForFvcUsedForCalculation == null || forcedFev1Fvc == null)
             {
                 result.Value = InterpretationType.NotEnoughInformation;
                 return result;

@@ -143,6 +143,11 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
             IMeasurement fev1 = fvcBest.GetMeasurement(SpirometryParameter.Fev1);
             IMeasurement fev1Fvc = fvcBest.GetMeasurement(SpirometryParameter.Fev1Fvc);
             IMeasurement fvc = fvcBest.GetMeasurement(SpirometryParameter.Fvc);
+            if (vc == null || fev1 == null || fvc == null)
+            {
+                i.Value = InterpretationType.NotEnoughInformation;
+                return i;
+            }
             double vcv = vc.Value;
             double fev1v = fev1.Value;
             // The larger of VC and FVC is used as the vital capacity. Example: VC 3.2 L and FVC
