@@ -6,8 +6,8 @@ namespace LorveTor.Business.Demispan
     public class DemispanToHeightCalculator
     {
         /// <summary>
-        /// Returns estimated standing height, or 0 when Value is 0. The formulas assume Value is in
-        /// cm, and the bands are age ≤19, 20–64 and ≥65.
+        /// Returns estimated standing height in cm, or 0 when Value is 0. The formulas take Value in
+        /// inches, as the dialog's 17–33 limits do, and the bands are age ≤19, 20–64 and ≥65.
         /// </summary>
         public float CalculateHeight(DemispanModel demispan)
         {
@@ -26,7 +26,7 @@ namespace LorveTor.Business.Demispan
                 // every band.
                 if (demispan.Gender == Gender.Male)
                 {
-                    // For demi-span 80 at age 18: 4.605×80 + 1.308×18 + 28.003 ≈ 420.0.
+                    // For a demi-span of 30 in at age 18: 4.605×30 + 1.308×18 + 28.003 ≈ 189.7.
                     return 4.605f * demispan.Value + 1.308f * demispan.Age + 28.003f;
                 }
                 else
@@ -38,7 +38,7 @@ namespace LorveTor.Business.Demispan
             {
                 if (demispan.Gender == Gender.Male)
                 {
-                    // For demi-span 80: 3.2×80 + 84.5 = 340.5.
+                    // For a demi-span of 30 in: 3.2×30 + 84.5 = 180.5.
                     return 3.2f * demispan.Value + 84.5f;
                 }
                 else
