@@ -8,7 +8,7 @@ using System.Data.Common;
 namespace SpiroConnect.DataAccess.SqLite
 {
 	/// <summary>
-	/// The patient copy run at schema step 5 and the anonymisation of a whole database.
+	/// The patient copy run by the version 5 upgrade and the anonymisation of a whole database.
 	/// </summary>
 	public partial class SqLiteDatabaseVersionManager
 	{
