@@ -2111,7 +2111,8 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         // Order: the exam report first, then the PFT, base QC and post QC reports when present.
         var files = GetSpirometryQcPftReports();
 
-        byte[] mergedPdfs;
+        // A failed merge is reported and skips saving and preview, not the clean-up at the end.
+        byte[] mergedPdfs = null;
         try
         {
             mergedPdfs = MergePdfs(files);
@@ -2119,14 +2120,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         catch (Exception ex)
         {
             this.exceptionReporter.ReportException(ex);
-            PdfAllReportsTimer = null;
-            this.BusyVm.ClearBusy();
-            trendVM.TrendGraph.WeArePrinting = false;
-            trendVM.TrendGraph.SetToFullDateRange();
-            return;
         }
 
-        if (PdfAllReports_Save)
+        if (mergedPdfs != null && PdfAllReports_Save)
         {
             var saveDialog = ShowFilePrompt("PDF", this.resourceProvider.GetString("PdfFileFilter"));
 
@@ -2160,7 +2156,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
                 }
             }
         }
-        else
+        else if (mergedPdfs != null)
         {
             try
             {
