@@ -2,13 +2,14 @@ namespace LorveTor.Wpf
 {
     /// <summary>
     /// Keys of the entries the program keeps in <c>Application.Current.Properties</c>. The keys are
-    /// ints, since the same entries are also read and written with the literal numbers (100, 103,
-    /// 104, 105 and 106), and a boxed enum key would never match an int key.
+    /// ints, since the business layer, which this assembly references and so cannot reference
+    /// back, reads and writes two of the entries with the literal numbers 104 and 105, and a boxed
+    /// enum key would never match an int key.
     /// </summary>
     public static class ApplicationProperty
     {
         /// <summary>
-        /// The blow type of the live forced test (0, 1 or 2), also read as the literal 100.
+        /// The blow type of the live forced test (0, 1 or 2).
         /// </summary>
         public const int BlowType = 100;
 
@@ -23,7 +24,7 @@ namespace LorveTor.Wpf
         public const int UnitSN = 102;
 
         /// <summary>
-        /// The TrendViewModel of the current patient, also read as the literal 103.
+        /// The TrendViewModel of the current patient.
         /// </summary>
         public const int TrendViewModel = 103;
 
@@ -38,7 +39,7 @@ namespace LorveTor.Wpf
         public const int GliGlobalDataSet = 105;
 
         /// <summary>
-        /// The LastNormalValueList of the trend, also read as the literal 106.
+        /// The LastNormalValueList of the trend.
         /// </summary>
         public const int NormalValueList = 106;
     }

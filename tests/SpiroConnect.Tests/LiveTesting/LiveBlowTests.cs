@@ -29,8 +29,8 @@ namespace SpiroConnect.Tests.LiveTesting
         /// text (the emulated 6 s curve rises from 10 ms, so 5 whole seconds), and the incentive
         /// target is the set percentage of the predicted FEV1. The results themselves (measurements,
         /// quality, results.csv) are handled in OnDeviceResults, which reads WPF's
-        /// Application.Current.Properties[100]: Mono has no PresentationFramework, so there the
-        /// handler stops before its first line.
+        /// Application.Current.Properties[ApplicationProperty.BlowType]: Mono has no
+        /// PresentationFramework, so there the handler stops before its first line.
         /// </summary>
         [Fact]
         public void ForcedBlowFillsTheLiveTest()

@@ -19,6 +19,7 @@ using LorveTor.Business.Spirometry.Quality.Ats;
 using LorveTor.Business.Spirometry.Reproducibility;
 using LorveTor.Business.Spirometry.Settings;
 using LorveTor.Business.Spirometry.Trend;
+using LorveTor.Wpf;
 using LorveTor.Wpf.Threading;
 using LorveTor.WindowsForms.Graphs;
 using SpiroConnect;
@@ -368,10 +369,10 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
         private TrendGraphControl CreateTrendGraph(TrendGraphControl trendGraph, SpiroConnectSettings settings, IResourceProvider resourceProvider, uint patientID, DateTime thisExamTime)
         {
             // Reuses the trend graph already built by the on-screen trend view, stored in
-            // application property 103. The cast fails if that slot holds another type. When the
-            // graph exists, it is only switched to print mode, its X range is stretched to this
-            // exam, and it is returned without rebuilding from the database.
-            trendGraph = ((TrendViewModel)System.Windows.Application.Current.Properties[103]).TrendGraph;
+            // ApplicationProperty.TrendViewModel. The cast fails if that slot holds another type.
+            // When the graph exists, it is only switched to print mode, its X range is stretched
+            // to this exam, and it is returned without rebuilding from the database.
+            trendGraph = ((TrendViewModel)System.Windows.Application.Current.Properties[ApplicationProperty.TrendViewModel]).TrendGraph;
 
             if (trendGraph == null)
             {
@@ -593,10 +594,11 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                 // patient for every trended exam, not the age of exam t.
                                 ICollection<ReproducibilityResult> resultCollection = new ExaminationReproducibilityCriteriaCompiler(new ReproducibilityCriteriaFactory().Create(settings.SpirometrySettings.AcceptanceCriteria, settings.SpirometrySettings.CustomAcceptanceCriteriaSettings, exam.Patient.Age, settings.DisplaySettings.FlowUnits, unitsLabel, resourceProvider)).Compile((SpirometryExamination)t);
 
-                                // The predicted-value list is cached in application property 106
-                                // and rebuilt only when age, gender, height, weight or factor
-                                // differ from the cached patient.
-                                LastNormalValueList lastnvl = (LastNormalValueList)System.Windows.Application.Current.Properties[106];
+                                // The predicted-value list is cached in
+                                // ApplicationProperty.NormalValueList and rebuilt only when age,
+                                // gender, height, weight or factor differ from the cached
+                                // patient.
+                                LastNormalValueList lastnvl = (LastNormalValueList)System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList];
                                 if (lastnvl != null)
                                 {
                                     if (lastnvl.patient.Age != t.Patient.Age ||
@@ -621,7 +623,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                                     lastnvl.patient = thisPatient;
                                     lastnvl.normalvaluelist = nvl;
 
-                                    System.Windows.Application.Current.Properties[106] = lastnvl;
+                                    System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList] = lastnvl;
                                 }
 
                                 bool addTest = true;

@@ -113,11 +113,11 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             // Properties.Add throws when the key is already present, so the catch overwrites it
             // instead. The net effect is set-or-replace of the exam manager entry.
-            Application.Current.Properties.Add((int) ApplicationProperty.ResourceProvider, this.resourceProvider);
+            Application.Current.Properties.Add(ApplicationProperty.ResourceProvider, this.resourceProvider);
         }
         catch (Exception)
         {
-            Application.Current.Properties[(int) ApplicationProperty.ResourceProvider] = this.resourceProvider;
+            Application.Current.Properties[ApplicationProperty.ResourceProvider] = this.resourceProvider;
         }
 
         // An existing exam keeps its stored patient. A new exam snapshots the current patient,
@@ -260,7 +260,7 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         CalculateReproducibilityResults();
 
         //toggle the trend graph
-        trendVM = (TrendViewModel)Application.Current.Properties[(int)ApplicationProperty.TrendViewModel];
+        trendVM = (TrendViewModel)Application.Current.Properties[ApplicationProperty.TrendViewModel];
         if (trendVM != null)
         {
             // The node handler is attached only when the graph has no selected exam yet. Removing
@@ -593,11 +593,11 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
         {
             if (this.LiveTestingViewModel != null && this.LiveTestingViewModel.CurrentTest.Type == TestType.ForcedSpirometry)
             {
-                if ((int)Application.Current.Properties[(int)ApplicationProperty.BlowType] ==
+                if ((int)Application.Current.Properties[ApplicationProperty.BlowType] ==
                     (int)LiveTestingViewModelBase.BlowType.Calibration) //for calibration, show message
                 {
                     LiveTestingViewModel.ViewBlow();
-                    Application.Current.Properties[(int)ApplicationProperty.BlowType] =
+                    Application.Current.Properties[ApplicationProperty.BlowType] =
                         (int)LiveTestingViewModelBase.BlowType.Normal;
                 }
                 else

@@ -10,6 +10,7 @@ using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.Trend;
 using LorveTor.Common;
 using LorveTor.Common.ExceptionHandling;
+using LorveTor.Wpf;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnect.Common.DataAccess;
 using SpiroConnect.Common.DataServices;
@@ -555,7 +556,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default;
 
             // Store the view model into the application cache
-            System.Windows.Application.Current.Properties[103] = trendVm;
+            System.Windows.Application.Current.Properties[ApplicationProperty.TrendViewModel] = trendVm;
         }
 
         /// <summary>

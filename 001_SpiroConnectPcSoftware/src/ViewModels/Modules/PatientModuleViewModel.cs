@@ -14,6 +14,7 @@ using SpiroConnect.Common.DataAccess;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Common.Validation;
 using SpiroConnect.DataServices;
+using LorveTor.Wpf;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnectPcSoftware.ViewModels.General;
 using SpiroConnectPcSoftware.ViewModels.Patients;
@@ -107,9 +108,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
 
         private void PatientCollectionOnItemDoubleClicked(object sender, EventArgs eventArgs)
         {
-            // Cleared before SetCurrentPatient so the application property keyed 103 never carries
-            // over from the previous selection.
-            System.Windows.Application.Current.Properties[103] = null;
+            // Cleared before SetCurrentPatient so the ApplicationProperty.TrendViewModel entry
+            // never carries over from the previous selection.
+            System.Windows.Application.Current.Properties[ApplicationProperty.TrendViewModel] = null;
             SetCurrentPatient(PatientCollection.Selected.Model);
             // Holds the same model as CurrentPatient, which was set just before from the selected
             // row.
@@ -143,13 +144,14 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
 
         private void SetCurrentPatient(IPatient patient)
         {
-            // Setting null also clears the application properties keyed 104 to 106, so clearing
-            // the patient at startup or on removal resets them too.
+            // Setting null also clears the GliDataSet, GliGlobalDataSet and NormalValueList
+            // application properties, so clearing the patient at startup or on removal resets them
+            // too.
             StatusBarViewModel.Instance.CurrentPatient = patient;
 
-            System.Windows.Application.Current.Properties[104] = null;
-            System.Windows.Application.Current.Properties[105] = null;
-            System.Windows.Application.Current.Properties[106] = null;
+            System.Windows.Application.Current.Properties[ApplicationProperty.GliDataSet] = null;
+            System.Windows.Application.Current.Properties[ApplicationProperty.GliGlobalDataSet] = null;
+            System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList] = null;
 
             if (patient != null)
             {

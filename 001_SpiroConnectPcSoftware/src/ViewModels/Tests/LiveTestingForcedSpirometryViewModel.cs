@@ -6,6 +6,7 @@ using LorveTor.Business.Spirometry.Quality;
 using LorveTor.Business.Spirometry.Quality.Ats;
 using LorveTor.Common;
 using LorveTor.Common.Logging;
+using LorveTor.Wpf;
 using SpiroConnect;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.Devices;
@@ -460,13 +461,13 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             this.RaiseBlowComplete();
 
 
-            // Application property key 100 must already hold an int, or the unboxing cast throws.
-            // A value of 1 marks the incentive as complete once and moves the value to 2, so this
-            // runs only one time.
-            if ((int)System.Windows.Application.Current.Properties[100] == 1)
+            // The ApplicationProperty.BlowType entry must already hold an int, or the unboxing
+            // cast throws. A value of 1 marks the incentive as complete once and moves the value
+            // to 2, so this runs only one time.
+            if ((int)System.Windows.Application.Current.Properties[ApplicationProperty.BlowType] == 1)
             {
                 IsIncentiveComplete = true;
-                System.Windows.Application.Current.Properties[100] = 2;
+                System.Windows.Application.Current.Properties[ApplicationProperty.BlowType] = 2;
             }
             // The results CSV is written only when the device reports a sensorTemp of exactly 100.
             if (Device.Instance.sensorTemp == 100)

@@ -7,6 +7,7 @@ using LorveTor.Business;
 using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.NormalValues;
 using LorveTor.Common;
+using LorveTor.Wpf;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnect;
 using SpiroConnect.Devices;
@@ -21,9 +22,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
     public abstract class LiveTestingViewModelBase : ViewModelBase
     {
         /// <summary>
-        /// Values of the blow-type flag kept in the application properties under key 100: 0 for a
-        /// normal blow, 1 while blows are taken for calibration (their results are not completed
-        /// as tests).
+        /// Values of the blow-type flag kept in the application properties under
+        /// ApplicationProperty.BlowType: 0 for a normal blow, 1 while blows are taken for
+        /// calibration (their results are not completed as tests).
         /// </summary>
         public enum BlowType
         {
@@ -213,7 +214,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         {
             // Flag 2 in the application properties marks a manual view; RaiseBlowComplete lowers
             // it to 1 for non-relaxed tests.
-            Application.Current.Properties[100] = 2;
+            Application.Current.Properties[ApplicationProperty.BlowType] = 2;
             LiveTestingState = LiveTestingState.BlowComplete;
             RaiseBlowComplete();
         }
@@ -283,16 +284,16 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             else
             {
                 // The cast throws if the flag was never stored as an int.
-                if ((int) Application.Current.Properties[100] != 1)
+                if ((int) Application.Current.Properties[ApplicationProperty.BlowType] != 1)
                 {
                     if (BlowComplete != null)
                     {
                         BlowComplete(this, new EventArgs());
                     }
                 }
-                if ((int) Application.Current.Properties[100] == 2)
+                if ((int) Application.Current.Properties[ApplicationProperty.BlowType] == 2)
                 {
-                    Application.Current.Properties[100] = 1;
+                    Application.Current.Properties[ApplicationProperty.BlowType] = 1;
                 }
             }
         }

@@ -15,6 +15,7 @@ using LorveTor.Business.Spirometry.TestAcceptibility;
 using LorveTor.Business.Spirometry.Trend;
 using LorveTor.Common.Logging;
 using LorveTor.Common.Patterns;
+using LorveTor.Wpf;
 using LorveTor.Wpf.Mvvm;
 using SpiroConnect;
 using SpiroConnect.Common.DataAccess;
@@ -478,7 +479,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             else
                 unitsShortForm = rp.GetString("UnitsShortFormLps");
 
-            System.Windows.Application.Current.Properties.Remove( NormalValueSetsPropertyKey );
+            System.Windows.Application.Current.Properties.Remove( ApplicationProperty.NormalValueList );
             foreach ( var exam in exams )
                {
                var crit =    new ExaminationReproducibilityCriteriaCompiler( new ReproducibilityCriteriaFactory()
@@ -492,7 +493,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                // is cleared before the first exam of each drawing, so one built for another
                // reference set or ethnicity is not reused, and then rebuilt only when age, gender,
                // height, weight or factor differ from the cached patient.
-               var lst = (LastNormalValueList)System.Windows.Application.Current.Properties[NormalValueSetsPropertyKey];
+               var lst = (LastNormalValueList)System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList];
                if(lst != null)
                {
                   if (lst.patient.Age != exam.Patient.Age || lst.patient.Gender != exam.Patient.Gender || lst.patient.Height != exam.Patient.Height || lst.patient.Weight != exam.Patient.Weight || lst.patient.Factor != exam.Patient.Factor)
@@ -509,7 +510,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
                   lst = new LastNormalValueList();
                   lst.patient = _pat;
                   lst.normalvaluelist = nrmlVal;
-                  System.Windows.Application.Current.Properties[NormalValueSetsPropertyKey] = lst;
+                  System.Windows.Application.Current.Properties[ApplicationProperty.NormalValueList] = lst;
                }
                
 
@@ -927,7 +928,6 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
          }
 
 
-      private const int            NormalValueSetsPropertyKey = 106;
       private string               graphInfo      = "";
       private float                minY;
       private float                maxY;

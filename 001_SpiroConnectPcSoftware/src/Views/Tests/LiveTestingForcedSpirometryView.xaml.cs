@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms.Integration;
+using LorveTor.Wpf;
 using SpiroConnectPcSoftware.ViewModels.Tests;
 
 namespace SpiroConnectPcSoftware.Views.Tests {
@@ -27,18 +28,18 @@ namespace SpiroConnectPcSoftware.Views.Tests {
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs) {
             
             //tab1 is FV only
-            if (Application.Current.Properties[100] == null) {
-                // Application property key 100 records whether the flow-volume-only tab is
-                // selected: 1 when it is, 0 otherwise. The first load only creates the entry with
-                // 0.
-                Application.Current.Properties.Add(100, 0);
+            if (Application.Current.Properties[ApplicationProperty.BlowType] == null) {
+                // The ApplicationProperty.BlowType entry records whether the flow-volume-only
+                // tab is selected: 1 when it is, 0 otherwise. The first load only creates the
+                // entry with 0.
+                Application.Current.Properties.Add(ApplicationProperty.BlowType, 0);
             } else {
                 // On later loads the flag is recomputed from the current tab, since it may have
                 // changed while the view was unloaded.
                 if (tabc.SelectedItem == tabItem1) {
-                    Application.Current.Properties[100] = 1;
+                    Application.Current.Properties[ApplicationProperty.BlowType] = 1;
                 } else {
-                    Application.Current.Properties[100] = 0;
+                    Application.Current.Properties[ApplicationProperty.BlowType] = 0;
                 }
             }
 
@@ -57,9 +58,9 @@ namespace SpiroConnectPcSoftware.Views.Tests {
 
                 //tab1 is FV only
                 if (((TabControl) e.Source).SelectedItem == tabItem1) {
-                    Application.Current.Properties[100] = 1;
+                    Application.Current.Properties[ApplicationProperty.BlowType] = 1;
                 } else {
-                    Application.Current.Properties[100] = 0;
+                    Application.Current.Properties[ApplicationProperty.BlowType] = 0;
                 }
 
                 // The same graph controls move between tab hosts, so re-hosting is needed whenever
