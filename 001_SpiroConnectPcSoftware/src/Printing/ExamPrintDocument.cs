@@ -1381,9 +1381,8 @@ namespace SpiroConnectPcSoftware.Printing
 									// patient object before predicted values are computed, so
 									// every point uses the same ethnic basis.
 									tnew.EthnicOrigin = trendEthnicity;
-									var trendpatientancestry = tnew;
 
-									var normalValue = normalValueSet.CreateList(trendpatientancestry);
+									var normalValue = normalValueSet.CreateList(tnew);
 									lastNVL = new LastNormalValueList();
 									lastNVL.patient = tnew;
 									lastNVL.normalvaluelist = normalValue;

@@ -84,8 +84,7 @@ namespace SpiroConnectPcSoftware.Printing
 
             foreach (PrintTable.Column col in table.Columns)
             {
-                int i = (int)col.ID;
-                switch (i)
+                switch (col.ID)
                 {
                     case TestSummaryTableColumns.Column_Stage:
                         // Column is included for alignment purposes in the table, but is not data

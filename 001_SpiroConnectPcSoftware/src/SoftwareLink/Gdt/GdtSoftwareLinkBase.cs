@@ -288,7 +288,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                     }
                     if (selTest != null)
                     {
-                        flowVolumeControl.AddTest((SpirometryForcedTest)selTest as SpirometryForcedTest, TestStageColors.BaseColor);
+                        flowVolumeControl.AddTest(selTest, TestStageColors.BaseColor);
                     }
                 }
                 else if (stage == 1)
@@ -317,11 +317,11 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
 
                     if (selTestBase != null)
                     {
-                        flowVolumeControl.AddTest((SpirometryForcedTest)selTestBase as SpirometryForcedTest, TestStageColors.BaseColor);
+                        flowVolumeControl.AddTest(selTestBase, TestStageColors.BaseColor);
                     }
                     if (selTest != null)
                     {
-                        flowVolumeControl.AddTest((SpirometryForcedTest)selTest as SpirometryForcedTest, TestStageColors.Post1Color);
+                        flowVolumeControl.AddTest(selTest, TestStageColors.Post1Color);
                     }
                 }
                 flowVolumeControl.Height = 500;

@@ -71,7 +71,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Examinations
                 // behind.
                 SelectedItems = null;
                 if (nc != null && nc.Count > 0)
-                    SelectedItems = nc.Cast<object>().Select(t => (object)t).Cast<ExaminationSummaryViewModel>().ToList();
+                    SelectedItems = nc.Cast<ExaminationSummaryViewModel>().ToList();
             });
         }
 

@@ -982,8 +982,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
             using ( Pen pen = new Pen( Color.Black, 25f ) )
                {
                pen.DashStyle = DashStyle.Dot;
-               graphics.DrawLine( pen, (float)trendGraph1.GraphRectangle.Left, trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ), trendGraph1.GraphRectangle.Right, trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ) ); // upper limit line
-               graphics.DrawLine( pen, (float)trendGraph1.GraphRectangle.Left, trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ), trendGraph1.GraphRectangle.Right, trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ) ); // lower limit line
+               graphics.DrawLine( pen, trendGraph1.GraphRectangle.Left, trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ), trendGraph1.GraphRectangle.Right, trendGraph1.AxisY.ScaledValueToLogicalValue( 1.645f ) ); // upper limit line
+               graphics.DrawLine( pen, trendGraph1.GraphRectangle.Left, trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ), trendGraph1.GraphRectangle.Right, trendGraph1.AxisY.ScaledValueToLogicalValue( -1.645f ) ); // lower limit line
                }
             // The clip is reset so later drawing is not limited to the graph area.
             graphics.ResetClip();
