@@ -223,8 +223,8 @@ namespace SpiroConnectPcSoftware.Printing
                         }
 
                         // Starts from dark orange, and plain Acceptable turns it green. The bit
-                        // checks below then take over: bit 2048 forces green, and if it is clear,
-                        // any of the four listed failure bits forces red.
+                        // checks below then take over: the ForceGoodQuality flag forces green, and
+                        // if it is clear, any of the four listed failure bits forces red.
                         Color qualityColour = Color.DarkOrange;
                         switch (forcedTestCast2?.AtsQuality)
                         {
@@ -236,7 +236,7 @@ namespace SpiroConnectPcSoftware.Printing
                                 break;
                         }
 
-                        if (forcedTestCast2 != null && ((uint)forcedTestCast2.AtsQuality & 2048) > 0)
+                        if (forcedTestCast2 != null && ((uint)forcedTestCast2.AtsQuality & (uint)AtsQualityFlags.ForceGoodQuality) > 0)
                         {
                             qualityColour = Color.Green;
                         }
