@@ -275,7 +275,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
         /// </summary>
         public int PatientNumberMaxLength
         {
-            get { return 25; }
+            get { return PatientConstants.PatientNumberMaxLength; }
         }
 
         public string LastName
