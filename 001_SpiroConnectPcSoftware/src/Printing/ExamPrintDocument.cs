@@ -524,10 +524,10 @@ namespace SpiroConnectPcSoftware.Printing
 
 			var matrix = new Matrix
 			(
-				rect.Width / 10000f,
+				rect.Width / (float)Axis.MaximumDimension,
 				0f,
 				0f,
-				-rect.Height / 10000f,
+				-rect.Height / (float)Axis.MaximumDimension,
 				rect.Left,
 				rect.Bottom
 			);

@@ -349,7 +349,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                     Matrix oldMatrix = g.Transform;
                     // This maps a 0..10000 logical space onto the bitmap and flips Y so that it
                     // points up. The pen widths below are in those logical units.
-                    Matrix m2 = new Matrix(rect.Width / 10000f, 0, 0, -rect.Height / 10000f, rect.Left, rect.Bottom);
+                    Matrix m2 = new Matrix(rect.Width / (float)Axis.MaximumDimension, 0, 0, -rect.Height / (float)Axis.MaximumDimension, rect.Left, rect.Bottom);
                     g.Transform = m2;
 
                     flowVolumeControl.GridlinePenWidth = 25;
