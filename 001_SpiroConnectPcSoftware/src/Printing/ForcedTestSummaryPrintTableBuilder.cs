@@ -109,13 +109,13 @@ namespace SpiroConnectPcSoftware.Printing
             // The best tests are worked out again for every row. The compiler needs both the
             // stage-0 best and the best for this trial's stage to produce the variability strings.
             ForcedBestTestCalculator bestForcedCalc = new ForcedBestTestCalculator(exam, settings.SpirometrySettings.ForcedBestCriteria);
-            ITest bestBlankForcedTest = bestForcedCalc.GetBestTest(0, TestType.ForcedSpirometry);
+            ITest bestBaseForcedTest = bestForcedCalc.GetBestTest(0, TestType.ForcedSpirometry);
             ITest bestForcedTestForStage = bestForcedCalc.GetBestTest(forcedTest.Stage, TestType.ForcedSpirometry);
 
             // We'll use compiled measurements for this so we have the variability values already calculated
             // The availability of strings in DisplayMeasurement{} makes it much more convenient to use here
             var displayMeasurements = displayMeasurementCompiler.Compile(forcedTest as SpirometryForcedTest,
-                bestBlankForcedTest as SpirometryForcedTest, bestForcedTestForStage as SpirometryForcedTest,
+                bestBaseForcedTest as SpirometryForcedTest, bestForcedTestForStage as SpirometryForcedTest,
                 bestForcedTestForStage as SpirometryForcedTest, null, null, exam.Patient);
 
             TestFormatter testFormatter = new TestFormatter(rp);

@@ -142,27 +142,27 @@ namespace SpiroConnectPcSoftware.DataImport.Database
                 newpat.Smoker = patient.Smoker;
                 newpat.Weight = patient.Weight;
 
-                var relexexamlist = examRep.GetByPatientId(tempID);
-                foreach (var exam in relexexamlist)
+                var patientExams = examRep.GetByPatientId(tempID);
+                foreach (var exam in patientExams)
                 {
-                    var temexid = exam.Id;
-                    var relexlist = relRep.GetByExamId(temexid);
-                    foreach (var relextest in relexlist)
+                    var examId = exam.Id;
+                    var relaxedTests = relRep.GetByExamId(examId);
+                    foreach (var relaxedTest in relaxedTests)
                     {
-                        relextest.ExaminationId = 0;
-                        relextest.PatientId = 0;
-                        relextest.Id = 0;
+                        relaxedTest.ExaminationId = 0;
+                        relaxedTest.PatientId = 0;
+                        relaxedTest.Id = 0;
                         j++;
-                        exam.Tests.Add(relextest);
+                        exam.Tests.Add(relaxedTest);
                     }
-                    var forceList = forceRep.GetByExamId(temexid);
-                    foreach (var fetest in forceList)
+                    var forcedTests = forceRep.GetByExamId(examId);
+                    foreach (var forcedTest in forcedTests)
                     {
-                        fetest.ExaminationId = 0;
-                        fetest.PatientId = 0;
-                        fetest.Id = 0;
+                        forcedTest.ExaminationId = 0;
+                        forcedTest.PatientId = 0;
+                        forcedTest.Id = 0;
                         j++;
-                        exam.Tests.Add(fetest);
+                        exam.Tests.Add(forcedTest);
                     }
                     exam.PatientId = 0;
                     exam.Patient.PatientId = 0;
@@ -227,22 +227,22 @@ namespace SpiroConnectPcSoftware.DataImport.Database
         /// </summary>
         private void ConvertDatabaseIfSqlCe(string databaseFilePath)
         {
-            var sqlceFactory = new SqlServerCeDatabaseFactory(databaseFilePath, null, rp);
-            var sqlCeDatabaseValidator  = new DatabaseChecker(sqlceFactory, rp);
+            var sourceDatabaseFactory = new SqlServerCeDatabaseFactory(databaseFilePath, null, rp);
+            var sqlCeDatabaseValidator  = new DatabaseChecker(sourceDatabaseFactory, rp);
             var isDatabaseValid = sqlCeDatabaseValidator.DataBaseIsValid();
             if (isDatabaseValid)
             {
                 // TrimEnd strips characters, not a suffix. Any trailing '.', 's', 'c' or 'd' in
                 // the base name is also removed, so "docs.scd" becomes "do".
                 var tempfilename = databaseFilePath.TrimEnd(System.IO.Path.GetExtension(databaseFilePath).ToCharArray()) + ".sqlite.temp";
-                var sqlliteFactory = new SqLiteDatabaseFactory(tempfilename, rp);
-                var converter = new DatabaseConverter(sqlceFactory, sqlliteFactory);
+                var destinationDatabaseFactory = new SqLiteDatabaseFactory(tempfilename, rp);
+                var converter = new DatabaseConverter(sourceDatabaseFactory, destinationDatabaseFactory);
                 converter.Convert();
 
-                string backupFileName = sqlceFactory.DatabaseFilePath.TrimEnd(System.IO.Path.GetExtension(sqlceFactory.DatabaseFilePath).ToCharArray()) + ".sqlce.backup.scd";
-                System.IO.File.Move(sqlceFactory.DatabaseFilePath, backupFileName);
+                string backupFileName = sourceDatabaseFactory.DatabaseFilePath.TrimEnd(System.IO.Path.GetExtension(sourceDatabaseFactory.DatabaseFilePath).ToCharArray()) + ".sqlce.backup.scd";
+                System.IO.File.Move(sourceDatabaseFactory.DatabaseFilePath, backupFileName);
 
-                System.IO.File.Move(sqlliteFactory.DatabaseFilePath, databaseFilePath);
+                System.IO.File.Move(destinationDatabaseFactory.DatabaseFilePath, databaseFilePath);
             }
         }
 

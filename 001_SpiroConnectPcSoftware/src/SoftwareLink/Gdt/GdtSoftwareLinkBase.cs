@@ -252,9 +252,9 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             NormalValueList predictedValues = normalValueSet.CreateList(examination.Patient);
 
             // Exams that are not a SpirometryExamination produce no image.
-            SpirometryExamination settingForFvGraphs = examination as SpirometryExamination;
+            SpirometryExamination spirometryExamination = examination as SpirometryExamination;
 
-            if (settingForFvGraphs != null)
+            if (spirometryExamination != null)
             {
                 FlowVolumeGraphControl flowVolumeControl = new FlowVolumeGraphControl
                 {
@@ -266,12 +266,12 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 };
 
                 
-                GraphAutoScaler.SetFlowVolumePrintGraphScales(flowVolumeControl, patient, settingForFvGraphs, normalValueSet);
+                GraphAutoScaler.SetFlowVolumePrintGraphScales(flowVolumeControl, patient, spirometryExamination, normalValueSet);
 
-                ForcedBestTestCalculator bestTestCalculator = new ForcedBestTestCalculator(settingForFvGraphs, settings.SpirometrySettings.ForcedBestCriteria);
+                ForcedBestTestCalculator bestTestCalculator = new ForcedBestTestCalculator(spirometryExamination, settings.SpirometrySettings.ForcedBestCriteria);
                 if (stage == 0)
                 {
-                    foreach (ITest test in settingForFvGraphs.GetTests(TestType.ForcedSpirometry))
+                    foreach (ITest test in spirometryExamination.GetTests(TestType.ForcedSpirometry))
                     {
                         if (!test.Excluded && test.Stage == 0)
                         {
@@ -293,7 +293,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                 }
                 else if (stage == 1)
                 {
-                    foreach (ITest test in settingForFvGraphs.GetTests(TestType.ForcedSpirometry))
+                    foreach (ITest test in spirometryExamination.GetTests(TestType.ForcedSpirometry))
                     {
                         if (!test.Excluded && test.Stage == 1)
                         {

@@ -90,10 +90,10 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Ixsys
             {
                 patientNumber = examination.Patient.PatientNumber + "-";
             }
-            string scrapbook = " (" + patientNumber + date + ")";
+            string fileNameSuffix = " (" + patientNumber + date + ")";
 
-            string form_name = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + scrapbook + ".pdf";
-            return Path.Combine(ResultsOutputFolderPath, form_name);
+            string pdfFileName = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + fileNameSuffix + ".pdf";
+            return Path.Combine(ResultsOutputFolderPath, pdfFileName);
         }
 
         /// <summary>

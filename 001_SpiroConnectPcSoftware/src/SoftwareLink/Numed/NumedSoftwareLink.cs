@@ -90,10 +90,10 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Numed
             {
                 patientNumber = examination.Patient.PatientNumber + "-";
             }
-            string scrapbook = " (" + patientNumber + date + ")";
+            string fileNameSuffix = " (" + patientNumber + date + ")";
 
-            string form_name = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + scrapbook + ".pdf";
-            return Path.Combine(this.ResultsOutputFolderPath, form_name);
+            string pdfFileName = Path.GetFileNameWithoutExtension(ResultsOutputFileName) + fileNameSuffix + ".pdf";
+            return Path.Combine(this.ResultsOutputFolderPath, pdfFileName);
         }
 
         protected override string GetFlowVolumeJpgPath(IPatient patient, IExamination examination, int stage)

@@ -2042,9 +2042,9 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
 
             var properties = new AssemblyProperties(Assembly.GetAssembly(GetType()));
 
-            var printViewModel = new ExamPrintDocument(examP, TypedModel, normalValueSet, settings,
+            var printDocument = new ExamPrintDocument(examP, TypedModel, normalValueSet, settings,
                 properties.ApplicationName, properties.LorvetorVersionString, this.resourceProvider);
-            var printDialog = new EnhancedPrintPreviewDialog {Document = printViewModel, WindowState = System.Windows.Forms.FormWindowState.Maximized};
+            var printDialog = new EnhancedPrintPreviewDialog {Document = printDocument, WindowState = System.Windows.Forms.FormWindowState.Maximized};
             printDialog.ShowDialog();
             trendVM.TrendGraph.WeArePrinting = false;
             trendVM.TrendGraph.SetToFullDateRange();
@@ -2201,12 +2201,12 @@ public class ExaminationReviewViewModel : GenericViewModel<IExamination>, IDispo
 
         var properties = new AssemblyProperties(Assembly.GetAssembly(GetType()));
 
-        var printViewModel = new ExamPrintDocument(examP, TypedModel, normalValueSet, settings,
+        var printDocument = new ExamPrintDocument(examP, TypedModel, normalValueSet, settings,
             properties.ApplicationName, properties.LorvetorVersionString, this.resourceProvider);
         try
         {
             var pdfPrintDocumentCreator = new PdfPrintDocumentCreator();
-            var b = pdfPrintDocumentCreator.Create(printViewModel, false);
+            var b = pdfPrintDocumentCreator.Create(printDocument, false);
             if (b != null)
                 reports.Add(b);
         }

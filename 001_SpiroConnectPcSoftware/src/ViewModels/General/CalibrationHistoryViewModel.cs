@@ -132,21 +132,21 @@ namespace SpiroConnectPcSoftware.ViewModels.General
 
         void PopulareSerialNumbrs()
         {
-            var sNames = new List<string>();
+            var serialNumbers = new List<string>();
 
             foreach (var line in _csvLines)
             {
                 if (line.Count() < SN_COL + 1)
                     continue;
 
-                var name = line[SN_COL];
-                if (!sNames.Contains(name))
+                var serialNumber = line[SN_COL];
+                if (!serialNumbers.Contains(serialNumber))
                 {
-                    sNames.Add(name);
+                    serialNumbers.Add(serialNumber);
                 }
             }
-            sNames.Sort();
-            SerialNumberList.AddRange(sNames);
+            serialNumbers.Sort();
+            SerialNumberList.AddRange(serialNumbers);
 
         }
 
@@ -297,24 +297,24 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                         cleanLine[21] = line.ElementAt(35);
 
                         // validate values 
-                        var arg1 = cleanLine[18];
-                        var arg2 = cleanLine[19];
-                        var arg3 = cleanLine[20];
+                        var errExpText = cleanLine[18];
+                        var errInspText = cleanLine[19];
+                        var resultText = cleanLine[20];
 
                         // A failed parse leaves 0, which counts as within range.
-                        float.TryParse(arg1, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg1f);
-                        float.TryParse(arg2, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg2f);
+                        float.TryParse(errExpText, NumberStyles.Float, CultureInfo.InvariantCulture, out float errExp);
+                        float.TryParse(errInspText, NumberStyles.Float, CultureInfo.InvariantCulture, out float errInsp);
 
                         // When either value at index 18 or 19 has a magnitude of at least 6, an
                         // "OK" result in column 20 is relabelled as out of range; other results
                         // are left as they are.
-                        if (Math.Abs(arg1f) >= 6 || (Math.Abs(arg2f) >= 6))
+                        if (Math.Abs(errExp) >= 6 || (Math.Abs(errInsp) >= 6))
                         {
                             // Out of range
-                            if (arg3.Contains(resourceProvider.GetString("CalibrationResultOk")))
+                            if (resultText.Contains(resourceProvider.GetString("CalibrationResultOk")))
                             {
-                                arg3 = arg3.Replace(resourceProvider.GetString("CalibrationResultOk"), resourceProvider.GetString("CalibrationResultOutOfRange"));
-                                cleanLine[20] = arg3;
+                                resultText = resultText.Replace(resourceProvider.GetString("CalibrationResultOk"), resourceProvider.GetString("CalibrationResultOutOfRange"));
+                                cleanLine[20] = resultText;
                             }
 
                         }
@@ -325,20 +325,20 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                 {
                     if (cCount == 22)
                     {
-                        var arg1 = line.ElementAt(18);
-                        var arg2 = line.ElementAt(19);
-                        var arg3 = line.ElementAt(20);
+                        var errExpText = line.ElementAt(18);
+                        var errInspText = line.ElementAt(19);
+                        var resultText = line.ElementAt(20);
 
-                        float.TryParse(arg1, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg1f);
-                        float.TryParse(arg2, NumberStyles.Float, CultureInfo.InvariantCulture, out float arg2f);
-                        if (Math.Abs(arg1f) >= 6 || (Math.Abs(arg2f) >= 6))
+                        float.TryParse(errExpText, NumberStyles.Float, CultureInfo.InvariantCulture, out float errExp);
+                        float.TryParse(errInspText, NumberStyles.Float, CultureInfo.InvariantCulture, out float errInsp);
+                        if (Math.Abs(errExp) >= 6 || (Math.Abs(errInsp) >= 6))
                         {
                             // Out of range
-                            if (arg3.Contains(resourceProvider.GetString("CalibrationResultOk")))
+                            if (resultText.Contains(resourceProvider.GetString("CalibrationResultOk")))
                             {
-                                arg3 = arg3.Replace(resourceProvider.GetString("CalibrationResultOk"), resourceProvider.GetString("CalibrationResultOutOfRange"));
+                                resultText = resultText.Replace(resourceProvider.GetString("CalibrationResultOk"), resourceProvider.GetString("CalibrationResultOutOfRange"));
                                 // This edits the reader's array in place rather than a copy.
-                                line.SetValue(arg3, 20);
+                                line.SetValue(resultText, 20);
                             }
 
                         }

@@ -126,12 +126,12 @@ namespace SpiroConnectPcSoftware.ViewModels.MergeTool
                 
 
             var patientImporter = new SoftwareLinkPatientImporter(this.databaseFactory.CreatePatientRepository(), patientValidator, true);
-            var examListExtender = new ExamService(
+            var examService = new ExamService(
                 this.databaseFactory.CreateExaminationRepository(),
                 this.databaseFactory.CreateForcedTestRepository(),
                 this.databaseFactory.CreateRelaxedTestRepository(),
                 new List<IExamination>());
-            return new ImportEngine(dataImportSource, patientImporter, examListExtender);
+            return new ImportEngine(dataImportSource, patientImporter, examService);
         }
 
 

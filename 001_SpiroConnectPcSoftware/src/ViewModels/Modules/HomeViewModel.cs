@@ -135,24 +135,24 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             bool headerExisting = false;
             // The old log sits in the roaming application data folder; the new one sits next to
             // the database file, so it follows the database if that is moved.
-            string oldLogDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SpiroConnect", "calibration.csv");
-            string curLogDir = Path.Combine(Path.GetDirectoryName(databaseFactory.DatabaseFilePath), "calibration.csv");
+            string oldLogFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SpiroConnect", "calibration.csv");
+            string newLogFilePath = Path.Combine(Path.GetDirectoryName(databaseFactory.DatabaseFilePath), "calibration.csv");
 
             // If the target already exists it already has a header row, so the header of the old
             // file is skipped to avoid a second header in the middle of the data.
-            if (File.Exists(curLogDir))
+            if (File.Exists(newLogFilePath))
             {
                 headerExisting = true;
             }
 
-            if (File.Exists(oldLogDir))
+            if (File.Exists(oldLogFilePath))
             {
                 string sourceline = "";
                 int lineCount = 0;
                 // The target is opened in append mode. File.AppendText creates the file if it is
                 // missing, so earlier migrated rows are kept.
-                using (StreamWriter target = File.AppendText(curLogDir))
-                using (StreamReader source = new StreamReader(oldLogDir, Encoding.UTF8))
+                using (StreamWriter target = File.AppendText(newLogFilePath))
+                using (StreamReader source = new StreamReader(oldLogFilePath, Encoding.UTF8))
                 {
                     while ((sourceline = source.ReadLine()) != null)
                     {
@@ -216,20 +216,20 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
                 }
 
                 // Old (old) logging files
-                if (File.Exists(oldLogDir + ".old"))
+                if (File.Exists(oldLogFilePath + ".old"))
                 {
-                    if (File.Exists(oldLogDir + ".old1"))
+                    if (File.Exists(oldLogFilePath + ".old1"))
                     {
-                        File.Delete(oldLogDir + ".old1");
+                        File.Delete(oldLogFilePath + ".old1");
                     }
-                    File.Copy(oldLogDir + ".old", oldLogDir + ".old1");
-                    File.Delete(oldLogDir + ".old");
+                    File.Copy(oldLogFilePath + ".old", oldLogFilePath + ".old1");
+                    File.Delete(oldLogFilePath + ".old");
                 }
 
                 // The source is renamed away by copying and then deleting it. This stops the next
                 // start from appending the same rows to the database log again.
-                File.Copy(oldLogDir, oldLogDir + ".old");
-                File.Delete(oldLogDir);
+                File.Copy(oldLogFilePath, oldLogFilePath + ".old");
+                File.Delete(oldLogFilePath);
             }
         }
         /// <summary>

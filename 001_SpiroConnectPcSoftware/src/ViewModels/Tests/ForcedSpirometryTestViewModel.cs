@@ -101,7 +101,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 if (FlowVolumeGraphControl != null)
                 {
                     //Get the graph values so we can highlight the wave on the paired flow volume loop graph
-                    var graphValues = SetGraphValues(DisplayMeasurementCollection);
+                    var graphValues = BuildGraphValues(DisplayMeasurementCollection);
                     FlowVolumeGraphControl.graphValues = graphValues;
                 }
 
@@ -171,7 +171,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         /// regard to case, in list order. Example: FEV1 3.1 and FVC 4.0 give "FEV1|3.1|FVC|4.0".
         /// Returns "" when none of them is present.
         /// </summary>
-        private static string SetGraphValues(IEnumerable<DisplayMeasurement> measurementList)
+        private static string BuildGraphValues(IEnumerable<DisplayMeasurement> measurementList)
         {
             var graphValues = "";
 

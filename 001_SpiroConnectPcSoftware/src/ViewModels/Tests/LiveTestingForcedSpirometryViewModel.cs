@@ -33,7 +33,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         /// </summary>
         static bool PlateauDetected = false;
         static int nowExhale = 0;
-        static int startSeconds = 0;
+        static int exhaleStartTimeMs = 0;
         static int secondsPassed = 0;
         static int lastsecondsPassed = -1;
         static int lastVol = 0;
@@ -273,7 +273,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             // running, and the graphs are reset to white at that point.
             if (nowExhale == 0 && data.flow > 0)
             {
-                startSeconds = data.time;
+                exhaleStartTimeMs = data.time;
                 nowExhale = 1;
                 logger.Log("NowExhale = 1");
 
@@ -289,15 +289,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                 {
                     // If device time goes back below the start, the start moves back to it, so the
                     // elapsed time never goes negative.
-                    if (data.time < startSeconds)
+                    if (data.time < exhaleStartTimeMs)
                     {
-                        startSeconds = data.time;
+                        exhaleStartTimeMs = data.time;
                     }
 
                     // Integer division truncates to whole seconds. For example, 5999 ms after the
                     // start gives 5, so green or pink for a 6-second threshold first shows at 6000
                     // ms.
-                    secondsPassed = (data.time - startSeconds) / 1000; //in seconds
+                    secondsPassed = (data.time - exhaleStartTimeMs) / 1000; //in seconds
 
                     // Once the threshold is reached, pink means a plateau was seen and green means
                     // it was not. Green appears only when ShowSixSecondGreenBorder is set. The

@@ -74,8 +74,8 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
             {
                 if (VolumeTimeGraphControl != null)
                 {
-                    var getgraphValues = SetGraphValues(DisplayMeasurementCollection);
-                    VolumeTimeGraphControl.graphValues = getgraphValues;
+                    var graphValues = BuildGraphValues(DisplayMeasurementCollection);
+                    VolumeTimeGraphControl.graphValues = graphValues;
                 }
                 SetVariabilitySummary();
             }
@@ -93,9 +93,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         /// Builds "name|value" pairs for EVC and IVC, matched without case and skipping "-" values;
         /// for example "EVC|3.1|IVC|2.9". Returns an empty string if neither has a value.
         /// </summary>
-        private static string SetGraphValues(System.Collections.Generic.IEnumerable<DisplayMeasurement> measurementList)
+        private static string BuildGraphValues(System.Collections.Generic.IEnumerable<DisplayMeasurement> measurementList)
         {
-            string getvalues = "";
+            string graphValues = "";
             {
                 foreach (var dm in measurementList)
                 {
@@ -103,19 +103,19 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
                     {
                         if (dm.Value != "-")
                         {
-                            if (getvalues == "")
+                            if (graphValues == "")
                             {
-                                getvalues = dm.Name + "|" + dm.Value;
+                                graphValues = dm.Name + "|" + dm.Value;
                             }
                             else
                             {
-                                getvalues += "|" + dm.Name + "|" + dm.Value;
+                                graphValues += "|" + dm.Name + "|" + dm.Value;
                             }
                         }
                     }
                 }
             }
-            return getvalues;
+            return graphValues;
         }
 
         public override void SetGraphScales(SpirometryExamination exam, IPatient patient, INormalValueSet normalValueSet)

@@ -955,20 +955,20 @@ namespace SpiroConnectPcSoftware.ViewModels.Trend
          {
          if ( trendOption == TrendOptionEnum.PredictedZScore )
             {
-            Color innerColor  = Color.Bisque;
-            Color innerColor2 = Color.PaleGreen;
+            Color outerColor = Color.Bisque;
+            Color innerColor = Color.PaleGreen;
             if ( RenderGreyScale )
                {
-               innerColor  = Color.DarkGray;
-               innerColor2 = Color.LightGray;
+               outerColor = Color.DarkGray;
+               innerColor = Color.LightGray;
                }
             graphics.SetClip( trendGraph1.GraphRectangle );
-            using ( Brush brush_outer_if = new SolidBrush( innerColor ) )
+            using ( Brush brush_outer_if = new SolidBrush( outerColor ) )
                {
                graphics.FillRectangle( brush_outer_if, trendGraph1.GraphRectangle );
                }
 
-            using ( Brush brush_inner_if = new SolidBrush( innerColor2 ) )
+            using ( Brush brush_inner_if = new SolidBrush( innerColor ) )
                {
                // The lower band between zero and the top of the graph is filled, then the band
                // between ±1.645.
