@@ -14,7 +14,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 4096;
+      return (uint)AtsQualityFlags.Excluded;
     }
   }
 }

@@ -14,7 +14,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 2048;
+      return (uint)AtsQualityFlags.ForceGoodQuality;
     }
   }
 }

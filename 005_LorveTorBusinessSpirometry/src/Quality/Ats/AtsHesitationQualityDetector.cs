@@ -30,7 +30,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 128;
+      return (uint)AtsQualityFlags.Hesitation;
     }
   }
 }

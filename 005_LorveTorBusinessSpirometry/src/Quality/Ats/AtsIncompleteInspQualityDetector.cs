@@ -38,7 +38,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 256;
+      return (uint)AtsQualityFlags.IncompleteInsp;
     }
   }
 }

@@ -35,7 +35,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 512;
+      return (uint)AtsQualityFlags.LowFinalInsp;
     }
   }
 }

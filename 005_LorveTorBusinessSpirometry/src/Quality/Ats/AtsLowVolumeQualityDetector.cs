@@ -48,7 +48,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 4;
+      return (uint)AtsQualityFlags.LowVolume;
     }
   }
 }

@@ -31,7 +31,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 64;
+      return (uint)AtsQualityFlags.PoorEffort;
     }
   }
 }

@@ -30,7 +30,7 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
 
     public uint GetFlag()
     {
-      return 1024;
+      return (uint)AtsQualityFlags.SlowFilling;
     }
   }
 }
