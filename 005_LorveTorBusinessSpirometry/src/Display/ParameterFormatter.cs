@@ -72,7 +72,7 @@ namespace LorveTor.Business.Spirometry.Display
             {
                 // MVV is scaled by the configured multiplier divided by 35. For example, with a
                 // multiplier of 35, a value of 120.4 shows as "120".
-                value = (double) Math.Round(value * _mvvMultiplier / 35.0);
+                value = Math.Round(value * _mvvMultiplier / 35.0);
                 return value.ToString("0", formatProvider);
             }
             else

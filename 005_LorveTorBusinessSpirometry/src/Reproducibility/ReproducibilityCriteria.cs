@@ -229,10 +229,10 @@ public abstract class ReproducibilityCriteria
             // to 150 ml and about 4%.
             diff = (this.MaxFvc - this.nextMaxFvc);
             diff = (float)Math.Round(diff, 2);
-            float diffmls = (float)diff * 1000.0f;
+            float diffmls = diff * 1000.0f;
             // If MaxFvc is 0 this float division gives NaN or infinity rather than throwing, and
             // the result is then printed in VarMessage.
-            float diffperc = ((float)diff * 100) / this.MaxFvc;
+            float diffperc = (diff * 100) / this.MaxFvc;
             if (diff > tolerance)
             {
                 // Tolerances are held in litres and multiplied by 1000 here so the message
@@ -243,8 +243,8 @@ public abstract class ReproducibilityCriteria
             tolerance = GetFev1Tolerance();
             diff = (this.MaxFev1 - this.nextMaxFev1);
             diff = (float)Math.Round(diff, 2);
-            float diffmlf = (float)diff * 1000.0f;
-            float diffpercf = ((float)diff * 100) / this.MaxFev1;
+            float diffmlf = diff * 1000.0f;
+            float diffpercf = (diff * 100) / this.MaxFev1;
 
             if (diff > tolerance)
             {
@@ -260,7 +260,7 @@ public abstract class ReproducibilityCriteria
                 // the best relaxed value, so it applies whichever of the two is larger.
                 diff = Math.Abs(this.MaxFvc - this.MaxVc);
                 diff = (float)Math.Round(diff, 2);
-                diffmlfmc = (float)diff * 1000.0f;
+                diffmlfmc = diff * 1000.0f;
 
                 if (diff > tolerance)
                 {
@@ -291,7 +291,7 @@ public abstract class ReproducibilityCriteria
                     //Units are l/s
                     diff = (float)Math.Round(diff, 3);
                 }
-                float diffpef = (float)diff;
+                float diffpef = diff;
 
                 if (diff > tolerance)
                 {
@@ -334,8 +334,8 @@ public abstract class ReproducibilityCriteria
         {
             diff = (this.MaxBadFvc - this.nextBadMaxFvc);
             diff = (float)Math.Round(diff, 2);
-            float diffmls = (float)diff * 1000.0f;
-            float diffperc = ((float)diff * 100) / this.MaxBadFvc;
+            float diffmls = diff * 1000.0f;
+            float diffperc = (diff * 100) / this.MaxBadFvc;
 
             tolerance = GetFvcTolerance();
             if (diff > tolerance)
@@ -345,8 +345,8 @@ public abstract class ReproducibilityCriteria
             }
             diff = (this.MaxBadFev1 - this.nextBadMaxFev1);
             diff = (float)Math.Round(diff, 2);
-            float diffmlf = (float)diff * 1000.0f;
-            float diffpercf = ((float)diff * 100) / this.MaxBadFev1;
+            float diffmlf = diff * 1000.0f;
+            float diffpercf = (diff * 100) / this.MaxBadFev1;
 
             tolerance = GetFev1Tolerance();
             if (diff > tolerance)
@@ -374,7 +374,7 @@ public abstract class ReproducibilityCriteria
                     //Units are l/s
                     diff = (float)Math.Round(diff, 3);
                 }
-                float diffpef = (float)diff;
+                float diffpef = diff;
 
                 if (diff > tolerance)
                 {
@@ -399,8 +399,8 @@ public abstract class ReproducibilityCriteria
         {
             diff = (this.MaxFvc - this.nextMaxFvc);
             diff = (float)Math.Round(diff, 2);
-            float diffmls = (float)diff * 1000.0f;
-            float diffperc = ((float)diff * 100) / this.MaxFvc;
+            float diffmls = diff * 1000.0f;
+            float diffperc = (diff * 100) / this.MaxFvc;
 
             tolerance = GetFvcTolerance();
             if (diff > tolerance)
@@ -410,8 +410,8 @@ public abstract class ReproducibilityCriteria
             }
             diff = (this.MaxFev1 - this.nextMaxFev1);
             diff = (float)Math.Round(diff, 2);
-            float diffmlf = (float)diff * 1000.0f;
-            float diffpercf = ((float)diff * 100) / this.MaxFev1;
+            float diffmlf = diff * 1000.0f;
+            float diffpercf = (diff * 100) / this.MaxFev1;
 
             tolerance = GetFev1Tolerance();
             if (diff > tolerance)
@@ -426,7 +426,7 @@ public abstract class ReproducibilityCriteria
             {
                 diff = Math.Abs(this.MaxFvc - this.MaxVc);
                 diff = (float)Math.Round(diff, 2);
-                diffmlfmc = (float)diff * 1000.0f;
+                diffmlfmc = diff * 1000.0f;
 
                 if (diff > tolerance)
                 {
@@ -452,7 +452,7 @@ public abstract class ReproducibilityCriteria
                     //Units are l/s
                     diff = (float)Math.Round(diff, 3);
                 }
-                float diffpef = (float)diff;
+                float diffpef = diff;
 
                 if (diff > tolerance)
                 {
@@ -548,8 +548,8 @@ public abstract class ReproducibilityCriteria
                 tolerance = GetVcTolerance();
                 float diff1 = (this.MaxVc - this.nextMaxVc);
                 diff1 = (float)Math.Round(diff1, 2);
-                float diffmls1 = (float)diff1 * 1000.0f;
-                float diffperc1 = ((float)diff1 * 100) / this.MaxVc;
+                float diffmls1 = diff1 * 1000.0f;
+                float diffperc1 = (diff1 * 100) / this.MaxVc;
 
                 if (diff1 > tolerance)
                 {
@@ -564,8 +564,8 @@ public abstract class ReproducibilityCriteria
                 tolerance = GetVcTolerance();
                 float diff1 = (this.MaxVc - this.nextMaxVc);
                 diff1 = (float)Math.Round(diff1, 2);
-                float diffmls1 = (float)diff1 * 1000.0f;
-                float diffperc1 = ((float)diff1 * 100) / this.MaxVc;
+                float diffmls1 = diff1 * 1000.0f;
+                float diffperc1 = (diff1 * 100) / this.MaxVc;
 
                 result.VarMessage = ($"{GetTranslation("ParamVc")}: {diffperc1:0}% ({diffmls1:0}{GetTranslation("UnitsShortFormMilliLitres")})");
             }
