@@ -130,7 +130,6 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
             // recomputed.
             var Fev1Fvc = forcedFev1Fvc.Value;
 
-            var predFEV1 = _predFev1.LowerLimit;
             var predFev1Fvc = _predFev1Fvc.LowerLimit;
             var predFVC = _predFvc.LowerLimit;
 

@@ -20,7 +20,6 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
             }
 
 
-            var isShortBlowAsGood = test.AtsQuality.HasFlag(AtsQualityFlags.ShortBlow);
             return false;
         }
 
