@@ -194,9 +194,9 @@ namespace LorveTor.Business.Spirometry.NormalValues
             }
 
 
-            double lnM=0,lnS=0 ;
-            double sDev = 0;
-            double lpv = 0;
+            double m=0,s=0 ;
+            double l = 0;
+            double lowerLimit = 0;
             double mp = 1;
             // The gender value is concatenated into the filter string, so it must stay one of the
             // fixed letters set above.
@@ -212,19 +212,19 @@ namespace LorveTor.Business.Spirometry.NormalValues
                     // are cast directly to double, so those columns must hold doubles.
                     DataRow[] rowsInterceptCoef = ((DataSet)Application.Current.Properties[105]).Tables["GLI_Coefficient"].Select("coefName = 'INTERCEPT' AND testID=" + GliGlobalLine.ItemArray[0]);
 
-                    double a0 = (double)rowsInterceptCoef[0].ItemArray[2];
-                    double s_0 = (double)rowsInterceptCoef[0].ItemArray[3];
-                    double m = (double)rowsInterceptCoef[0].ItemArray[4];
+                    double interceptL = (double)rowsInterceptCoef[0].ItemArray[2];
+                    double interceptM = (double)rowsInterceptCoef[0].ItemArray[3];
+                    double interceptS = (double)rowsInterceptCoef[0].ItemArray[4];
 
                     // Only column 3 of the HEIGHT row is used; it multiplies ln(height) in the
                     // median equation below.
-                    double h = (double)((DataSet)Application.Current.Properties[105]).Tables["GLI_Coefficient"].Select("coefName = 'HEIGHT' AND testID=" + GliGlobalLine.ItemArray[0])[0].ItemArray[3];
+                    double heightM = (double)((DataSet)Application.Current.Properties[105]).Tables["GLI_Coefficient"].Select("coefName = 'HEIGHT' AND testID=" + GliGlobalLine.ItemArray[0])[0].ItemArray[3];
 
                     DataRow[] rowsAgeCoef = ((DataSet)Application.Current.Properties[105]).Tables["GLI_Coefficient"].Select("coefName = 'AGE' AND testID=" + GliGlobalLine.ItemArray[0]);
 
-                    double a1 = (double)rowsAgeCoef[0].ItemArray[2];
-                    double s_1 = (double)rowsAgeCoef[0].ItemArray[3];
-                    double m1 = (double)rowsAgeCoef[0].ItemArray[4];
+                    double ageL = (double)rowsAgeCoef[0].ItemArray[2];
+                    double ageM = (double)rowsAgeCoef[0].ItemArray[3];
+                    double ageS = (double)rowsAgeCoef[0].ItemArray[4];
 
                     // Test ids up to 6 use the age lookup table with interpolation; higher ids
                     // only handle ages of 7 or less for the Fev075 parameters, and otherwise fall
@@ -236,12 +236,12 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         // has no such row the [0] index throws.
                         DataRow[] rowsLookup = ((DataSet)Application.Current.Properties[105]).Tables["GLI_Lookup"].Select(String.Format(CultureInfo.InvariantCulture ,  "age <= {0} AND testID={1}", Age, GliGlobalLine.ItemArray[0]), "age desc");
 
-                        double _l1 = (double)rowsLookup[0].ItemArray[3];
-                        double _l = _l1;
-                        double _m1 = (double)rowsLookup[0].ItemArray[2];
-                        double _m = _m1;
-                        double _s1 = (double)rowsLookup[0].ItemArray[4];
-                        double _s = _s1;
+                        double mSpline = (double)rowsLookup[0].ItemArray[3];
+                        double mSplineNext = mSpline;
+                        double lSpline = (double)rowsLookup[0].ItemArray[2];
+                        double lSplineNext = lSpline;
+                        double sSpline = (double)rowsLookup[0].ItemArray[4];
+                        double sSplineNext = sSpline;
                         double age_ = (double)rowsLookup[0].ItemArray[1];
                         double age2_ = 0;
 
@@ -253,9 +253,9 @@ namespace LorveTor.Business.Spirometry.NormalValues
 
                             DataRow[] rowsLookup2 = ((DataSet)Application.Current.Properties[105]).Tables["GLI_Lookup"].Select(String.Format(CultureInfo.InvariantCulture ,  "age > {0} AND testID={1}", Age, GliGlobalLine.ItemArray[0]), "age asc");
 
-                            _l = (double)rowsLookup2[0].ItemArray[3];
-                            _m = (double)rowsLookup2[0].ItemArray[2];
-                            _s = (double)rowsLookup2[0].ItemArray[4];
+                            mSplineNext = (double)rowsLookup2[0].ItemArray[3];
+                            lSplineNext = (double)rowsLookup2[0].ItemArray[2];
+                            sSplineNext = (double)rowsLookup2[0].ItemArray[4];
                             age2_ = (double)rowsLookup2[0].ItemArray[1];
                         }
 
@@ -263,20 +263,20 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         // 10.25, patient 10.1, weight (10.1 - 10.0) / 0.25 = 0.4. On an exact
                         // match age2_ stays 0 and the differences are 0, so the factor is 0 and
                         // the lower row's values are used unchanged.
-                        double l = _l1 + ((_l - _l1) * (Age - age_) / (age2_ - age_));
-                        double m2 = _m1 + ((_m - _m1) * (Age - age_) / (age2_ - age_));
-                        double s = _s1 + ((_s - _s1) * (Age - age_) / (age2_ - age_));
+                        double mSplineAge = mSpline + ((mSplineNext - mSpline) * (Age - age_) / (age2_ - age_));
+                        double lSplineAge = lSpline + ((lSplineNext - lSpline) * (Age - age_) / (age2_ - age_));
+                        double sSplineAge = sSpline + ((sSplineNext - sSpline) * (Age - age_) / (age2_ - age_));
 
                         #region Calculation and object creation
-                        // In this branch lnM is the predicted median, sDev the L (skew) value and
-                        // lnS the coefficient of variation, despite their names.
-                        lnM = Math.Exp(s_0 + h * Math.Log(patient.Height) + s_1 * Math.Log(Age) + l);
-                        sDev = a0 + a1 * Math.Log(Age) + m2;
-                        lnS = Math.Exp(m + m1 * Math.Log(Age) + s);
+                        // m is the predicted median, l the L (skew) value and s the coefficient
+                        // of variation.
+                        m = Math.Exp(interceptM + heightM * Math.Log(patient.Height) + ageM * Math.Log(Age) + mSplineAge);
+                        l = interceptL + ageL * Math.Log(Age) + lSplineAge;
+                        s = Math.Exp(interceptS + ageS * Math.Log(Age) + sSplineAge);
                         // Lower limit as the 5th percentile of the LMS model: M * (1 - 1.645 * L *
                         // S)^(1/L), computed through logs. It becomes NaN when 1 - 1.645 * L * S
                         // is not positive.
-                        lpv = Math.Exp(Math.Log(1 - 1.645 * sDev * lnS) / sDev + Math.Log(lnM));
+                        lowerLimit = Math.Exp(Math.Log(1 - 1.645 * l * s) / l + Math.Log(m));
 
                         // The requested parameter is restored before looking up its units, so
                         // substituted parameters report under their own name.
@@ -289,10 +289,10 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         if (pm.IndiceType == ParameterUnits.Percentage)
                             mp = 100;
 
-                        lnM = mp * lnM;
-                        sDev = mp * sDev;
-                        lnS = mp * lnS;
-                        lpv = mp * lpv;
+                        m = mp * m;
+                        l = mp * l;
+                        s = mp * s;
+                        lowerLimit = mp * lowerLimit;
 
                         int MathRoundNumber = 2;
 
@@ -302,15 +302,15 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         // The upper limit mirrors the lower limit around the median rather than
                         // using the upper percentile. Example: median 4.50, lower 3.70, upper
                         // 5.30.
-                        double upperLimit = lnM + (lnM - lpv);
+                        double upperLimit = m + (m - lowerLimit);
                         // The SD argument is 0; the LMS values are passed separately after
-                        // scaling, with lnM unrounded.
+                        // scaling, with m unrounded.
                         return CreateNormalValue(index, patient,
-                                                        Math.Round(lnM, MathRoundNumber),
-                                                        Math.Round(lpv, MathRoundNumber),
+                                                        Math.Round(m, MathRoundNumber),
+                                                        Math.Round(lowerLimit, MathRoundNumber),
                                                         Math.Round(upperLimit, MathRoundNumber),
                                                         0,
-                                                        sDev, lnM, lnS);
+                                                        l, m, s);
                         #endregion
                     }
                     else
@@ -321,41 +321,41 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             // linearly in some terms where the other branch uses ln(Age).
                             if (index.ToString().ToUpper()=="FEV075" || index.ToString().ToUpper()=="FEV075FVC"){
                                 if (index.ToString().ToUpper()=="FEV075")
-                                    lnM = Math.Exp(s_0 + h * Math.Log(patient.Height) + s_1 * Age);
+                                    m = Math.Exp(interceptM + heightM * Math.Log(patient.Height) + ageM * Age);
                                 if (index.ToString().ToUpper()=="FEV075FVC")
-                                    lnM = Math.Exp(s_0 + h * Math.Log(patient.Height) + s_1 * Math.Log(Age));
+                                    m = Math.Exp(interceptM + heightM * Math.Log(patient.Height) + ageM * Math.Log(Age));
 
                                 // No lookup table is used here: L is taken directly from the
                                 // intercept row.
-                                sDev = a0;
-                                lnS = Math.Exp(m + m1 * Age);
-                                lpv = Math.Exp(Math.Log(1 - 1.645 * sDev * lnS) / sDev + Math.Log(lnM));
+                                l = interceptL;
+                                s = Math.Exp(interceptS + ageS * Age);
+                                lowerLimit = Math.Exp(Math.Log(1 - 1.645 * l * s) / l + Math.Log(m));
                                 
                                 ParameterInfo pm = ParameterProperties.GetInfo(index);
                                 if (pm.IndiceType == ParameterUnits.Percentage)
                                     mp = 100;
 
-                                lnM = mp * lnM;
-                                sDev = mp * sDev;
-                                lnS = mp * lnS;
-                                lpv = mp * lpv;
+                                m = mp * m;
+                                l = mp * l;
+                                s = mp * s;
+                                lowerLimit = mp * lowerLimit;
 
                                 int MathRoundNumber = 2;
 
                                 if (pm.IndiceType == ParameterUnits.Percentage)
                                     MathRoundNumber = 0;
 
-                                double upperLimit = lnM + (lnM - lpv);
+                                double upperLimit = m + (m - lowerLimit);
 
                                 if (orgIndex != SpirometryParameter.Fvc)
                                     index = orgIndex;
 
                                 return CreateNormalValue(index, patient,
-                                                                Math.Round(lnM, MathRoundNumber),
-                                                                Math.Round(lpv, MathRoundNumber),
+                                                                Math.Round(m, MathRoundNumber),
+                                                                Math.Round(lowerLimit, MathRoundNumber),
                                                                 Math.Round(upperLimit, MathRoundNumber),
                                                                 0,
-                                                                sDev, lnM, lnS);
+                                                                l, m, s);
 
 
                             }
@@ -392,9 +392,9 @@ namespace LorveTor.Business.Spirometry.NormalValues
         }
         
 
-        protected override NormalValue CreateNormalValue(SpirometryParameter parameter, IPatient patient, double value, double lowerLimit, double upperLimit, double sDev, double sd, double lnM, double lnS)
+        protected override NormalValue CreateNormalValue(SpirometryParameter parameter, IPatient patient, double value, double lowerLimit, double upperLimit, double sDev, double l, double m, double s)
         {
-            return base.CreateNormalValue(parameter, patient, value, lowerLimit, upperLimit, sDev,sd,lnM,lnS);
+            return base.CreateNormalValue(parameter, patient, value, lowerLimit, upperLimit, sDev,l,m,s);
         }
         /// <summary>
         /// Truncates toward zero: 2.7 gives 2 and -2.7 gives -2.
@@ -441,16 +441,16 @@ namespace LorveTor.Business.Spirometry.NormalValues
         /// </summary>
         public override bool IsInRange(IPatient pat)
         {
-            bool i = true;
+            bool isInRange = true;
 
             if (pat.Gender == Gender.Unspecified)
-                i = false;
+                isInRange = false;
 
             if (pat.Age > 90)
-                i = false;
+                isInRange = false;
 
             if (pat.Age < 5)
-                i = false;
+                isInRange = false;
 
             if ((pat.Gender == Gender.Male && pat.Age >= 18)||
                 (pat.Gender == Gender.Female && pat.Age >= 16))
@@ -458,20 +458,20 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 if (pat.Gender == Gender.Male)
                 {
                     if (pat.Height > 200)
-                        i = false;
+                        isInRange = false;
 
                     if (pat.Height < 144)
-                        i = false;
+                        isInRange = false;
                 }
 
 
                 if (pat.Gender == Gender.Female)
                 {
                     if (pat.Height > 190)
-                        i = false;
+                        isInRange = false;
 
                     if (pat.Height < 140)
-                        i = false;
+                        isInRange = false;
                 }
             }
             else
@@ -479,31 +479,31 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 if (pat.Gender == Gender.Male)
                 {
                     if (pat.Height > 196)
-                        i = false;
+                        isInRange = false;
 
                     if (pat.Height < 109)
-                        i = false;
+                        isInRange = false;
                 }
 
 
                 if (pat.Gender == Gender.Female)
                 {
                     if (pat.Height > 182)
-                        i = false;
+                        isInRange = false;
 
                     if (pat.Height < 110)
-                        i = false;
+                        isInRange = false;
                 }
 
 
                 // Weight is required only for children, because the child equations use it.
                 if (pat.Weight == 0)
-                    i = false;
+                    isInRange = false;
             }
 
 
 
-            return i;
+            return isInRange;
         }
 
         public override NormalValue GetNormal(SpirometryParameter index, IPatient patient)
