@@ -89,8 +89,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 {
                     return null;
                 }
-                double polgAge = 0;
-                double polgHeight = 0;
+                double heightCoef = 0;
+                double ageCoef = 0;
                 double polgConst = 0;
                 double polgRsd = 0;
                 double polgSDev = 0;
@@ -103,57 +103,57 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
-                                polgAge = 5.76;
-                                polgHeight = -0.026;
+                                heightCoef = 5.76;
+                                ageCoef = -0.026;
                                 polgConst = -4.34;
                                 polgRsd = 1.0;
                                 polgSDev = 0.61;
                                 break;
                             case SpirometryParameter.Fev1:
-                                polgAge = 4.30;
-                                polgHeight = -0.029;
+                                heightCoef = 4.30;
+                                ageCoef = -0.029;
                                 polgConst = -2.49;
                                 polgRsd = 0.84;
                                 polgSDev = 0.51;
                                 break;
                             case SpirometryParameter.Fev1Fvc:
-                                polgAge = 0.0;
-                                polgHeight = -0.18;
+                                heightCoef = 0.0;
+                                ageCoef = -0.18;
                                 polgConst = 87.21;
                                 polgRsd = 11.8;
                                 polgSDev = 7.17;
                                 break;
                             case SpirometryParameter.Fef2575:
-                                polgAge = 1.94;
-                                polgHeight = -0.043;
+                                heightCoef = 1.94;
+                                ageCoef = -0.043;
                                 polgConst = 2.70;
                                 polgRsd = 1.71;
                                 polgSDev = 1.04;
                                 break;
                             case SpirometryParameter.Pef:
-                                polgAge = 6.14;
-                                polgHeight = -0.043;
+                                heightCoef = 6.14;
+                                ageCoef = -0.043;
                                 polgConst = 0.15;
                                 polgRsd = 1.99;
                                 polgSDev = 1.21;
                                 break;
                             case SpirometryParameter.Fef25:
-                                polgAge = 5.46;
-                                polgHeight = -0.029;
+                                heightCoef = 5.46;
+                                ageCoef = -0.029;
                                 polgConst = -0.47;
                                 polgRsd = 2.81;
                                 polgSDev = 1.71;
                                 break;
                             case SpirometryParameter.Fef50:
-                                polgAge = 3.79;
-                                polgHeight = -0.031;
+                                heightCoef = 3.79;
+                                ageCoef = -0.031;
                                 polgConst = -0.35;
                                 polgRsd = 2.17;
                                 polgSDev = 1.32;
                                 break;
                             case SpirometryParameter.Fef75:
-                                polgAge = 2.61;
-                                polgHeight = -0.026;
+                                heightCoef = 2.61;
+                                ageCoef = -0.026;
                                 polgConst = -1.34;
                                 polgRsd = 1.28;
                                 polgSDev = 0.78;
@@ -161,8 +161,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             case SpirometryParameter.Vc:
                             case SpirometryParameter.Evc:
                             case SpirometryParameter.Ivc:
-                                polgAge = 6.10;
-                                polgHeight = -0.028;
+                                heightCoef = 6.10;
+                                ageCoef = -0.028;
                                 polgConst = -4.65;
                                 polgRsd = 0.92;
                                 polgSDev = 0.56;
@@ -177,58 +177,58 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
-                                polgAge = 4.43;
-                                polgHeight = -0.026;
+                                heightCoef = 4.43;
+                                ageCoef = -0.026;
                                 polgConst = -2.89;
                                 polgRsd = 0.71;
                                 polgSDev = 0.43;
                                 break;
                             case SpirometryParameter.Fev1:
-                                polgAge = 3.95;
-                                polgHeight = -0.025;
+                                heightCoef = 3.95;
+                                ageCoef = -0.025;
                                 polgConst = -2.60;
                                 polgRsd = 0.62;
                                 polgSDev = 0.38;
                                 break;
                             case SpirometryParameter.Fev1Fvc:
-                                polgAge = 0.0;
-                                polgHeight = -0.19;
+                                heightCoef = 0.0;
+                                ageCoef = -0.19;
                                 polgConst = 89.10;
                                 polgRsd = 10.7;
                                 polgSDev = 6.51;
                                 break;
                             case SpirometryParameter.Fef2575:
-                                polgAge = 1.25;
-                                polgHeight = -0.034;
+                                heightCoef = 1.25;
+                                ageCoef = -0.034;
                                 polgConst = 2.92;
                                 polgRsd = 1.40;
                                 polgSDev = 0.85;
                                 break;
                             case SpirometryParameter.Pef:
-                                polgAge = 5.50;
-                                polgHeight = -0.030;
+                                heightCoef = 5.50;
+                                ageCoef = -0.030;
                                 polgConst = -1.11;
                                 polgRsd = 1.48;
                                 polgSDev = 0.90;
                                 break;
                             case SpirometryParameter.Fef25:
-                                polgAge = 3.22;
+                                heightCoef = 3.22;
 
-                                polgHeight = -0.025;
+                                ageCoef = -0.025;
                                 polgConst = 1.60;
                                 polgRsd = 2.22;
                                 polgSDev = 1.35;
                                 break;
                             case SpirometryParameter.Fef50:
-                                polgAge = 2.45;
-                                polgHeight = -0.025;
+                                heightCoef = 2.45;
+                                ageCoef = -0.025;
                                 polgConst = 1.16;
                                 polgRsd = 1.81;
                                 polgSDev = 1.10;
                                 break;
                             case SpirometryParameter.Fef75:
-                                polgAge = 1.05;
-                                polgHeight = -0.025;
+                                heightCoef = 1.05;
+                                ageCoef = -0.025;
                                 polgConst = 1.11;
                                 polgRsd = 1.13;
                                 polgSDev = 0.69;
@@ -236,8 +236,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             case SpirometryParameter.Vc:
                             case SpirometryParameter.Evc:
                             case SpirometryParameter.Ivc:
-                                polgAge = 4.66;
-                                polgHeight = -0.026;
+                                heightCoef = 4.66;
+                                ageCoef = -0.026;
                                 polgConst = -3.28;
                                 polgRsd = 0.69;
                                 polgSDev = 0.42;
@@ -256,10 +256,10 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 {
                     age = 25;
                 }
-                // Height is in metres and age in years. polgAge multiplies height and polgHeight
+                // Height is in metres and age in years. heightCoef multiplies height and ageCoef
                 // multiplies age. For a male FVC at 165 cm, age 20 (treated as 25): 5.76*1.65 -
                 // 0.026*25 - 4.34 = 4.514.
-                polgVal = (polgAge * patient.Height / 100.0 + polgHeight * age + polgConst);
+                polgVal = (heightCoef * patient.Height / 100.0 + ageCoef * age + polgConst);
                 double lowerLimit = polgVal - polgRsd;
                 double upperLimit = polgVal + polgRsd;
                 // Adult volumes are multiplied by patient.Factor in the CreateNormalValue

@@ -98,8 +98,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 }
                 // Every coefficient starts at zero. Every case that reaches the formula sets all
                 // five, and any other case returns null first.
-                double polgAge = 0;
-                double polgHeight = 0;
+                double heightCoef = 0;
+                double ageCoef = 0;
                 double polgConst = 0;
                 double polgRsd = 0;
                 double polgSDev = 0;
@@ -112,15 +112,15 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
-                                polgAge = 5.76;
-                                polgHeight = -0.026;
+                                heightCoef = 5.76;
+                                ageCoef = -0.026;
                                 polgConst = -4.34;
                                 polgRsd = 1.0;
                                 polgSDev = 0.61;
                                 break;
                             case SpirometryParameter.Fev1:
-                                polgAge = 4.30;
-                                polgHeight = -0.029;
+                                heightCoef = 4.30;
+                                ageCoef = -0.029;
                                 polgConst = -2.49;
                                 polgRsd = 0.84;
                                 polgSDev = 0.51;
@@ -128,43 +128,43 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             // For FEV1/FVC the height term is zero, so the result depends only on
                             // age. The value is a percentage, not litres.
                             case SpirometryParameter.Fev1Fvc:
-                                polgAge = 0.0;
-                                polgHeight = -0.18;
+                                heightCoef = 0.0;
+                                ageCoef = -0.18;
                                 polgConst = 87.21;
                                 polgRsd = 11.8;
                                 polgSDev = 7.17;
                                 break;
                             case SpirometryParameter.Fef2575:
-                                polgAge = 1.94;
-                                polgHeight = -0.043;
+                                heightCoef = 1.94;
+                                ageCoef = -0.043;
                                 polgConst = 2.70;
                                 polgRsd = 1.71;
                                 polgSDev = 1.04;
                                 break;
                             case SpirometryParameter.Pef:
-                                polgAge = 6.14;
-                                polgHeight = -0.043;
+                                heightCoef = 6.14;
+                                ageCoef = -0.043;
                                 polgConst = 0.15;
                                 polgRsd = 1.99;
                                 polgSDev = 1.21;
                                 break;
                             case SpirometryParameter.Fef25:
-                                polgAge = 5.46;
-                                polgHeight = -0.029;
+                                heightCoef = 5.46;
+                                ageCoef = -0.029;
                                 polgConst = -0.47;
                                 polgRsd = 2.81;
                                 polgSDev = 1.71;
                                 break;
                             case SpirometryParameter.Fef50:
-                                polgAge = 3.79;
-                                polgHeight = -0.031;
+                                heightCoef = 3.79;
+                                ageCoef = -0.031;
                                 polgConst = -0.35;
                                 polgRsd = 2.17;
                                 polgSDev = 1.32;
                                 break;
                             case SpirometryParameter.Fef75:
-                                polgAge = 2.61;
-                                polgHeight = -0.026;
+                                heightCoef = 2.61;
+                                ageCoef = -0.026;
                                 polgConst = -1.34;
                                 polgRsd = 1.28;
                                 polgSDev = 0.78;
@@ -174,8 +174,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             case SpirometryParameter.Vc:
                             case SpirometryParameter.Evc:
                             case SpirometryParameter.Ivc:
-                                polgAge = 6.10;
-                                polgHeight = -0.028;
+                                heightCoef = 6.10;
+                                ageCoef = -0.028;
                                 polgConst = -4.65;
                                 polgRsd = 0.92;
                                 polgSDev = 0.56;
@@ -192,57 +192,57 @@ namespace LorveTor.Business.Spirometry.NormalValues
                         switch (index)
                         {
                             case SpirometryParameter.Fvc:
-                                polgAge = 4.43;
-                                polgHeight = -0.026;
+                                heightCoef = 4.43;
+                                ageCoef = -0.026;
                                 polgConst = -2.89;
                                 polgRsd = 0.71;
                                 polgSDev = 0.43;
                                 break;
                             case SpirometryParameter.Fev1:
-                                polgAge = 3.95;
-                                polgHeight = -0.025;
+                                heightCoef = 3.95;
+                                ageCoef = -0.025;
                                 polgConst = -2.60;
                                 polgRsd = 0.62;
                                 polgSDev = 0.38;
                                 break;
                             case SpirometryParameter.Fev1Fvc:
-                                polgAge = 0.0;
-                                polgHeight = -0.19;
+                                heightCoef = 0.0;
+                                ageCoef = -0.19;
                                 polgConst = 89.10;
                                 polgRsd = 10.7;
                                 polgSDev = 6.51;
                                 break;
                             case SpirometryParameter.Fef2575:
-                                polgAge = 1.25;
-                                polgHeight = -0.034;
+                                heightCoef = 1.25;
+                                ageCoef = -0.034;
                                 polgConst = 2.92;
                                 polgRsd = 1.40;
                                 polgSDev = 0.85;
                                 break;
                             case SpirometryParameter.Pef:
-                                polgAge = 5.50;
-                                polgHeight = -0.030;
+                                heightCoef = 5.50;
+                                ageCoef = -0.030;
                                 polgConst = -1.11;
                                 polgRsd = 1.48;
                                 polgSDev = 0.90;
                                 break;
                             case SpirometryParameter.Fef25:
-                                polgAge = 3.22;
-                                polgHeight = -0.025;
+                                heightCoef = 3.22;
+                                ageCoef = -0.025;
                                 polgConst = 1.60;
                                 polgRsd = 2.22;
                                 polgSDev = 1.35;
                                 break;
                             case SpirometryParameter.Fef50:
-                                polgAge = 2.45;
-                                polgHeight = -0.025;
+                                heightCoef = 2.45;
+                                ageCoef = -0.025;
                                 polgConst = 1.16;
                                 polgRsd = 1.81;
                                 polgSDev = 1.10;
                                 break;
                             case SpirometryParameter.Fef75:
-                                polgAge = 1.05;
-                                polgHeight = -0.025;
+                                heightCoef = 1.05;
+                                ageCoef = -0.025;
                                 polgConst = 1.11;
                                 polgRsd = 1.13;
                                 polgSDev = 0.69;
@@ -250,8 +250,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             case SpirometryParameter.Vc:
                             case SpirometryParameter.Evc:
                             case SpirometryParameter.Ivc:
-                                polgAge = 4.66;
-                                polgHeight = -0.026;
+                                heightCoef = 4.66;
+                                ageCoef = -0.026;
                                 polgConst = -3.28;
                                 polgRsd = 0.69;
                                 polgSDev = 0.42;
@@ -271,10 +271,10 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 {
                     age = 25;
                 }
-                // The height is taken in cm and divided by 100 to get metres. The coefficient
-                // names are crossed: polgAge multiplies height and polgHeight multiplies age. For
-                // a female FVC at 180 cm and 40 years: 4.43*1.8 - 0.026*40 - 2.89 = 4.044.
-                polgVal = (polgAge * patient.Height / 100.0 + polgHeight * age + polgConst);
+                // The height is taken in cm and divided by 100 to get metres. heightCoef
+                // multiplies height and ageCoef multiplies age. For a female FVC at 180 cm and 40
+                // years: 4.43*1.8 - 0.026*40 - 2.89 = 4.044.
+                polgVal = (heightCoef * patient.Height / 100.0 + ageCoef * age + polgConst);
                 // The limits are symmetric, predicted value plus or minus polgRsd. In the example
                 // above that gives 4.044 ± 0.71, so 3.334 to 4.754, before the factor is applied.
                 double lowerLimit = polgVal - polgRsd;
