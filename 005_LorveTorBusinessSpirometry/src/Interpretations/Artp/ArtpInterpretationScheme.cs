@@ -39,43 +39,43 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
         public Interpretation CalculateInterpretationForStage(SpirometryExamination exam, int stage)
         {
             var result = new Interpretation(InterpretationSchemeType.Artp, InterpretationType.None, stage);
-            // Despite its name, this flag is true when age and height are inside the range of the
-            // chosen reference set; it stays false for a patient outside every age band.
-            var oorVital = false;
+            // This flag is true when age and height are inside the range of the chosen reference
+            // set; it stays false for a patient outside every age band.
+            var vitalsInRange = false;
 
             if (_patient.NormalValueSet == NormalValueSetType.Eccs)
             {
                 // Age and height are checked as a pair: an age outside both bands leaves the flag
                 // false whatever the height, so a 90-year-old under ECCS_1993 is out of range.
                 if (_patient.Age >= 18 && _patient.Age <= 85)
-                { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
+                { if (_patient.Height >= 130 && _patient.Height <= 200) vitalsInRange = true; }
                 else if (_patient.Age >= 5 && _patient.Age <= 17)
-                { if (_patient.Height >= 90 && _patient.Height <= 200) oorVital = true; }
+                { if (_patient.Height >= 90 && _patient.Height <= 200) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.EccsZapletal)
             {
                 if (_patient.Age >= 18 && _patient.Age <= 85)
-                { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
+                { if (_patient.Height >= 130 && _patient.Height <= 200) vitalsInRange = true; }
                 else if (_patient.Age >= 6 && _patient.Age <= 17)
-                { if (_patient.Height >= 115 && _patient.Height <= 180) oorVital = true; }
+                { if (_patient.Height >= 115 && _patient.Height <= 180) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.GliGlobal)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
-                { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
+                { if (_patient.Height >= 50 && _patient.Height <= 250) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.Gli)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
-                { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
+                { if (_patient.Height >= 50 && _patient.Height <= 250) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.Austrian)
             {
@@ -84,19 +84,19 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
                 if(_patient.Gender == Gender.Male)
                 {
                     if(_patient.Age >= 18 && _patient.Age <= 90)
-                    { if (_patient.Height >= 144 && _patient.Height <= 200) oorVital = true; }
+                    { if (_patient.Height >= 144 && _patient.Height <= 200) vitalsInRange = true; }
                     else if (_patient.Age >= 5 && _patient.Age <= 17)
-                    { if (_patient.Height >= 109 && _patient.Height <= 190) oorVital = true; }
+                    { if (_patient.Height >= 109 && _patient.Height <= 190) vitalsInRange = true; }
                 }
                 else if (_patient.Gender == Gender.Female)
                 {
                     if (_patient.Age >= 16 && _patient.Age <= 90)
-                    { if (_patient.Height >= 140 && _patient.Height <= 190) oorVital = true; }
+                    { if (_patient.Height >= 140 && _patient.Height <= 190) vitalsInRange = true; }
                     else if (_patient.Age >= 5 && _patient.Age <= 15)
-                    { if (_patient.Height >= 110 && _patient.Height <= 182) oorVital = true; }
+                    { if (_patient.Height >= 110 && _patient.Height <= 182) vitalsInRange = true; }
                 }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else
             {
@@ -202,35 +202,35 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
         /// </summary>
         private InterpretationType CalculateObstructionLevel(double fev1Value, NormalValue predFev1)
         {
-            double lln;
+            double zScore;
 
             switch (predFev1.FORM)
             {
                 case "LIN":
-                    lln = (fev1Value - predFev1.Value) / predFev1.SD;
+                    zScore = (fev1Value - predFev1.Value) / predFev1.SD;
                     break;
                 case "SQRT":
-                    lln = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
                     break;
                 case "LN":
-                    lln = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
                     break;
                 case "GLI":
                     // GLI uses the LMS form ((x/M)^L - 1) / (L*S); an L of zero makes this divide
                     // by zero.
-                    lln = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
+                    zScore = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
                     break;
                 default:
-                    lln = 0;
+                    zScore = 0;
                     break;
             }
 
             // The bands are inclusive at their upper ends: -2 is stage 1, and anything below -4 is
             // stage 5.
-            if (lln >= -2)      return InterpretationType.ArtpStage1MildObstruction;
-            if (lln >= -2.5)    return InterpretationType.ArtpStage2ModerateObstruction;
-            if (lln >= -3)      return InterpretationType.ArtpStage3ModeratelySevereObstruction;
-            if (lln >= -4)      return InterpretationType.ArtpStage4SevereObstruction;
+            if (zScore >= -2)      return InterpretationType.ArtpStage1MildObstruction;
+            if (zScore >= -2.5)    return InterpretationType.ArtpStage2ModerateObstruction;
+            if (zScore >= -3)      return InterpretationType.ArtpStage3ModeratelySevereObstruction;
+            if (zScore >= -4)      return InterpretationType.ArtpStage4SevereObstruction;
             return InterpretationType.ArtpStage5VerySevereObstruction;
         }
 
@@ -239,31 +239,31 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
         /// </summary>
         private InterpretationType CalculateRestrictionLevel(double fev1Value, NormalValue predFev1)
         {
-            double lln;
+            double zScore;
 
             switch (predFev1.FORM)
             {
                 case "LIN":
-                    lln = (fev1Value - predFev1.Value) / predFev1.SD;
+                    zScore = (fev1Value - predFev1.Value) / predFev1.SD;
                     break;
                 case "SQRT":
-                    lln = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
                     break;
                 case "LN":
-                    lln = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
                     break;
                 case "GLI":
-                    lln = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
+                    zScore = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
                     break;
                 default:
-                    lln = 0;
+                    zScore = 0;
                     break;
             }
 
-            if (lln >= -2)      return InterpretationType.ArtpStage1MildRestriction;
-            if (lln >= -2.5)    return InterpretationType.ArtpStage2ModerateRestriction;
-            if (lln >= -3)      return InterpretationType.ArtpStage3ModeratelySevereRestriction;
-            if (lln >= -4)      return InterpretationType.ArtpStage4SevereRestriction;
+            if (zScore >= -2)      return InterpretationType.ArtpStage1MildRestriction;
+            if (zScore >= -2.5)    return InterpretationType.ArtpStage2ModerateRestriction;
+            if (zScore >= -3)      return InterpretationType.ArtpStage3ModeratelySevereRestriction;
+            if (zScore >= -4)      return InterpretationType.ArtpStage4SevereRestriction;
             return InterpretationType.ArtpStage5VerySevereRestriction;
         }
 
@@ -272,31 +272,31 @@ namespace LorveTor.Business.Spirometry.Interpretations.Artp
         /// </summary>
         private InterpretationType CalculateObstructionRestrictionLevel(double fev1Value, NormalValue predFev1)
         {
-            double lln;
+            double zScore;
 
             switch (predFev1.FORM)
             {
                 case "LIN":
-                    lln = (fev1Value - predFev1.Value) / predFev1.SD;
+                    zScore = (fev1Value - predFev1.Value) / predFev1.SD;
                     break;
                 case "SQRT":
-                    lln = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
                     break;
                 case "LN":
-                    lln = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
                     break;
                 case "GLI":
-                    lln = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
+                    zScore = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
                     break;
                 default:
-                    lln = 0;
+                    zScore = 0;
                     break;
             }
 
-            if (lln >= -2)      return InterpretationType.ArtpStage1MildObstructionRestriction;
-            if (lln >= -2.5)    return InterpretationType.ArtpStage2ModerateObstructionRestriction;
-            if (lln >= -3)      return InterpretationType.ArtpStage3ModeratelySevereObstructionRestriction;
-            if (lln >= -4)      return InterpretationType.ArtpStage4SevereObstructionRestriction;
+            if (zScore >= -2)      return InterpretationType.ArtpStage1MildObstructionRestriction;
+            if (zScore >= -2.5)    return InterpretationType.ArtpStage2ModerateObstructionRestriction;
+            if (zScore >= -3)      return InterpretationType.ArtpStage3ModeratelySevereObstructionRestriction;
+            if (zScore >= -4)      return InterpretationType.ArtpStage4SevereObstructionRestriction;
             return InterpretationType.ArtpStage5VerySevereObstructionRestriction;
         }
     }

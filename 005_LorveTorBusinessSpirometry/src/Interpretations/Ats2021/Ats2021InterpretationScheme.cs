@@ -37,58 +37,58 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
         public Interpretation CalculateInterpretationForStage(SpirometryExamination exam, int stage)
         {
             var result = new Interpretation(InterpretationSchemeType.Ats2021, InterpretationType.None, stage);
-            var oorVital = false;
+            var vitalsInRange = false;
 
             if (_patient.NormalValueSet == NormalValueSetType.Eccs)
             {
                 if (_patient.Age >= 18 && _patient.Age <= 85)
-                { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
+                { if (_patient.Height >= 130 && _patient.Height <= 200) vitalsInRange = true; }
                 else if (_patient.Age >= 5 && _patient.Age <= 17)
-                { if (_patient.Height >= 90 && _patient.Height <= 200) oorVital = true; }
+                { if (_patient.Height >= 90 && _patient.Height <= 200) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.EccsZapletal)
             {
                 if (_patient.Age >= 18 && _patient.Age <= 85)
-                { if (_patient.Height >= 130 && _patient.Height <= 200) oorVital = true; }
+                { if (_patient.Height >= 130 && _patient.Height <= 200) vitalsInRange = true; }
                 else if (_patient.Age >= 6 && _patient.Age <= 17)
-                { if (_patient.Height >= 115 && _patient.Height <= 180) oorVital = true; }
+                { if (_patient.Height >= 115 && _patient.Height <= 180) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.GliGlobal)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
-                { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
+                { if (_patient.Height >= 50 && _patient.Height <= 250) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.Gli)
             {
                 if (_patient.Age >= 5 && _patient.Age <= 95)
-                { if (_patient.Height >= 50 && _patient.Height <= 250) oorVital = true; }
+                { if (_patient.Height >= 50 && _patient.Height <= 250) vitalsInRange = true; }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else if (_patient.NormalValueSet == NormalValueSetType.Austrian)
             {
                 if (_patient.Gender == Gender.Male)
                 {
                     if (_patient.Age >= 18 && _patient.Age <= 90)
-                    { if (_patient.Height >= 144 && _patient.Height <= 200) oorVital = true; }
+                    { if (_patient.Height >= 144 && _patient.Height <= 200) vitalsInRange = true; }
                     else if (_patient.Age >= 5 && _patient.Age <= 17)
-                    { if (_patient.Height >= 109 && _patient.Height <= 190) oorVital = true; }
+                    { if (_patient.Height >= 109 && _patient.Height <= 190) vitalsInRange = true; }
                 }
                 else if (_patient.Gender == Gender.Female)
                 {
                     if (_patient.Age >= 16 && _patient.Age <= 90)
-                    { if (_patient.Height >= 140 && _patient.Height <= 190) oorVital = true; }
+                    { if (_patient.Height >= 140 && _patient.Height <= 190) vitalsInRange = true; }
                     else if (_patient.Age >= 5 && _patient.Age <= 15)
-                    { if (_patient.Height >= 110 && _patient.Height <= 182) oorVital = true; }
+                    { if (_patient.Height >= 110 && _patient.Height <= 182) vitalsInRange = true; }
                 }
 
-                if (!oorVital) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
+                if (!vitalsInRange) { result.Value = InterpretationType.VitalStatisticsOutOfRange; return result; }
             }
             else
             {
@@ -163,29 +163,29 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
         /// </summary>
         private InterpretationType CalculateObstructionLevel(double fev1Value, NormalValue predFev1)
         {
-            double lln;
+            double zScore;
 
             switch (predFev1.FORM)
             {
                 case "LIN":
-                    lln = (fev1Value - predFev1.Value) / predFev1.SD;
+                    zScore = (fev1Value - predFev1.Value) / predFev1.SD;
                     break;
                 case "SQRT":
-                    lln = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
                     break;
                 case "LN":
-                    lln = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
                     break;
                 case "GLI":
-                    lln = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
+                    zScore = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
                     break;
                 default:
-                    lln = 0;
+                    zScore = 0;
                     break;
             }
 
-            if (lln >= -2.5) return InterpretationType.MildObstruction;
-            if (lln >= -4.0) return InterpretationType.ModerateObstruction;
+            if (zScore >= -2.5) return InterpretationType.MildObstruction;
+            if (zScore >= -4.0) return InterpretationType.ModerateObstruction;
             return InterpretationType.SevereObstruction;
         }
 
@@ -194,29 +194,29 @@ namespace LorveTor.Business.Spirometry.Interpretations.Ats2021
         /// </summary>
         private InterpretationType CalculateRestrictionLevel(double fev1Value, NormalValue predFev1)
         {
-            double lln;
+            double zScore;
 
             switch (predFev1.FORM)
             {
                 case "LIN":
-                    lln = (fev1Value - predFev1.Value) / predFev1.SD;
+                    zScore = (fev1Value - predFev1.Value) / predFev1.SD;
                     break;
                 case "SQRT":
-                    lln = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Sqrt(fev1Value) - System.Math.Sqrt(predFev1.Value)) / predFev1.SD;
                     break;
                 case "LN":
-                    lln = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
+                    zScore = (System.Math.Log(fev1Value) - System.Math.Log(predFev1.Value)) / predFev1.SD;
                     break;
                 case "GLI":
-                    lln = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
+                    zScore = (System.Math.Pow(fev1Value/predFev1.M,predFev1.L) - 1) / (predFev1.L * predFev1.S);
                     break;
                 default:
-                    lln = 0;
+                    zScore = 0;
                     break;
             }
 
-            if (lln >= -2.5) return InterpretationType.MildRestriction;
-            if (lln >= -4.0) return InterpretationType.ModerateRestriction;
+            if (zScore >= -2.5) return InterpretationType.MildRestriction;
+            if (zScore >= -4.0) return InterpretationType.ModerateRestriction;
             return InterpretationType.SevereRestriction;
         }
     }
