@@ -155,13 +155,13 @@ namespace LorveTor.Business.Spirometry.Interpretations.Nice2010
             if (fvc.Value > vcv)
                 vcv = fvc.Value;
 
-            // This is FEV1 as a percentage of vital capacity, not of predicted FEV1. Example: FEV1
-            // 2.1 L / VC 3.5 L gives 60, which counts as obstruction.
-            double fev1PredP = 100.0 * (fev1v / vcv);
+            // FEV1 as a percentage of vital capacity. Example: FEV1 2.1 L / VC 3.5 L gives 60,
+            // which counts as obstruction.
+            double fev1VcPercent = 100.0 * (fev1v / vcv);
 
             // Obstruction is checked first, so a low VC is only reported as PossibleRestriction
             // when FEV1/VC is at least 70.
-            if (fev1PredP < 70)
+            if (fev1VcPercent < 70)
             {
                 // A VC under 80 % of predicted (for example under 3.2 L with 4.0 L predicted) adds
                 // restriction to the obstruction stage.
