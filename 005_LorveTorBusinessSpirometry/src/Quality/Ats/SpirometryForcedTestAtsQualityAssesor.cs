@@ -33,11 +33,11 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
                     return  false;
                 }
                 var isAtsGood = test.AtsQuality.HasFlag(AtsQualityFlags.GoodBlow);
-                var isShortBlowAsGood = test.AtsQuality.HasFlag(AtsQualityFlags.ForceGoodQuality);
+                var isForcedGood = test.AtsQuality.HasFlag(AtsQualityFlags.ForceGoodQuality);
 
 
                 // A good blow or one forced to good quality counts without checking FEV1 or FVC.
-                if(isAtsGood || isShortBlowAsGood)
+                if(isAtsGood || isForcedGood)
                 {
                     return true;
                 }
