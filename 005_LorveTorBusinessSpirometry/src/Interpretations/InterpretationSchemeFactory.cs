@@ -53,40 +53,40 @@ namespace LorveTor.Business.Spirometry.Interpretations
                     // FEV1, VC, then FEV1/FVC.
                     return new Ats2005InterpretationScheme(_examination, _patient, fvc, fev1, vc, fev1Fvc);
 
-                // Same lookups as Ats2005; the variable names differ only because switch sections
-                // share one scope.
+                // Same lookups as Ats2005; the variable names carry the scheme's name only because
+                // switch sections share one scope.
                 case InterpretationSchemeType.Ats2021:
-                    NormalValue vc2 = null, fvc2 = null, fev2 = null, fev2Fvc = null;
+                    NormalValue ats2021Vc = null, ats2021Fvc = null, ats2021Fev1 = null, ats2021Fev1Fvc = null;
                     if (_normalValueList != null)
                     {
-                        vc2 = _normalValueList.GetNormalValue(SpirometryParameter.Vc);
-                        fvc2 = _normalValueList.GetNormalValue(SpirometryParameter.Fvc);
-                        fev2 = _normalValueList.GetNormalValue(SpirometryParameter.Fev1);
-                        fev2Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                        ats2021Vc = _normalValueList.GetNormalValue(SpirometryParameter.Vc);
+                        ats2021Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fvc);
+                        ats2021Fev1 = _normalValueList.GetNormalValue(SpirometryParameter.Fev1);
+                        ats2021Fev1Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fev1Fvc);
                     }
-                    return new Ats2021InterpretationScheme(_examination, _patient, fvc2, fev2, vc2, fev2Fvc);
+                    return new Ats2021InterpretationScheme(_examination, _patient, ats2021Fvc, ats2021Fev1, ats2021Vc, ats2021Fev1Fvc);
 
                 case InterpretationSchemeType.Nice2010:
-                    NormalValue vc3 = null, fvc3 = null, fev3 = null, fev3Fvc = null;
+                    NormalValue nice2010Vc = null, nice2010Fvc = null, nice2010Fev1 = null, nice2010Fev1Fvc = null;
                     if (_normalValueList != null)
                     {
-                        vc3 = _normalValueList.GetNormalValue(SpirometryParameter.Vc);
-                        fvc3 = _normalValueList.GetNormalValue(SpirometryParameter.Fvc);
-                        fev3 = _normalValueList.GetNormalValue(SpirometryParameter.Fev1);
-                        fev3Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                        nice2010Vc = _normalValueList.GetNormalValue(SpirometryParameter.Vc);
+                        nice2010Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fvc);
+                        nice2010Fev1 = _normalValueList.GetNormalValue(SpirometryParameter.Fev1);
+                        nice2010Fev1Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fev1Fvc);
                     }
-                    return new Nice2010InterpretationScheme(_examination, _patient, fvc3, fev3, vc3, fev3Fvc);
+                    return new Nice2010InterpretationScheme(_examination, _patient, nice2010Fvc, nice2010Fev1, nice2010Vc, nice2010Fev1Fvc);
 
                 case InterpretationSchemeType.Artp:
-                    NormalValue vc4 = null, fvc4 = null, fev4 = null, fev4Fvc = null;
+                    NormalValue artpVc = null, artpFvc = null, artpFev1 = null, artpFev1Fvc = null;
                     if (_normalValueList != null)
                     {
-                        vc4 = _normalValueList.GetNormalValue(SpirometryParameter.Vc);
-                        fvc4 = _normalValueList.GetNormalValue(SpirometryParameter.Fvc);
-                        fev4 = _normalValueList.GetNormalValue(SpirometryParameter.Fev1);
-                        fev4Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                        artpVc = _normalValueList.GetNormalValue(SpirometryParameter.Vc);
+                        artpFvc = _normalValueList.GetNormalValue(SpirometryParameter.Fvc);
+                        artpFev1 = _normalValueList.GetNormalValue(SpirometryParameter.Fev1);
+                        artpFev1Fvc = _normalValueList.GetNormalValue(SpirometryParameter.Fev1Fvc);
                     }
-                    return new ArtpInterpretationScheme(_examination, _patient, fvc4, fev4, vc4, fev4Fvc);
+                    return new ArtpInterpretationScheme(_examination, _patient, artpFvc, artpFev1, artpVc, artpFev1Fvc);
 
                 case InterpretationSchemeType.None:
                     // Needs no patient or reference values, because it never rates a test.
