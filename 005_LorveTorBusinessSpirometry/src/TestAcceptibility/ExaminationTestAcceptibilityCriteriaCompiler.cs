@@ -304,28 +304,28 @@ namespace LorveTor.Business.Spirometry.TestAcceptibility
         }
         else
         {
-          // Despite the names, both are a tenth of the best value, e.g. best FEV1 1.2 gives 0.12,
-          // which then replaces the 0.1 limit for A and B.
-          var bestPercentage5 = (bestFev1 / 10);
-          var bestPercentage3 = (bestFvc / 10);
+          // Both are a tenth of the best value, e.g. best FEV1 1.2 gives 0.12, which then replaces
+          // the 0.1 limit for A and B.
+          var fev1TenPercent = (bestFev1 / 10);
+          var fvcTenPercent = (bestFvc / 10);
 
-          if (fev1AcceptableCount >= 3 && testVarFev1 <= Math.Max(0.1f, bestPercentage5))
+          if (fev1AcceptableCount >= 3 && testVarFev1 <= Math.Max(0.1f, fev1TenPercent))
           {
             examination.Fev1Grade[stage] = 'A';
           }
-          else if (fev1AcceptableCount == 2 && testVarFev1 <= Math.Max(0.1f, bestPercentage5))
+          else if (fev1AcceptableCount == 2 && testVarFev1 <= Math.Max(0.1f, fev1TenPercent))
           {
             examination.Fev1Grade[stage] = 'B';
           }
-          else if (fev1AcceptableCount >= 2 && testVarFev1 <= Math.Max(0.15f, bestPercentage5))
+          else if (fev1AcceptableCount >= 2 && testVarFev1 <= Math.Max(0.15f, fev1TenPercent))
           {
             examination.Fev1Grade[stage] = 'C';
           }
-          else if (fev1AcceptableCount >= 2 && testVarFev1 <= Math.Max(0.2f, bestPercentage5))
+          else if (fev1AcceptableCount >= 2 && testVarFev1 <= Math.Max(0.2f, fev1TenPercent))
           {
             examination.Fev1Grade[stage] = 'D';
           }
-          else if ((fev1AcceptableCount >= 2 && testVarFev1 > Math.Max(0.2f, bestPercentage5)) ||
+          else if ((fev1AcceptableCount >= 2 && testVarFev1 > Math.Max(0.2f, fev1TenPercent)) ||
                    fev1AcceptableCount == 1)
           {
             examination.Fev1Grade[stage] = 'E';
@@ -339,23 +339,23 @@ namespace LorveTor.Business.Spirometry.TestAcceptibility
             examination.Fev1Grade[stage] = 'F';
           }
 
-          if (fvcAcceptableCount >= 3 && testVarFvc <= Math.Max(0.1f, bestPercentage3))
+          if (fvcAcceptableCount >= 3 && testVarFvc <= Math.Max(0.1f, fvcTenPercent))
           {
             examination.FvcGrade[stage] = 'A';
           }
-          else if (fvcAcceptableCount == 2 && testVarFvc <= Math.Max(0.1f, bestPercentage3))
+          else if (fvcAcceptableCount == 2 && testVarFvc <= Math.Max(0.1f, fvcTenPercent))
           {
             examination.FvcGrade[stage] = 'B';
           }
-          else if (fvcAcceptableCount >= 2 && testVarFvc <= Math.Max(0.15f, bestPercentage3))
+          else if (fvcAcceptableCount >= 2 && testVarFvc <= Math.Max(0.15f, fvcTenPercent))
           {
             examination.FvcGrade[stage] = 'C';
           }
-          else if (fvcAcceptableCount >= 2 && testVarFvc <= Math.Max(0.2f, bestPercentage3))
+          else if (fvcAcceptableCount >= 2 && testVarFvc <= Math.Max(0.2f, fvcTenPercent))
           {
             examination.FvcGrade[stage] = 'D';
           }
-          else if ((fvcAcceptableCount >= 2 && testVarFvc > Math.Max(0.2f, bestPercentage3)) ||
+          else if ((fvcAcceptableCount >= 2 && testVarFvc > Math.Max(0.2f, fvcTenPercent)) ||
                    fvcAcceptableCount == 1)
           {
             examination.FvcGrade[stage] = 'E';
