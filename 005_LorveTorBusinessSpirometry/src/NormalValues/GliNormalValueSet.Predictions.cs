@@ -22,12 +22,12 @@ namespace LorveTor.Business.Spirometry.NormalValues
             // Stays Fvc unless a vital-capacity parameter is mapped onto an FVC equation below, so
             // the result can still be labelled with the parameter that was asked for.
             SpirometryParameter vcParam = SpirometryParameter.Fvc;
-            string bgen;
+            string genderCode;
             double thisage, afram, neasia, seasia, othmix;
             
             double normal, llimit, ulimit, sdev;
             double x, sl, l, m, s;
-            double k, k2, k3, k4, iagr;
+            double k, k2, k3, k4, predictedPef;
             int n;
             DataSet gliData;
 
@@ -56,7 +56,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             if (patient.Height > 200) return null;
                             if (patient.Height < 130) return null;
                             //PEF >= 20 years
-                            k = 0; k2 = 0; k3 = 0; k4 = 0; sl = 0; iagr = 0;
+                            k = 0; k2 = 0; k3 = 0; k4 = 0; sl = 0; predictedPef = 0;
                             switch (patient.Gender)
                             {
                                 case Gender.Male:
@@ -68,10 +68,10 @@ namespace LorveTor.Business.Spirometry.NormalValues
                             }
                             // Height is in centimetres and is turned into metres here; for a 180
                             // cm male aged 40, 6.14 * 1.80 - 0.043 * 40 + 0.15 = 9.48.
-                            iagr = k * patient.Height / 100 + k2 * patient.Age + k3;
+                            predictedPef = k * patient.Height / 100 + k2 * patient.Age + k3;
                             // The limits are the predicted value plus or minus the fixed k4
                             // spread, and sl is passed on as the standard deviation.
-                            return CreateNormalValue(index, patient, iagr, iagr - k4, iagr + k4, sl, "LIN");
+                            return CreateNormalValue(index, patient, predictedPef, predictedPef - k4, predictedPef + k4, sl, "LIN");
                         }
                         //PEF < 20
                         if (patient.Height < 90) return null;
@@ -105,8 +105,8 @@ namespace LorveTor.Business.Spirometry.NormalValues
             if (patient.Gender == Gender.Unspecified) return null;
             // The sex code is used as a filter value on the GLI_Test table, so it has to match the
             // gender values stored there.
-            bgen = "F";
-            if (patient.Gender == Gender.Male) bgen = "M";
+            genderCode = "F";
+            if (patient.Gender == Gender.Male) genderCode = "M";
 
             thisage = patient.Age;
             // Age is rounded to two decimals before the lookup, so the interpolation runs between
@@ -182,7 +182,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
 
             // A test row is picked by sex and by the parameter name, compared without regard to
             // case; if no row matches, the method returns null.
-            foreach (DataRow testRow in gliData.Tables["GLI_Test"].Select("gender='" + bgen + "'"))
+            foreach (DataRow testRow in gliData.Tables["GLI_Test"].Select("gender='" + genderCode + "'"))
             {
                 //testID, value
                 if (testRow.ItemArray[1].ToString().ToUpper() == index.ToString().ToUpper())
