@@ -23,9 +23,9 @@ namespace LorveTor.Business.Spirometry.Quality.Ats
       if (FIVC == null)
         return false;
       // Flags when FIVC is below 90% of FVC, e.g. FVC 3.0 flags any FIVC under 2.7.
-      var FVC = test.GetMeasurement(SpirometryParameter.Fvc).Value * 0.9;
+      var fvcThreshold = test.GetMeasurement(SpirometryParameter.Fvc).Value * 0.9;
 
-      if (FIVC.Value < FVC)
+      if (FIVC.Value < fvcThreshold)
       {
         return true;
       }
