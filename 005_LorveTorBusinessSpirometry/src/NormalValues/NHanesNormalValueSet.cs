@@ -13,10 +13,10 @@ namespace LorveTor.Business.Spirometry.NormalValues
             if (patient.Gender == Gender.Unspecified) return null;
 
             // invoke linear calculation
-            double temp1 = 0;
-            double temp2 = 0;
-            double temp3 = 0;
-            double temp4 = 0;
+            double intercept = 0;
+            double ageCoef = 0;
+            double ageSquaredCoef = 0;
+            double heightSquaredCoef = 0;
             // The coefficient sets are chosen by sex, then ethnic origin, then an age cut-off, and
             // every ethnic origin other than the two named ones uses the default branch.
             switch (patient.Gender)
@@ -31,34 +31,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = -0.70480;
-                                        temp2 = -0.05711;
-                                        temp3 = 0.004316;
-                                        temp4 = 0.000131940;
+                                        intercept = -0.70480;
+                                        ageCoef = -0.05711;
+                                        ageSquaredCoef = 0.004316;
+                                        heightSquaredCoef = 0.000131940;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.55250;
-                                        temp2 = -0.14107;
-                                        temp3 = 0.007241;
-                                        temp4 = 0.000164290;
+                                        intercept = -0.55250;
+                                        ageCoef = -0.14107;
+                                        ageSquaredCoef = 0.007241;
+                                        heightSquaredCoef = 0.000164290;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.49710;
-                                        temp2 = -0.15497;
-                                        temp3 = 0.007701;
-                                        temp4 = 0.000166430;
+                                        intercept = -0.49710;
+                                        ageCoef = -0.15497;
+                                        ageSquaredCoef = 0.007701;
+                                        heightSquaredCoef = 0.000166430;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = -0.26840;
-                                        temp2 = -0.28016;
-                                        temp3 = 0.018202;
-                                        temp4 = 0.000273330;
+                                        intercept = -0.26840;
+                                        ageCoef = -0.28016;
+                                        ageSquaredCoef = 0.018202;
+                                        heightSquaredCoef = 0.000273330;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = -1.16270;
-                                        temp2 = 0.12314;
-                                        temp3 = 0;
-                                        temp4 = 0.000104610;
+                                        intercept = -1.16270;
+                                        ageCoef = 0.12314;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000104610;
                                         break;
                                     default:
                                         return null;
@@ -69,34 +69,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:                                        
-                                        temp1 = 0.34110;
-                                        temp2 = -0.02309;
-                                        temp3 = 0;
-                                        temp4 = 0.000131940;
+                                        intercept = 0.34110;
+                                        ageCoef = -0.02309;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000131940;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.05470;
-                                        temp2 = -0.02114;
-                                        temp3 = 0;
-                                        temp4 = 0.000164290;
+                                        intercept = -0.05470;
+                                        ageCoef = -0.02114;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000164290;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.15170;
-                                        temp2 = -0.01821;
-                                        temp3 = 0;
-                                        temp4 = 0.000166430;
+                                        intercept = -0.15170;
+                                        ageCoef = -0.01821;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000166430;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = 2.22570;
-                                        temp2 = -0.04082;
-                                        temp3 = 0;
-                                        temp4 = 0.000273330;
+                                        intercept = 2.22570;
+                                        ageCoef = -0.04082;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000273330;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = 2.14770;
-                                        temp2 = -0.04238;
-                                        temp3 = 0;
-                                        temp4 = 0.000104610;
+                                        intercept = 2.14770;
+                                        ageCoef = -0.04238;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000104610;
                                         break;
                                     default:
                                         return null;
@@ -109,34 +109,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = -0.82180;
-                                        temp2 = -0.04248;
-                                        temp3 = 0.004291;
-                                        temp4 = 0.000151040;
+                                        intercept = -0.82180;
+                                        ageCoef = -0.04248;
+                                        ageSquaredCoef = 0.004291;
+                                        heightSquaredCoef = 0.000151040;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.66460;
-                                        temp2 = -0.11270;
-                                        temp3 = 0.007306;
-                                        temp4 = 0.000178400;
+                                        intercept = -0.66460;
+                                        ageCoef = -0.11270;
+                                        ageSquaredCoef = 0.007306;
+                                        heightSquaredCoef = 0.000178400;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.75710;
-                                        temp2 = -0.09520;
-                                        temp3 = 0.006619;
-                                        temp4 = 0.000178230;
+                                        intercept = -0.75710;
+                                        ageCoef = -0.09520;
+                                        ageSquaredCoef = 0.006619;
+                                        heightSquaredCoef = 0.000178230;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = -0.95370;
-                                        temp2 = -0.19602;
-                                        temp3 = 0.014497;
-                                        temp4 = 0.000302430;
+                                        intercept = -0.95370;
+                                        ageCoef = -0.19602;
+                                        ageSquaredCoef = 0.014497;
+                                        heightSquaredCoef = 0.000302430;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = -1.35920;
-                                        temp2 = 0.10529;
-                                        temp3 = 0;
-                                        temp4 = 0.000144730;
+                                        intercept = -1.35920;
+                                        ageCoef = 0.10529;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000144730;
                                         break;
                                     default:
                                         return null;
@@ -147,34 +147,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = 0.63060;
-                                        temp2 = -0.02928;
-                                        temp3 = 0;
-                                        temp4 = 0.000151040;
+                                        intercept = 0.63060;
+                                        ageCoef = -0.02928;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000151040;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = 0.57570;
-                                        temp2 = -0.02860;
-                                        temp3 = 0;
-                                        temp4 = 0.000178400;
+                                        intercept = 0.57570;
+                                        ageCoef = -0.02860;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000178400;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = 0.23760;
-                                        temp2 = -0.00891;
-                                        temp3 = -0.000182;
-                                        temp4 = 0.000178230;
+                                        intercept = 0.23760;
+                                        ageCoef = -0.00891;
+                                        ageSquaredCoef = -0.000182;
+                                        heightSquaredCoef = 0.000178230;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = 0.08700;
-                                        temp2 = 0.06580;
-                                        temp3 = -0.001195;
-                                        temp4 = 0.000302430;
+                                        intercept = 0.08700;
+                                        ageCoef = 0.06580;
+                                        ageSquaredCoef = -0.001195;
+                                        heightSquaredCoef = 0.000302430;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = 1.75030;
-                                        temp2 = -0.05018;
-                                        temp3 = 0;
-                                        temp4 = 0.000144730;
+                                        intercept = 1.75030;
+                                        ageCoef = -0.05018;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000144730;
                                         break;
                                     default:
                                         return null;
@@ -187,34 +187,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = -0.74530;
-                                        temp2 = -0.04106;
-                                        temp3 = 0.004477;
-                                        temp4 = 0.000140980;
+                                        intercept = -0.74530;
+                                        ageCoef = -0.04106;
+                                        ageSquaredCoef = 0.004477;
+                                        heightSquaredCoef = 0.000140980;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.31190;
-                                        temp2 = -0.18612;
-                                        temp3 = 0.009717;
-                                        temp4 = 0.000181880;
+                                        intercept = -0.31190;
+                                        ageCoef = -0.18612;
+                                        ageSquaredCoef = 0.009717;
+                                        heightSquaredCoef = 0.000181880;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.25840;
-                                        temp2 = -0.20415;
-                                        temp3 = 0.010133;
-                                        temp4 = 0.000186420;
+                                        intercept = -0.25840;
+                                        ageCoef = -0.20415;
+                                        ageSquaredCoef = 0.010133;
+                                        heightSquaredCoef = 0.000186420;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = -0.59620;
-                                        temp2 = -0.12357;
-                                        temp3 = 0.013135;
-                                        temp4 = 0.000249620;
+                                        intercept = -0.59620;
+                                        ageCoef = -0.12357;
+                                        ageSquaredCoef = 0.013135;
+                                        heightSquaredCoef = 0.000249620;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = -1.08630;
-                                        temp2 = 0.13939;
-                                        temp3 = 0;
-                                        temp4 = 0.000103450;
+                                        intercept = -1.08630;
+                                        ageCoef = 0.13939;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000103450;
                                         break;
                                     default:
                                         return null;
@@ -225,34 +225,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = 0.55360;
-                                        temp2 = -0.01303;
-                                        temp3 = -0.000172;
-                                        temp4 = 0.000140980;
+                                        intercept = 0.55360;
+                                        ageCoef = -0.01303;
+                                        ageSquaredCoef = -0.000172;
+                                        heightSquaredCoef = 0.000140980;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = 0.11020;
-                                        temp2 = -0.00842;
-                                        temp3 = -0.000223;
-                                        temp4 = 0.000181880;
+                                        intercept = 0.11020;
+                                        ageCoef = -0.00842;
+                                        ageSquaredCoef = -0.000223;
+                                        heightSquaredCoef = 0.000181880;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.19330;
-                                        temp2 = 0.00064;
-                                        temp3 = -0.000269;
-                                        temp4 = 0.000186420;
+                                        intercept = -0.19330;
+                                        ageCoef = 0.00064;
+                                        ageSquaredCoef = -0.000269;
+                                        heightSquaredCoef = 0.000186420;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = 1.05230;
-                                        temp2 = 0.08272;
-                                        temp3 = -0.001301;
-                                        temp4 = 0.000249620;
+                                        intercept = 1.05230;
+                                        ageCoef = 0.08272;
+                                        ageSquaredCoef = -0.001301;
+                                        heightSquaredCoef = 0.000249620;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = 2.70060;
-                                        temp2 = -0.04995;
-                                        temp3 = 0;
-                                        temp4 = 0.000103450;
+                                        intercept = 2.70060;
+                                        ageCoef = -0.04995;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000103450;
                                         break;
                                     default:
                                         return null;
@@ -271,34 +271,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = -0.96300;
-                                        temp2 = 0.05799;
-                                        temp3 = 0;
-                                        temp4 = 0.000108460;
+                                        intercept = -0.96300;
+                                        ageCoef = 0.05799;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000108460;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.63700;
-                                        temp2 = -0.04243;
-                                        temp3 = 0.003508;
-                                        temp4 = 0.000134970;
+                                        intercept = -0.63700;
+                                        ageCoef = -0.04243;
+                                        ageSquaredCoef = 0.003508;
+                                        heightSquaredCoef = 0.000134970;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.61660;
-                                        temp2 = -0.04687;
-                                        temp3 = 0.003602;
-                                        temp4 = 0.000136060;
+                                        intercept = -0.61660;
+                                        ageCoef = -0.04687;
+                                        ageSquaredCoef = 0.003602;
+                                        heightSquaredCoef = 0.000136060;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = -1.23980;
-                                        temp2 = 0.16375;
-                                        temp3 = 0;
-                                        temp4 = 0.000197460;
+                                        intercept = -1.23980;
+                                        ageCoef = 0.16375;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000197460;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = -2.53790;
-                                        temp2 = 0.43755;
-                                        temp3 = -0.012154;
-                                        temp4 = 0.000085720;
+                                        intercept = -2.53790;
+                                        ageCoef = 0.43755;
+                                        ageSquaredCoef = -0.012154;
+                                        heightSquaredCoef = 0.000085720;
                                         break;
                                     default:
                                         return null;
@@ -309,34 +309,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = 0.34330;
-                                        temp2 = -0.01283;
-                                        temp3 = -0.000097;
-                                        temp4 = 0.000108460;
+                                        intercept = 0.34330;
+                                        ageCoef = -0.01283;
+                                        ageSquaredCoef = -0.000097;
+                                        heightSquaredCoef = 0.000108460;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.19810;
-                                        temp2 = 0.00047;
-                                        temp3 = -0.000230;
-                                        temp4 = 0.000134970;
+                                        intercept = -0.19810;
+                                        ageCoef = 0.00047;
+                                        ageSquaredCoef = -0.000230;
+                                        heightSquaredCoef = 0.000134970;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.30390;
-                                        temp2 = 0.00536;
-                                        temp3 = -0.000265;
-                                        temp4 = 0.000136060;
+                                        intercept = -0.30390;
+                                        ageCoef = 0.00536;
+                                        ageSquaredCoef = -0.000265;
+                                        heightSquaredCoef = 0.000136060;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = 1.35970;
-                                        temp2 = 0.03458;
-                                        temp3 = -0.000847;
-                                        temp4 = 0.000197460;
+                                        intercept = 1.35970;
+                                        ageCoef = 0.03458;
+                                        ageSquaredCoef = -0.000847;
+                                        heightSquaredCoef = 0.000197460;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = 2.08280;
-                                        temp2 = -0.03793;
-                                        temp3 = 0;
-                                        temp4 = 0.000085720;
+                                        intercept = 2.08280;
+                                        ageCoef = -0.03793;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000085720;
                                         break;
                                     default:
                                         return null;
@@ -349,34 +349,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = -0.96410;
-                                        temp2 = -0.06490;
-                                        temp3 = 0;
-                                        temp4 = 0.000121540;
+                                        intercept = -0.96410;
+                                        ageCoef = -0.06490;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000121540;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -1.24100;
-                                        temp2 = 0.07625;
-                                        temp3 = 0;
-                                        temp4 = 0.000141060;
+                                        intercept = -1.24100;
+                                        ageCoef = 0.07625;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000141060;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -1.25070;
-                                        temp2 = 0.07501;
-                                        temp3 = 0;
-                                        temp4 = 0.000142460;
+                                        intercept = -1.25070;
+                                        ageCoef = 0.07501;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000142460;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = -3.25490;
-                                        temp2 = 0.47495;
-                                        temp3 = -0.013193;
-                                        temp4 = 0.000222030;
+                                        intercept = -3.25490;
+                                        ageCoef = 0.47495;
+                                        ageSquaredCoef = -0.013193;
+                                        heightSquaredCoef = 0.000222030;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = -2.18250;
-                                        temp2 = 0.42451;
-                                        temp3 = -0.012415;
-                                        temp4 = 0.000096100;
+                                        intercept = -2.18250;
+                                        ageCoef = 0.42451;
+                                        ageSquaredCoef = -0.012415;
+                                        heightSquaredCoef = 0.000096100;
                                         break;
                                     default:
                                         return null;
@@ -387,34 +387,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = 0.45290;
-                                        temp2 = -0.01178;
-                                        temp3 = -0.000113;
-                                        temp4 = 0.000121540;
+                                        intercept = 0.45290;
+                                        ageCoef = -0.01178;
+                                        ageSquaredCoef = -0.000113;
+                                        heightSquaredCoef = 0.000121540;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = 0.20330;
-                                        temp2 = 0.00020;
-                                        temp3 = -0.000232;
-                                        temp4 = 0.000141060;
+                                        intercept = 0.20330;
+                                        ageCoef = 0.00020;
+                                        ageSquaredCoef = -0.000232;
+                                        heightSquaredCoef = 0.000141060;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = 0.12100;
-                                        temp2 = 0.00307;
-                                        temp3 = -0.000237;
-                                        temp4 = 0.000142460;
+                                        intercept = 0.12100;
+                                        ageCoef = 0.00307;
+                                        ageSquaredCoef = -0.000237;
+                                        heightSquaredCoef = 0.000142460;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = 0.24010;
-                                        temp2 = 0.06174;
-                                        temp3 = -0.001023;
-                                        temp4 = 0.000222030;
+                                        intercept = 0.24010;
+                                        ageCoef = 0.06174;
+                                        ageSquaredCoef = -0.001023;
+                                        heightSquaredCoef = 0.000222030;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = 1.74560;
-                                        temp2 = -0.01195;
-                                        temp3 = -0.000291;
-                                        temp4 = 0.000096100;
+                                        intercept = 1.74560;
+                                        ageCoef = -0.01195;
+                                        ageSquaredCoef = -0.000291;
+                                        heightSquaredCoef = 0.000096100;
                                         break;
                                     default:
                                         return null;
@@ -427,34 +427,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = -0.87100;
-                                        temp2 = 0.06537;
-                                        temp3 = 0;
-                                        temp4 = 0.000114960;
+                                        intercept = -0.87100;
+                                        ageCoef = 0.06537;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000114960;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -1.19250;
-                                        temp2 = 0.06544;
-                                        temp3 = 0;
-                                        temp4 = 0.000143950;
+                                        intercept = -1.19250;
+                                        ageCoef = 0.06544;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000143950;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -1.20820;
-                                        temp2 = 0.05916;
-                                        temp3 = 0;
-                                        temp4 = 0.000148150;
+                                        intercept = -1.20820;
+                                        ageCoef = 0.05916;
+                                        ageSquaredCoef = 0;
+                                        heightSquaredCoef = 0.000148150;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = -3.61810;
-                                        temp2 = 0.60644;
-                                        temp3 = -0.016846;
-                                        temp4 = 0.000186230;
+                                        intercept = -3.61810;
+                                        ageCoef = 0.60644;
+                                        ageSquaredCoef = -0.016846;
+                                        heightSquaredCoef = 0.000186230;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = -2.52840;
-                                        temp2 = 0.52490;
-                                        temp3 = -0.015309;
-                                        temp4 = 0.000069820;
+                                        intercept = -2.52840;
+                                        ageCoef = 0.52490;
+                                        ageSquaredCoef = -0.015309;
+                                        heightSquaredCoef = 0.000069820;
                                         break;
                                     default:
                                         return null;
@@ -465,34 +465,34 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
-                                        temp1 = 0.43330;
-                                        temp2 = -0.00361;
-                                        temp3 = -0.000194;
-                                        temp4 = 0.000114960;
+                                        intercept = 0.43330;
+                                        ageCoef = -0.00361;
+                                        ageSquaredCoef = -0.000194;
+                                        heightSquaredCoef = 0.000114960;
                                         break;
                                     case SpirometryParameter.Fev6:
-                                        temp1 = -0.13730;
-                                        temp2 = 0.01317;
-                                        temp3 = -0.000352;
-                                        temp4 = 0.000143950;
+                                        intercept = -0.13730;
+                                        ageCoef = 0.01317;
+                                        ageSquaredCoef = -0.000352;
+                                        heightSquaredCoef = 0.000143950;
                                         break;
                                     case SpirometryParameter.Fvc:
-                                        temp1 = -0.35600;
-                                        temp2 = 0.01870;
-                                        temp3 = -0.000382;
-                                        temp4 = 0.000148150;
+                                        intercept = -0.35600;
+                                        ageCoef = 0.01870;
+                                        ageSquaredCoef = -0.000382;
+                                        heightSquaredCoef = 0.000148150;
                                         break;
                                     case SpirometryParameter.Pef:
-                                        temp1 = 0.92670;
-                                        temp2 = 0.06929;
-                                        temp3 = -0.001031;
-                                        temp4 = 0.000186230;
+                                        intercept = 0.92670;
+                                        ageCoef = 0.06929;
+                                        ageSquaredCoef = -0.001031;
+                                        heightSquaredCoef = 0.000186230;
                                         break;
                                     case SpirometryParameter.Fef2575:
-                                        temp1 = 2.36700;
-                                        temp2 = -0.01904;
-                                        temp3 = -0.000200;
-                                        temp4 = 0.000023020;
+                                        intercept = 2.36700;
+                                        ageCoef = -0.01904;
+                                        ageSquaredCoef = -0.000200;
+                                        heightSquaredCoef = 0.000023020;
                                         break;
                                     default:
                                         return null;
@@ -502,10 +502,10 @@ namespace LorveTor.Business.Spirometry.NormalValues
                     }
                     break;
             }
-            // Predicted value = temp1 + temp2 * age + temp3 * age² + temp4 * height², with height
-            // in centimetres; for FEV1 in an adult male in the default group, aged 40 and 175 cm:
-            // 0.5536 - 0.5212 - 0.2752 + 4.3175 = 4.07.
-            double result = temp1 + temp2 * patient.Age + temp3 * patient.Age * patient.Age + temp4 * patient.Height * patient.Height;
+            // Predicted value = intercept + ageCoef * age + ageSquaredCoef * age² +
+            // heightSquaredCoef * height², with height in centimetres; for FEV1 in an adult male in
+            // the default group, aged 40 and 175 cm: 0.5536 - 0.5212 - 0.2752 + 4.3175 = 4.07.
+            double result = intercept + ageCoef * patient.Age + ageSquaredCoef * patient.Age * patient.Age + heightSquaredCoef * patient.Height * patient.Height;
 
             // The limits and the standard deviation are passed as 0, so this set gives a predicted
             // value only.
