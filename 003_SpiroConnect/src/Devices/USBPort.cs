@@ -89,9 +89,6 @@ namespace SpiroConnect.Devices
 
 		public UsbPort(String name, ILogger logger)
 		{
-			int foo;
-			foo = name.Length;
-
 			myPort = new FTDI();
 			_logger = logger;
 		}
@@ -809,7 +806,7 @@ namespace SpiroConnect.Devices
 		// Ask the connected unit to disconnect
 		public void SendKillUnitPacket()
 		{
-			sendMessage(1, 0, new byte[] { 1 });
+			sendMessage((byte)DevicePacketType.PKT_KILL, 0, new byte[] { 1 });
 			_logger.Log("Kill Unit sent");
 		}
 
@@ -1624,9 +1621,9 @@ namespace SpiroConnect.Devices
 			// Every other type is passed on with no reply.
 			if (b == rxChecksum)
 			{
-				if ((rxType == 15) ||
-					(rxType == 5) ||
-					(rxType == 152))
+				if ((rxType == (byte)DevicePacketType.PKT_RESULTS) ||
+					(rxType == (byte)DevicePacketType.PKT_CAL_RESULTS) ||
+					(rxType == (byte)DevicePacketType.PKT_TABLET_UPLOAD))
 				{
 					sendACK();
 				}
@@ -1638,9 +1635,9 @@ namespace SpiroConnect.Devices
 			{
 				// On a bad checksum, types 15, 5 and 152 get a NACK. The parser returns to IDLE
 				// for every type.
-				if ((rxType == 15) ||
-					(rxType == 5) ||
-					(rxType == 152))
+				if ((rxType == (byte)DevicePacketType.PKT_RESULTS) ||
+					(rxType == (byte)DevicePacketType.PKT_CAL_RESULTS) ||
+					(rxType == (byte)DevicePacketType.PKT_TABLET_UPLOAD))
 				{
 					sendNACK();
 				}
