@@ -389,9 +389,10 @@ namespace SpiroConnect.Results
 
             if (spiroMeasurement != null)
             {
-                // Only positive values are shown, except for Id 55, which is shown at any value.
+                // Only positive values are shown, except for FivcMinusFvc, which is shown at any
+                // value.
                 // rawValue stays null when the value is hidden.
-                if (spiroMeasurement.Value > 0 || spiroMeasurement.Id == 55)
+                if (spiroMeasurement.Value > 0 || spiroMeasurement.Id == (uint)SpirometryParameter.FivcMinusFvc)
                 {
                     rawValue = spiroMeasurement.Value;
                     forcedValue = ConcatUnits(this.formatter.GetFormattedValue(parameter, spiroMeasurement.Value, formatProvider), unit);
@@ -418,10 +419,10 @@ namespace SpiroConnect.Results
 
             var testStageCurrentRatioOfChange = "-";
 
-            // From the second stage on, the value for Id 48 is hidden.
+            // From the second stage on, the LungAge value is hidden.
             if (testStage != 0)
             {
-                if (spiroMeasurement?.Id == 48)
+                if (spiroMeasurement?.Id == (uint)SpirometryParameter.LungAge)
                 {
                     forcedValue = "-";
                 }
@@ -461,18 +462,19 @@ namespace SpiroConnect.Results
             }
 
             // Base-stage comparisons need both the base-stage best and this stage's best, with
-            // positive values or Id 55.
+            // positive values or FivcMinusFvc.
             if (bestBaseStageForcedMeasurement != null && bestCurrentStageForcedMeasurement != null)
             {
-                if ((bestBaseStageForcedMeasurement.Value > 0.0 || bestBaseStageForcedMeasurement.Id == 55) && (bestCurrentStageForcedMeasurement.Value > 0.0 || bestBaseStageForcedMeasurement.Id == 55))
+                if ((bestBaseStageForcedMeasurement.Value > 0.0 || bestBaseStageForcedMeasurement.Id == (uint)SpirometryParameter.FivcMinusFvc) && (bestCurrentStageForcedMeasurement.Value > 0.0 || bestBaseStageForcedMeasurement.Id == (uint)SpirometryParameter.FivcMinusFvc))
                 {
                     // Stage 0 is the base stage, so it gets no comparison against itself.
                     if (testStage != 0)
                     {
                         testStageBaseResult = this.formatter.GetFormattedValue(parameter, bestBaseStageForcedMeasurement.Value, formatProvider);
 
-                        // Ids 32, 55 and 56 show the base result only, with no ratio or change.
-                        if (spiroMeasurement.Id != 32 && !(spiroMeasurement.Id == 56) && !(spiroMeasurement.Id == 55))
+                        // Ev, FivcMinusFvc and FvcMinusVc show the base result only, with no ratio or
+                        // change.
+                        if (spiroMeasurement.Id != (uint)SpirometryParameter.Ev && !(spiroMeasurement.Id == (uint)SpirometryParameter.FvcMinusVc) && !(spiroMeasurement.Id == (uint)SpirometryParameter.FivcMinusFvc))
                         {
                             var fvcStage0 = Convert.ToDouble(bestBaseStageForcedMeasurement.Value);
 
@@ -496,7 +498,7 @@ namespace SpiroConnect.Results
                                 testStageBaseVolumeOfChange = ConcatUnits(VolOfChange.ToString("f0"), this.rp.GetString("UnitsShortFormMilliLitres"));
                             }
 
-                            if (spiroMeasurement.Id == 0 || spiroMeasurement.Id == 1)
+                            if (spiroMeasurement.Id == (uint)SpirometryParameter.Fev1 || spiroMeasurement.Id == (uint)SpirometryParameter.Fvc)
                             {
                                 if (normalValue != null)
                                 {
@@ -519,7 +521,7 @@ namespace SpiroConnect.Results
                 {
                     if (spiroMeasurement.Value > 0.0)
                     {
-                        if (spiroMeasurement.Id == 1 || spiroMeasurement.Id == 0 || spiroMeasurement.Id == 2)
+                        if (spiroMeasurement.Id == (uint)SpirometryParameter.Fvc || spiroMeasurement.Id == (uint)SpirometryParameter.Fev1 || spiroMeasurement.Id == (uint)SpirometryParameter.Pef)
                         {
                             var bestCurrentStageForcedValue = Convert.ToDouble(bestCurrentStageForcedMeasurement.Value);
 
@@ -590,19 +592,19 @@ namespace SpiroConnect.Results
                 }
             }
 
-            // Stays "0" unless the best is positive or the Id is 55 or 56.
+            // Stays "0" unless the best is positive or the parameter is FivcMinusFvc or FvcMinusVc.
             var forcedValueCurrent = "0";
 
             if (bestCurrentStageForcedMeasurement != null && spiroMeasurement != null)
             {
-                if (bestCurrentStageForcedMeasurement.Value > 0.0 || spiroMeasurement.Id == 56 || spiroMeasurement.Id == 55)
+                if (bestCurrentStageForcedMeasurement.Value > 0.0 || spiroMeasurement.Id == (uint)SpirometryParameter.FvcMinusVc || spiroMeasurement.Id == (uint)SpirometryParameter.FivcMinusFvc)
                 {
                     forcedValueCurrent = this.formatter.GetFormattedValue(parameter, bestCurrentStageForcedMeasurement.Value, formatProvider);
 
-                    // For Id 56 the variability volume is this value in millilitres. The
+                    // For FvcMinusVc the variability volume is this value in millilitres. The
                     // previous-best block below overwrites it whenever a non-zero previous best
                     // exists, so the order of these blocks matters.
-                    if (spiroMeasurement.Id == 56)
+                    if (spiroMeasurement.Id == (uint)SpirometryParameter.FvcMinusVc)
                     {
                         var evValue = spiroMeasurement.Value * 1000;
                         testStageCurrentRatioOfChange = ConcatUnits(evValue.ToString("f0"), this.rp.GetString("UnitsShortFormMilliLitres"));
@@ -610,20 +612,20 @@ namespace SpiroConnect.Results
                 }
             }
 
-            // Variability against the previous best applies only to positive values with Ids 0, 1,
-            // 2 and 56, and needs a non-zero previous best. Id 2 is expressed in flow units, the
-            // others in millilitres.
+            // Variability against the previous best applies only to positive values of Fev1, Fvc,
+            // Pef and FvcMinusVc, and needs a non-zero previous best. Pef is expressed in flow
+            // units, the others in millilitres.
             if (previousBestCurrentStageForcedMeasurement != null && previousBestCurrentStageForcedMeasurement.Value != 0 && spiroMeasurement != null)
             {
                 if (spiroMeasurement.Value > 0.0)
                 {
-                    if (spiroMeasurement.Id == 1 || spiroMeasurement.Id == 0 || spiroMeasurement.Id == 2 || spiroMeasurement.Id == 56)
+                    if (spiroMeasurement.Id == (uint)SpirometryParameter.Fvc || spiroMeasurement.Id == (uint)SpirometryParameter.Fev1 || spiroMeasurement.Id == (uint)SpirometryParameter.Pef || spiroMeasurement.Id == (uint)SpirometryParameter.FvcMinusVc)
                     {
                         var fvc = Convert.ToDouble(previousBestCurrentStageForcedMeasurement.Value);
 
                         var maxChan = fvc;
 
-                        if (spiroMeasurement.Id != 2)
+                        if (spiroMeasurement.Id != (uint)SpirometryParameter.Pef)
                         {
                             maxChan = 1000 * (spiroMeasurement.Value - fvc);
 
@@ -652,40 +654,40 @@ namespace SpiroConnect.Results
                 }
             }
 
-            var hasReference = false;
-            var isReference = false;
-            var hasMostAcceptable = false;
-            var isMostAcceptable = false;
-            // The grade is 4 when there is no test and 0 for parameters other than Ids 0 and 1.
-            // For Ids 0 and 1 it is 2 when only usable and 1 when acceptable. Acceptable is
+            var fvcAcceptable = false;
+            var fvcUsable = false;
+            var fev1Acceptable = false;
+            var fev1Usable = false;
+            // The grade is 4 when there is no test and 0 for parameters other than Fev1 and Fvc.
+            // For Fev1 and Fvc it is 2 when only usable and 1 when acceptable. Acceptable is
             // checked second, so it wins when both are true; the grade stays 4 when neither is
             // true.
             uint quality = 4;
 
             if (test != null)
             {
-                hasReference = test.IsFvcAcceptable;
-                isReference = test.IsFvcUsable;
-                hasMostAcceptable = test.IsFev1Acceptable;
-                isMostAcceptable = test.IsFev1Usable;
-                if (spiroMeasurement?.Id == 1)
+                fvcAcceptable = test.IsFvcAcceptable;
+                fvcUsable = test.IsFvcUsable;
+                fev1Acceptable = test.IsFev1Acceptable;
+                fev1Usable = test.IsFev1Usable;
+                if (spiroMeasurement?.Id == (uint)SpirometryParameter.Fvc)
                 {
-                    if (isReference)
+                    if (fvcUsable)
                     {
                         quality = 2;
                     }
-                    if (hasReference)
+                    if (fvcAcceptable)
                     {
                         quality = 1;
                     }
                 }
-                else if (spiroMeasurement?.Id == 0)
+                else if (spiroMeasurement?.Id == (uint)SpirometryParameter.Fev1)
                 {
-                    if (isMostAcceptable)
+                    if (fev1Usable)
                     {
                         quality = 2;
                     }
-                    if (hasMostAcceptable)
+                    if (fev1Acceptable)
                     {
                         quality = 1;
                     }
@@ -757,7 +759,7 @@ namespace SpiroConnect.Results
 
         /// <summary>
         /// Builds rows for a relaxed test. Returns an empty list when the test or this stage's best
-        /// is null. Id 10 is never shown.
+        /// is null. Vc is never shown.
         /// </summary>
         public IList<DisplayMeasurement> Compile(SpirometryRelaxedTest test, SpirometryRelaxedTest bestBaseStageTest, SpirometryRelaxedTest bestCurrentStageTest, SpirometryRelaxedTest previousBestCurrentStageTest, IPatient patient, IFormatProvider formatProvider = null)
         {
@@ -772,7 +774,7 @@ namespace SpiroConnect.Results
             {
                 var spiroMeasurement = measurement as ISpirometryMeasurement;
 
-                if (spiroMeasurement != null && spiroMeasurement.Id != 10)
+                if (spiroMeasurement != null && spiroMeasurement.Id != (uint)SpirometryParameter.Vc)
                 {
                     var parameterInfo = ParameterProperties.GetInfo(spiroMeasurement.Parameter);
 
@@ -799,7 +801,7 @@ namespace SpiroConnect.Results
                     if (normal != null && bestCurrentStageTest != null)
                     {
                         var currentStage = bestCurrentStageTest.GetMeasurement(spiroMeasurement.Parameter);
-                        if (spiroMeasurement.Id == 31 || spiroMeasurement.Id == 30)
+                        if (spiroMeasurement.Id == (uint)SpirometryParameter.Ivc || spiroMeasurement.Id == (uint)SpirometryParameter.Evc)
                         {
                             currentStage = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                         }
@@ -826,7 +828,7 @@ namespace SpiroConnect.Results
                         if (unit == this.rp.GetString("UnitsShortFormLitres") || unit == this.rp.GetString("UnitsShortFormLps") || unit == this.rp.GetString("UnitsShortFormLpm"))
                         {
                             var currentStage = bestCurrentStageTest.GetMeasurement(spiroMeasurement.Parameter);
-                            if (spiroMeasurement.Id == 31 || spiroMeasurement.Id == 30)
+                            if (spiroMeasurement.Id == (uint)SpirometryParameter.Ivc || spiroMeasurement.Id == (uint)SpirometryParameter.Evc)
                             {
                                 currentStage = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                             }
@@ -848,7 +850,7 @@ namespace SpiroConnect.Results
                         var testStageBaseResultValue = bestBaseStageTest.GetMeasurement(spiroMeasurement.Parameter);
                         var testStageMeasurementValue = bestCurrentStageTest.GetMeasurement(spiroMeasurement.Parameter);
 
-                        if (spiroMeasurement.Id == 31 || spiroMeasurement.Id == 30)
+                        if (spiroMeasurement.Id == (uint)SpirometryParameter.Ivc || spiroMeasurement.Id == (uint)SpirometryParameter.Evc)
                         {
                             testStageMeasurementValue = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                         }
@@ -887,12 +889,12 @@ namespace SpiroConnect.Results
                         }
                     }
 
-                    var testStageCurrentVolumeDisplay = "-";
-                    var testStageCurrentRatioDisplay = "-";
+                    var percentOfThisStageBest = "-";
+                    var mlChangeFromThisStageBest = "-";
 
-                    // For Ids 30 and 31, this value is compared with this stage's IC. When the IC
+                    // For Evc and Ivc, this value is compared with this stage's IC. When the IC
                     // is 0, it falls back to IVC.
-                    if (spiroMeasurement.Id == 30 || spiroMeasurement.Id == 31)
+                    if (spiroMeasurement.Id == (uint)SpirometryParameter.Evc || spiroMeasurement.Id == (uint)SpirometryParameter.Ivc)
                     {
                         if (bestCurrentStageTest != null)
                         {
@@ -910,28 +912,28 @@ namespace SpiroConnect.Results
                                 var value = (val / bestCurrentStageVal) * 100 - 100;
                                 var volume = 1000 * (val - bestCurrentStageVal);
 
-                                testStageCurrentVolumeDisplay = ConcatUnits(value.ToString("f0"), this.rp.GetString("UnitsShortFormPercent"));
-                                testStageCurrentRatioDisplay = ConcatUnits(volume.ToString("f0"), this.rp.GetString("UnitsShortFormMilliLitres"));
+                                percentOfThisStageBest = ConcatUnits(value.ToString("f0"), this.rp.GetString("UnitsShortFormPercent"));
+                                mlChangeFromThisStageBest = ConcatUnits(volume.ToString("f0"), this.rp.GetString("UnitsShortFormMilliLitres"));
                             }
                         }
                         else
                         {
-                            testStageCurrentVolumeDisplay = "0";
-                            testStageCurrentRatioDisplay = "0";
+                            percentOfThisStageBest = "0";
+                            mlChangeFromThisStageBest = "0";
                         }
                     }
 
                     var forcedValueCurrentAbs = "0";
 
                     // The best value is shown only when both this value and the best are positive.
-                    // Ids 30 and 31 show the VC of the best instead.
+                    // Evc and Ivc show the VC of the best instead.
                     if (bestCurrentStageTest != null)
                     {
                         var bestCurrentMeasurement = bestCurrentStageTest.GetMeasurement(spiroMeasurement.Parameter);
 
                         if (bestCurrentMeasurement != null && spiroMeasurement != null && spiroMeasurement.Value > 0 && bestCurrentMeasurement.Value > 0)
                         {
-                            if (spiroMeasurement.Id == 30 || spiroMeasurement.Id == 31)
+                            if (spiroMeasurement.Id == (uint)SpirometryParameter.Evc || spiroMeasurement.Id == (uint)SpirometryParameter.Ivc)
                             {
                                 bestCurrentMeasurement = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
                                 forcedValueCurrentAbs = this.formatter.GetFormattedValue(SpirometryParameter.Vc, bestCurrentMeasurement.Value, formatProvider);
@@ -943,14 +945,14 @@ namespace SpiroConnect.Results
                         }
                     }
 
-                    var testStageCurrentRatioOfChangeAbs = "-";
-                    var testStageCurrentVolumeOfChangeAbs = "-";
+                    var variabilityVolume = "-";
+                    var variabilityPercent = "-";
 
-                    // Variability against the previous best is computed only for Ids 30 and 31,
+                    // Variability against the previous best is computed only for Evc and Ivc,
                     // using the previous best's VC. All other relaxed parameters keep "-".
                     if (previousBestCurrentStageTest != null && spiroMeasurement != null && spiroMeasurement.Value > 0)
                     {
-                        if (spiroMeasurement.Id == 30 || spiroMeasurement.Id == 31)
+                        if (spiroMeasurement.Id == (uint)SpirometryParameter.Evc || spiroMeasurement.Id == (uint)SpirometryParameter.Ivc)
                         {
                             var previous = previousBestCurrentStageTest.GetMeasurement(SpirometryParameter.Vc); //inspiratory capacity is always based on vc
 
@@ -962,13 +964,13 @@ namespace SpiroConnect.Results
                             {
                                 var bestCurrentChan = 1000 * (spiroMeasurement.Value - bestCurrentStageVal);
 
-                                testStageCurrentRatioOfChangeAbs = ConcatUnits(bestCurrentChan.ToString("f0"), this.rp.GetString("UnitsShortFormLitres"));
+                                variabilityVolume = ConcatUnits(bestCurrentChan.ToString("f0"), this.rp.GetString("UnitsShortFormLitres"));
 
                                 bestCurrentStageVal = Convert.ToDouble(previous.Value);
 
                                 bestCurrentStageVal = (spiroMeasurement.Value / bestCurrentStageVal) * 100 - 100;
 
-                                testStageCurrentVolumeOfChangeAbs = ConcatUnits(bestCurrentStageVal.ToString("f0"), this.rp.GetString("UnitsShortFormPercent"));
+                                variabilityPercent = ConcatUnits(bestCurrentStageVal.ToString("f0"), this.rp.GetString("UnitsShortFormPercent"));
                             }
                         }
 
@@ -991,12 +993,12 @@ namespace SpiroConnect.Results
                         PercentChangeFromBaseStageBest = testStageCurrentRatio,
                         MlChangeFromBaseStageBest = testStageBaseVolumeOfChange,
                         LowerLimit = predAbsLLN,
-                        PercentOfThisStageBest = testStageCurrentVolumeDisplay,
-                        MlChangeFromThisStageBest = testStageCurrentRatioDisplay,
+                        PercentOfThisStageBest = percentOfThisStageBest,
+                        MlChangeFromThisStageBest = mlChangeFromThisStageBest,
                         DisplayIndex = parameterInfo.DisplayIndex,
                         BestValue = forcedValueCurrentAbs,
-                        VariabilityVolume = testStageCurrentRatioOfChangeAbs,
-                        VariabilityPercent = testStageCurrentVolumeOfChangeAbs
+                        VariabilityVolume = variabilityVolume,
+                        VariabilityPercent = variabilityPercent
                     });
                 }
             }
