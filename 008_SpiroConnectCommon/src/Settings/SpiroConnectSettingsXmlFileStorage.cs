@@ -151,18 +151,18 @@ namespace SpiroConnect.Common.Settings
 			// and a tolerance percentage of 5.
 			settings.SpirometrySettings.CustomAcceptanceCriteriaSettings = new CustomCriteriaSettings
 			{
-				NumberOfTests = ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry/CustomAcceptanceCriteria", "NumberOfTests", ((ushort)3).ToString())),
-				Tolerance = uint.Parse(settingsFile.ReadSetting("Settings/Spirometry/CustomAcceptanceCriteria", "Tolerance", ((uint)150).ToString())),
-				TolerancePercentage = ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry/CustomAcceptanceCriteria", "TolerancePercentage", ((ushort)5).ToString())),
+				NumberOfTests = ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry/CustomAcceptanceCriteria", "NumberOfTests", CustomCriteriaSettings.DefaultNumberOfTests.ToString())),
+				Tolerance = uint.Parse(settingsFile.ReadSetting("Settings/Spirometry/CustomAcceptanceCriteria", "Tolerance", CustomCriteriaSettings.DefaultTolerance.ToString())),
+				TolerancePercentage = ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry/CustomAcceptanceCriteria", "TolerancePercentage", CustomCriteriaSettings.DefaultTolerancePercentage.ToString())),
 			};
 			settings.SpirometrySettings.NormalValueGraphDisplay = (NormalValueGraphDisplayType)Enum.Parse(typeof(NormalValueGraphDisplayType), settingsFile.ReadSetting("Settings/Spirometry", "NormalValueGraphDisplay", "Area"));
 			settings.SpirometrySettings.InterpretationSchemeType = (InterpretationSchemeType)Enum.Parse(typeof(InterpretationSchemeType), settingsFile.ReadSetting("Settings/Spirometry", "InterpretationScheme", "Ats2021"));
 			// The defaults are formatted with the invariant culture, giving plain digits such as
 			// "95" and "103". ushort.Parse throws on text that is negative or above 65535.
 			settings.SpirometrySettings.IncentiveTargetFirstTest
-				= ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry", "IncentiveTargetFirstTest", ((ushort)95).ToString(CultureInfo.InvariantCulture)));
+				= ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry", "IncentiveTargetFirstTest", SpirometrySettings.DefaultIncentiveTargetFirstTest.ToString(CultureInfo.InvariantCulture)));
 			settings.SpirometrySettings.IncentiveTargetSubsequentTests
-				= ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry", "IncentiveTargetSubsequentTests", ((ushort)103).ToString(CultureInfo.InvariantCulture)));
+				= ushort.Parse(settingsFile.ReadSetting("Settings/Spirometry", "IncentiveTargetSubsequentTests", SpirometrySettings.DefaultIncentiveTargetSubsequentTests.ToString(CultureInfo.InvariantCulture)));
 			// bool.Parse ignores case, so the "True" that bool.ToString writes and the lowercase
 			// literals used as defaults both parse.
 			settings.SpirometrySettings.AlwaysDisplayFevx = bool.Parse(settingsFile.ReadSetting("Settings/Spirometry", "AlwaysDisplayFEVx", "true"));
