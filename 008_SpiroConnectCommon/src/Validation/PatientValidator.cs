@@ -153,7 +153,7 @@ namespace SpiroConnect.Common.Validation
         {
             // When a patient number is required it must be 1 to 25 characters; a null number is
             // reported as missing.
-            return !IsPatientNumberRequired || CheckLength("PatientNumber", value, 1, 25);
+            return !IsPatientNumberRequired || CheckLength("PatientNumber", value, PatientConstants.PatientNumberMinLength, PatientConstants.PatientNumberMaxLength);
         }
 
         public bool ValidateDateOfBirth(DateTime value)
@@ -161,8 +161,8 @@ namespace SpiroConnect.Common.Validation
             // Accepts dates between 120 years and 1 year before today, inclusive. For example, on
             // 2 March 2024 the range is 2 March 1904 to 2 March 2023.
             DateTime now = DateTime.Today;
-            DateTime earliest = now.AddYears(-120);
-            DateTime latest = now.AddYears(-1);
+            DateTime earliest = now.AddYears(-PatientConstants.AgeMax);
+            DateTime latest = now.AddYears(-PatientConstants.AgeMin);
             return CheckRange("DOB", value, earliest, latest);
         }
 
@@ -170,12 +170,12 @@ namespace SpiroConnect.Common.Validation
         {
             // A null name passes, but an empty string also passes because the minimum length is
             // zero.
-            return CheckLength("FirstName", value, 0, 50, true);
+            return CheckLength("FirstName", value, 0, PatientConstants.FirstNameMaxLength, true);
         }
 
         public bool ValidateLastName(string value)
         {
-            return CheckLength("LastName", value, 0, 50, true);
+            return CheckLength("LastName", value, 0, PatientConstants.LastNameMaxLength, true);
         }
 
         public bool ValidateHeight(float value)
@@ -185,8 +185,8 @@ namespace SpiroConnect.Common.Validation
             // units.
             return CheckRange("Height",
                 UnitsConverter.ConvertHeightFromCm(value, _heightUnits),
-                UnitsConverter.ConvertHeightFromCm(20f, _heightUnits),
-                UnitsConverter.ConvertHeightFromCm(300f, _heightUnits),
+                UnitsConverter.ConvertHeightFromCm((float)PatientConstants.HeightCmMin, _heightUnits),
+                UnitsConverter.ConvertHeightFromCm((float)PatientConstants.HeightCmMax, _heightUnits),
                 "0"
             );
         }
@@ -196,8 +196,8 @@ namespace SpiroConnect.Common.Validation
             // The lower limit is 0 kg, inclusive, so a weight of zero passes.
             return CheckRange("Weight",
                 UnitsConverter.ConvertWeightFromKg(value, _weightUnits),
-                UnitsConverter.ConvertWeightFromKg(0f, _weightUnits),
-                UnitsConverter.ConvertWeightFromKg(900f, _weightUnits),
+                UnitsConverter.ConvertWeightFromKg((float)PatientConstants.WeightKgMin, _weightUnits),
+                UnitsConverter.ConvertWeightFromKg((float)PatientConstants.WeightKgMax, _weightUnits),
                 "0"
             );
         }
@@ -205,7 +205,7 @@ namespace SpiroConnect.Common.Validation
         public bool ValidateFactor(float value)
         {
             // The "0.#" format shows the range as "0.5-1.5".
-            return !IsFactorRequired || CheckRange("Factor", value, 0.5f, 1.5f, "0.#");
+            return !IsFactorRequired || CheckRange("Factor", value, PatientConstants.FactorMin, PatientConstants.FactorMax, "0.#");
         }
 
         private bool CheckRange(string name, DateTime value, DateTime low, DateTime high)
