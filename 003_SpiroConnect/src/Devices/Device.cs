@@ -100,7 +100,7 @@ namespace SpiroConnect.Devices
 		public string firmwareRevision = "";
 		public int sensorTemp = 25;
 		public string pcbserialNumber = "";
-		public int CalibValidity = -1;
+		public int CalibValidity = (int)SpiroConnect.Common.DataAccess.CalibValidity.Unknown;
 		public string serialNumber = "";
 		public string LastSN = "0";
 		public string assumedDongleMac = "0";
@@ -626,30 +626,25 @@ namespace SpiroConnect.Devices
 					lastCalibCheckDate = new DateTime(2000, 1, 1, 0, 0, 0);
 				}
 
-				// Older replies end before byte 58. In that case -1 marks the validity as unknown,
-				// as opposed to 0 for invalid.
+				// Older replies end before byte 58. In that case the validity is marked Unknown, as
+				// opposed to OutOfRange for invalid.
 				if (packetData.Length >= 59)
 				{
 					if (packetData.Data[58] == 1)
-						CalibValidity = 1;
+						CalibValidity = (int)SpiroConnect.Common.DataAccess.CalibValidity.Ok;
 					else
-						CalibValidity = 0;
+						CalibValidity = (int)SpiroConnect.Common.DataAccess.CalibValidity.OutOfRange;
 				}
 				else
 				{
-					CalibValidity = -1;
+					CalibValidity = (int)SpiroConnect.Common.DataAccess.CalibValidity.Unknown;
 				}
 
-				// The numeric format strings have no effect on string arguments, so union is just
-				// the four values joined with commas.
-				String union = String.Format("{0:0000000000000000}", serialNumber) + "," + String.Format("{0:000000000000}", pcbserialNumber) + "," +
-					String.Format("{0:000000000000}", donglemac) + "," + String.Format("{0:000000000000}", tabletmac);
 				// Only these description strings complete the connection. The GoSpiro string has
 				// trailing spaces that must match exactly, and it also needs the AllowGsDevice
 				// setting. Any other device stays in GET_INFO until the watchdog takes it offline.
 				if (description == "SpiroConnect" || (description == "GoSpiro     " && _settings.AllowGsDevice))
 				{
-					var useSerialComms = _settings.UseSerialComms;
 					CommsChannel.SendAlivePacket();
 					SetStateAndWaitForReply(State.ONLINE);
 					if (onConnected != null)
