@@ -370,7 +370,7 @@ namespace SpiroConnect
                 // division gives 10 and a tenth of the width is taken as the left margin.
                 // Subtracting it twice leaves the plotting width. For example, at width 500,
                 // initialPos is 50 and clientRight is 400.
-                double initialPos = clientRight / (10000 / AxisX.Margin);
+                double initialPos = clientRight / (Axis.MaximumDimension / AxisX.Margin);
                 //Remove before and after change to client
                 clientRight -= initialPos + initialPos;
 
@@ -747,9 +747,9 @@ namespace SpiroConnect
             region.X = x1;
             // GraphRectangle is in 0..10000 logical units, so it is scaled to the client height in
             // pixels.
-            region.Y = (int)(ClientRectangle.Height * (GraphRectangle.Top / 10000.0f)) + 1;
+            region.Y = (int)(ClientRectangle.Height * (GraphRectangle.Top / (float)Axis.MaximumDimension)) + 1;
             region.Width = x2 - x1;
-            region.Height = (int)(ClientRectangle.Height * (GraphRectangle.Height / 10000.0f));
+            region.Height = (int)(ClientRectangle.Height * (GraphRectangle.Height / (float)Axis.MaximumDimension));
 
             // Works in screen coordinates and is reversible: filling the same strip twice restores
             // the pixels. The drag highlight is erased by inverting it again, never by repainting
@@ -808,8 +808,8 @@ namespace SpiroConnect
             {
                 // Converts pixels to the 0..10000 logical space used for drawing. Y is flipped,
                 // because logical Y grows upwards.
-                int pointX = (int)((double)e.Location.X / ClientRectangle.Width * 10000);
-                int pointY = (int)(10000 - ((double)e.Location.Y / ClientRectangle.Height * 10000));
+                int pointX = (int)((double)e.Location.X / ClientRectangle.Width * Axis.MaximumDimension);
+                int pointY = (int)(Axis.MaximumDimension - ((double)e.Location.Y / ClientRectangle.Height * Axis.MaximumDimension));
                 double scaleX = AxisX.LogicalValueToScaledValue(pointX);
 
                 foreach (TrendWaveform waveform in Waveforms)
@@ -923,8 +923,8 @@ namespace SpiroConnect
         {
             base.OnMouseDoubleClick(e);
 
-            int pointX = (int)((double)e.Location.X / ClientRectangle.Width * 10000);
-            int pointY = (int)(10000 - ((double)e.Location.Y / ClientRectangle.Height * 10000));
+            int pointX = (int)((double)e.Location.X / ClientRectangle.Width * Axis.MaximumDimension);
+            int pointY = (int)(Axis.MaximumDimension - ((double)e.Location.Y / ClientRectangle.Height * Axis.MaximumDimension));
             double scaleX = AxisX.LogicalValueToScaledValue(pointX);
 
             foreach (TrendWaveform waveform in Waveforms)
