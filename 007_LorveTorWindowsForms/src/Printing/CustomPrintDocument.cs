@@ -286,17 +286,17 @@ namespace LorveTor.WindowsForms.Printing
                 // The space taken on each page by the title and the header, with 15 units of
                 // border above and below, is subtracted. This is done even when the table has no
                 // title or header.
-                int availableSpace = remainingSpace - (int)table.FontTitle.GetHeight(e.Graphics) - (int)(table.FontHeader.GetHeight(e.Graphics) + 15.0f + 15.0f);
+                int availableSpace = remainingSpace - (int)table.FontTitle.GetHeight(e.Graphics) - (int)(table.FontHeader.GetHeight(e.Graphics) + (float)PrintTable.vBorderHeader + (float)PrintTable.vBorderHeader);
                 // The row height matches PrintTable.CalculateSize: the font height plus 6 units of
                 // padding above and below.
-                int newRows = availableSpace / (int)(table.FontRow.GetHeight(e.Graphics) + 6.0f + 6.0f);
+                int newRows = availableSpace / (int)(table.FontRow.GetHeight(e.Graphics) + (float)PrintTable.vBorderRow + (float)PrintTable.vBorderRow);
                 // A fragment of 5 rows or fewer is not placed, and the table moves to the next
                 // page.
                 if (newRows > 5)
                 {
                     printItemList.Add(new PrintItem(this.totalPages, this.cursorLocationY, printDelegate, rowOffset, newRows));
                     rowOffset += newRows;
-                    calculatedHeight -= newRows * ((int)table.FontRow.GetHeight(e.Graphics) + 6 + 6);
+                    calculatedHeight -= newRows * ((int)table.FontRow.GetHeight(e.Graphics) + PrintTable.vBorderRow + PrintTable.vBorderRow);
                 }
                 this.totalPages++;
                 this.cursorLocationY = e.MarginBounds.Top + headerHeight;
@@ -836,7 +836,7 @@ namespace LorveTor.WindowsForms.Printing
         public int GetHeaderHeight(Graphics g)
         {
             if (this.headerHeightOverride == 0)
-                return (int)this.fontHeader.GetHeight(g) + 15 + 15; // Header borders
+                return (int)this.fontHeader.GetHeight(g) + vBorderHeader + vBorderHeader; // Header borders
             return this.headerHeightOverride;
         }
 
@@ -864,7 +864,7 @@ namespace LorveTor.WindowsForms.Printing
                 totalSize.Width += col.Width;
             }
 
-            totalSize.Height = numRows * ((int)this.fontRow.GetHeight(g) + 6 + 6); // Row Padding
+            totalSize.Height = numRows * ((int)this.fontRow.GetHeight(g) + vBorderRow + vBorderRow); // Row Padding
             if (this.HasHeader)
                 totalSize.Height += this.GetHeaderHeight(g);
             if (this.Title != null && this.Title != "")
@@ -918,7 +918,7 @@ namespace LorveTor.WindowsForms.Printing
                         if (this.drawBorder)
                             e.Graphics.DrawRectangle(borderPen, drawArea);
                         // The header text is indented 15 units on the left only.
-                        var cellText = new Rectangle(drawArea.X + 15, drawArea.Y, drawArea.Width - 15, drawArea.Height);
+                        var cellText = new Rectangle(drawArea.X + hBorderHeader, drawArea.Y, drawArea.Width - hBorderHeader, drawArea.Height);
                         var cellAlignment = new StringFormat();
                         cellAlignment.LineAlignment = StringAlignment.Center;
                         cellAlignment.Alignment = col.AlignHeader;
@@ -947,7 +947,7 @@ namespace LorveTor.WindowsForms.Printing
                         drawArea.X = location.X;
                         // Every row has a fixed height. Text that is taller than one font line is
                         // clipped inside the cell.
-                        drawArea.Height = minHeight + 6 + 6; // Row Padding
+                        drawArea.Height = minHeight + vBorderRow + vBorderRow; // Row Padding
                         foreach (Column col in this.columns)
                         {
                             if (c < row.Cells.Count)
@@ -996,7 +996,7 @@ namespace LorveTor.WindowsForms.Printing
                                 
                                 var cellText = new Rectangle(drawArea.Left, drawArea.Top, drawArea.Width, drawArea.Height);
                                 // The text is inset by the row padding of 6 on every side.
-                                cellText.Inflate(-6, -6);
+                                cellText.Inflate(-hBorderRow, -vBorderRow);
                                 // When a row has fewer cells than there are columns, its last
                                 // cell's text area extends to the right margin, beyond the width
                                 // of the table.
