@@ -67,7 +67,7 @@ namespace SpiroConnect
                         break;
                     }
                 }
-                LiveDataPoint preMax = (LiveDataPoint)spiroTest.LiveData[beforeMaxPoint];
+                LiveDataPoint preMax = spiroTest.LiveData[beforeMaxPoint];
 
                 int FEV1Time = 0;
                 // FEV1 is multiplied by 100 to match the raw volume units, which are divided by

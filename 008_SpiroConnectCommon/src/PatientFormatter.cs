@@ -77,7 +77,7 @@ namespace SpiroConnect.Common
         {
             // The resource key is built from the smoker value's name plus "Short", so each smoker
             // value needs a matching short string.
-            string s = _resourceProvider.GetString("Smoker" + (Smoker)Convert.ToInt32(patient.Smoker) + "Short");
+            string s = _resourceProvider.GetString("Smoker" + patient.Smoker + "Short");
             // Pack years are truncated to a whole number by Convert.ToInt32 before display.
             string packYears = " (" + _resourceProvider.GetString("PackYears") + ": " + Convert.ToInt32(patient.PackYears) + ")";
 
