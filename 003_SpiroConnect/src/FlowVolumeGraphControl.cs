@@ -146,10 +146,9 @@ namespace SpiroConnect
             if (PredictedValues != null && PredictedValues.Count > 0)
             {
                 NormalValue pef = PredictedValues.GetNormalValue(SpirometryParameter.Pef);
-                // The VC value is used for the predicted volume axis even though the variable is
-                // named FEV1.
-                NormalValue FEV1 = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
-                if (pef != null && pef.Value > 0 && FEV1 != null && FEV1.Value > 0)
+                // The VC value is used for the predicted volume axis.
+                NormalValue vc = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
+                if (pef != null && pef.Value > 0 && vc != null && vc.Value > 0)
                 {
                     SmoothingMode oldSmoothMode = graphics.SmoothingMode;     
                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -165,11 +164,11 @@ namespace SpiroConnect
                             // The peak sits at one twelfth of the volume at PEF height. This is a
                             // triangle, not a fitted curve.
                             PointF border1Point = new PointF(
-                                (float)AxisX.ScaledValueToLogicalValue(FEV1.Value / 12),
+                                (float)AxisX.ScaledValueToLogicalValue(vc.Value / 12),
                                 (float)AxisY.ScaledValueToLogicalValue(pef.Value)
                                 );
                             PointF border2Point = new PointF(
-                                (float)AxisX.ScaledValueToLogicalValue(FEV1.Value),
+                                (float)AxisX.ScaledValueToLogicalValue(vc.Value),
                                 (float)AxisY.ScaledValueToLogicalValue(0)
                                 );
 
@@ -192,7 +191,7 @@ namespace SpiroConnect
                 PointF[] borderpoints = new PointF[13];
                 PointF[] intersect = new PointF[4];
 
-                NormalValue FEV1 = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
+                NormalValue vc = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
                 NormalValue PEF = PredictedValues.GetNormalValue(SpirometryParameter.Pef);
                 NormalValue MEF25 = PredictedValues.GetNormalValue(SpirometryParameter.Fef25);
                 NormalValue MEF50 = PredictedValues.GetNormalValue(SpirometryParameter.Fef50);
@@ -200,15 +199,15 @@ namespace SpiroConnect
 
                 // Both VC and PEF are needed for any shaded area. Without them nothing is drawn,
                 // not even the predicted line.
-                if (FEV1 == null || PEF == null)
+                if (vc == null || PEF == null)
                     return;
 
                 //These criteria are only valid for small values of FEV1 or at least for FEV1 < 5 L, beyond that we should use a straight line between PEF and 
                 //(0,5,0.0). Set Q3 cut-off first.
                 double cutOffPEF = PEF.UpperLimit+10.0;
 
-                if ((FEV1 != null) && (MEF25 != null) && (MEF50 != null) && 
-                    (MEF75 != null) && (PEF != null) && (FEV1.LowerLimit > 0) && (PEF.LowerLimit > 0) &&
+                if ((vc != null) && (MEF25 != null) && (MEF50 != null) && 
+                    (MEF75 != null) && (PEF != null) && (vc.LowerLimit > 0) && (PEF.LowerLimit > 0) &&
                     (MEF25.LowerLimit > 0) && (MEF50.LowerLimit > 0) && (MEF75.LowerLimit > 0))
                 {
 
@@ -217,21 +216,21 @@ namespace SpiroConnect
 
                     // The PEF corner is at a tenth of the VC limit. The MEF25, MEF50 and MEF75
                     // points are placed at 1/4, 1/2 and 3/4 of the VC limit.
-                    borderpoints[1].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit / 10);
+                    borderpoints[1].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit / 10);
                     borderpoints[1].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.UpperLimit);
                     
-                    borderpoints[2].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit / 10);
+                    borderpoints[2].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit / 10);
                     borderpoints[2].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.UpperLimit);
 
                     if (MEF25 != null)
                     {
-                        borderpoints[3].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit / 4); ;
+                        borderpoints[3].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit / 4); ;
                         borderpoints[3].Y = (float)AxisY.ScaledValueToLogicalValue(MEF25.UpperLimit);
                     }
 
                     if (MEF50 != null)
                     {
-                        borderpoints[4].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit / 2);
+                        borderpoints[4].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit / 2);
                         borderpoints[4].Y = (float)AxisY.ScaledValueToLogicalValue(MEF50.UpperLimit);
                     }
                     
@@ -274,43 +273,43 @@ namespace SpiroConnect
                     }
                     if (MEF75 != null)
                     {
-                        borderpoints[5].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit * 3 / 4); ;
+                        borderpoints[5].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit * 3 / 4); ;
                         borderpoints[5].Y = (float)AxisY.ScaledValueToLogicalValue(MEF75.UpperLimit);
                     }
 
-                    borderpoints[6].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit);
+                    borderpoints[6].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit);
                     borderpoints[6].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
-                    borderpoints[7].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit);
+                    borderpoints[7].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit);
                     borderpoints[7].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
                     if (MEF75 != null)
                     {
-                        borderpoints[8].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit * 3 / 4); ;
+                        borderpoints[8].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit * 3 / 4); ;
                         borderpoints[8].Y = (float)AxisY.ScaledValueToLogicalValue(MEF75.LowerLimit);
                     }
                     if (MEF50 != null)
                     {
-                        borderpoints[9].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit / 2);
+                        borderpoints[9].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit / 2);
                         borderpoints[9].Y = (float)AxisY.ScaledValueToLogicalValue(MEF50.LowerLimit);
                     }
 
                     if (MEF25 != null)
                     {
-                        borderpoints[10].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit / 4);
+                        borderpoints[10].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit / 4);
                         borderpoints[10].Y = (float)AxisY.ScaledValueToLogicalValue(MEF25.LowerLimit);
                     }
 
                     intersect[0].X = borderpoints[10].X;
                     intersect[0].Y = borderpoints[10].Y;
 
-                    intersect[1].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit / 10);
+                    intersect[1].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit / 10);
                     intersect[1].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.LowerLimit);
 
                     intersect[2].X = (float)AxisX.ScaledValueToLogicalValue(0);
                     intersect[2].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
-                    intersect[3].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit / 10);
+                    intersect[3].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit / 10);
                     intersect[3].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.LowerLimit);
 
                     // The intersection of the MEF25 to lower PEF segment with the origin to upper
@@ -323,22 +322,22 @@ namespace SpiroConnect
 
                     DrawArea(graphics, borderpoints, _predictedColor);
                 }
-                else if (FEV1 != null && FEV1.LowerLimit > 0 && PEF.LowerLimit > 0)
+                else if (vc != null && vc.LowerLimit > 0 && PEF.LowerLimit > 0)
                 {
                     borderpoints = new PointF[7];
                     borderpoints[0].X = (float)AxisX.ScaledValueToLogicalValue(0);
                     borderpoints[0].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
-                    borderpoints[1].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit / 10);
+                    borderpoints[1].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit / 10);
                     borderpoints[1].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.UpperLimit);
 
-                    borderpoints[2].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit / 10);
+                    borderpoints[2].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit / 10);
                     borderpoints[2].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.UpperLimit);
 
-                    borderpoints[3].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit);
+                    borderpoints[3].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit);
                     borderpoints[3].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
-                    borderpoints[4].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit);
+                    borderpoints[4].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit);
                     borderpoints[4].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
                     if (PEF.UpperLimit > cutOffPEF)
@@ -367,13 +366,13 @@ namespace SpiroConnect
                     intersect[0].X = borderpoints[4].X;
                     intersect[0].Y = borderpoints[4].Y;
 
-                    intersect[1].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.LowerLimit / 10);
+                    intersect[1].X = (float)AxisX.ScaledValueToLogicalValue(vc.LowerLimit / 10);
                     intersect[1].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.LowerLimit);
 
                     intersect[2].X = (float)AxisX.ScaledValueToLogicalValue(0);
                     intersect[2].Y = (float)AxisY.ScaledValueToLogicalValue(0);
 
-                    intersect[3].X = (float)AxisX.ScaledValueToLogicalValue(FEV1.UpperLimit / 10);
+                    intersect[3].X = (float)AxisX.ScaledValueToLogicalValue(vc.UpperLimit / 10);
                     intersect[3].Y = (float)AxisY.ScaledValueToLogicalValue(PEF.LowerLimit);
 
                     IntersectPoints(intersect, ref borderpoints[5]);

@@ -520,7 +520,7 @@ namespace SpiroConnect
                 }
                 int iNumberOfRows = 3; // row0 = Base; row1 = PostBd1; row2 = PostBd2
                 Color testColour = Color.Black;
-                string sTestColour = "";
+                string stageLabel = "";
                 // Stage rows appear only on screen. A row whose stage the selected exam did not
                 // reach is drawn with an empty label.
                 if (!WeArePrinting)
@@ -534,29 +534,29 @@ namespace SpiroConnect
                         if (iRow == 0 && SelectedMaxStage > 0 && ShowBase)
                         {
                             testColour = Color.Black;
-                            sTestColour = "|   " + rp.GetString("Base");
+                            stageLabel = "|   " + rp.GetString("Base");
                         }
                         else
                             if (iRow == 1 && SelectedMaxStage > 1)
                             {
                                 testColour = Color.Red;
-                                sTestColour = "|   " + rp.GetString("PostBd") + "1";
+                                stageLabel = "|   " + rp.GetString("PostBd") + "1";
                             }
                             else
                                 if (iRow == 2 && SelectedMaxStage > 2)
                                 {
                                     testColour = Color.Orange;
-                                    sTestColour = "|   " + rp.GetString("PostBd") + "2";
+                                    stageLabel = "|   " + rp.GetString("PostBd") + "2";
                                 }
                                 else
                                 {
-                                    sTestColour = "";
+                                    stageLabel = "";
                                 }
                         AxisX.StringFormat.Alignment = StringAlignment.Near;
                         AxisX.StringFormat.LineAlignment = StringAlignment.Center;
 
                         RectangleF textRect = new RectangleF(x + nodeWidth * 5.5F, (10000 - i + nodeWidth), (10000 - x), AxisY.PixelToWorld((int)legendFont.Height));
-                        AxisX.DrawLabel(graphics, sTestColour, legendFont, testColour, (int)textRect.X, (int)textRect.Y, 1, 0);
+                        AxisX.DrawLabel(graphics, stageLabel, legendFont, testColour, (int)textRect.X, (int)textRect.Y, 1, 0);
                         i += 320;
 
                         eNum++;

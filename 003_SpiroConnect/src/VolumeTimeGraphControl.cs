@@ -144,14 +144,14 @@ namespace SpiroConnect
         {
             if (PredictedValues != null && PredictedValues.Count > 0)
             {
-                NormalValue pefRate = PredictedValues.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                NormalValue fev1Fvc = PredictedValues.GetNormalValue(SpirometryParameter.Fev1Fvc);
                 NormalValue VC = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
-                if (pefRate != null && pefRate.Value > 0 && VC != null && VC.Value > 0)
+                if (fev1Fvc != null && fev1Fvc.Value > 0 && VC != null && VC.Value > 0)
                 {
                     // t is chosen so that VC * (1 - e^(-1/t)) equals ratio * VC at x = 1. For
                     // example, a ratio of 80 gives t = -1/ln(0.2), about 0.62. A ratio of 100 or
                     // more gives the log of zero or of a negative number.
-                    float t = -1 / (float)Math.Log(1 - (float)pefRate.Value / 100);
+                    float t = -1 / (float)Math.Log(1 - (float)fev1Fvc.Value / 100);
                     SmoothingMode smoothingMode = graphics.SmoothingMode;
                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     try
@@ -186,20 +186,20 @@ namespace SpiroConnect
         {
             if (PredictedValues != null && PredictedValues.Count > 0)
             {
-                NormalValue pefRate = PredictedValues.GetNormalValue(SpirometryParameter.Fev1Fvc);
+                NormalValue fev1Fvc = PredictedValues.GetNormalValue(SpirometryParameter.Fev1Fvc);
                 NormalValue VC = PredictedValues.GetNormalValue(SpirometryParameter.Vc);
-                if ((pefRate != null) && (pefRate.Value > 0) && (pefRate.LowerLimit > 0) &&
-                    (pefRate.UpperLimit > 0) && (VC != null) && (VC.LowerLimit > 0) && (VC.UpperLimit > 0))
+                if ((fev1Fvc != null) && (fev1Fvc.Value > 0) && (fev1Fvc.LowerLimit > 0) &&
+                    (fev1Fvc.UpperLimit > 0) && (VC != null) && (VC.LowerLimit > 0) && (VC.UpperLimit > 0))
                 {
                     List<PointF> pointList = new List<PointF>(200);
                     // Each ratio is capped at 99 because at 100 the log argument would be zero.
                     // The cap is written back into the shared normal value objects.
-                    pefRate.Value = (pefRate.Value >= 100)?(99):(pefRate.Value);
-                    pefRate.UpperLimit = (pefRate.UpperLimit >= 100)?(99):(pefRate.UpperLimit);
-                    pefRate.LowerLimit = (pefRate.LowerLimit >= 100)?(99):(pefRate.LowerLimit);
+                    fev1Fvc.Value = (fev1Fvc.Value >= 100)?(99):(fev1Fvc.Value);
+                    fev1Fvc.UpperLimit = (fev1Fvc.UpperLimit >= 100)?(99):(fev1Fvc.UpperLimit);
+                    fev1Fvc.LowerLimit = (fev1Fvc.LowerLimit >= 100)?(99):(fev1Fvc.LowerLimit);
                     // The lower edge uses the lower ratio limit and the lower VC limit. The upper
                     // edge is then traced backwards, so the points form one closed outline.
-                    float t = -1 / (float)Math.Log(1 - (float)pefRate.LowerLimit / 100);
+                    float t = -1 / (float)Math.Log(1 - (float)fev1Fvc.LowerLimit / 100);
                     float cutOffVolume = (float)AxisX.MaximumValue;
                     for (float i = 0; i <= cutOffVolume; i += 0.25f)
                     {
@@ -208,7 +208,7 @@ namespace SpiroConnect
                             (float)AxisX.ScaledValueToLogicalValue(i+AxisX.OriginValue),
                             (float)AxisY.ScaledValueToLogicalValue(volume)));
                     }
-                    t = -1 / (float)Math.Log(1 - (float)pefRate.UpperLimit / 100);
+                    t = -1 / (float)Math.Log(1 - (float)fev1Fvc.UpperLimit / 100);
                     for (float i = cutOffVolume; i >= 0; i -= 0.25f)
                     {
                         float volume = (float)VC.UpperLimit * (1 - (float)Math.Exp(-i / t));

@@ -194,7 +194,7 @@ namespace SpiroConnect.Common.SoftwareLink
             }
 
             // We have a conflict...
-            bool canCreateAsNew = true;
+            bool canOverwrite = true;
 
             // With no handler subscribed, a conflicting import overwrites the stored patient.
             if (ConflictingPatientDetected != null)
@@ -203,10 +203,10 @@ namespace SpiroConnect.Common.SoftwareLink
                 ConflictingPatientDetected(this, e);
 
                 if (e.Cancel)
-                    canCreateAsNew = false;
+                    canOverwrite = false;
             }
 
-            if (canCreateAsNew)
+            if (canOverwrite)
             {
                 // Ensure the Patient Id in the result file is correct so it can be loaded in the PDM...
                 patient.PatientId = DatabasePatient.PatientId;
