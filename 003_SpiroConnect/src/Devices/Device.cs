@@ -1142,21 +1142,7 @@ namespace SpiroConnect.Devices
 					PatientDownloaded(this, currentPatient);
 				}
 
-				// currentPatient is already one past the last patient sent. When it equals Count,
-				// every ACK has been received.
-				if (currentPatient == patientDownloadList.Count)
-				{
-					if (AllPatientsDownloaded != null)
-					{
-						AllPatientsDownloaded(this, new EventArgs());
-					}
-					_state = State.TABLET_ONLINE;
-				}
-				else
-				{
-					CommsChannel.SendPatient(patientDownloadList[currentPatient++]);
-					_state = State.WAIT_PATIENT_SENT;
-				}
+				SendNextPatientOrFinish();
 				return;
 			}
 
@@ -1171,6 +1157,27 @@ namespace SpiroConnect.Devices
 			}
 		}
 
+		/// <summary>
+		/// currentPatient is already one past the last patient sent. When it equals Count, every
+		/// ACK has been received and the download ends; otherwise the next patient is sent.
+		/// </summary>
+		private void SendNextPatientOrFinish()
+		{
+			if (currentPatient == patientDownloadList.Count)
+			{
+				if (AllPatientsDownloaded != null)
+				{
+					AllPatientsDownloaded(this, new EventArgs());
+				}
+				_state = State.TABLET_ONLINE;
+			}
+			else
+			{
+				CommsChannel.SendPatient(patientDownloadList[currentPatient++]);
+				_state = State.WAIT_PATIENT_SENT;
+			}
+		}
+
 		private void handlePatientDownloadAck(Event ev)
 		{
 			_logger.Log("handlePatientDownloadAck");
@@ -1182,17 +1189,7 @@ namespace SpiroConnect.Devices
 					TabletPatientDownloadReady(this, new EventArgs());
 				}
 				// With zero patients, the download completes at once.
-				if (currentPatient == patientDownloadList.Count)
-				{
-					if (AllPatientsDownloaded != null)
-					{
-						AllPatientsDownloaded(this, new EventArgs());
-					}
-					_state = State.TABLET_ONLINE;
-					return;
-				}
-				CommsChannel.SendPatient(patientDownloadList[currentPatient++]);
-				_state = State.WAIT_PATIENT_SENT;
+				SendNextPatientOrFinish();
 				return;
 			}
 
