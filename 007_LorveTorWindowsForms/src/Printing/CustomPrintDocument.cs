@@ -286,10 +286,10 @@ namespace LorveTor.WindowsForms.Printing
                 // The space taken on each page by the title and the header, with 15 units of
                 // border above and below, is subtracted. This is done even when the table has no
                 // title or header.
-                int availableSpace = remainingSpace - (int)table.FontTitle.GetHeight(e.Graphics) - (int)(table.FontHeader.GetHeight(e.Graphics) + (float)PrintTable.vBorderHeader + (float)PrintTable.vBorderHeader);
+                int availableSpace = remainingSpace - (int)table.FontTitle.GetHeight(e.Graphics) - (int)(table.FontHeader.GetHeight(e.Graphics) + PrintTable.vBorderHeader + PrintTable.vBorderHeader);
                 // The row height matches PrintTable.CalculateSize: the font height plus 6 units of
                 // padding above and below.
-                int newRows = availableSpace / (int)(table.FontRow.GetHeight(e.Graphics) + (float)PrintTable.vBorderRow + (float)PrintTable.vBorderRow);
+                int newRows = availableSpace / (int)(table.FontRow.GetHeight(e.Graphics) + PrintTable.vBorderRow + PrintTable.vBorderRow);
                 // A fragment of 5 rows or fewer is not placed, and the table moves to the next
                 // page.
                 if (newRows > 5)

@@ -185,8 +185,8 @@ namespace SpiroConnect.Common.Validation
             // units.
             return CheckRange("Height",
                 UnitsConverter.ConvertHeightFromCm(value, _heightUnits),
-                UnitsConverter.ConvertHeightFromCm((float)PatientConstants.HeightCmMin, _heightUnits),
-                UnitsConverter.ConvertHeightFromCm((float)PatientConstants.HeightCmMax, _heightUnits),
+                UnitsConverter.ConvertHeightFromCm(PatientConstants.HeightCmMin, _heightUnits),
+                UnitsConverter.ConvertHeightFromCm(PatientConstants.HeightCmMax, _heightUnits),
                 "0"
             );
         }
@@ -196,8 +196,8 @@ namespace SpiroConnect.Common.Validation
             // The lower limit is 0 kg, inclusive, so a weight of zero passes.
             return CheckRange("Weight",
                 UnitsConverter.ConvertWeightFromKg(value, _weightUnits),
-                UnitsConverter.ConvertWeightFromKg((float)PatientConstants.WeightKgMin, _weightUnits),
-                UnitsConverter.ConvertWeightFromKg((float)PatientConstants.WeightKgMax, _weightUnits),
+                UnitsConverter.ConvertWeightFromKg(PatientConstants.WeightKgMin, _weightUnits),
+                UnitsConverter.ConvertWeightFromKg(PatientConstants.WeightKgMax, _weightUnits),
                 "0"
             );
         }
