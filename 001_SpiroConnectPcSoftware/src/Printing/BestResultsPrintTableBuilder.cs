@@ -99,13 +99,12 @@ namespace SpiroConnectPcSoftware.Printing
                     table.Columns.Add(new PrintTable.Column(BestResultTableColumns.ColumnResultStDev, rp.GetString("stDev"), 102, StringAlignment.Center, StringAlignment.Center));
 
                     // Forced rows compare each post stage against the baseline forced test and
-                    // pass relaxed tests as well; stage 2 reuses the first post relaxed test as
-                    // its relaxed counterpart.
+                    // pass each stage's relaxed test as well.
                     if (testType == TestType.ForcedSpirometry)
                     {
                         IList<DisplayMeasurement> strPreMeasurements = displayMeasurementCompiler.Compile(pre, pre, pre, pre, preRelaxed, preRelaxed, exam.Patient, null);
                         IList<DisplayMeasurement> strPost1Measurements = displayMeasurementCompiler.Compile(post1, pre, post1, post1, preRelaxed, post1Relaxed, exam.Patient, null);
-                        IList<DisplayMeasurement> strPost2Measurements = displayMeasurementCompiler.Compile(post2, pre, post2, post2, preRelaxed, post1Relaxed, exam.Patient, null);
+                        IList<DisplayMeasurement> strPost2Measurements = displayMeasurementCompiler.Compile(post2, pre, post2, post2, preRelaxed, post2Relaxed, exam.Patient, null);
 
                         // Rows follow each parameter's display index, not the order stored in
                         // settings.

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using LorveTor.Business.Spirometry.Display;
+using LorveTor.Business.Spirometry.LungAge;
 using LorveTor.Business;
 using LorveTor.Business.Spirometry;
 using LorveTor.Business.Spirometry.NormalValues;
@@ -11,9 +14,11 @@ using PdfSharp.Pdf.IO;
 using SpiroConnect.Common.DataServices;
 using SpiroConnect.Common.Settings;
 using SpiroConnect.DataAccess.SqLite;
+using SpiroConnect.Results;
 using SpiroConnectPcSoftware.Printing;
 using SpiroConnect.Tests.DataAccess;
 using Xunit;
+using static SpiroConnect.Tests.BusinessSpirometry.SpirometryTestData;
 
 namespace SpiroConnect.Tests.Printing
 {
@@ -61,6 +66,30 @@ namespace SpiroConnect.Tests.Printing
 
             Assert.Equal(1, pdf.PageCount);
             Assert.Equal(8.27 * 72, pdf.Pages[0].Width.Point, 0);
+        }
+
+        [Fact]
+        public void EachPostStagesForcedRowsAreSetAgainstItsOwnRelaxedTest()
+        {
+            var exam = Exam(Man40(), false, Blow(1, 3.5, 4.5), Blow(2, 3.6, 4.5), Blow(3, 3.7, 4.5));
+            foreach (var blow in exam.Tests) blow.Stage = (ushort)(blow.Id - 1);
+            foreach (var (stage, vc) in new[] { (0, 4.4), (1, 4.2), (2, 3.9) })
+            {
+                var relaxed = new SpirometryRelaxedTest { Id = 10u + (uint)stage, Stage = (ushort)stage, DateTime = exam.DateTime.AddMinutes(10 + stage) };
+                relaxed.AddMeasurement(SpirometryParameter.Vc, vc);
+                exam.Tests.Add(relaxed);
+            }
+            var settings = new SpiroConnectSettings();
+            settings.SpirometrySettings.DisplayParameters[SpirometryParameter.FvcMinusVc] = true;
+            var normalValueSet = NormalValueSetFactory.Create(exam.Patient.NormalValueSet);
+            var compiler = new DisplayMeasurementCompiler(null, false, Resources, new ParameterFormatter(Resources, settings.DisplaySettings.FlowUnits, settings.SpirometrySettings.MvvFactor),
+                new LungAgeCalculator(normalValueSet), normalValueSet, settings.SpirometrySettings, true);
+
+            var table = BestResultsPrintTableBuilder.Build(TestType.ForcedSpirometry, exam, settings, compiler, Resources);
+
+            // FVC 4.5 against the second post stage's VC of 3.9.
+            var row = table.Rows.Single(r => r.Cells[0].Text == Resources.GetString("ParamFvcMinusVc"));
+            Assert.StartsWith("0.60", row.Cells[table.Columns.FindIndex(c => c.ID == BestResultTableColumns.ColumnResultPost2)].Text);
         }
     }
 }
