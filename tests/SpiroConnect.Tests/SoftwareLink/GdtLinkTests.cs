@@ -81,6 +81,20 @@ namespace SpiroConnect.Tests.SoftwareLink
         }
 
         [Fact]
+        public void AGliGlobalPatientsOriginIsWrittenSoThatTheImportMapsItBack()
+        {
+            var lines = new List<GdtLine>();
+            new GdtPatientWriter(lines).Write(new Patient(NormalValueSetType.GliGlobal)
+            {
+                PatientNumber = "P-81", FirstName = "Anna", LastName = "Smith", DateOfBirth = new DateTime(1970, 3, 15), EthnicOrigin = EthnicOrigin.GLIGlobal_Unknown
+            });
+
+            var origin = lines.Single(l => l.Value.StartsWith("EthnicOrigin=")).Value.Split('=')[1];
+            var imported = new GdtPatientReader(new MemoryStream()).MapImportedOrigin(NormalValueSetType.GliGlobal, (ImportEthinicOrigin)Enum.Parse(typeof(ImportEthinicOrigin), origin));
+            Assert.Equal(EthnicOrigin.GLIGlobal_Unknown, imported);
+        }
+
+        [Fact]
         public void ExaminationPostedOnExitIsWrittenBesideThePatientFile()
         {
             var patient = new Patient(NormalValueSetType.Eccs)

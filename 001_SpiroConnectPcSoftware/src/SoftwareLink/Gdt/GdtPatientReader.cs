@@ -217,7 +217,7 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
                     case ImportEthinicOrigin.Polynesian:
                     case ImportEthinicOrigin.AfricanAmerican:
                     case ImportEthinicOrigin.Other:
-                        // ANZ has a single category, so every known origin maps to it.
+                        // GLI Global has a single category, so every known origin maps to it.
                         return EthnicOrigin.GLIGlobal_Unknown;
                     default:
                         return EthnicOrigin.Unknown;

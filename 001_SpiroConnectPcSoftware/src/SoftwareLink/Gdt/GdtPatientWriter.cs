@@ -89,6 +89,10 @@ namespace SpiroConnectPcSoftware.SoftwareLink.Gdt
             {
                 return ImportEthinicOrigin.Caucasian;
             }
+            if (type == NormalValueSetType.GliGlobal)
+            {
+                return ImportEthinicOrigin.Other;
+            }
             
             if (type == NormalValueSetType.EccsZapletal)
             {
