@@ -100,10 +100,9 @@ namespace SpiroConnectPcSoftware.ViewModels.General
         {
             get
             {
-                // Throws when no patient is selected, because currentPatient is dereferenced
-                // without a null check.
-                if (currentPatient.NormalValueSet == NormalValueSetType.Eccs ||
-                    currentPatient.NormalValueSet == NormalValueSetType.EccsZapletal)
+                // False while no patient is selected.
+                if (currentPatient?.NormalValueSet == NormalValueSetType.Eccs ||
+                    currentPatient?.NormalValueSet == NormalValueSetType.EccsZapletal)
                 {
                     //will only show for Caucasian/Gambian patients who are over 18
                     if (currentPatient.Age >= 18) return true;
@@ -120,9 +119,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
         {
             get
             {
-                // Also dereferences currentPatient without a null check. Ethnicity is hidden only
-                // for user-defined sets.
-                if (currentPatient.NormalValueSet == NormalValueSetType.Undefined) return false;
+                // Ethnicity is hidden while no patient is selected and for user-defined sets.
+                if (currentPatient == null || currentPatient.NormalValueSet == NormalValueSetType.Undefined) return false;
                 return true;                
             }
         }
@@ -232,6 +230,8 @@ namespace SpiroConnectPcSoftware.ViewModels.General
                 currentPatient = value;
                 NotifyPropertyChanged(() => CurrentPatient);
                 NotifyPropertyChanged(() => this.CurrentPatientName);
+                NotifyPropertyChanged(() => ShowFactor);
+                NotifyPropertyChanged(() => ShowEthnicity);
                 // Keeps the static MainWindow.CurrentPatient in step. Code that reads it sees the
                 // same patient as the status bar.
                 MainWindow.CurrentPatient = CurrentPatient;
