@@ -58,14 +58,14 @@ namespace SpiroConnectPcSoftware.ViewModels.LiveTesting
                 this.FlowVolumeGraphControl = flowVolumeGraphControl;
             }
 
-            this.localIncentiveOption = this._settings.IncentiveSettings.DisplayOption;
+            // The parameterless form has no settings and keeps the first option.
+            this.localIncentiveOption = this._settings?.IncentiveSettings.DisplayOption ?? default(IncentiveOptionEnum);
 
-            // This dereferences resourceProvider unguarded, so a null provider throws here despite
-            // the earlier check.
+            // Without a resource provider the options have no text.
             this.IncentiveDisplayOption = new ObservableCollection<KeyValuePair<IncentiveOptionEnum, string>>()
             {
-                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BuildingElectricity, resourceProvider.GetString("IncentivePowerBuilding")),
-                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BlowDandelion, resourceProvider.GetString("IncentiveBlowDandelion")),
+                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BuildingElectricity, resourceProvider?.GetString("IncentivePowerBuilding")),
+                new KeyValuePair<IncentiveOptionEnum, string>(IncentiveOptionEnum.BlowDandelion, resourceProvider?.GetString("IncentiveBlowDandelion")),
             };
         }
 
