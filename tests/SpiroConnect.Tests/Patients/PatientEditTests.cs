@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
@@ -70,6 +71,28 @@ namespace SpiroConnect.Tests.Patients
 
             edit.PatientNumber = "P101";
             Assert.Equal("", edit["PatientNumber"]);
+        }
+
+        [Fact]
+        public void AnExistingPatientsFactorIsShownAndReadInTheUsersCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var module = PatientModule();
+                module.ShowAddPatient(new Patient(NormalValueSetType.Eccs) { DateOfBirth = new DateTime(1980, 1, 1) });
+                var edit = module.PatientViewModel;
+
+                edit.Model = new Patient(NormalValueSetType.Eccs) { DateOfBirth = new DateTime(1970, 5, 1), Factor = 0.9f };
+                Assert.Equal("0,9", edit.Factor);
+                edit.Factor = edit.Factor;
+                Assert.Equal(0.9f, edit.Model.Factor);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

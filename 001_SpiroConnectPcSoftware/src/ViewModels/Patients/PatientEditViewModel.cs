@@ -132,7 +132,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
             {
                 height = UnitsConverter.ConvertHeightFromCm(Model.Height, heightDisplayUnits).ToString("f0", CultureInfo.InvariantCulture);
                 weight = UnitsConverter.ConvertWeightFromKg(Model.Weight, weightDisplayUnits).ToString("f0", CultureInfo.InvariantCulture);
-                factor = Model.Factor.ToString(CultureInfo.InvariantCulture);
+                factor = Model.Factor.ToString(CultureInfo.CurrentCulture);
                 packyears = Model.PackYears.ToString();
 
                 NotifyPropertyChanged(() => PatientNumber);
