@@ -804,10 +804,9 @@ namespace SpiroConnectPcSoftware.ViewModels.Tests
         }
 
         /// <summary>
-        /// Exact Good is green; a failed end-of-test check alone still reads green because it is
-        /// tested first; then back-extrapolation, extrapolation limits and start volume loss give
-        /// red; any other flag gives dark orange. The order of checks decides the colour when
-        /// several flags are set.
+        /// Exact GoodBlow is green, and so is a blow the user forced to good quality; then slow
+        /// start, hesitation, abrupt end and poor effort give red; any other flag gives dark
+        /// orange. The order of checks decides the colour when several flags are set.
         /// </summary>
         public Color DisplayQualityColour
         {
