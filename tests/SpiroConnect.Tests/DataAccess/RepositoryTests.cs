@@ -95,5 +95,19 @@ namespace SpiroConnect.Tests.DataAccess
             Assert.Equal(14, relaxedRead.GetMeasurement(SpirometryParameter.Fr).Value, 5);
             Assert.Equal(30, relaxedRead.LiveData.Single().Time);
         }
+
+        [Fact]
+        public void AForcedTestStoredWithoutEvReadsBackWithoutMec()
+        {
+            var forcedTests = Factory.CreateForcedTestRepository();
+            var forced = new SpirometryForcedTest { DateTime = new DateTime(2024, 5, 6, 11, 0, 0) };
+            forced.AddMeasurement(SpirometryParameter.Fev1, 2.85);
+            forced.AddMeasurement(SpirometryParameter.Fvc, 3.5);
+            forcedTests.Add(forced);
+
+            var read = (SpirometryForcedTest)forcedTests.GetById(forced.Id);
+            Assert.Equal(3.5, read.GetMeasurement(SpirometryParameter.Fvc).Value, 5);
+            Assert.Null(read.GetMeasurement(SpirometryParameter.EvPerc));
+        }
     }
 }

@@ -417,9 +417,9 @@ namespace SpiroConnect.DataAccess.SqLite
             AddDataRowValue(spirometryTest1, SpirometryParameter.Ev, dataReader["Ev"]);
 
             // MeC is not stored as its own column; it is rebuilt on every read as Ev as a
-            // percentage of Fvc, e.g. Ev 0.15 and Fvc 3.0 give 5.0. This line runs without a
-            // DBNull check, unlike the stored measurements handled by AddDataRowValue.
-            var mec = (Convert.ToDouble(dataReader["Ev"]) / Convert.ToDouble(dataReader["Fvc"])) * 100.0;
+            // percentage of Fvc, e.g. Ev 0.15 and Fvc 3.0 give 5.0. Without Ev or Fvc it stays
+            // NULL, so no MeC measurement is added.
+            var mec = dataReader["Ev"] == DBNull.Value || dataReader["Fvc"] == DBNull.Value ? DBNull.Value : (object)((Convert.ToDouble(dataReader["Ev"]) / Convert.ToDouble(dataReader["Fvc"])) * 100.0);
             AddDataRowValue(spirometryTest1, SpirometryParameter.EvPerc, mec);
             AddDataRowValue(spirometryTest1, SpirometryParameter.PeakTime, dataReader["PeakTime"]);
             AddDataRowValue(spirometryTest1, SpirometryParameter.Last500v, dataReader["Last500v"]);
