@@ -42,10 +42,10 @@ namespace SpiroConnect.DataAccess.SqLite
 		                                                                     	                        "Description nvarchar(100));"),
 
 		                                                                     	new VersionUpdateScript(1,
-		                                                                     	                        "INSERT INTO [DatabaseSchemaVersion]([SchemaVersion] ,[Description]) VALUES (1,'Add Database Versioning, Add Patient Number to Patient Table');"),
+		                                                                     	                        "ALTER TABLE Patient ADD PatientNumber nvarchar(25) NULL;"),
 
 		                                                                     	new VersionUpdateScript(1,
-		                                                                     	                        "ALTER TABLE Patient ADD PatientNumber nvarchar(25) NULL;"),
+		                                                                     	                        "INSERT INTO [DatabaseSchemaVersion]([SchemaVersion] ,[Description]) VALUES (1,'Add Database Versioning, Add Patient Number to Patient Table');"),
 
 		                                                                     	new VersionUpdateScript(2,
 		                                                                     	                        "ALTER TABLE Patient ADD Weight numeric(18,4) NULL;"),

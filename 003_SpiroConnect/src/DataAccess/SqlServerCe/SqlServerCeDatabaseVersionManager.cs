@@ -26,8 +26,8 @@ namespace SpiroConnect.DataAccess.SqlServerCe
         private static readonly VersionUpdateScript[] VersionUpdateScripts =
         {
             new VersionUpdateScript(1, "CREATE TABLE DatabaseSchemaVersion(DatabaseSchemaId int IDENTITY(1,1) NOT NULL PRIMARY KEY,SchemaVersion int NOT NULL,Description nvarchar(100));"),
-            new VersionUpdateScript(1, "INSERT INTO [DatabaseSchemaVersion]([SchemaVersion] ,[Description]) VALUES (1,'Add Database Versioning, Add Patient Number to Patient Table');"),
             new VersionUpdateScript(1, "ALTER TABLE Patient ADD PatientNumber nvarchar(25) NULL;"),
+            new VersionUpdateScript(1, "INSERT INTO [DatabaseSchemaVersion]([SchemaVersion] ,[Description]) VALUES (1,'Add Database Versioning, Add Patient Number to Patient Table');"),
             new VersionUpdateScript(2, "ALTER TABLE Patient ADD Weight numeric(18,4) NULL;"),
             new VersionUpdateScript(2, "INSERT INTO [DatabaseSchemaVersion]([SchemaVersion] ,[Description]) VALUES (2,'Add Patient Weight to Patient Table');"),
             new VersionUpdateScript(3, "ALTER TABLE Patient ALTER COLUMN Factor numeric(18,4)"),
