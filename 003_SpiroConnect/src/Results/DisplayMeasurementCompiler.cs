@@ -233,7 +233,8 @@ namespace SpiroConnect.Results
 
             // The relaxed extrapolated volume is the absolute gap between forced FVC and relaxed
             // VC. Example: FVC 4.10 and VC 3.90 give 0.20. The base reference uses the base
-            // relaxed VC when one exists, otherwise this stage's VC.
+            // relaxed VC when one exists, otherwise this stage's VC, and the base forced FVC when
+            // one exists, otherwise this stage's FVC.
             if (bestCurrentStageRelaxedTest != null)
             {
                 var exhaledVolumeCurrent = bestCurrentStageRelaxedTest.GetMeasurement(SpirometryParameter.Vc).Value;
@@ -241,7 +242,7 @@ namespace SpiroConnect.Results
                 var fvc = test.GetMeasurement(SpirometryParameter.Fvc).Value;
 
                 var fvcBase = bestCurrentStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
-                var fvcBaseCurrent = bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
+                var fvcBaseCurrent = bestBaseStageForcedTest == null ? fvcBase : bestBaseStageForcedTest.GetMeasurement(SpirometryParameter.Fvc).Value;
 
                 if (bestBaseStageRelaxedTest != null)
                 {
@@ -440,7 +441,7 @@ namespace SpiroConnect.Results
                 if (zScore.HasValue)
                 {
                     predZScore = zScore.Value.ToString("f2");
-                    var z = (bestCurrentStageForcedMeasurement.Value - normalValue.Value) / zScore.Value;
+                    var z = (spiroMeasurement.Value - normalValue.Value) / zScore.Value;
                     predSD = z.ToString("f2");
                     // CalculateZPercent returns a fraction, so it is scaled to a percentage with
                     // one decimal place.
@@ -893,14 +894,14 @@ namespace SpiroConnect.Results
                     var mlChangeFromThisStageBest = "-";
 
                     // For Evc and Ivc, this value is compared with this stage's IC. When the IC
-                    // is 0, it falls back to IVC.
+                    // is missing or 0, it falls back to IVC.
                     if (spiroMeasurement.Id == (uint)SpirometryParameter.Evc || spiroMeasurement.Id == (uint)SpirometryParameter.Ivc)
                     {
                         if (bestCurrentStageTest != null)
                         {
                             var capacity = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Ic);
 
-                            if (capacity.Value == 0)
+                            if (capacity == null || capacity.Value == 0)
                             {
                                 capacity = bestCurrentStageTest.GetMeasurement(SpirometryParameter.Ivc);
                             }

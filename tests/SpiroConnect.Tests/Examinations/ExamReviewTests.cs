@@ -80,10 +80,7 @@ namespace SpiroConnect.Tests.Examinations
         /// </summary>
         private TestAsyncCollectionViewModel TestList(SpirometryExamination exam)
         {
-            var normalValueSet = NormalValueSetFactory.Create(exam.Patient.NormalValueSet);
-            var compiler = new DisplayMeasurementCompiler(settings.SpirometrySettings.DisplayParameters, settings.SpirometrySettings.AlwaysDisplayFevx,
-                Resources, new ParameterFormatter(Resources, settings.DisplaySettings.FlowUnits, settings.SpirometrySettings.MvvFactor),
-                new LungAgeCalculator(normalValueSet), normalValueSet, settings.SpirometrySettings, false);
+            var compiler = Compiler(exam);
             var list = (TestAsyncCollectionViewModel)FormatterServices.GetUninitializedObject(typeof(TestAsyncCollectionViewModel));
             var fields = new Dictionary<string, object>
             {
@@ -99,6 +96,15 @@ namespace SpiroConnect.Tests.Examinations
             return list;
         }
 
+        /// <summary>The compiler of the examination's rows, as the review makes it.</summary>
+        private DisplayMeasurementCompiler Compiler(SpirometryExamination exam)
+        {
+            var normalValueSet = NormalValueSetFactory.Create(exam.Patient.NormalValueSet);
+            return new DisplayMeasurementCompiler(settings.SpirometrySettings.DisplayParameters, settings.SpirometrySettings.AlwaysDisplayFevx,
+                Resources, new ParameterFormatter(Resources, settings.DisplaySettings.FlowUnits, settings.SpirometrySettings.MvvFactor),
+                new LungAgeCalculator(normalValueSet), normalValueSet, settings.SpirometrySettings, false);
+        }
+
         [Fact]
         public void StoredForcedTestShowsMeasuredPredictedAndZScoreValues()
         {
@@ -107,7 +113,7 @@ namespace SpiroConnect.Tests.Examinations
             exam.Tests.Clear();
             var list = TestList(exam);
             var first = (ForcedSpirometryTestViewModel)list.AddTest(tests[0]);
-            list.AddTest(tests[1]);
+            var second = (ForcedSpirometryTestViewModel)list.AddTest(tests[1]);
             // As when the list is filled: once the stage's tests are all in, their values are
             // compiled again against the stage's bests.
             list.RecalculateDisplayMeasurementsForStage(0);
@@ -119,6 +125,8 @@ namespace SpiroConnect.Tests.Examinations
             Assert.Equal(predicted.Value, double.Parse(fev1.NormalValue.Split(' ')[0], CultureInfo.CurrentCulture), 2);
             Assert.Equal((3.9 - predicted.Value) / predicted.SD, fev1.ZScoreValue.Value, 3);
             Assert.Equal(fev1.ZScoreValue.Value.ToString("f2"), fev1.ZScore);
+            // The SD is the normal's own, also for a blow that is not the stage's best.
+            Assert.Equal(predicted.SD.ToString("f2"), second.DisplayMeasurementCollection.Single(m => m.Parameter == SpirometryParameter.Fev1).SDvalue);
 
             // The z-score chart shows FEV1/FVC, FEV1 and FVC with the z-scores of the list.
             Assert.Contains(first.ZScoreChartViewModel.ChartData, p => p.Label == fev1.Name && Math.Abs(p.Value - fev1.ZScoreValue.Value) < 1e-9);
@@ -137,6 +145,28 @@ namespace SpiroConnect.Tests.Examinations
             first.ZScoreChartViewModel.SetChartData(rows, true);
             Assert.Equal(new[] { SpirometryParameter.Evc, SpirometryParameter.Vc, SpirometryParameter.Fvc }.Select(p => rows.First(m => m.Parameter == p))
                 .Select(m => m.Name + " " + m.ZScoreValue), first.ZScoreChartViewModel.ChartData.Select(p => p.Label + " " + p.Value));
+        }
+
+        [Fact]
+        public void APostStageWithoutABaselineForcedTestOrAnIcStillGivesItsRows()
+        {
+            var exam = StoredExam(3.9, 4.8);
+            var post = (SpirometryForcedTest)exam.Tests.Single();
+            var relaxed = new SpirometryRelaxedTest { DateTime = exam.DateTime.AddMinutes(9), Stage = 1 };
+            relaxed.AddMeasurement(SpirometryParameter.Vc, 4.5);
+            relaxed.AddMeasurement(SpirometryParameter.Evc, 4.4);
+            relaxed.AddMeasurement(SpirometryParameter.Ivc, 4.0);
+            settings.SpirometrySettings.DisplayParameters[SpirometryParameter.Evc] = true;
+            settings.SpirometrySettings.DisplayParameters[SpirometryParameter.FvcMinusVc] = true;
+            var compiler = Compiler(exam);
+
+            // A post stage with a relaxed test and no baseline forced test: FVC 4.8 against VC 4.5.
+            var forcedRows = compiler.Compile(post, null, post, post, null, relaxed, exam.Patient);
+            Assert.Equal(0.3, forcedRows.Single(m => m.Parameter == SpirometryParameter.FvcMinusVc).RawValue.Value, 3);
+
+            // Without an IC the EVC is set against the IVC: 4.4 is 10 % above 4.0.
+            var relaxedRows = compiler.Compile(relaxed, relaxed, relaxed, relaxed, exam.Patient);
+            Assert.StartsWith("10", relaxedRows.Single(m => m.Parameter == SpirometryParameter.Evc).PercentOfThisStageBest);
         }
 
         [Fact]
