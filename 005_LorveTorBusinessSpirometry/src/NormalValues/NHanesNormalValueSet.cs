@@ -24,7 +24,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 case Gender.Male:
                     switch (patient.EthnicOrigin)
                     {
-                        case EthnicOrigin.Hispanic:
+                        case EthnicOrigin.AfroCaribbean:
                             // For males the child equations apply below age 20.
                             if (patient.Age < 20)
                             {
@@ -103,7 +103,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 }
                             }
                             break;
-                        case EthnicOrigin.AfroCaribbean:
+                        case EthnicOrigin.Hispanic:
                             if (patient.Age < 20)
                             {
                                 switch (index)
@@ -264,7 +264,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                 case Gender.Female:
                     switch (patient.EthnicOrigin)
                     {
-                        case EthnicOrigin.Hispanic:
+                        case EthnicOrigin.AfroCaribbean:
                             // For females the child equations apply below 18, not 20 as for males.
                             if (patient.Age < 18)
                             {
@@ -343,14 +343,14 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                 }
                             }
                             break;
-                        case EthnicOrigin.AfroCaribbean:
+                        case EthnicOrigin.Hispanic:
                             if (patient.Age < 18)
                             {
                                 switch (index)
                                 {
                                     case SpirometryParameter.Fev1:
                                         intercept = -0.96410;
-                                        ageCoef = -0.06490;
+                                        ageCoef = 0.06490;
                                         ageSquaredCoef = 0;
                                         heightSquaredCoef = 0.000121540;
                                         break;
@@ -492,7 +492,7 @@ namespace LorveTor.Business.Spirometry.NormalValues
                                         intercept = 2.36700;
                                         ageCoef = -0.01904;
                                         ageSquaredCoef = -0.000200;
-                                        heightSquaredCoef = 0.000023020;
+                                        heightSquaredCoef = 0.000069820;
                                         break;
                                     default:
                                         return null;

@@ -122,6 +122,26 @@ namespace SpiroConnect.Tests.BusinessSpirometry
         }
 
         [Fact]
+        public void NhanesGivesEachEthnicGroupItsOwnHankinsonEquations()
+        {
+            // Hankinson et al. 1999: intercept + age + age² + height² coefficients of each group.
+            Patient Nhanes(Gender gender, EthnicOrigin origin, int age, float height) => new Patient(NormalValueSetType.Nhanes)
+            {
+                Gender = gender, EthnicOrigin = origin, DateOfBirth = DateTime.Today.AddYears(-age).AddDays(-30), Height = height
+            };
+            var set = new NHanesNormalValueSet();
+
+            var mexicanMan = Nhanes(Gender.Male, EthnicOrigin.Hispanic, 40, 180);
+            Assert.Equal(0.6306 - 0.02928 * 40 + 0.00015104 * 180 * 180, set.GetNormal(SpirometryParameter.Fev1, mexicanMan).Value, 3);
+            var blackWoman = Nhanes(Gender.Female, EthnicOrigin.AfroCaribbean, 40, 165);
+            Assert.Equal(0.3433 - 0.01283 * 40 - 0.000097 * 1600 + 0.00010846 * 165 * 165, set.GetNormal(SpirometryParameter.Fev1, blackWoman).Value, 3);
+            var mexicanGirl = Nhanes(Gender.Female, EthnicOrigin.Hispanic, 15, 160);
+            Assert.Equal(-0.9641 + 0.0649 * 15 + 0.00012154 * 160 * 160, set.GetNormal(SpirometryParameter.Fev1, mexicanGirl).Value, 3);
+            var caucasianWoman = Nhanes(Gender.Female, EthnicOrigin.Caucasian, 40, 165);
+            Assert.Equal(2.367 - 0.01904 * 40 - 0.0002 * 1600 + 0.00006982 * 165 * 165, set.GetNormal(SpirometryParameter.Fef2575, caucasianWoman).Value, 3);
+        }
+
+        [Fact]
         public void DisplayIndexIsTheParametersOwnNotThatOfTheEntryAtItsEnumPosition()
         {
             Assert.Equal(4, ParameterProperties.GetDisplayIndex(SpirometryParameter.Fev1));
