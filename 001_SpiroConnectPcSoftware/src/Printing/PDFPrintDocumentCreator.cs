@@ -128,10 +128,10 @@ namespace SpiroConnectPcSoftware.Printing
             // quickly.
             int imageWidth = (int)(rx * pageWidth / 100);
             int imageHeight = (int)(ry * pageHeight / 100);
-            Bitmap img = new Bitmap(imageWidth, imageHeight, PixelFormat.Format32bppRgb);
+            using Bitmap img = new Bitmap(imageWidth, imageHeight, PixelFormat.Format32bppRgb);
             img.SetResolution(rx, ry);
 
-            Graphics graphics = Graphics.FromImage(img);
+            using Graphics graphics = Graphics.FromImage(img);
             PrintPageEventArgs papr = new PrintPageEventArgs(graphics, margins, bounds, printDocument.DefaultPageSettings);
 
             // One bitmap and Graphics are reused for every page, so each pass must clear them
@@ -142,8 +142,7 @@ namespace SpiroConnectPcSoftware.Printing
             {
                 graphics.Clear(Color.White); // to prevent pdf printing issues when running under Mono (Linux)
                 morePages = printDocument.PerformPrintPage(papr);
-                // Each page goes through a temporary JPEG file, and the file is left on disk after
-                // use.
+                // Each page goes through a temporary JPEG file, deleted once the page holds it.
                 string imageFileName = Path.GetTempFileName();
                 img.Save(imageFileName, ImageFormat.Jpeg);
 
@@ -161,6 +160,7 @@ namespace SpiroConnectPcSoftware.Printing
 
                 xImage.Dispose();
                 xImage = null;
+                File.Delete(imageFileName);
 
                 document.AddPage(page);
             }

@@ -56,8 +56,12 @@ namespace SpiroConnect.Tests.Printing
         public void ShortHistoryGivesOneLandscapeA4Page()
         {
             var lines = WriteAndReadHistory(3);
+            var tempFiles = Directory.GetFiles(Path.GetTempPath()).Length;
 
             var pdf = PdfReader.Open(new MemoryStream(CreatePdf(lines)), PdfDocumentOpenMode.Import);
+
+            // The page's temporary image file is gone again.
+            Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()).Length);
 
             Assert.Equal("004711", lines[0][1]);
             Assert.Equal(1, pdf.PageCount);
