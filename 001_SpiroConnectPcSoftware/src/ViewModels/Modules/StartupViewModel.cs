@@ -99,6 +99,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
 
         private void PerformDatabaseChange(string databaseFilePath, bool createNewDatabase)
         {
+            var previousDatabaseFilePath = databaseFactory.DatabaseFilePath;
             if (createNewDatabase)
                 CreateNewDatabase(databaseFilePath);
 
@@ -109,10 +110,15 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             Thread.Sleep(1000); // This allows the busy indicator to show for a minimum of 1000ms
 
             // The path is saved only once the database has converted, validated and upgraded. A
-            // database that failed is therefore not reopened at the next start.
+            // database that failed is therefore not reopened at the next start, and the shared
+            // factory goes back to the database that was open before.
             if (!databaseLoadFailed)
                 if (CheckAndUpgradeDatabase(false))
+                {
                     SaveDatabaseFilePathToSettings(databaseFilePath);
+                    return;
+                }
+            databaseFactory.DatabaseFilePath = previousDatabaseFilePath;
         }
 
         private void SaveDatabaseFilePathToSettings(string databaseFilePath)
