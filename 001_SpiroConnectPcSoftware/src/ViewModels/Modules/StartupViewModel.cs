@@ -112,13 +112,10 @@ namespace SpiroConnectPcSoftware.ViewModels.Modules
             // The path is saved only once the database has converted, validated and upgraded. A
             // database that failed is therefore not reopened at the next start, and the shared
             // factory goes back to the database that was open before.
-            if (!databaseLoadFailed)
-                if (CheckAndUpgradeDatabase(false))
-                {
-                    SaveDatabaseFilePathToSettings(databaseFilePath);
-                    return;
-                }
-            databaseFactory.DatabaseFilePath = previousDatabaseFilePath;
+            if (!databaseLoadFailed && CheckAndUpgradeDatabase(false))
+                SaveDatabaseFilePathToSettings(databaseFilePath);
+            else
+                databaseFactory.DatabaseFilePath = previousDatabaseFilePath;
         }
 
         private void SaveDatabaseFilePathToSettings(string databaseFilePath)
