@@ -965,7 +965,7 @@ namespace SpiroConnect.Results
                             {
                                 var bestCurrentChan = 1000 * (spiroMeasurement.Value - bestCurrentStageVal);
 
-                                variabilityVolume = ConcatUnits(bestCurrentChan.ToString("f0"), this.rp.GetString("UnitsShortFormLitres"));
+                                variabilityVolume = ConcatUnits(bestCurrentChan.ToString("f0"), this.rp.GetString("UnitsShortFormMilliLitres"));
 
                                 bestCurrentStageVal = Convert.ToDouble(previous.Value);
 

@@ -97,12 +97,12 @@ namespace SpiroConnect.Tests.Examinations
         }
 
         /// <summary>The compiler of the examination's rows, as the review makes it.</summary>
-        private DisplayMeasurementCompiler Compiler(SpirometryExamination exam)
+        private DisplayMeasurementCompiler Compiler(SpirometryExamination exam, bool valuesWithUnits = false)
         {
             var normalValueSet = NormalValueSetFactory.Create(exam.Patient.NormalValueSet);
             return new DisplayMeasurementCompiler(settings.SpirometrySettings.DisplayParameters, settings.SpirometrySettings.AlwaysDisplayFevx,
                 Resources, new ParameterFormatter(Resources, settings.DisplaySettings.FlowUnits, settings.SpirometrySettings.MvvFactor),
-                new LungAgeCalculator(normalValueSet), normalValueSet, settings.SpirometrySettings, false);
+                new LungAgeCalculator(normalValueSet), normalValueSet, settings.SpirometrySettings, valuesWithUnits);
         }
 
         [Fact]
@@ -167,6 +167,10 @@ namespace SpiroConnect.Tests.Examinations
             // Without an IC the EVC is set against the IVC: 4.4 is 10 % above 4.0.
             var relaxedRows = compiler.Compile(relaxed, relaxed, relaxed, relaxed, exam.Patient);
             Assert.StartsWith("10", relaxedRows.Single(m => m.Parameter == SpirometryParameter.Evc).PercentOfThisStageBest);
+
+            // With units, the EVC's change from the previous best VC (4.4 against 4.5) is in millilitres.
+            var withUnits = Compiler(exam, true).Compile(relaxed, relaxed, relaxed, relaxed, exam.Patient);
+            Assert.Equal("-100 " + Resources.GetString("UnitsShortFormMilliLitres"), withUnits.Single(m => m.Parameter == SpirometryParameter.Evc).VariabilityVolume);
         }
 
         [Fact]
