@@ -96,6 +96,17 @@ namespace SpiroConnect.Tests.Patients
         }
 
         [Fact]
+        public void AnEditWithoutResourcesShowsNoTextsAndStillRefusesNonNumericEntries()
+        {
+            var edit = new PatientEditViewModel();
+            Assert.Null(edit.NormalValueSetName);
+            Assert.Null(edit.HeightDisplayUnits);
+            Assert.Null(edit.WeightDisplayUnits);
+            edit.Height = "tall";
+            Assert.NotEmpty(edit["Height"]);
+        }
+
+        [Fact]
         public void DemispanEditGivesTheHeightAndFlagsSpansOutsideTheLimits()
         {
             var demispan = new DemispanEditViewModel(new DemispanModel { Gender = Gender.Female, Age = 40 });

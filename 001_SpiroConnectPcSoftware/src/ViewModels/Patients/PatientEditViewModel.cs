@@ -159,7 +159,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
         {
             get
             {
-                return new HeightUnitTranslator(resourceProvider).GetName(heightDisplayUnits);
+                return resourceProvider == null ? null : new HeightUnitTranslator(resourceProvider).GetName(heightDisplayUnits);
             }
         }
 
@@ -167,7 +167,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
         {
             get
             {
-                return new WeightUnitTranslator(resourceProvider).GetName(weightDisplayUnits);
+                return resourceProvider == null ? null : new WeightUnitTranslator(resourceProvider).GetName(weightDisplayUnits);
             }
         }
 
@@ -379,7 +379,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
 
         public string NormalValueSetName
         {
-            get { return resourceProvider.GetString("NormalValueSetShort" + NormalValueSet); }
+            get { return resourceProvider?.GetString("NormalValueSetShort" + NormalValueSet); }
         }
 
         /// <summary>
@@ -617,7 +617,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
                     if (Height.Length > 0)
                     {
                         if (!int.TryParse(Height, out h))
-                            return resourceProvider.GetString("HeightNumericMessage");
+                            return resourceProvider?.GetString("HeightNumericMessage") ?? "HeightNumericMessage";
                     }
 
                     if (patientValidator != null)
@@ -638,7 +638,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
                     if (Weight.Length > 0)
                     {
                         if (!int.TryParse(Weight, out w))
-                            return resourceProvider.GetString("WeightNumericMessage");
+                            return resourceProvider?.GetString("WeightNumericMessage") ?? "WeightNumericMessage";
                     }
 
                     if (patientValidator != null)
@@ -668,7 +668,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
                     {
                         if (!int.TryParse(PackYears, out p))
                         {
-                            return resourceProvider.GetString("PackYearsNumericMessage");
+                            return resourceProvider?.GetString("PackYearsNumericMessage") ?? "PackYearsNumericMessage";
                         }
                     }
 
@@ -699,7 +699,7 @@ namespace SpiroConnectPcSoftware.ViewModels.Patients
                     // Unlike height and weight, empty factor text is reported as non-numeric.
                     if (!float.TryParse(Factor, out f))
                     {
-                        return resourceProvider.GetString("FactorNumericMessage");
+                        return resourceProvider?.GetString("FactorNumericMessage") ?? "FactorNumericMessage";
                     }
 
                     if (patientValidator != null)
